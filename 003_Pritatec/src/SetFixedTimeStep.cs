@@ -1,0 +1,49 @@
+using System.Collections;
+
+using UnityEngine;
+using UnityEngine.XR;
+
+namespace Pritatec
+{
+
+    public class SetFixedTimeStep : MonoBehaviour
+    {
+        // This script will set the Physics TimeStep (via Time.fixedDeltaTime) to the Device refresh rate to reduce jitter when
+        // interacting with objects.
+        // It iterates multiple times in case the Refresh Rate is modified after the application has started
+
+        IEnumerator Start()
+        {
+            // Set three times a second apart so the step follows refresh-rate changes after
+            // startup.
+            yield return new WaitForSeconds(1.0f);
+            SetTimeStep();
+            yield return new WaitForSeconds(1.0f);
+            SetTimeStep();
+            yield return new WaitForSeconds(1.0f);
+            SetTimeStep();
+        }
+
+        static void SetTimeStep()
+        {
+            float refreshRate;
+            // Uses the display refresh rate when no XR device reports one; 90 Hz gives about
+            // 0.0111 s.
+            if (XRDevice.refreshRate != 0)
+            {
+                refreshRate = 1.0f / XRDevice.refreshRate;
+            }
+            else
+            {
+                refreshRate = 1.0f / Screen.currentResolution.refreshRate;
+            }
+
+            Debug.Log("Setting fixedDeltaTime to " + refreshRate);
+            Time.fixedDeltaTime = refreshRate;
+        }
+
+        private void Update()
+        {
+        }
+    }
+}
