@@ -1,0 +1,34 @@
+using System.IO;
+using System.Linq;
+using UnityEngine.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Base of the tests: a fresh player for each test, scenes loaded from scene text and commands run
+/// as the host runs them.
+/// </summary>
+public abstract class EngineTest
+{
+    protected EngineTest()
+    {
+        Runtime.Reset();
+        Runtime.Output = TextWriter.Null;
+    }
+
+    protected static void Load(string name, string sceneText, bool additive = false)
+    {
+        Runtime.SceneSources[name] = sceneText;
+        Runtime.LoadScene(name, additive ? UnityEngine.SceneManagement.LoadSceneMode.Additive : UnityEngine.SceneManagement.LoadSceneMode.Single);
+    }
+
+    protected static void Run(string commands) => new Commands("test").RunScript(commands);
+
+    protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];
+
+    protected static T Find<T>(string path) => Values.FindByPath(path).GetComponent<T>();
+
+    protected static void AssertNoErrors() =>
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Error]") || l.StartsWith("[Exception]"));
+}
