@@ -1,5 +1,5 @@
 // Part of the Unity engine stand-in: the commands of the host and of scene files (see the
-// README): object, asset, set, click, toggle, call, frames, wait, show, tree, load, quit. Other
+// README): object, asset, layer, set, click, toggle, call, frames, wait, show, tree, load, quit. Other
 // stand-ins add their own commands to Extra.
 using System;
 using System.Collections;
@@ -47,6 +47,7 @@ namespace UnityEngine.StandIn
                 {
                     case "object": MakeObject(args); break;
                     case "asset": MakeAsset(args); break;
+                    case "layer": LayerMask.Declare(int.Parse(Need(args, 2)[0]), Values.Unquote(string.Join(" ", args.Skip(1)))); break;
                     case "set": Set(args); break;
                     case "call": Call(args); break;
                     case "click": Click(Need(args, 1)[0]); break;

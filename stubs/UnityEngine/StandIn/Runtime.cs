@@ -82,6 +82,7 @@ namespace UnityEngine.StandIn
             SceneManager.ClearEvents();
             Application.ClearEvents();
             Random.InitState(0);
+            LayerMask.ResetNames();
         }
 
         static string lastLine;
