@@ -48,6 +48,7 @@ namespace Pritatec
 
         private bool isAtMinDistance;
         private bool isAtMaxDistance;
+        private Coroutine springRoutine;
 
         /// <summary>
         /// Setup runs from Awake so the rest pose is captured before OnEnable starts the spring.
@@ -58,7 +59,7 @@ namespace Pritatec
 
         private void OnEnable()
         {
-            StartCoroutine(SpringRoutine());
+            springRoutine = StartCoroutine(SpringRoutine());
         }
 
         private void Awake()
@@ -97,7 +98,7 @@ namespace Pritatec
             // change from this value.
             grabDistance = Vector3.Dot(vecToCurrentPos, directionWorld.normalized);
             distanceAtGrabStart = distance;
-            StopCoroutine(SpringRoutine());
+            if (springRoutine != null) StopCoroutine(springRoutine);
         }
 
         public override void OnRelease()
@@ -105,7 +106,7 @@ namespace Pritatec
             base.OnRelease();    
             initialGrabOffset = Vector3.zero;
             releaseTime = Time.time;
-            StartCoroutine(SpringRoutine());
+            springRoutine = StartCoroutine(SpringRoutine());
         }
         
         public override void GrabbedFixedUpdate()

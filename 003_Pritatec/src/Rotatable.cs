@@ -172,7 +172,7 @@ namespace Pritatec
 
             if (dontHideOnGrabOverride)
             {
-                interactor.ToggleControllerVisibility(true);
+                c.ToggleControllerVisibility(true);
             }
 
             base.OnGrab(c);

@@ -13,7 +13,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Serialization.FillDefaults(so);
+            StandIn.Serialization.FillDefaults(so);
             Messages.Send(so, "Awake");
             Messages.Send(so, "OnEnable");
             return so;
@@ -86,10 +86,19 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static int targetFrameRate { get; set; } = -1;
+        public static string persistentDataPath => System.IO.Path.Combine(Runtime.DataFolder, "persistent");
         public static event LogCallback logMessageReceived;
+        /// <summary>Raised each frame after LateUpdate, where Unity renders.</summary>
+        public static event Events.UnityAction onBeforeRender;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-        internal static void ClearEvents() { logMessageReceived = null; }
+        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
+        internal static void ClearEvents()
+        {
+            logMessageReceived = null;
+            onBeforeRender = null;
+        }
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

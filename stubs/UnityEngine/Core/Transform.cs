@@ -181,5 +181,18 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
+        [field: SerializeField] public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Rect rect => new Rect(-sizeDelta.x * 0.5f, -sizeDelta.y * 0.5f, sizeDelta.x, sizeDelta.y);
+    }
+
+    [Serializable]
+    public struct Rect
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }

@@ -1,6 +1,6 @@
 // Part of the Unity engine stand-in: the commands of the host and of scene files (see the
-// README): object, asset, layer, set, click, toggle, call, frames, wait, show, tree, load, quit. Other
-// stand-ins add their own commands to Extra.
+// README): object, asset, layer, set, click, toggle, key, hold, release, mouse, move, device, call,
+// frames, wait, show, tree, load, quit. Other stand-ins add their own commands to Extra.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +52,12 @@ namespace UnityEngine.StandIn
                     case "call": Call(args); break;
                     case "click": Click(Need(args, 1)[0]); break;
                     case "toggle": SetToggle(Need(args, 2)); break;
+                    case "key": Key(Need(args, 1)[0], true, true); break;
+                    case "hold": Key(Need(args, 1)[0], true, false); break;
+                    case "release": Key(Need(args, 1)[0], false, true); break;
+                    case "mouse": Mouse(Need(args, 1)[0]); break;
+                    case "move": FindObject(Need(args, 2)[0]).transform.position = (Vector3)Values.Parse(args[1], typeof(Vector3)); break;
+                    case "device": XR.InputDevices.Connect(Enum.Parse<XR.XRNode>(Need(args, 2)[0]), Values.Unquote(string.Join(" ", args.Skip(1)))); break;
                     case "frames": for (int i = int.Parse(Need(args, 1)[0]); i > 0 && !Runtime.quitRequested; i--) Runtime.Frame(); break;
                     case "wait": Runtime.Wait(float.Parse(Need(args, 1)[0], System.Globalization.CultureInfo.InvariantCulture)); break;
                     case "show": Show(Need(args, 1)[0]); break;
@@ -264,6 +270,73 @@ namespace UnityEngine.StandIn
             IPointerClickHandler[] handlers = go.GetComponents<IPointerClickHandler>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToArray();
             if (handlers.Length == 0) throw new ArgumentException("nothing to click at " + path);
             foreach (IPointerClickHandler handler in handlers) handler.OnPointerClick(data);
+        }
+
+        /// <summary>
+        /// A key (KeyCode name) or an XR controller button ("RightHand.triggerButton"): pressed,
+        /// released, or pressed for one frame.
+        /// </summary>
+        static void Key(string name, bool press, bool release)
+        {
+            int dot = name.IndexOf('.');
+            if (dot < 0)
+            {
+                KeyCode key = Enum.Parse<KeyCode>(name, true);
+                if (press) Input.Press(key);
+                if (press && release) Runtime.Frame();
+                if (release) Input.Release(key);
+                return;
+            }
+            XR.XRNode node = Enum.Parse<XR.XRNode>(name.Substring(0, dot), true);
+            string button = name.Substring(dot + 1);
+            FieldInfo usage = typeof(XR.CommonUsages).GetField(button) ?? throw new ArgumentException("unknown controller button " + button);
+            string feature = ((XR.InputFeatureUsage<bool>)usage.GetValue(null)).name;
+            if (press) SetButton(node, feature, true);
+            if (press && release) Runtime.Frame();
+            if (release) SetButton(node, feature, false);
+        }
+
+        static void SetButton(XR.XRNode node, string feature, bool pressed)
+        {
+            XR.InputDevices.SetFeature(node, feature, pressed);
+            if (feature == "TriggerButton" || feature == "GripButton")
+            {
+                XR.InputDevices.SetFeature(node, feature.Replace("Button", ""), pressed ? 1f : 0f);
+            }
+        }
+
+        /// <summary>
+        /// The pointer on an object: enter and down (with the left mouse button) in one frame, then
+        /// up, click and exit; UI handlers get pointer events, scripts the OnMouse messages.
+        /// </summary>
+        static void Mouse(string path)
+        {
+            GameObject go = FindObject(path);
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+            EventSystem.pointerTarget = go;
+            Input.Press(KeyCode.Mouse0);
+            foreach (IPointerEnterHandler h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+            SendToScripts(go, "OnMouseEnter");
+            SendToScripts(go, "OnMouseOver");
+            foreach (IPointerDownHandler h in go.GetComponents<IPointerDownHandler>()) h.OnPointerDown(data);
+            SendToScripts(go, "OnMouseDown");
+            Runtime.Frame();
+            Input.Release(KeyCode.Mouse0);
+            foreach (IPointerUpHandler h in go.GetComponents<IPointerUpHandler>()) h.OnPointerUp(data);
+            SendToScripts(go, "OnMouseUp");
+            foreach (IPointerClickHandler h in go.GetComponents<IPointerClickHandler>()) h.OnPointerClick(data);
+            SendToScripts(go, "OnMouseUpAsButton");
+            foreach (IPointerExitHandler h in go.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+            SendToScripts(go, "OnMouseExit");
+            EventSystem.pointerTarget = null;
+        }
+
+        static void SendToScripts(GameObject go, string message)
+        {
+            foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
+            {
+                if (mb.isActiveAndEnabled) Messages.Send(mb, message);
+            }
         }
 
         static void SetToggle(List<string> args)

@@ -46,6 +46,8 @@ namespace UnityEngine.StandIn
         public static readonly Dictionary<string, string> SceneSources = new Dictionary<string, string>();
         /// <summary>Assets made by the "asset" command, referable as @NAME.</summary>
         public static readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
+        /// <summary>The stand-in's data folder: PlayerPrefs and Application.persistentDataPath.</summary>
+        public static string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SpacesStandIn");
         /// <summary>Where Debug output goes; every line is also kept in Log.</summary>
         public static TextWriter Output = Console.Out;
         public static readonly List<string> Log = new List<string>();
@@ -81,6 +83,10 @@ namespace UnityEngine.StandIn
             quitRequested = false;
             SceneManager.ClearEvents();
             Application.ClearEvents();
+            Input.Clear();
+            XR.InputDevices.Clear();
+            XR.Management.XRGeneralSettings.instance = null;
+            EventSystems.EventSystem.pointerTarget = null;
             Random.InitState(0);
             LayerMask.ResetNames();
         }
@@ -370,6 +376,7 @@ namespace UnityEngine.StandIn
             Time.deltaTime = FrameStep * Time.timeScale;
             Time.unscaledTimeD += FrameStep;
             Time.timeD += Time.deltaTime;
+            Input.NewFrame();
 
             RunStarts();
             fixedAccumulator += Time.deltaTime;
@@ -389,6 +396,7 @@ namespace UnityEngine.StandIn
             Coroutines.Resume(Coroutines.Phase.Update);
             AdvanceOperations();
             Broadcast("LateUpdate");
+            Application.RaiseBeforeRender();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             ProcessDestroys();
         }

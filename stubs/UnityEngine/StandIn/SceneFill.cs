@@ -1,8 +1,9 @@
 // Part of the Unity engine stand-in: what a Unity scene file would have wired. After a scene's
-// lines ran, every serialized reference that is still null gets filled: a child named after the
-// field when there is one; else, for the project's and vendors' classes (managers, singletons),
-// the only instance in the loaded scenes; else a new child object named after the field carrying
-// that type (UI parts, GameObject and Transform slots). Assets get blank placeholders.
+// lines ran, every serialized reference that is still null (and shown in the inspector) gets
+// filled: a child named after the field when there is one; else a new child object named after
+// the field carrying that type for UI parts and GameObject and Transform slots; else, for the
+// project's and vendors' classes (managers, singletons), the only instance in the loaded scenes.
+// Other engine components stay null. Assets get blank placeholders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,7 @@ namespace UnityEngine.StandIn
                 object value = f.GetValue(target);
                 if (typeof(Object).IsAssignableFrom(t))
                 {
-                    if (value != null) continue;
+                    if (value != null || f.GetCustomAttribute<HideInInspector>() != null) continue;
                     Object resolved = Resolve(t, f.Name, owner, queue);
                     if (resolved != null) f.SetValue(target, resolved);
                 }
@@ -73,13 +74,14 @@ namespace UnityEngine.StandIn
                     if (existing != null) return existing;
                     return Added(named.gameObject.AddComponent(type), queue);
                 }
-                if (!IsEnginePart(type))
+                if (IsUiPart(type))
                 {
-                    Object[] instances = Object.FindObjectsOfType(type, true);
-                    if (instances.Length == 1) return instances[0];
+                    Transform child = NewChild(owner, fieldName, typeof(Transform));
+                    return Added(child.gameObject.AddComponent(type), queue);
                 }
-                Transform child = NewChild(owner, fieldName, typeof(Transform));
-                return Added(child.gameObject.AddComponent(type), queue);
+                if (IsEngineType(type)) return null;
+                Object[] instances = Object.FindObjectsOfType(type, true);
+                return instances.Length == 1 ? instances[0] : null;
             }
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
@@ -96,8 +98,10 @@ namespace UnityEngine.StandIn
             return null;
         }
 
-        static bool IsEnginePart(Type type) =>
-            type.Namespace != null && (type.Namespace.StartsWith("UnityEngine") || type.Namespace.StartsWith("TMPro"));
+        static bool IsEngineType(Type type) => type.Namespace != null && type.Namespace.StartsWith("UnityEngine");
+
+        static bool IsUiPart(Type type) =>
+            type.Namespace != null && (type.Namespace.StartsWith("UnityEngine.UI") || type.Namespace.StartsWith("TMPro"));
 
         static Transform NewChild(GameObject owner, string name, Type transformType)
         {
