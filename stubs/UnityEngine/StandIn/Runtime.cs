@@ -380,6 +380,7 @@ namespace UnityEngine.StandIn
                 float frameDelta = Time.deltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
+                PhysicsWorld.Step(Time.fixedDeltaTime);
                 FixedStep?.Invoke();
                 Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.deltaTime = frameDelta;
