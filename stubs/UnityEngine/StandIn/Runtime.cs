@@ -51,9 +51,6 @@ namespace UnityEngine.StandIn
         /// <summary>Where Debug output goes; every line is also kept in Log.</summary>
         public static TextWriter Output = Console.Out;
         public static readonly List<string> Log = new List<string>();
-        /// <summary>Hooks that other stand-ins run in the fixed step and before each frame.</summary>
-        public static event Action FixedStep;
-        public static event Action BeforeFrame;
 
         public static bool QuitRequested => quitRequested;
 
@@ -370,7 +367,6 @@ namespace UnityEngine.StandIn
         /// <summary>Runs one frame of the player loop.</summary>
         public static void Frame()
         {
-            BeforeFrame?.Invoke();
             Time.frameCount++;
             Time.unscaledDeltaTime = FrameStep;
             Time.deltaTime = FrameStep * Time.timeScale;
@@ -388,7 +384,6 @@ namespace UnityEngine.StandIn
                 Time.deltaTime = Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
                 PhysicsWorld.Step(Time.fixedDeltaTime);
-                FixedStep?.Invoke();
                 Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.deltaTime = frameDelta;
             }

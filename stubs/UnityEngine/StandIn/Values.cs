@@ -220,6 +220,8 @@ namespace UnityEngine.StandIn
                     return d.ToString("0.###", CultureInfo.InvariantCulture);
                 case bool b:
                     return b ? "true" : "false";
+                case LayerMask mask:
+                    return mask.value.ToString(CultureInfo.InvariantCulture);
                 case UnityEventBase e:
                     return "(" + e.listeners.Count + " listeners)";
                 case IList list:
