@@ -19,11 +19,22 @@ public abstract class EngineTest
 
     protected static void Load(string name, string sceneText, bool additive = false)
     {
+        int from = Runtime.Log.Count;
         Runtime.SceneSources[name] = sceneText;
         Runtime.LoadScene(name, additive ? UnityEngine.SceneManagement.LoadSceneMode.Additive : UnityEngine.SceneManagement.LoadSceneMode.Single);
+        AssertCommandsRan(from, name);
     }
 
-    protected static void Run(string commands) => new Commands("test").RunScript(commands);
+    protected static void Run(string commands)
+    {
+        int from = Runtime.Log.Count;
+        new Commands("test").RunScript(commands);
+        AssertCommandsRan(from, "test");
+    }
+
+    /// <summary>A scene or command line that fails is a fault of the test itself.</summary>
+    static void AssertCommandsRan(int from, string origin) =>
+        Assert.DoesNotContain(Runtime.Log.Skip(from), l => l.StartsWith("[Error] " + origin + ":"));
 
     protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];
 

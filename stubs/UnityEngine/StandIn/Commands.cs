@@ -223,6 +223,7 @@ namespace UnityEngine.StandIn
             (object target, string rest) = Target(args[0], args[1]);
             Member member = Resolve(target, rest);
             member.set(Values.Parse(string.Join(" ", args.Skip(2)), member.type));
+            SceneFill.Explicit.Add((target, rest));
         }
 
         static void Call(List<string> args)
@@ -331,8 +332,10 @@ namespace UnityEngine.StandIn
             EventSystem.pointerTarget = null;
         }
 
+        /// <summary>OnMouse messages reach scripts on objects with a collider, as Unity's mouse ray does.</summary>
         static void SendToScripts(GameObject go, string message)
         {
+            if (go.GetComponent<Collider>() == null) return;
             foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
             {
                 if (mb.isActiveAndEnabled) Messages.Send(mb, message);

@@ -1,9 +1,12 @@
 // Part of the Unity engine stand-in: what a Unity scene file would have wired. After a scene's
-// lines ran, every serialized reference that is still null (and shown in the inspector) gets
+// lines ran, every serialized reference that is still null (shown in the inspector, and not
+// set by a line of the scene, "set ... null" included) gets
 // filled: a child named after the field when there is one; else a new child object named after
-// the field carrying that type for UI parts and GameObject and Transform slots; else, for the
-// project's and vendors' classes (managers, singletons), the only instance in the loaded scenes.
-// Other engine components stay null. Assets get blank placeholders.
+// the field carrying that type for UI parts and GameObject and Transform slots; else, for
+// singletons (managers that keep their instance in a static member), the only instance in the
+// loaded scenes.
+// Other engine components stay null. Assets get blank placeholders. The engine's own components
+// are left as they are.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +22,9 @@ namespace UnityEngine.StandIn
             [typeof(TMPro.TMP_Text)] = typeof(TMPro.TextMeshProUGUI),
         };
 
+        /// <summary>Members a scene's set lines wrote (null too): they are never filled.</summary>
+        internal static readonly HashSet<(object, string)> Explicit = new HashSet<(object, string)>();
+
         internal static void Fill(SceneData scene)
         {
             var queue = new Queue<Component>();
@@ -33,9 +39,10 @@ namespace UnityEngine.StandIn
             while (queue.Count > 0)
             {
                 Component c = queue.Dequeue();
-                if (c is Transform || !done.Add(c)) continue;
+                if (IsEngineType(c.GetType()) || !done.Add(c)) continue;
                 FillObject(c, c.gameObject, queue, 0);
             }
+            Explicit.Clear();
         }
 
         static void FillObject(object target, GameObject owner, Queue<Component> queue, int depth)
@@ -46,7 +53,7 @@ namespace UnityEngine.StandIn
                 object value = f.GetValue(target);
                 if (typeof(Object).IsAssignableFrom(t))
                 {
-                    if (value != null || f.GetCustomAttribute<HideInInspector>() != null) continue;
+                    if (value != null || f.GetCustomAttribute<HideInInspector>() != null || Explicit.Contains((target, f.Name))) continue;
                     Object resolved = Resolve(t, f.Name, owner, queue);
                     if (resolved != null) f.SetValue(target, resolved);
                 }
@@ -79,7 +86,7 @@ namespace UnityEngine.StandIn
                     Transform child = NewChild(owner, fieldName, typeof(Transform));
                     return Added(child.gameObject.AddComponent(type), queue);
                 }
-                if (IsEngineType(type)) return null;
+                if (IsEngineType(type) || !IsSingleton(type)) return null;
                 Object[] instances = Object.FindObjectsOfType(type, true);
                 return instances.Length == 1 ? instances[0] : null;
             }
@@ -96,6 +103,17 @@ namespace UnityEngine.StandIn
                 return asset;
             }
             return null;
+        }
+
+        /// <summary>A manager that keeps its one instance in a static member of its own type.</summary>
+        static bool IsSingleton(Type type)
+        {
+            const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                if (t.GetFields(statics).Any(f => f.FieldType == type) || t.GetProperties(statics).Any(p => p.PropertyType == type)) return true;
+            }
+            return false;
         }
 
         static bool IsEngineType(Type type) => type.Namespace != null && type.Namespace.StartsWith("UnityEngine");

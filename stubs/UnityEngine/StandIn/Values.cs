@@ -140,6 +140,7 @@ namespace UnityEngine.StandIn
                 float[] f = Floats(token);
                 return f.Length == 4 ? new Quaternion(f[0], f[1], f[2], f[3]) : Quaternion.Euler(f[0], f[1], f[2]);
             }
+            if (type == typeof(LayerMask)) return (LayerMask)int.Parse(token, CultureInfo.InvariantCulture);
             if (type == typeof(Color)) { float[] f = Floats(token); return new Color(f[0], f[1], f[2], f.Length > 3 ? f[3] : 1f); }
             if (type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
             {
@@ -161,9 +162,13 @@ namespace UnityEngine.StandIn
                 foreach (string pair in Split(token.Substring(1, token.Length - 2), ',').Where(p => p.Length > 0))
                 {
                     int eq = pair.IndexOf('=');
-                    FieldInfo field = type.GetField(pair.Substring(0, eq).Trim(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                        ?? throw new ArgumentException(type.Name + " has no field " + pair.Substring(0, eq));
-                    field.SetValue(instance, Parse(pair.Substring(eq + 1), field.FieldType));
+                    string name = pair.Substring(0, eq).Trim();
+                    const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                    FieldInfo field = type.GetField(name, flags);
+                    PropertyInfo property = field == null ? type.GetProperty(name, flags) : null;
+                    if (field == null && property == null) throw new ArgumentException(type.Name + " has no field " + name);
+                    if (field != null) field.SetValue(instance, Parse(pair.Substring(eq + 1), field.FieldType));
+                    else property.SetValue(instance, Parse(pair.Substring(eq + 1), property.PropertyType));
                 }
                 return instance;
             }
