@@ -36,7 +36,8 @@ namespace Melritec.Spaces
             /// Underscore prefix is needed because enum member names cannot start with a digit.
             /// </summary>
             _2D = 0,
-            _3D = 1
+            _3D = 1,
+            VR = 1
         }
     }
 }

@@ -116,31 +116,29 @@ namespace Melritec.Spaces
 
         private void OnReleased(SYLERIX_Controller c, Interactable i)
         {
+            // Gives back the snapped objects taken at grab time and turns their physics sync
+            // on again.
+            foreach (SpacesNetworkIdentity networkIdentity in snappableNetIDs)
+            {
+                if (networkIdentity != null && networkIdentity.HasAuthority)
+                {
+                    networkIdentity.KeepAuthority = false;
+
+                    SpacesNetworkPhysicsObject snappedPhysicsObject;
+                    if (networkIdentity.TryGetComponent<SpacesNetworkPhysicsObject>(out snappedPhysicsObject))
+                        snappedPhysicsObject.enabled = true;
+                }
+            }
+
+            // Cleared so the next grab starts with an empty list.
+            snappableNetIDs.Clear();
+
             // Objects with their own physics sync stop holding authority here but skip the
-            // explicit release and the snapped-object restore.
+            // explicit release.
             if (physicsObject != null)
             {
                 identity.KeepAuthority = false;
                 return;
-            }
-            else
-            {
-                // Gives back the snapped objects taken at grab time and turns their physics sync
-                // on again.
-                foreach (SpacesNetworkIdentity networkIdentity in snappableNetIDs)
-                {
-                    if (networkIdentity != null && networkIdentity.HasAuthority)
-                    {
-                        networkIdentity.KeepAuthority = false;
-
-                        SpacesNetworkPhysicsObject snappedPhysicsObject;
-                        if (networkIdentity.TryGetComponent<SpacesNetworkPhysicsObject>(out snappedPhysicsObject))
-                            snappedPhysicsObject.enabled = true;
-                    }
-                }
-
-                // Cleared so the next grab starts with an empty list.
-                snappableNetIDs.Clear();
             }
 
             Debug.Log("SpacesNetworkGrabbable.OnReleased", this.gameObject);

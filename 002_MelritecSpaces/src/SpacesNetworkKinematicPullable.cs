@@ -57,6 +57,7 @@ namespace Melritec.Spaces
             // Cache kinematic component and register desired callbacks
             kinematicPullable = GetComponent<KinematicPullable>();
             kinematicPullable.OnGrabbed += OnBeforeGrab;
+            identity.OnAuthorityChanged += OnAuthorityChanged;
         }
 
         public void LateUpdate()

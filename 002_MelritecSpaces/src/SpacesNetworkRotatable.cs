@@ -49,6 +49,7 @@ namespace Melritec.Spaces {
 
             rotatable.OnGrabbed += OnBeforeGrab;
             rotatable.OnReleased += OnReleased;
+            identity.OnAuthorityChanged += OnAuthorityChanged;
         }
 
 

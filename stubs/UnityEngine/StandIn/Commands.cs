@@ -38,6 +38,7 @@ namespace UnityEngine.StandIn
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#") || line.StartsWith("//")) return true;
             Runtime.FlushRepeats();
+            MainThreadContext.Install();
             List<string> args = Values.Split(line, ' ');
             string command = args[0];
             args.RemoveAt(0);

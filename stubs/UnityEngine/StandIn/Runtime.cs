@@ -69,6 +69,7 @@ namespace UnityEngine.StandIn
             SceneSources.Clear();
             Log.Clear();
             Coroutines.Clear();
+            MainThreadContext.Instance.Clear();
             activeScene = loadingScene = dontDestroyScene = null;
             Time.timeD = Time.unscaledTimeD = Time.fixedTimeD = 0;
             Time.frameCount = 0;
@@ -210,6 +211,11 @@ namespace UnityEngine.StandIn
                         AddComponent(go, required);
                     }
                 }
+            }
+            if (type.GetCustomAttributes<DisallowMultipleComponent>(true).Any() && go.GetComponent(type) != null)
+            {
+                Debug.LogError("The component " + type.Name + " can't be added because " + go.name + " already contains the same component.");
+                return null;
             }
             if (NeedsRectTransform(type)) UseRectTransform(go);
             Component component = CreateComponent(go, type);
@@ -367,6 +373,7 @@ namespace UnityEngine.StandIn
         /// <summary>Runs one frame of the player loop.</summary>
         public static void Frame()
         {
+            MainThreadContext.Install();
             Time.frameCount++;
             Time.unscaledDeltaTime = FrameStep;
             Time.deltaTime = FrameStep * Time.timeScale;
@@ -389,6 +396,7 @@ namespace UnityEngine.StandIn
             }
             RunStarts();
             Broadcast("Update");
+            MainThreadContext.Instance.RunQueued();
             Coroutines.Resume(Coroutines.Phase.Update);
             AdvanceOperations();
             Broadcast("LateUpdate");
@@ -521,6 +529,7 @@ namespace UnityEngine.StandIn
         /// <summary>Loads a scene at once, as its activation does: objects made, references filled, then activated.</summary>
         public static Scene LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single)
         {
+            MainThreadContext.Install();
             string text = FindSceneSource(name, out string path);
             if (text == null)
             {

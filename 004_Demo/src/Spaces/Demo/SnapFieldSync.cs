@@ -28,14 +28,14 @@ namespace Spaces.Demo
         {
             // We auto add the required snap field component
             snapfield = GetComponent<SnapField>();
+            snapfield.OnItemPlaced.AddListener(SyncOnItemPlaced);
+            snapfield.OnItemRemoved.AddListener(SyncOnItemRemoved);
 
             snapfield.IsValidItemNetworkDelegate = IsValidNetworkItem;
         }
 
         private void OnDisable()
         {
-            // Removing listeners that were never added is harmless, so OnDisable can always
-            // unregister.
             snapfield.OnItemPlaced.RemoveListener(SyncOnItemPlaced);
             snapfield.OnItemRemoved.RemoveListener(SyncOnItemRemoved);
             // Clearing the delegate stops the snap field from calling into a disabled component.

@@ -1,0 +1,293 @@
+using System.Threading.Tasks;
+using Melritec.Spaces;
+using Pritatec;
+using Spaces;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// The SDK components of room content on their own (no syncer bound, as in the SDK's emulator),
+/// and bound as a syncer binds them, through the delegates it sets.
+/// </summary>
+public class SdkComponentsTests : EngineTest
+{
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) Runtime.Frame();
+    }
+
+    [Fact]
+    public void IdentitiesAreFoundByIdAndNewIdsAreUnique()
+    {
+        Load("Room", "object A SpacesNetworkIdentity\nset A SpacesNetworkIdentity.netId 5\nobject B SpacesNetworkIdentity\nset B SpacesNetworkIdentity.netId 7");
+        SpacesNetworkIdentity.Flush();
+
+        Assert.Same(Find<SpacesNetworkIdentity>("A"), SpacesNetworkIdentity.GetByID(5));
+        Assert.False(SpacesNetworkIdentity.Exists(9));
+
+        Run("object C SpacesNetworkIdentity");
+        var c = Find<SpacesNetworkIdentity>("C");
+        c.SpawnedDuringRuntime(7);
+        Assert.Same(Find<SpacesNetworkIdentity>("B"), SpacesNetworkIdentity.GetByID(7));
+        Assert.Contains(Runtime.Log, l => l.StartsWith("[Error] Duplicate NetId found after runtime spawning"));
+        uint id = SpacesNetworkIdentity.GenerateUniqueID();
+        c.SpawnedDuringRuntime(id);
+        Assert.Same(c, SpacesNetworkIdentity.GetByID(id));
+
+        Object.DestroyImmediate(Find<SpacesNetworkIdentity>("A").gameObject);
+        Assert.False(SpacesNetworkIdentity.Exists(5));
+    }
+
+    [Fact]
+    public async Task AuthorityIsHeldOfflineAndFollowsTheDelegatesWhenBound()
+    {
+        Load("Room", "object A SpacesNetworkIdentity");
+        var identity = Find<SpacesNetworkIdentity>("A");
+        Assert.True(identity.HasAuthority);
+        Assert.True(await identity.WaitForAuthority());
+
+        bool held = false;
+        int requests = 0, releases = 0;
+        identity.checkAuthorityDelegate = () => held;
+        identity.requestAuthorityDelegate = () => { requests++; held = true; };
+        identity.clearAuthorityDelegate = () => { releases++; held = false; };
+
+        Assert.True(await identity.WaitForAuthority());
+        identity.ReleaseAuthority(0.5f);
+        Frames(10);
+        Assert.True(held);
+        Frames(20);
+        Assert.False(held);
+
+        identity.RequestAuthority();
+        identity.ReleaseAuthority(0.1f);
+        identity.KeepAuthority = true;
+        Frames(20);
+        Assert.True(held);
+        identity.KeepAuthority = false;
+        identity.ReleaseAuthority();
+        Frames(2);
+        Assert.Equal((2, 2), (requests, releases + 1));
+        Assert.False(held);
+    }
+
+    [Fact]
+    public void VariablesChangeAndRaiseLocallyWhenUnbound()
+    {
+        Load("Room", "object Light SpacesNetworkBool\nobject Count SpacesNetworkInt\nobject Name SpacesNetworkString");
+        var light = Find<SpacesNetworkBool>("Light");
+        string log = "";
+        light.onTrueEvent.AddListener(() => log += "on,");
+        light.onFalseEvent.AddListener(() => log += "off,");
+        light.onValueChangedInvertedEvent.AddListener(v => log += "inverted " + v + ",");
+
+        Run("call Light SpacesNetworkBool.ToggleValue\ncall Light SpacesNetworkBool.ToggleValue");
+        Assert.Equal("inverted False,on,inverted True,off,", log);
+
+        var count = Find<SpacesNetworkInt>("Count");
+        int changes = 0;
+        count.onValueChanged += v => changes++;
+        count.Increment();
+        count.Increment();
+        count.Decrement();
+        Assert.Equal((1, 3), (count.Value, changes));
+
+        var name = Find<SpacesNetworkString>("Name");
+        name.Value = "Anna";
+        name.Value = "Anna";
+        Assert.Equal("Anna", name.Value);
+    }
+
+    [Fact]
+    public void BoundVariableWaitsForTheNetworkBeforeItChanges()
+    {
+        Load("Room", "object Count SpacesNetworkInt");
+        var count = Find<SpacesNetworkInt>("Count");
+        int sent = 0, raised = 0;
+        bool held = false;
+        count.identity.checkAuthorityDelegate = () => held;
+        count.identity.requestAuthorityDelegate = () => held = true;
+        count.identity.clearAuthorityDelegate = () => held = false;
+        count.sendUpdateDelegate = () => sent++;
+        count.onValueChanged += v => raised++;
+
+        count.Increment();
+        Assert.Equal((1, 0, 0, 1), (sent, raised, count.Value, count.newSyncValue));
+        Assert.True(held);
+
+        count.NetworkToLocal(1);
+        Frames(2);
+        Assert.Equal((1, 1, 1), (sent, raised, count.Value));
+        Assert.False(held);
+    }
+
+    [Fact]
+    public void ActiveStateReportsLocalChangesAndAppliesRemoteOnesWithoutEcho()
+    {
+        Load("Room", "object Door SpacesNetworkActiveState\nset Door SpacesNetworkActiveState.netId 3");
+        var door = Find<SpacesNetworkActiveState>("Door");
+        string log = "";
+        door.onValueChanged = (active, id) => log += active + " " + id + ",";
+        door.SetCurrentStateAsOriginal();
+
+        Run("set Door GameObject.active false");
+        door.NetworkToLocal(true);
+        Assert.True(door.gameObject.activeSelf);
+        door.NetworkToLocal(false);
+        door.ResetObject();
+
+        Assert.Equal("False 3,True 3,", log);
+        Assert.True(door.gameObject.activeSelf);
+    }
+
+    const string Crate = @"
+object Crate SpacesNetworkTransform SpacesNetworkResettable BoxCollider Rigidbody
+set Crate Rigidbody.useGravity false
+set Crate Transform.localPosition 1,0,0
+";
+
+    [Fact]
+    public void ResettablePutsTheObjectBackAndReports()
+    {
+        Load("Room", Crate);
+        Runtime.Frame();
+        var resettable = Find<SpacesNetworkResettable>("Crate");
+        int resets = 0;
+        resettable.OnReset.AddListener(() => resets++);
+        Run("move Crate 5,5,5");
+
+        resettable.DoReset(0.2f);
+        Assert.True(resettable.IsResetting);
+        Frames(5);
+        Assert.Equal(new Vector3(5, 5, 5), resettable.transform.position);
+        Frames(10);
+
+        Assert.Equal(new Vector3(1, 0, 0), resettable.transform.position);
+        Assert.False(resettable.IsResetting);
+        Assert.Equal(1, resets);
+    }
+
+    [Fact]
+    public void GroupResettersResetChildrenInactiveOnesTooAndTheirList()
+    {
+        Load("Room", @"
+object Table SpacesNetworkChildrenResetter
+object Table/Cup SpacesNetworkTransform SpacesNetworkResettable
+object Table/Plate SpacesNetworkTransform SpacesNetworkResettable
+object Shelf SpacesNetworkListResetter
+set Shelf SpacesNetworkListResetter.resettables [@Table/Cup]
+");
+        Runtime.Frame();
+        Run("move Table/Cup 1,1,1\nmove Table/Plate 2,2,2\nset Table/Plate GameObject.active false");
+        var table = Find<SpacesNetworkChildrenResetter>("Table");
+
+        table.DoReset();
+        Assert.True(table.IsResetting);
+        Frames(3);
+
+        Assert.False(table.IsResetting);
+        Assert.Equal(Vector3.zero, Values.FindByPath("Table/Cup").transform.position);
+        Run("move Table/Cup 1,1,1\ncall Shelf SpacesNetworkListResetter.DoReset");
+        Frames(3);
+        Assert.Equal(Vector3.zero, Values.FindByPath("Table/Cup").transform.position);
+    }
+
+    [Fact]
+    public void SpawnableShrinksInTheDespawnerAndIsDespawned()
+    {
+        Load("Room", @"
+object Prefabs
+set Prefabs GameObject.active false
+object Prefabs/Ball SpacesNetworkSpawnable SphereCollider Rigidbody
+set Prefabs/Ball SpacesNetworkSpawnable.id ""6f1c1d2e-0000-4000-8000-000000000001""
+set Prefabs/Ball Rigidbody.useGravity false
+asset Table SpacesNetworkSpawnablePrefabTable
+set Table spacesNetworkSpawnables [@Prefabs/Ball:SpacesNetworkSpawnable]
+object Spawner SpacesNetworkRuntimeSpawnController
+set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
+set Spawner SpacesNetworkRuntimeSpawnController.spawnPoint null
+object Bin SpacesNetworkDespawner BoxCollider
+set Bin BoxCollider.isTrigger true
+set Bin Transform.localPosition 0,0,3
+");
+        var spawner = Find<SpacesNetworkRuntimeSpawnController>("Spawner");
+        SpacesNetworkIdentity spawned = null, despawned = null;
+        spawner.onLocallySpawned += i => spawned = i;
+        spawner.onLocallyDespawned += i => despawned = i;
+
+        Run("call Spawner SpacesNetworkRuntimeSpawnController.SpawnPrefab 0");
+        Assert.NotNull(spawned);
+        Assert.True(SpacesNetworkIdentity.Exists(spawned.netId));
+        GameObject ball = spawned.gameObject;
+        ball.transform.position = new Vector3(0, 0, 3);
+        Frames(3);
+        Assert.True(ball.transform.localScale.x < 1f);
+        Frames(30);
+
+        Assert.Same(spawned, despawned);
+        Assert.True(ball == null);
+    }
+
+    /// <summary>Binds an identity as a syncer would: authority held only after a request.</summary>
+    static void Bind(SpacesNetworkIdentity identity, System.Func<bool> held, System.Action request, System.Action clear)
+    {
+        identity.checkAuthorityDelegate = held;
+        identity.requestAuthorityDelegate = request;
+        identity.clearAuthorityDelegate = clear;
+    }
+
+    [Fact]
+    public void EventFiresLocallyInTheEmulatorAndOnlyThroughTheSyncerWhenBound()
+    {
+        Load("Room", "object Bell SpacesNetworkEvent");
+        var bell = Find<SpacesNetworkEvent>("Bell");
+        int rung = 0, sent = 0;
+        bell.onEvent.AddListener(() => rung++);
+
+        Run("call Bell SpacesNetworkEvent.Invoke");
+        Assert.Equal(1, rung);
+
+        bell.sendUpdateDelegate = () => sent++;
+        bell.Invoke();
+        Assert.Equal((2, 1), (rung, sent));
+        bell.NetworkToLocal();
+        Assert.Equal(3, rung);
+    }
+
+    [Fact]
+    public void SwitchAndButtonSendTheirStateAndApplyReceivedState()
+    {
+        Load("Room", @"
+object Switch FlipSwitch SpacesNetworkFlipSwitch
+object Panel
+object Panel/Button Pressable SpacesNetworkPressable BoxCollider
+set Panel/Button Pressable.pressDepth 0.02
+");
+        var flip = Find<SpacesNetworkFlipSwitch>("Switch");
+        var press = Find<SpacesNetworkPressable>("Panel/Button");
+        int flipSent = 0, pressSent = 0;
+        flip.sendUpdateDelegate = () => flipSent++;
+        press.sendUpdateDelegate = () => pressSent++;
+        Runtime.Frame();
+
+        Find<FlipSwitch>("Switch").FlipUp();
+        Assert.True(flip.isFlippedUp);
+        Assert.Equal(1, flipSent);
+        flip.isFlippedUp = false;
+        flip.NetworkToLocal();
+        Assert.False(Find<FlipSwitch>("Switch").IsUp);
+
+        press.NetworkToLocal(true);
+        var button = Find<Pressable>("Panel/Button");
+        Assert.True(button.IsButtonPressed);
+        Assert.Equal(button.LocalEndPos, button.transform.localPosition);
+        Frames(2);
+        Assert.Equal(1, pressSent);
+        press.NetworkToLocal(false);
+        Assert.Equal(button.LocalStartPos, button.transform.localPosition);
+
+        flip.ResetObject();
+        Assert.False(Find<FlipSwitch>("Switch").IsUp);
+    }
+}
