@@ -16,6 +16,7 @@ static class Program
             return 2;
         }
         Assembly.Load("Assembly-CSharp");
+        Fusion.StandIn.Network.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
         Runtime.SceneFolders.Add(Directory.GetCurrentDirectory());
 

@@ -54,6 +54,9 @@ namespace UnityEngine.StandIn
 
         public static bool QuitRequested => quitRequested;
 
+        /// <summary>Raised on each fixed step after physics: the network stand-in's tick.</summary>
+        public static event Action NetworkTick;
+
         /// <summary>Forgets every object, scene, asset and time: a fresh player, as for each test.</summary>
         public static void Reset()
         {
@@ -384,6 +387,7 @@ namespace UnityEngine.StandIn
                 Time.deltaTime = Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
                 PhysicsWorld.Step(Time.fixedDeltaTime);
+                NetworkTick?.Invoke();
                 Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.deltaTime = frameDelta;
             }
