@@ -68,7 +68,7 @@ public class SdkComponentsTests : EngineTest
         identity.KeepAuthority = false;
         identity.ReleaseAuthority();
         Frames(2);
-        Assert.Equal((2, 2), (requests, releases + 1));
+        Assert.Equal((2, 2), (requests, releases));
         Assert.False(held);
     }
 

@@ -44,6 +44,11 @@ namespace Fusion.StandIn
             if (hooked) return;
             hooked = true;
             Runtime.NetworkTick += Tick;
+            Values.Parsers.Add((token, type) =>
+                type == typeof(PlayerRef) || type == typeof(NetworkId) || type == typeof(NetworkBool) || type == typeof(Guid)
+                || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(NetworkString<>))
+                    ? Parse(token, type, NetworkRunner.instances.FirstOrDefault(r => r != null))
+                    : null);
         }
 
         static void Tick()

@@ -110,3 +110,12 @@ namespace UnityEngine
         public TextAreaAttribute(int minLines, int maxLines) { }
     }
 }
+
+namespace UnityEngine.Scripting
+{
+    /// <summary>Keeps code from being stripped in a player build; nothing is stripped here.</summary>
+    [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Interface | AttributeTargets.Delegate, Inherited = false)]
+    public class PreserveAttribute : Attribute
+    {
+    }
+}

@@ -116,10 +116,18 @@ namespace UnityEngine.StandIn
         static float[] Floats(string text) =>
             text.Trim('(', ')').Split(',').Select(s => float.Parse(s.Trim(), CultureInfo.InvariantCulture)).ToArray();
 
+        /// <summary>Readers that other stand-ins add for their own value types; null means not theirs.</summary>
+        public static readonly List<Func<string, Type, object>> Parsers = new List<Func<string, Type, object>>();
+
         /// <summary>Parses a command's value for a member of the given type.</summary>
         public static object Parse(string token, Type type)
         {
             token = token.Trim();
+            foreach (Func<string, Type, object> parser in Parsers)
+            {
+                object parsed = parser(token, type);
+                if (parsed != null) return parsed;
+            }
             Type nullable = Nullable.GetUnderlyingType(type);
             if (nullable != null) return token == "null" ? null : Parse(token, nullable);
             if (token == "null" && !type.IsValueType) return null;
