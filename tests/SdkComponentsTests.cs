@@ -290,4 +290,173 @@ set Panel/Button Pressable.pressDepth 0.02
         flip.ResetObject();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
     }
+
+    const string Hand = @"
+layer 8 Interactable
+object Origin
+set Origin GameObject.tag ""PlayerOrigin""
+object Origin/Hand SYLERIX_XR_Controller SphereCollider Rigidbody
+set Origin/Hand SphereCollider.isTrigger true
+set Origin/Hand SphereCollider.radius 0.05
+set Origin/Hand Rigidbody.isKinematic true
+set Origin/Hand Transform.localPosition 0,0,-1
+device RightHand ""Oculus Touch Controller""
+";
+
+    /// <summary>Binds as a syncer would; the returned cell says whether this client holds authority.</summary>
+    static bool[] Bound(SpacesNetworkIdentity identity)
+    {
+        var held = new bool[1];
+        Bind(identity, () => held[0], () => held[0] = true, () => held[0] = false);
+        return held;
+    }
+
+    [Fact]
+    public void TurnedKnobIsSentAndLetGoWhenAuthorityIsLost()
+    {
+        Load("Room", Hand + @"
+object Knob Rotatable SpacesNetworkRotatable BoxCollider
+set Knob GameObject.layer 8
+set Knob Rigidbody.isKinematic true
+set Knob BoxCollider.size 0.1,0.1,0.1
+set Knob Rotatable.localRotationAxis 0,0,1
+");
+        Runtime.Frame();
+        var knob = Find<SpacesNetworkRotatable>("Knob");
+        bool[] held = Bound(knob.identity);
+        int sent = 0;
+        knob.sendUpdateDelegate = () => sent++;
+
+        Run("move Origin/Hand 0.1,0,0\nhold RightHand.triggerButton\nframes 2\nmove Origin/Hand 0,0.1,0\nframes 2");
+        Assert.True(held[0] && knob.identity.KeepAuthority);
+        Assert.Equal(90f, knob.targetTotalTurnAngle, 2);
+        Assert.True(sent > 0);
+
+        held[0] = false;
+        knob.identity.NotifyAuthorityChangeListeners();
+        Assert.False(knob.rotatable.IsGrabbed);
+        Run("release RightHand.triggerButton\nmove Origin/Hand 0,0,-1");
+
+        // Another client turns it: this one follows.
+        knob.targetTotalTurnAngle = 30f;
+        Frames(30);
+        Assert.Equal(30f, knob.rotatable.TotalTurnedAngle, 2);
+    }
+
+    [Fact]
+    public void GrabbedObjectKeepsAuthorityForItselfAndItsSnappedItems()
+    {
+        Load("Room", Hand + @"
+object Tray Grabbable SpacesNetworkGrabbable SpacesNetworkPhysicsObject BoxCollider
+set Tray GameObject.layer 8
+set Tray BoxCollider.size 0.2,0.05,0.2
+set Tray Rigidbody.useGravity false
+object Tray/Slot SnapField
+object Cup Snappable SpacesNetworkSnappable SpacesNetworkGrabbable SpacesNetworkPhysicsObject SphereCollider
+set Cup Rigidbody.useGravity false
+set Cup Transform.localPosition 0,0,3
+");
+        Frames(2);
+        var tray = Find<SpacesNetworkGrabbable>("Tray");
+        var cupIdentity = Find<SpacesNetworkIdentity>("Cup");
+        bool[] trayHeld = Bound(Find<SpacesNetworkIdentity>("Tray"));
+        bool[] cupHeld = Bound(cupIdentity);
+        Find<SnapField>("Tray/Slot").ExtSnapObject(Find<Snappable>("Cup"));
+
+        Run("move Origin/Hand 0,0,-0.14\nhold RightHand.triggerButton\nframes 2");
+        Assert.True(tray.grabbable.IsGrabbed);
+        Assert.True(trayHeld[0] && cupHeld[0] && cupIdentity.KeepAuthority);
+        Assert.False(Find<SpacesNetworkPhysicsObject>("Cup").enabled);
+
+        Run("release RightHand.triggerButton\nframes 2");
+        Assert.False(cupIdentity.KeepAuthority);
+        Assert.True(Find<SpacesNetworkPhysicsObject>("Cup").enabled);
+
+        Run("hold RightHand.triggerButton\nframes 2");
+        trayHeld[0] = false;
+        Find<SpacesNetworkIdentity>("Tray").NotifyAuthorityChangeListeners();
+        Assert.False(tray.grabbable.IsGrabbed);
+    }
+
+    [Fact]
+    public void SnapFieldSendsWhatIsSnappedAndTakesOnlyOwnedSnappables()
+    {
+        Load("Room", @"
+object Socket SnapField SpacesNetworkSnapfield
+object Plug Snappable SpacesNetworkSnappable SphereCollider
+set Plug SpacesNetworkIdentity.netId 42
+set Plug Rigidbody.useGravity false
+set Plug Transform.localPosition 0,0,2
+");
+        Frames(2);
+        var socket = Find<SpacesNetworkSnapfield>("Socket");
+        var plug = Find<Snappable>("Plug");
+        bool[] plugHeld = Bound(Find<SpacesNetworkIdentity>("Plug"));
+        Bound(socket.identity);
+        int sent = 0;
+        socket.sendUpdateDelegate = () => sent++;
+
+        Assert.False(socket.HasAuthority(plug));
+        plugHeld[0] = true;
+        Assert.True(socket.HasAuthority(plug));
+        Find<SnapField>("Socket").ExtSnapObject(plug);
+        Frames(2);
+        Assert.Equal(42u, socket.snappedObjectID);
+        Assert.True(sent >= 1);
+
+        socket.snappedObjectID = 0;
+        socket.isLocked = true;
+        socket.NetworkToLocal();
+        Assert.Null(Find<SnapField>("Socket").snappedObject);
+        Assert.True(Find<SnapField>("Socket").IsLocked);
+        socket.snappedObjectID = 42;
+        socket.NetworkToLocal();
+        Assert.Same(plug, Find<SnapField>("Socket").snappedObject);
+    }
+
+    [Fact]
+    public void FasterPhysicsObjectTakesOverTheSlowerOneOnCollision()
+    {
+        Load("Room", @"
+object Ball SpacesNetworkPhysicsObject SphereCollider
+set Ball Rigidbody.useGravity false
+set Ball Transform.localPosition -1,0,0
+object Box SpacesNetworkPhysicsObject BoxCollider
+set Box Rigidbody.useGravity false
+set Box BoxCollider.size 0.2,0.2,0.2
+");
+        bool[] ballHeld = Bound(Find<SpacesNetworkIdentity>("Ball"));
+        bool[] boxHeld = Bound(Find<SpacesNetworkIdentity>("Box"));
+        // The ball was thrown by this client, which keeps it while it flies.
+        ballHeld[0] = true;
+        Find<SpacesNetworkIdentity>("Ball").KeepAuthority = true;
+        Frames(2);
+        Find<Rigidbody>("Ball").velocity = new Vector3(5, 0, 0);
+
+        Frames(15);
+
+        Assert.True(boxHeld[0]);
+        Assert.True(Find<Rigidbody>("Box").velocity.x > 0f);
+        Assert.True(Find<Rigidbody>("Ball").velocity.x < 5f);
+    }
+
+    [Fact]
+    public void RoomMarkersHoldTheirSettings()
+    {
+        Load("Room", @"
+object Wall MediaWall
+set Wall MediaWall.mediaContent [{type=IMAGE,fileURL=""https://example.org/a.png""},{type=VIDEO,fileURL=""3f2a""}]
+object Screen SpacesFixedScreenSharingScreen
+object Link LinkButton
+set Link LinkButton.type VR
+");
+        Runtime.Frame();
+
+        var wall = Find<MediaWall>("Wall");
+        Assert.True(wall.mediaContent[0].IsURL());
+        Assert.True(wall.mediaContent[1].IsMediaID());
+        Assert.Equal(6.5f, wall.activationRadius);
+        Assert.False(Values.FindByPath("Screen").activeSelf);
+        Assert.Equal(LinkButton.ButtonType._3D, Find<LinkButton>("Link").type);
+    }
 }

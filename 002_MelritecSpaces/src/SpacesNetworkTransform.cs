@@ -89,7 +89,7 @@ namespace Melritec.Spaces
                 targetIsGrabbed = isGrabbed;
                 sendUpdateDelegate?.Invoke();
             }
-            else if (!identity.KeepAuthority)
+            else if (!identity.KeepAuthority && !IsMoving())
             {
                 identity.ReleaseAuthority(0f);
             }
@@ -117,6 +117,14 @@ namespace Melritec.Spaces
             lastSentPosition = transform.position;
             lastSentRotation = transform.rotation;
             lastSentScale = transform.localScale;
+        }
+
+        /// <summary>
+        /// A simulated body in motion is still this client's to send.
+        /// </summary>
+        private bool IsMoving()
+        {
+            return body != null && !body.isKinematic && (body.velocity.sqrMagnitude > 0f || body.angularVelocity.sqrMagnitude > 0f);
         }
 
         private bool ChangedLocally()

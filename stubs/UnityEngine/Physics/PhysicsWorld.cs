@@ -123,7 +123,8 @@ namespace UnityEngine
             return new Collision
             {
                 collider = other,
-                relativeVelocity = (mine != null ? mine.velocity : Vector3.zero) - (theirs != null ? theirs.velocity : Vector3.zero),
+                // As in Unity: the other body's velocity as seen from this one.
+                relativeVelocity = (theirs != null ? theirs.velocity : Vector3.zero) - (mine != null ? mine.velocity : Vector3.zero),
                 contacts = touchingNow ? new[] { new ContactPoint { point = point, normal = normal } } : new ContactPoint[0],
             };
         }
