@@ -17,6 +17,7 @@ static class Program
         }
         Assembly.Load("Assembly-CSharp");
         Fusion.StandIn.Network.Install();
+        Photon.StandIn.Services.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
         Runtime.SceneFolders.Add(Directory.GetCurrentDirectory());
 

@@ -16,6 +16,7 @@ public abstract class EngineTest
         Runtime.Reset();
         Runtime.Output = TextWriter.Null;
         Fusion.StandIn.Network.Install();
+        Photon.StandIn.Services.Install();
     }
 
     protected static void Load(string name, string sceneText, bool additive = false)
