@@ -51,7 +51,7 @@ namespace Photon.Chat
             if (channel.Clients.Count == 0) channel.PublishSubscribers = publishSubscribers;
             bool joined = !channel.Has(client.UserId);
             if (!channel.Clients.Contains(client)) channel.Clients.Add(client);
-            client.DeliverSubscribed(name, channel.PublishSubscribers ? channel.Users : null);
+            client.DeliverSubscribed(name, channel.PublishSubscribers ? channel.Users.ToList() : null);
             if (joined) Joined(channel, client.UserId, client);
         }
 
@@ -113,12 +113,13 @@ namespace Photon.Chat
         public static bool RemotePrivate(string user, string target, string message)
         {
             List<ChatClient> targets = clients.Where(c => c.UserId == target).ToList();
+            if (targets.Count == 0) return false;
             Debug.Log("[Chat] " + user + " -> @" + target + ": " + message);
             foreach (ChatClient client in targets)
             {
                 client.DeliverPrivateMessage(user, message, user + ":" + target);
             }
-            return targets.Count > 0;
+            return true;
         }
 
         // ---- routing ----
