@@ -6,31 +6,39 @@ namespace Battlehub.RTCommon
 {
     /// <summary>
     /// The editor's services by interface. The editor registers them when it wakes and removes
-    /// them when it is destroyed; Resolve gives null while nothing is registered.
+    /// them when it is destroyed; Resolve gives null while nothing is registered, or once the
+    /// editor that registered a service has been destroyed.
     /// </summary>
     public static class IOC
     {
-        private static readonly Dictionary<Type, object> services = new Dictionary<Type, object>();
+        private static readonly Dictionary<Type, KeyValuePair<object, UnityEngine.Object>> services =
+            new Dictionary<Type, KeyValuePair<object, UnityEngine.Object>>();
 
         public static T Resolve<T>()
         {
-            object service;
-            if (services.TryGetValue(typeof(T), out service))
+            KeyValuePair<object, UnityEngine.Object> entry;
+            if (services.TryGetValue(typeof(T), out entry))
             {
-                return (T)service;
+                if (entry.Value == null)
+                {
+                    services.Remove(typeof(T));
+                    return default(T);
+                }
+                return (T)entry.Key;
             }
             return default(T);
         }
 
-        internal static void Register<T>(T service)
+        /// <summary>Registers a service that lives as long as its owner.</summary>
+        internal static void Register<T>(T service, UnityEngine.Object owner)
         {
-            services[typeof(T)] = service;
+            services[typeof(T)] = new KeyValuePair<object, UnityEngine.Object>(service, owner);
         }
 
         internal static void Unregister<T>(T service)
         {
-            object current;
-            if (services.TryGetValue(typeof(T), out current) && ReferenceEquals(current, service))
+            KeyValuePair<object, UnityEngine.Object> entry;
+            if (services.TryGetValue(typeof(T), out entry) && ReferenceEquals(entry.Key, service))
             {
                 services.Remove(typeof(T));
             }

@@ -138,7 +138,7 @@ namespace Battlehub.RTCommon
 
         internal virtual void Register()
         {
-            IOC.Register<IRTE>(this);
+            IOC.Register<IRTE>(this, this);
         }
 
         internal virtual void Unregister()

@@ -73,10 +73,10 @@ namespace Battlehub.RTEditor
                 appearance = new RTEAppearance();
                 settings = new SettingsComponent();
             }
-            IOC.Register<IRuntimeEditor>(this);
-            IOC.Register<IWindowManager>(windowManager);
-            IOC.Register<IRTEAppearance>(appearance);
-            IOC.Register<ISettingsComponent>(settings);
+            IOC.Register<IRuntimeEditor>(this, this);
+            IOC.Register<IWindowManager>(windowManager, this);
+            IOC.Register<IRTEAppearance>(appearance, this);
+            IOC.Register<ISettingsComponent>(settings, this);
         }
 
         internal override void Unregister()
