@@ -15,7 +15,12 @@ static class Program
             Console.Error.WriteLine("usage: dotnet run --project host -- SCENE [-- COMMANDFILE]");
             return 2;
         }
-        Assembly.Load("Assembly-CSharp");
+        // The app and every stand-in beside it, so the commands find their types by name.
+        foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+        {
+            string name = Path.GetFileNameWithoutExtension(dll);
+            if (!name.StartsWith("System") && !name.StartsWith("Microsoft") && !name.StartsWith("Mono.") && !name.StartsWith("Newtonsoft")) Assembly.LoadFrom(dll);
+        }
         Fusion.StandIn.Network.Install();
         Photon.StandIn.Services.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
