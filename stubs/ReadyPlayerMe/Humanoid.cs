@@ -20,6 +20,7 @@ namespace ReadyPlayerMe.StandIn
             {
                 case MeshType.BeardMesh: return "Wolf3D_Beard";
                 case MeshType.TeethMesh: return "Wolf3D_Teeth";
+                case MeshType.FullBody: return "Wolf3D_Body";
                 default: return "Wolf3D_Head";
             }
         }

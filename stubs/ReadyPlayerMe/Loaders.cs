@@ -68,7 +68,7 @@ namespace ReadyPlayerMe.Core
 
     public static class AvatarMeshExtensions
     {
-        /// <summary>The skinned mesh renderer of that part of the avatar (Wolf3D_Head, Wolf3D_Beard, Wolf3D_Teeth); null if the avatar has none.</summary>
+        /// <summary>The skinned mesh renderer of that part of the avatar (Wolf3D_Head, Wolf3D_Beard, Wolf3D_Teeth, Wolf3D_Body for the full body); null if the avatar has none.</summary>
         public static SkinnedMeshRenderer GetMeshRenderer(this GameObject avatar, MeshType meshType)
         {
             string name = Humanoid.MeshName(meshType);

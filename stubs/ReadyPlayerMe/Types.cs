@@ -38,6 +38,7 @@ namespace ReadyPlayerMe.Core
         HeadMesh,
         BeardMesh,
         TeethMesh,
+        FullBody,
     }
 
     public enum FailureType
