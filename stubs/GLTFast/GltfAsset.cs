@@ -89,7 +89,7 @@ namespace GLTFast
             Transform t = go.transform;
             t.SetParent(parent, false);
 
-            var local = node.LocalTransform;
+            var local = node.LocalTransform.GetDecomposed();
             System.Numerics.Vector3 p = local.Translation;
             System.Numerics.Quaternion r = local.Rotation;
             System.Numerics.Vector3 s = local.Scale;
