@@ -21,7 +21,7 @@ namespace UnityEngine
     }
 
     /// <summary>A blank placeholder for art: the stand-in renders nothing.</summary>
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
     }
 

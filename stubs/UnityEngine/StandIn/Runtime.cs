@@ -90,6 +90,9 @@ namespace UnityEngine.StandIn
             EventSystems.EventSystem.pointerTarget = null;
             Random.InitState(0);
             LayerMask.ResetNames();
+            Resources.Clear();
+            AssetBundle.UnloadAll();
+            Caching.ClearCache();
         }
 
         static string lastLine;
@@ -566,6 +569,36 @@ namespace UnityEngine.StandIn
             }
             SceneManager.RaiseSceneLoaded(new Scene(scene), mode);
             return new Scene(scene);
+        }
+
+        /// <summary>
+        /// A prefab from a scene file: its objects live outside the loaded scenes and never wake
+        /// (as a prefab asset); Instantiate makes live copies. Its first root object is the prefab.
+        /// </summary>
+        internal static GameObject LoadPrefab(string name, string path, string text)
+        {
+            var holder = new SceneData { name = "Prefab " + name, path = path, loading = true, isLoaded = false };
+            SceneData previousLoading = loadingScene;
+            loadingScene = holder;
+            try
+            {
+                new Commands(path).RunScript(text);
+                SceneFill.Fill(holder);
+            }
+            finally
+            {
+                loadingScene = previousLoading;
+            }
+            return holder.roots.Count > 0 ? holder.roots[0].gameObject : null;
+        }
+
+        /// <summary>An asset from a script of asset and set lines: the asset named NAME, else the first one it made.</summary>
+        internal static Object LoadAssetScript(string name, string path, string text)
+        {
+            var before = new HashSet<Object>(Assets.Values);
+            new Commands(path).RunScript(text);
+            if (Assets.TryGetValue(name, out Object asset) && !before.Contains(asset)) return asset;
+            return Assets.Values.FirstOrDefault(a => !before.Contains(a));
         }
 
         internal static void SetActiveScene(SceneData scene)
