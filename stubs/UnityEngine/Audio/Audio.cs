@@ -21,6 +21,9 @@ namespace UnityEngine
         [field: SerializeField] public float pitch { get; set; } = 1f;
         [field: SerializeField] public bool loop { get; set; }
         [field: SerializeField] public bool playOnAwake { get; set; } = true;
+        [field: SerializeField] public bool mute { get; set; }
+        [field: SerializeField] public float spatialBlend { get; set; }
+        [field: SerializeField] public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         /// <summary>The clips started with PlayOneShot, in order.</summary>
         public System.Collections.Generic.List<AudioClip> OneShots { get; } = new System.Collections.Generic.List<AudioClip>();
@@ -35,7 +38,9 @@ namespace UnityEngine
 
         public void Stop() => playingUntil = double.NegativeInfinity;
 
-        public void PlayOneShot(AudioClip clip)
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
+        public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
             OneShots.Add(clip);

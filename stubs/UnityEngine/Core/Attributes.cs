@@ -119,3 +119,23 @@ namespace UnityEngine.Scripting
     {
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>The order of this script's messages relative to others (lower first).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DefaultExecutionOrder : Attribute
+    {
+        public int order { get; }
+        public DefaultExecutionOrder(int order) { this.order = order; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class SelectionBaseAttribute : Attribute
+    {
+    }
+
+    public sealed class ExecuteInEditMode : Attribute
+    {
+    }
+}

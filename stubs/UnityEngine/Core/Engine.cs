@@ -87,7 +87,27 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath => System.IO.Path.Combine(Runtime.DataFolder, "persistent");
+        public static string persistentDataPath => Folder("persistent");
+        public static string streamingAssetsPath => Folder("StreamingAssets");
+        public static string version { get; set; } = "1.0.0";
+        /// <summary>Reachable unless a test or the host says otherwise.</summary>
+        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
+
+        /// <summary>The URLs opened, in order; each is also logged.</summary>
+        public static readonly System.Collections.Generic.List<string> OpenedURLs = new System.Collections.Generic.List<string>();
+
+        public static void OpenURL(string url)
+        {
+            OpenedURLs.Add(url);
+            Debug.Log("Application.OpenURL(" + url + ")");
+        }
+
+        static string Folder(string name)
+        {
+            string path = System.IO.Path.Combine(Runtime.DataFolder, name);
+            System.IO.Directory.CreateDirectory(path);
+            return path;
+        }
         public static event LogCallback logMessageReceived;
         /// <summary>Raised each frame after LateUpdate, where Unity renders.</summary>
         public static event Events.UnityAction onBeforeRender;
@@ -98,6 +118,8 @@ namespace UnityEngine
         {
             logMessageReceived = null;
             onBeforeRender = null;
+            OpenedURLs.Clear();
+            internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         }
 
         public static void Quit() => Quit(0);

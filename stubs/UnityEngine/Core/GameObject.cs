@@ -148,6 +148,21 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A primitive: a mesh renderer and the matching collider (a plane and a quad get a box).</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<BoxCollider>(); break;
+            }
+            return go;
+        }
+
         /// <summary>Finds an active object by name, or by a path of names from a root.</summary>
         public static GameObject Find(string name)
         {

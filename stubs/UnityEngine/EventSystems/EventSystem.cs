@@ -42,6 +42,10 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
+
+        public bool used { get; private set; }
+        public void Use() => used = true;
+        public void Reset() => used = false;
     }
 
     public class PointerEventData : BaseEventData
@@ -50,6 +54,10 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }

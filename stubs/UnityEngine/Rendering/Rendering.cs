@@ -18,6 +18,18 @@ namespace UnityEngine
         [field: SerializeField] public Material sharedMaterial { get; set; }
 
         /// <summary>As in Unity, the first access gives the renderer its own copy of the shared material.</summary>
+        /// <summary>The renderer's one material slot, as an array (its own copy, as material gives).</summary>
+        public Material[] materials
+        {
+            get => new[] { material };
+            set => material = value != null && value.Length > 0 ? value[0] : null;
+        }
+
+        /// <summary>The last property block set (colour overrides).</summary>
+        public MaterialPropertyBlock PropertyBlock { get; private set; }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => PropertyBlock = properties;
+
         public Material material
         {
             get
@@ -55,6 +67,9 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
+        [field: SerializeField] public RenderMode renderMode { get; set; }
+        [field: SerializeField] public Camera worldCamera { get; set; }
+
         public static void ForceUpdateCanvases() { }
     }
 

@@ -93,6 +93,9 @@ namespace UnityEngine.StandIn
             Resources.Clear();
             AssetBundle.UnloadAll();
             Caching.ClearCache();
+            Cursor.Reset();
+            GUIUtility.systemCopyBuffer = "";
+            Localization.Settings.LocalizationSettings.Reset();
         }
 
         static string lastLine;

@@ -11,6 +11,11 @@ namespace TMPro
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
     }
 
+    /// <summary>The 3D (non-UI) text component.</summary>
+    public class TextMeshPro : TMP_Text
+    {
+    }
+
     public class TextMeshProUGUI : TMP_Text
     {
     }

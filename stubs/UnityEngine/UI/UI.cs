@@ -2,6 +2,7 @@
 // code sets (texts, sprites, colours, toggle and slider values) and fire their events as Unity's
 // do; nothing is drawn.
 using System;
+using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -68,20 +69,58 @@ namespace UnityEngine.UI
         }
 
         [SerializeField] bool m_IsOn;
+        [SerializeField] ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
+
+        /// <summary>The group: at most one of its toggles is on (and, unless it allows switching off, one stays on).</summary>
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set
+            {
+                if (m_Group != null) m_Group.UnregisterToggle(this);
+                m_Group = value;
+                if (m_Group != null && IsActive())
+                {
+                    m_Group.RegisterToggle(this);
+                    if (m_IsOn) m_Group.NotifyToggleOn(this);
+                }
+            }
+        }
 
         public bool isOn
         {
             get => m_IsOn;
-            set
+            set => Set(value, true);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool sendCallback)
+        {
+            if (m_IsOn == value) return;
+            if (!value && m_Group != null && m_Group.isActiveAndEnabled && !m_Group.allowSwitchOff && IsActive() && !m_Group.ActiveToggles().Any(t => t != this))
             {
-                if (m_IsOn == value) return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
+                return;
+            }
+            m_IsOn = value;
+            if (value && m_Group != null && m_Group.isActiveAndEnabled && IsActive()) m_Group.NotifyToggleOn(this, sendCallback);
+            if (sendCallback) onValueChanged.Invoke(value);
+        }
+
+        void OnEnable()
+        {
+            if (m_Group != null)
+            {
+                m_Group.RegisterToggle(this);
+                if (m_IsOn && m_Group.isActiveAndEnabled) m_Group.NotifyToggleOn(this);
             }
         }
 
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
+        void OnDisable()
+        {
+            if (m_Group != null) m_Group.UnregisterToggle(this);
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {

@@ -1,0 +1,83 @@
+// Stand-in for Unity engine services (UnityEngine): Cursor, the clipboard (GUIUtility), the touch
+// screen keyboard, ColorUtility and the quality settings; they hold what the code sets.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+
+        internal static void Reset()
+        {
+            visible = true;
+            lockState = CursorLockMode.None;
+        }
+    }
+
+    public class GUIUtility
+    {
+        /// <summary>The clipboard of this process (a test or the host can set it).</summary>
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+
+    public class TouchScreenKeyboard
+    {
+        public enum Status { Visible, Done, Canceled, LostFocus }
+    }
+
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
+        }
+    }
+
+    public static class QualitySettings
+    {
+        public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
+    }
+
+    public static class LightProbes
+    {
+        public static void TetrahedralizeAsync() { }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public abstract class RenderPipelineAsset : ScriptableObject
+    {
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        float m_RenderScale = 1f;
+
+        /// <summary>Clamped to 0.1..2 as in URP.</summary>
+        public float renderScale { get => m_RenderScale; set => m_RenderScale = Mathf.Clamp(value, 0.1f, 2f); }
+    }
+}
+
+namespace UnityEngine.AI
+{
+}
+
+namespace UnityEngine.Assertions
+{
+}
+
+namespace Unity.XR.CoreUtils
+{
+}
