@@ -72,12 +72,24 @@ namespace UnityEngine.Rendering.Universal
 
 namespace UnityEngine.AI
 {
+    /// <summary>A navigation mesh agent; the namespace exists for the files' using lines.</summary>
+    public class NavMeshAgent : Behaviour
+    {
+    }
 }
 
 namespace UnityEngine.Assertions
 {
+    /// <summary>The assertions; the namespace exists for the files' using lines.</summary>
+    public static class Assert
+    {
+    }
 }
 
 namespace Unity.XR.CoreUtils
 {
+    /// <summary>The XR rig origin; the namespace exists for the files' using lines.</summary>
+    public class XROrigin : UnityEngine.MonoBehaviour
+    {
+    }
 }

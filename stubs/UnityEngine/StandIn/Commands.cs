@@ -1,6 +1,6 @@
 // Part of the Unity engine stand-in: the commands of the host and of scene files (see the
-// README): object, asset, layer, set, click, toggle, key, hold, release, mouse, move, device, call,
-// frames, wait, show, tree, load, quit. Other stand-ins add their own commands to Extra.
+// README): object, asset, layer, set, click, type, toggle, select, key, hold, release, mouse, move,
+// device, call, frames, wait, show, tree, load, quit. Other stand-ins add their own commands to Extra.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -53,6 +53,8 @@ namespace UnityEngine.StandIn
                     case "call": Call(args); break;
                     case "click": Click(Need(args, 1)[0]); break;
                     case "toggle": SetToggle(Need(args, 2)); break;
+                    case "type": TypeText(Need(args, 1)); break;
+                    case "select": SelectOption(Need(args, 2)); break;
                     case "key": Key(Need(args, 1)[0], true, true); break;
                     case "hold": Key(Need(args, 1)[0], true, false); break;
                     case "release": Key(Need(args, 1)[0], false, true); break;
@@ -349,6 +351,34 @@ namespace UnityEngine.StandIn
             bool on = args[1] == "on" || args[1] == "true";
             if (toggle.IsInteractable()) toggle.isOn = on;
             else Debug.LogWarning(args[0] + " is not interactable");
+        }
+
+        /// <summary>Types TEXT into the input field at PATH (the rest of the line, quoted or not), then presses Enter.</summary>
+        static void TypeText(List<string> args)
+        {
+            GameObject go = FindObject(args[0]);
+            InputFieldBase field = go.GetComponent<InputFieldBase>() ?? throw new ArgumentException(args[0] + " has no input field");
+            if (!go.activeInHierarchy || !field.isActiveAndEnabled || !field.IsInteractable())
+            {
+                Debug.LogWarning(args[0] + " is not active or not interactable");
+                return;
+            }
+            string text = args.Count == 2 ? Values.Unquote(args[1]) : string.Join(" ", args.Skip(1));
+            field.TypeAndSubmit(text);
+        }
+
+        /// <summary>Picks option INDEX of the dropdown at PATH, as a user does in its list.</summary>
+        static void SelectOption(List<string> args)
+        {
+            GameObject go = FindObject(args[0]);
+            DropdownBase dropdown = go.GetComponent<DropdownBase>() ?? throw new ArgumentException(args[0] + " has no dropdown");
+            int index = int.Parse(args[1]);
+            if (!go.activeInHierarchy || !dropdown.isActiveAndEnabled || !dropdown.IsInteractable())
+            {
+                Debug.LogWarning(args[0] + " is not active or not interactable");
+                return;
+            }
+            dropdown.value = index;
         }
 
         static void Show(string path)

@@ -57,6 +57,13 @@ namespace TMPro
         public void MoveToEndOfLine(bool shift, bool ctrl) => MoveTextEnd(shift);
         public void MoveToStartOfLine(bool shift, bool ctrl) => MoveTextStart(shift);
 
+        protected override void Submit(string value)
+        {
+            RaiseSubmit(value);
+            RaiseEndEdit(value);
+            RaiseDeselect(value);
+        }
+
         protected override void RaiseValueChanged(string value) => m_OnValueChanged.Invoke(value);
         protected override void RaiseEndEdit(string value) => m_OnEndEdit.Invoke(value);
         protected override void RaiseSubmit(string value) => m_OnSubmit.Invoke(value);

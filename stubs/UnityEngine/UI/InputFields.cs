@@ -81,8 +81,16 @@ namespace UnityEngine.UI
                 SetText(value, true);
                 caretPosition = m_Text.Length;
             }
-            RaiseEndEdit(m_Text);
-            RaiseSubmit(m_Text);
+            focused = false;
+            Submit(m_Text);
+        }
+
+        /// <summary>Enter in a focused field, which then loses focus: onEndEdit, then onSubmit (TMP sends onSubmit first).</summary>
+        protected virtual void Submit(string value)
+        {
+            RaiseEndEdit(value);
+            RaiseSubmit(value);
+            RaiseDeselect(value);
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
