@@ -182,6 +182,10 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         [field: SerializeField] public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        [field: SerializeField] public Vector2 anchoredPosition { get; set; }
+        [field: SerializeField] public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        [field: SerializeField] public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Rect rect => new Rect(-sizeDelta.x * 0.5f, -sizeDelta.y * 0.5f, sizeDelta.x, sizeDelta.y);
     }
 

@@ -189,6 +189,7 @@ namespace UnityEngine
     public class CharacterController : Component
     {
         [field: SerializeField] public float height { get; set; } = 2f;
+        [field: SerializeField] public bool enabled { get; set; } = true;
         public Vector3 velocity { get; internal set; }
     }
 }

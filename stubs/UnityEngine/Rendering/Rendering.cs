@@ -7,7 +7,32 @@ namespace UnityEngine
     /// <summary>A material: only its colour is kept.</summary>
     public class Material : Object
     {
+        readonly System.Collections.Generic.Dictionary<string, Color> colors = new System.Collections.Generic.Dictionary<string, Color>();
+
         [field: SerializeField] public Color color { get; set; } = Color.white;
+        [field: SerializeField] public Texture mainTexture { get; set; }
+
+        public Material() { }
+
+        /// <summary>A copy of the source's values.</summary>
+        public Material(Material source)
+        {
+            if (source == null) return;
+            color = source.color;
+            mainTexture = source.mainTexture;
+            foreach (var pair in source.colors) colors[pair.Key] = pair.Value;
+            name = source.name;
+        }
+
+        /// <summary>"_Color" and "_BaseColor" are the main colour, as in Unity's built-in and URP shaders.</summary>
+        public void SetColor(string name, Color value)
+        {
+            if (name == "_Color" || name == "_BaseColor") color = value;
+            else colors[name] = value;
+        }
+
+        public Color GetColor(string name) =>
+            name == "_Color" || name == "_BaseColor" ? color : colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
     }
 
     public class Renderer : Component
@@ -16,6 +41,9 @@ namespace UnityEngine
 
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public Material sharedMaterial { get; set; }
+
+        /// <summary>Art is a blank placeholder: a unit cube around the object, scaled as it is.</summary>
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
         /// <summary>As in Unity, the first access gives the renderer its own copy of the shared material.</summary>
         /// <summary>The renderer's one material slot, as an array (its own copy, as material gives).</summary>
@@ -55,6 +83,40 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
+        [field: SerializeField] public bool updateWhenOffscreen { get; set; }
+    }
+
+    /// <summary>A mesh: placeholder art has no vertices unless the code sets them.</summary>
+    public class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+    }
+
+    public class MeshFilter : Component
+    {
+        Mesh instance;
+
+        [field: SerializeField] public Mesh sharedMesh { get; set; }
+
+        /// <summary>As in Unity, the first access gives the filter its own copy of the shared mesh.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    instance = new Mesh { name = (sharedMesh != null ? sharedMesh.name : "Mesh") + " Instance", vertices = sharedMesh != null ? (Vector3[])sharedMesh.vertices.Clone() : new Vector3[0] };
+                    sharedMesh = instance;
+                }
+                return instance;
+            }
+            set
+            {
+                instance = value;
+                sharedMesh = value;
+            }
+        }
     }
 
     public class SpriteRenderer : Renderer
@@ -76,7 +138,10 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color { get; set; }
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
     }
 
     public struct Resolution
@@ -92,5 +157,16 @@ namespace UnityEngine
         public static int width => 1920;
         public static int height => 1080;
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>A 4x4 matrix: only the identity is used (as the gizmo matrix).</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m11, m22, m33;
+
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     }
 }

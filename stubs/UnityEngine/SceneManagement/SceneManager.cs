@@ -62,6 +62,17 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Runtime.LoadSceneAsync(sceneName, mode);
 
+        /// <summary>A new empty scene, loaded additively at once (not made active).</summary>
+        public static Scene CreateScene(string sceneName) => new Scene(Runtime.CreateScene(sceneName));
+
+        /// <summary>Moves the source scene's objects into the destination scene, then unloads the source.</summary>
+        public static void MergeScenes(Scene sourceScene, Scene destinationScene)
+        {
+            if (!sourceScene.isLoaded || !destinationScene.isLoaded) throw new ArgumentException("Source and destination scenes must be loaded");
+            if (sourceScene == destinationScene) throw new ArgumentException("Source and destination scenes must differ");
+            Runtime.MergeScenes(sourceScene.data, destinationScene.data);
+        }
+
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => Runtime.UnloadSceneAsync(scene.data);
     }

@@ -604,6 +604,29 @@ namespace UnityEngine.StandIn
             return Assets.Values.FirstOrDefault(a => !before.Contains(a));
         }
 
+        internal static SceneData CreateScene(string name)
+        {
+            if (scenes.Any(s => s.name == name)) throw new ArgumentException("A scene named '" + name + "' already exists");
+            var scene = new SceneData { name = name, path = "" };
+            scenes.Add(scene);
+            if (activeScene == null) SetActiveScene(scene);
+            return scene;
+        }
+
+        internal static void MergeScenes(SceneData source, SceneData destination)
+        {
+            foreach (Transform root in source.roots.ToArray())
+            {
+                root.gameObject.sceneData = destination;
+                destination.roots.Add(root);
+            }
+            source.roots.Clear();
+            source.isLoaded = false;
+            scenes.Remove(source);
+            if (activeScene == source) SetActiveScene(destination);
+            SceneManager.RaiseSceneUnloaded(new Scene(source));
+        }
+
         internal static void SetActiveScene(SceneData scene)
         {
             SceneData previous = activeScene;

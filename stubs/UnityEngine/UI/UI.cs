@@ -25,7 +25,10 @@ namespace UnityEngine.UI
     {
         [SerializeField] Sprite m_Sprite;
 
+        [SerializeField] float m_FillAmount = 1f;
+
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
+        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
     public class Text : MaskableGraphic

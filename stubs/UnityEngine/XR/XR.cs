@@ -145,6 +145,13 @@ namespace UnityEngine.XR.Management
         public XRLoader activeLoader { get; private set; }
         public bool isInitializationComplete => activeLoader != null;
 
+        /// <summary>The loader starts at once; the routine ends in the frame it runs.</summary>
+        public System.Collections.IEnumerator InitializeLoader()
+        {
+            InitializeLoaderSync();
+            yield break;
+        }
+
         public void InitializeLoaderSync()
         {
             if (activeLoader != null) return;
