@@ -43,7 +43,16 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        public static Rendering.RenderPipelineAsset renderPipeline { get; set; }
+        static Rendering.RenderPipelineAsset pipeline;
+
+        /// <summary>The project renders with URP: a URP asset unless the code sets another.</summary>
+        public static Rendering.RenderPipelineAsset renderPipeline
+        {
+            get => pipeline ??= ScriptableObject.CreateInstance<Rendering.Universal.UniversalRenderPipelineAsset>();
+            set => pipeline = value;
+        }
+
+        internal static void Reset() => pipeline = null;
     }
 
     public static class LightProbes

@@ -94,6 +94,7 @@ namespace UnityEngine.StandIn
             AssetBundle.UnloadAll();
             Caching.ClearCache();
             Cursor.Reset();
+            QualitySettings.Reset();
             GUIUtility.systemCopyBuffer = "";
             Localization.Settings.LocalizationSettings.Reset();
         }
