@@ -90,6 +90,13 @@ namespace UnityEngine.StandIn
             EventSystems.EventSystem.pointerTarget = null;
             Random.InitState(0);
             LayerMask.ResetNames();
+            Resources.Clear();
+            AssetBundle.UnloadAll();
+            Caching.ClearCache();
+            Cursor.Reset();
+            QualitySettings.Reset();
+            GUIUtility.systemCopyBuffer = "";
+            Localization.Settings.LocalizationSettings.Reset();
         }
 
         static string lastLine;
@@ -566,6 +573,59 @@ namespace UnityEngine.StandIn
             }
             SceneManager.RaiseSceneLoaded(new Scene(scene), mode);
             return new Scene(scene);
+        }
+
+        /// <summary>
+        /// A prefab from a scene file: its objects live outside the loaded scenes and never wake
+        /// (as a prefab asset); Instantiate makes live copies. Its first root object is the prefab.
+        /// </summary>
+        internal static GameObject LoadPrefab(string name, string path, string text)
+        {
+            var holder = new SceneData { name = "Prefab " + name, path = path, loading = true, isLoaded = false };
+            SceneData previousLoading = loadingScene;
+            loadingScene = holder;
+            try
+            {
+                new Commands(path).RunScript(text);
+                SceneFill.Fill(holder);
+            }
+            finally
+            {
+                loadingScene = previousLoading;
+            }
+            return holder.roots.Count > 0 ? holder.roots[0].gameObject : null;
+        }
+
+        /// <summary>An asset from a script of asset and set lines: the asset named NAME, else the first one it made.</summary>
+        internal static Object LoadAssetScript(string name, string path, string text)
+        {
+            var before = new HashSet<Object>(Assets.Values);
+            new Commands(path).RunScript(text);
+            if (Assets.TryGetValue(name, out Object asset) && !before.Contains(asset)) return asset;
+            return Assets.Values.FirstOrDefault(a => !before.Contains(a));
+        }
+
+        internal static SceneData CreateScene(string name)
+        {
+            if (scenes.Any(s => s.name == name)) throw new ArgumentException("A scene named '" + name + "' already exists");
+            var scene = new SceneData { name = name, path = "" };
+            scenes.Add(scene);
+            if (activeScene == null) SetActiveScene(scene);
+            return scene;
+        }
+
+        internal static void MergeScenes(SceneData source, SceneData destination)
+        {
+            foreach (Transform root in source.roots.ToArray())
+            {
+                root.gameObject.sceneData = destination;
+                destination.roots.Add(root);
+            }
+            source.roots.Clear();
+            source.isLoaded = false;
+            scenes.Remove(source);
+            if (activeScene == source) SetActiveScene(destination);
+            SceneManager.RaiseSceneUnloaded(new Scene(source));
         }
 
         internal static void SetActiveScene(SceneData scene)
