@@ -11,6 +11,22 @@ using Xunit;
 /// </summary>
 public abstract class EngineTest
 {
+    /// <summary>
+    /// A right-hand XR controller at 0,0,-1 (a trigger sphere on a kinematic body) that touches
+    /// the Interactable layer; tests move it with "move" and press it with "hold"/"release".
+    /// </summary>
+    protected const string Hand = @"
+layer 8 Interactable
+object Origin
+set Origin GameObject.tag ""PlayerOrigin""
+object Origin/Hand SYLERIX_XR_Controller SphereCollider Rigidbody
+set Origin/Hand SphereCollider.isTrigger true
+set Origin/Hand SphereCollider.radius 0.05
+set Origin/Hand Rigidbody.isKinematic true
+set Origin/Hand Transform.localPosition 0,0,-1
+device RightHand ""Oculus Touch Controller""
+";
+
     protected EngineTest()
     {
         Runtime.Reset();

@@ -10,18 +10,6 @@ using Xunit;
 /// </summary>
 public class InteractionToolkitTests : EngineTest
 {
-    const string Hand = @"
-layer 8 Interactable
-object Origin
-set Origin GameObject.tag ""PlayerOrigin""
-object Origin/Hand SYLERIX_XR_Controller SphereCollider Rigidbody
-set Origin/Hand SphereCollider.isTrigger true
-set Origin/Hand SphereCollider.radius 0.05
-set Origin/Hand Rigidbody.isKinematic true
-set Origin/Hand Transform.localPosition 0,0,-1
-device RightHand ""Oculus Touch Controller""
-";
-
     static SYLERIX_XR_Controller Controller => Find<SYLERIX_XR_Controller>("Origin/Hand");
 
     static void LoadWithHand(string scene)

@@ -291,18 +291,6 @@ set Panel/Button Pressable.pressDepth 0.02
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
     }
 
-    const string Hand = @"
-layer 8 Interactable
-object Origin
-set Origin GameObject.tag ""PlayerOrigin""
-object Origin/Hand SYLERIX_XR_Controller SphereCollider Rigidbody
-set Origin/Hand SphereCollider.isTrigger true
-set Origin/Hand SphereCollider.radius 0.05
-set Origin/Hand Rigidbody.isKinematic true
-set Origin/Hand Transform.localPosition 0,0,-1
-device RightHand ""Oculus Touch Controller""
-";
-
     /// <summary>Binds as a syncer would; the returned cell says whether this client holds authority.</summary>
     static bool[] Bound(SpacesNetworkIdentity identity)
     {

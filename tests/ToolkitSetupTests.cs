@@ -180,16 +180,7 @@ set Mover PingPong.b @B
         Assert.Equal(stopped, mesh.position.x);
     }
 
-    const string Field = @"
-layer 8 Interactable
-object Origin
-set Origin GameObject.tag ""PlayerOrigin""
-object Origin/Hand SYLERIX_XR_Controller SphereCollider Rigidbody
-set Origin/Hand SphereCollider.isTrigger true
-set Origin/Hand SphereCollider.radius 0.05
-set Origin/Hand Rigidbody.isKinematic true
-set Origin/Hand Transform.localPosition 0,0,-1
-device RightHand ""Oculus Touch Controller""
+    const string Field = Hand + @"
 object Socket SnapField BoxCollider
 set Socket BoxCollider.isTrigger true
 set Socket BoxCollider.size 0.4,0.4,0.4
