@@ -283,12 +283,14 @@ namespace UnityEngine.StandIn
 
         internal static void Activate(GameObject go)
         {
-            foreach (GameObject g in go.SelfAndDescendants(false).ToArray())
+            Activate(go.SelfAndDescendants(false).SelectMany(g => g.components).ToArray());
+        }
+
+        static void Activate(Component[] components)
+        {
+            foreach (Component c in InExecutionOrder(components))
             {
-                foreach (Component c in g.components.ToArray())
-                {
-                    if (!c.destroyed && !(c is Transform) && IsLive(g)) Awaken(c);
-                }
+                if (!c.destroyed && !(c is Transform) && IsLive(c.gameObject)) Awaken(c);
             }
         }
 
@@ -435,9 +437,25 @@ namespace UnityEngine.StandIn
             while (operations.Count > 0 && frames < maxFrames && !quitRequested);
         }
 
+        static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
+
+        /// <summary>A script's [DefaultExecutionOrder]: lower runs first, as Unity orders scripts.</summary>
+        internal static int ExecutionOrder(Type type)
+        {
+            if (!executionOrders.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                executionOrders[type] = order;
+            }
+            return order;
+        }
+
+        static Component[] InExecutionOrder(IEnumerable<Component> components) =>
+            components.OrderBy(c => ExecutionOrder(c.GetType())).ToArray();
+
         static void RunStarts()
         {
-            foreach (Component c in behaviours.ToArray())
+            foreach (Component c in InExecutionOrder(behaviours))
             {
                 if (!c.started && c.enableCalled && !c.destroyed)
                 {
@@ -449,7 +467,7 @@ namespace UnityEngine.StandIn
 
         static void Broadcast(string message)
         {
-            foreach (Component c in behaviours.ToArray())
+            foreach (Component c in InExecutionOrder(behaviours))
             {
                 if (c.started && c.enableCalled && !c.destroyed) Messages.Send(c, message);
             }
@@ -567,10 +585,8 @@ namespace UnityEngine.StandIn
                 scene.loading = false;
             }
             if (mode == LoadSceneMode.Single || activeScene == null) SetActiveScene(scene);
-            foreach (Transform root in scene.roots.ToArray())
-            {
-                if (IsLive(root.gameObject)) Activate(root.gameObject);
-            }
+            // A scene wakes as a whole, in script execution order.
+            Activate(scene.roots.ToArray().Where(r => IsLive(r.gameObject)).SelectMany(r => r.gameObject.SelfAndDescendants(false)).SelectMany(g => g.components).ToArray());
             SceneManager.RaiseSceneLoaded(new Scene(scene), mode);
             return new Scene(scene);
         }
