@@ -639,9 +639,9 @@ namespace Melritec.Spaces.Platform
             public string talritro_jwt;
             public string talritro_username;
 
-            public MediaObject media_object;
-            public Journal journal;
-            public Seminar seminar;
+            public ApiMediaObject media_object;
+            public ApiJournal journal;
+            public ApiSeminar seminar;
 
             public Content[] content;
             public Space[] spaces;
@@ -653,19 +653,19 @@ namespace Melritec.Spaces.Platform
         }
 
         [Serializable]
-        public class MediaObject
+        public class ApiMediaObject
         {
             public string identifier;
         }
 
         [Serializable]
-        public class Journal
+        public class ApiJournal
         {
             public string JSON;
         }
 
         [Serializable]
-        public class Seminar
+        public class ApiSeminar
         {
             public string assetBundleName;
             public string locationName;
