@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using Melritec.Spaces.Platform.SpacesPlatformClient;
+using static Melritec.Spaces.Platform.SpacesPlatformClient;
 
 /// <summary>
 /// Holds the settings for the next room load; kept across scene loads so the loading scene can read

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Melritec.Spaces.Platform.SpacesPlatformClient;
+using static Melritec.Spaces.Platform.SpacesPlatformClient;
 
 /// <summary>
 /// Copies the source rotation onto the target each frame while no avatar is assigned.

@@ -87,7 +87,7 @@ public class ScreenSharingController : MonoBehaviour
     {
         Spaces.CustomizationSetting customizationSetting = Singleton<Spaces.CustomizationLoader>.Instance == null ? null : Singleton<Spaces.CustomizationLoader>.Instance.customizationSetting;
         Spaces.LocalPlayer localPlayer = Singleton<Spaces.LocalPlayer>.Instance;
-        Melritec.Spaces.Platform.SpacesPlatformClient.SpacesPlatformClient.EventUser eventUser = localPlayer == null ? null : localPlayer.LocalAppUser?.event_user;
+        Melritec.Spaces.Platform.SpacesPlatformClient.EventUser eventUser = localPlayer == null ? null : localPlayer.LocalAppUser?.event_user;
         // no screensharing for participants!
         if (customizationSetting != null && !customizationSetting.allowScreensharingForParticipants && eventUser != null && eventUser.IsParticipant)
         {

@@ -1,6 +1,7 @@
 using UnityEngine;
 
-using Melritec.Spaces.Platform.SpacesPlatformClient;
+using Melritec.Spaces.Platform;
+using static Melritec.Spaces.Platform.SpacesPlatformClient;
 using UnityEngine.UI;
 using TMPro;
 

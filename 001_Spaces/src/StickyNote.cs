@@ -32,8 +32,8 @@ public class StickyNote : NetworkBehaviour, IPointerEnterHandler, IPointerExitHa
     public StickyNoteProperties.Size size;
 
     [SerializeField] private Image colorSwapIcon;
-    [SerializeField] private Toggle colorSwapAction;
-    [SerializeField] private Toggle sizeSwapAction;
+    [SerializeField] private UnityEngine.UI.Toggle colorSwapAction;
+    [SerializeField] private UnityEngine.UI.Toggle sizeSwapAction;
 
     [SerializeField] private GameObject actionButtons;
     [SerializeField] private GameObject actionContent;

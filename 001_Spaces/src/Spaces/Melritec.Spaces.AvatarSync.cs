@@ -100,7 +100,7 @@ namespace Spaces
         private NetworkString<_32> AvatarIdentifierSync { get; set; }
 
         [Preserve]
-        protected static void AvatarIdentifierChanged(Fusion.Changed<SpacesAvatarSyncFusion> changed)
+        protected static void AvatarIdentifierChanged(Changed<SpacesAvatarSyncFusion> changed)
         {
             // LoadNew makes Behaviour read the value after the change.
             changed.LoadNew();
@@ -238,7 +238,7 @@ namespace Spaces
         /// hand visibility and the voice source's spatial blend.
         /// </summary>
         [Preserve]
-        protected static void PlayerInfoChanged(Fusion.Changed<SpacesAvatarSyncFusion> changed)
+        protected static void PlayerInfoChanged(Changed<SpacesAvatarSyncFusion> changed)
         {
             Debug.Log("PlayerInfo has change: ");
             Debug.Log("  HideHands:" + changed.Behaviour.PlayerInfoRef.HideHands);

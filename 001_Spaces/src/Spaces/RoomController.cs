@@ -44,7 +44,7 @@ using ReadyPlayerMe.AvatarLoader;
 
 using SyraLix.Heritage;
 
-using Melritec.Spaces.Platform.ServerCommunicationCore;
+using static Melritec.Spaces.Platform.ServerCommunicationCore;
 
 using Spaces.Fusion;
 

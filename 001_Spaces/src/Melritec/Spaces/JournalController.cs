@@ -5,7 +5,7 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using Spaces;
 using Melritec.Spaces.Platform;
-using Melritec.Spaces.Platform.ServerCommunicationCore;
+using static Melritec.Spaces.Platform.ServerCommunicationCore;
 using SFB;
 using TMPro;
 using UnityEngine;
