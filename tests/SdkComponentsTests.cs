@@ -105,21 +105,18 @@ public class SdkComponentsTests : EngineTest
         Load("Room", "object Count SpacesNetworkInt");
         var count = Find<SpacesNetworkInt>("Count");
         int sent = 0, raised = 0;
-        bool held = false;
-        count.identity.checkAuthorityDelegate = () => held;
-        count.identity.requestAuthorityDelegate = () => held = true;
-        count.identity.clearAuthorityDelegate = () => held = false;
+        bool[] held = Bound(count.identity);
         count.sendUpdateDelegate = () => sent++;
         count.onValueChanged += v => raised++;
 
         count.Increment();
         Assert.Equal((1, 0, 0, 1), (sent, raised, count.Value, count.newSyncValue));
-        Assert.True(held);
+        Assert.True(held[0]);
 
         count.NetworkToLocal(1);
         Frames(2);
         Assert.Equal((1, 1, 1), (sent, raised, count.Value));
-        Assert.False(held);
+        Assert.False(held[0]);
     }
 
     [Fact]
@@ -206,7 +203,6 @@ asset Table SpacesNetworkSpawnablePrefabTable
 set Table spacesNetworkSpawnables [@Prefabs/Ball:SpacesNetworkSpawnable]
 object Spawner SpacesNetworkRuntimeSpawnController
 set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
-set Spawner SpacesNetworkRuntimeSpawnController.spawnPoint null
 object Bin SpacesNetworkDespawner BoxCollider
 set Bin BoxCollider.isTrigger true
 set Bin Transform.localPosition 0,0,3
@@ -227,14 +223,6 @@ set Bin Transform.localPosition 0,0,3
 
         Assert.Same(spawned, despawned);
         Assert.True(ball == null);
-    }
-
-    /// <summary>Binds an identity as a syncer would: authority held only after a request.</summary>
-    static void Bind(SpacesNetworkIdentity identity, System.Func<bool> held, System.Action request, System.Action clear)
-    {
-        identity.checkAuthorityDelegate = held;
-        identity.requestAuthorityDelegate = request;
-        identity.clearAuthorityDelegate = clear;
     }
 
     [Fact]
@@ -295,7 +283,9 @@ set Panel/Button Pressable.pressDepth 0.02
     static bool[] Bound(SpacesNetworkIdentity identity)
     {
         var held = new bool[1];
-        Bind(identity, () => held[0], () => held[0] = true, () => held[0] = false);
+        identity.checkAuthorityDelegate = () => held[0];
+        identity.requestAuthorityDelegate = () => held[0] = true;
+        identity.clearAuthorityDelegate = () => held[0] = false;
         return held;
     }
 

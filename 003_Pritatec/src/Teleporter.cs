@@ -11,15 +11,12 @@ namespace Pritatec.Teleporter
         public bool snapTurnEnabled = true;
         public bool backStepEnabled = true;
 
-        [Tooltip("The rig root that is moved. If null, the root of this object is moved.")]
-        public Transform rigRoot;
-
         /// <summary>
         /// Places the rig at the position, turned to look along the forward direction.
         /// </summary>
         public void MoveToPos(Vector3 pos, Vector3 forward)
         {
-            Transform rig = rigRoot != null ? rigRoot : transform.root;
+            Transform rig = transform.root;
             Vector3 flatForward = Vector3.ProjectOnPlane(forward, Vector3.up);
             if (flatForward.sqrMagnitude > 0f)
             {

@@ -13,9 +13,6 @@ namespace Spaces
     {
         public SpacesNetworkSpawnablePrefabTable prefabTable;
 
-        [Tooltip("Where spawned objects appear. If null, at this object.")]
-        public Transform spawnPoint;
-
         public event Action<SpacesNetworkIdentity> onLocallySpawned;
         public event Action<SpacesNetworkIdentity> onLocallyDespawned;
 
@@ -35,12 +32,12 @@ namespace Spaces
         }
 
         /// <summary>
-        /// Spawns the table's prefab at the given index for everybody (wired to room content).
+        /// Spawns the table's prefab at the given index at this object, for everybody (wired to
+        /// room content).
         /// </summary>
         public void SpawnPrefab(int index)
         {
-            Transform at = spawnPoint != null ? spawnPoint : transform;
-            SpacesNetworkIdentity identity = Create(prefabTable.spacesNetworkSpawnables[index], at.position, at.rotation);
+            SpacesNetworkIdentity identity = Create(prefabTable.spacesNetworkSpawnables[index], transform.position, transform.rotation);
             identity.SpawnedDuringRuntime(SpacesNetworkIdentity.GenerateUniqueID());
             onLocallySpawned?.Invoke(identity);
         }

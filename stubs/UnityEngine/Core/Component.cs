@@ -44,9 +44,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => gameObject.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -69,7 +66,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
@@ -83,10 +79,6 @@ namespace UnityEngine
         public void StopAllCoroutines() => Coroutines.StopAll(this);
 
         public void Invoke(string methodName, float time) => Coroutines.Start(this, Invoker(methodName, time, -1f), methodName);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            Coroutines.Start(this, Invoker(methodName, time, repeatRate), methodName);
-        public void CancelInvoke() => Coroutines.StopInvokes(this, null);
-        public void CancelInvoke(string methodName) => Coroutines.StopInvokes(this, methodName);
         public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
 
         IEnumerator Invoker(string methodName, float time, float repeatRate)
@@ -102,6 +94,5 @@ namespace UnityEngine
             while (true);
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -32,33 +32,27 @@ namespace UnityEngine
     {
         internal static double timeD;
         internal static double unscaledTimeD;
-        internal static double fixedTimeD;
 
         public static float time => (float)timeD;
         public static float unscaledTime => (float)unscaledTimeD;
-        public static float realtimeSinceStartup => (float)unscaledTimeD;
         public static double timeAsDouble => timeD;
-        public static float fixedTime => (float)fixedTimeD;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float timeSinceLevelLoad => (float)(timeD - Runtime.levelLoadTime);
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
@@ -90,7 +84,6 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static string persistentDataPath => Folder("persistent");
@@ -99,12 +92,9 @@ namespace UnityEngine
         /// <summary>Reachable unless a test or the host says otherwise.</summary>
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 
-        /// <summary>The URLs opened, in order; each is also logged.</summary>
-        public static readonly System.Collections.Generic.List<string> OpenedURLs = new System.Collections.Generic.List<string>();
 
         public static void OpenURL(string url)
         {
-            OpenedURLs.Add(url);
             Debug.Log("Application.OpenURL(" + url + ")");
         }
 
@@ -124,7 +114,6 @@ namespace UnityEngine
         {
             logMessageReceived = null;
             onBeforeRender = null;
-            OpenedURLs.Clear();
             internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         }
 

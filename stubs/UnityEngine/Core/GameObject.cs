@@ -8,7 +8,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {
@@ -37,7 +36,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public Scene scene => new Scene(Root.sceneData);
 
         GameObject Root => transformComponent.root.gameObject;
@@ -130,23 +128,6 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive) =>
             SelfAndAncestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-            {
-                if (c is MonoBehaviour mb && !mb.destroyed)
-                {
-                    received |= value == null ? Messages.Send(mb, methodName) : Messages.Send(mb, methodName, value);
-                }
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver)
-            {
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-            }
-        }
 
         /// <summary>A primitive: a mesh renderer and the matching collider (a plane and a quad get a box).</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -178,10 +159,7 @@ namespace UnityEngine
             }
             return Runtime.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) =>
             Runtime.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Runtime.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
     }
 }

@@ -35,12 +35,6 @@ namespace UnityEngine
             return Overwrite(json, target);
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrEmpty(json)) return;
-            Overwrite(json, objectToOverwrite);
-        }
 
         static object Overwrite(string json, object target)
         {

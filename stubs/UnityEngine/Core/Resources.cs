@@ -34,26 +34,7 @@ namespace UnityEngine
             return Convert(found, systemTypeInstance);
         }
 
-        public static T[] LoadAll<T>(string path) where T : Object =>
-            LoadAll(path, typeof(T)).Cast<T>().ToArray();
 
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            string prefix = (path ?? "").Replace('\\', '/').Trim('/');
-            var names = new SortedSet<string>(StringComparer.Ordinal);
-            foreach (string folder in Folders)
-            {
-                string dir = Path.Combine(folder, prefix);
-                if (!Directory.Exists(dir)) continue;
-                foreach (string file in Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories))
-                {
-                    if (!file.EndsWith(".scene") && !file.EndsWith(".asset")) continue;
-                    string relative = Path.GetRelativePath(folder, file).Replace('\\', '/');
-                    names.Add(relative.Substring(0, relative.LastIndexOf('.')));
-                }
-            }
-            return names.Select(n => Load(n, systemTypeInstance)).Where(o => o != null).ToArray();
-        }
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
 
@@ -66,15 +47,7 @@ namespace UnityEngine
             return all.Distinct().ToArray();
         }
 
-        public static void UnloadAsset(Object assetToUnload) { }
 
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.advance = o => true;
-            Runtime.AddOperation(op);
-            return op;
-        }
 
         static Object Convert(Object found, Type type)
         {

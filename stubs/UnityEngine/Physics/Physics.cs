@@ -26,7 +26,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => Apply(force, Vector3.zero, mode);
         /// <summary>The force, and its torque about the position (inertia taken as the mass).</summary>
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) =>
             Apply(force, Vector3.Cross(position - transform.position, force), mode);
@@ -174,7 +173,6 @@ namespace UnityEngine
             this.direction = direction.normalized;
         }
 
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public struct Plane
@@ -222,7 +220,6 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        [field: SerializeField] public Rigidbody connectedBody { get; set; }
     }
 
     public class HingeJoint : Joint

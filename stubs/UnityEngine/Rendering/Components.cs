@@ -27,7 +27,6 @@ namespace UnityEngine
     {
         [field: SerializeField] public float fieldOfView { get; set; } = 60f;
         [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
-        [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
         [field: SerializeField] public bool orthographic { get; set; }
         [field: SerializeField] public float orthographicSize { get; set; } = 5f;
         [field: SerializeField] public float aspect { get; set; } = 16f / 9f;
@@ -86,14 +85,9 @@ namespace UnityEngine
         [field: SerializeField] public float speed { get; set; } = 1f;
 
         public void SetBool(string name, bool value) => parameters[name] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => parameters[name] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => parameters[name] = value;
         public float GetFloat(string name) => parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => parameters[name] = true;
-        public void ResetTrigger(string name) => parameters.Remove(name);
     }
 
     /// <summary>The legacy animation component: reports playing after Play until Stop.</summary>

@@ -37,8 +37,6 @@ namespace UnityEngine
         public override int width { get => base.width; set { } }
         public override int height { get => base.height; set { } }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels32(Color32[] colors) { if (colors != null && colors.Length == pixels.Length) pixels = (Color32[])colors.Clone(); }
         public void Apply() { }
 
         /// <summary>Reads from RenderTexture.active: the stand-in renders nothing, so the area reads as black.</summary>

@@ -19,7 +19,6 @@ namespace UnityEngine.SceneManagement
         public string path => data?.path;
         public int buildIndex => data != null ? data.buildIndex : -1;
         public bool isLoaded => data != null && data.isLoaded;
-        public int rootCount => data?.roots.Count ?? 0;
         public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() => data?.roots.Select(t => t.gameObject).ToArray() ?? new GameObject[0];
 
@@ -33,22 +32,17 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static void RaiseSceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
-        internal static void RaiseSceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
         internal static void RaiseActiveSceneChanged(Scene previous, Scene next) => activeSceneChanged?.Invoke(previous, next);
         internal static void ClearEvents()
         {
             sceneLoaded = null;
-            sceneUnloaded = null;
             activeSceneChanged = null;
         }
 
-        public static int sceneCount => Runtime.scenes.Count;
         public static Scene GetActiveScene() => new Scene(Runtime.activeScene);
-        public static Scene GetSceneAt(int index) => new Scene(Runtime.scenes[index]);
         public static Scene GetSceneByName(string name) => new Scene(Runtime.scenes.FirstOrDefault(s => s.name == name));
         public static bool SetActiveScene(Scene scene)
         {

@@ -37,7 +37,6 @@ namespace UnityEngine.StandIn
         static readonly List<(Object target, double time)> pendingDestroys = new List<(Object, double)>();
         static readonly List<AsyncOperation> operations = new List<AsyncOperation>();
         static double fixedAccumulator;
-        internal static double levelLoadTime;
         internal static bool quitRequested;
 
         /// <summary>Folders searched for "NAME.scene" files, in order.</summary>
@@ -74,13 +73,12 @@ namespace UnityEngine.StandIn
             Coroutines.Clear();
             MainThreadContext.Instance.Clear();
             activeScene = loadingScene = dontDestroyScene = null;
-            Time.timeD = Time.unscaledTimeD = Time.fixedTimeD = 0;
+            Time.timeD = Time.unscaledTimeD = 0;
             Time.frameCount = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.fixedDeltaTime = 0.02f;
             Time.timeScale = 1f;
             fixedAccumulator = 0;
-            levelLoadTime = 0;
             quitRequested = false;
             SceneManager.ClearEvents();
             Application.ClearEvents();
@@ -398,7 +396,6 @@ namespace UnityEngine.StandIn
             while (Time.fixedDeltaTime > 0f && fixedAccumulator >= Time.fixedDeltaTime - 1e-6)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTimeD += Time.fixedDeltaTime;
                 float frameDelta = Time.deltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
@@ -425,17 +422,6 @@ namespace UnityEngine.StandIn
             while (Time.timeD < until && !quitRequested) Frame();
         }
 
-        /// <summary>Runs at least one frame, then more while loads or requests are pending (bounded).</summary>
-        public static void Settle(int maxFrames = 3000)
-        {
-            int frames = 0;
-            do
-            {
-                Frame();
-                frames++;
-            }
-            while (operations.Count > 0 && frames < maxFrames && !quitRequested);
-        }
 
         static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
 
@@ -568,7 +554,6 @@ namespace UnityEngine.StandIn
             if (mode == LoadSceneMode.Single)
             {
                 foreach (SceneData old in scenes.ToArray()) UnloadNow(old);
-                levelLoadTime = Time.timeD;
             }
             var scene = new SceneData { name = name, path = path ?? name, loading = true };
             scenes.Add(scene);
@@ -641,7 +626,6 @@ namespace UnityEngine.StandIn
             source.isLoaded = false;
             scenes.Remove(source);
             if (activeScene == source) SetActiveScene(destination);
-            SceneManager.RaiseSceneUnloaded(new Scene(source));
         }
 
         internal static void SetActiveScene(SceneData scene)
@@ -676,7 +660,6 @@ namespace UnityEngine.StandIn
             scene.isLoaded = false;
             scenes.Remove(scene);
             if (activeScene == scene) SetActiveScene(scenes.FirstOrDefault());
-            SceneManager.RaiseSceneUnloaded(new Scene(scene));
         }
 
         /// <summary>All loaded scenes, the DontDestroyOnLoad one last, for the host's tree.</summary>

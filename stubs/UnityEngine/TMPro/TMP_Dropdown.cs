@@ -27,7 +27,6 @@ namespace TMPro
         [SerializeField] TMP_Text m_CaptionText;
 
         public List<OptionData> options { get => m_Options; set { m_Options = value; ClampAfterOptionsChanged(); } }
-        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshCaption(); } }
 
         protected override int OptionCount => m_Options.Count;
 

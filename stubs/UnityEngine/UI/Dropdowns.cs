@@ -38,7 +38,6 @@ namespace UnityEngine.UI
             if (sendCallback) m_OnValueChanged.Invoke(m_Value);
         }
 
-        public void RefreshShownValue() => RefreshCaption();
 
         /// <summary>Opens the list; the stand-in draws none (the host's select command picks an option).</summary>
         public void Show() { }
@@ -73,7 +72,6 @@ namespace UnityEngine.UI
         [SerializeField] Text m_CaptionText;
 
         public List<OptionData> options { get => m_Options; set { m_Options = value; ClampAfterOptionsChanged(); } }
-        public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshCaption(); } }
 
         protected override int OptionCount => m_Options.Count;
 

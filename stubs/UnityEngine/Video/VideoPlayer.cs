@@ -20,7 +20,6 @@ namespace UnityEngine.Video
 
         [field: SerializeField] public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
         [field: SerializeField] public RenderTexture targetTexture { get; set; }
-        [field: SerializeField] public bool isLooping { get; set; }
         [field: SerializeField] public bool playOnAwake { get; set; } = true;
 
         public string url
@@ -39,7 +38,6 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
 
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => targetAudioSources[trackIndex] = source;
-        public AudioSource GetTargetAudioSource(ushort trackIndex) => targetAudioSources.TryGetValue(trackIndex, out AudioSource s) ? s : null;
 
         public void Prepare()
         {
@@ -66,7 +64,6 @@ namespace UnityEngine.Video
             isPlaying = true;
         }
 
-        public void Pause() => isPlaying = false;
 
         public void Stop()
         {

@@ -33,8 +33,6 @@ namespace UnityEngine.XR
         public static readonly InputFeatureUsage<bool> primaryButton = new InputFeatureUsage<bool>("PrimaryButton");
         public static readonly InputFeatureUsage<bool> secondaryButton = new InputFeatureUsage<bool>("SecondaryButton");
         public static readonly InputFeatureUsage<bool> menuButton = new InputFeatureUsage<bool>("MenuButton");
-        public static readonly InputFeatureUsage<Vector3> deviceVelocity = new InputFeatureUsage<Vector3>("DeviceVelocity");
-        public static readonly InputFeatureUsage<Vector3> deviceAngularVelocity = new InputFeatureUsage<Vector3>("DeviceAngularVelocity");
     }
 
     /// <summary>A simulated device: its name, characteristics and the feature values the host set.</summary>
@@ -50,7 +48,6 @@ namespace UnityEngine.XR
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) => Get(usage.name, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) => Get(usage.name, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<Vector2> usage, out Vector2 value) => Get(usage.name, out value);
-        public bool TryGetFeatureValue(InputFeatureUsage<Vector3> usage, out Vector3 value) => Get(usage.name, out value);
 
         bool Get<T>(string usage, out T value)
         {
@@ -83,7 +80,6 @@ namespace UnityEngine.XR
         internal static readonly List<SimulatedDevice> devices = new List<SimulatedDevice>();
 
         public static event Action<InputDevice> deviceConnected;
-        public static event Action<InputDevice> deviceDisconnected;
 
         public static InputDevice GetDeviceAtXRNode(XRNode node) => new InputDevice(devices.LastOrDefault(d => d.node == node && d.connected));
 
@@ -97,7 +93,6 @@ namespace UnityEngine.XR
             foreach (SimulatedDevice old in devices.Where(d => d.node == node && d.connected).ToArray())
             {
                 old.connected = false;
-                deviceDisconnected?.Invoke(new InputDevice(old));
             }
             var device = new SimulatedDevice { name = name, node = node, characteristics = kind };
             devices.Add(device);
@@ -117,7 +112,6 @@ namespace UnityEngine.XR
         {
             devices.Clear();
             deviceConnected = null;
-            deviceDisconnected = null;
         }
     }
 
