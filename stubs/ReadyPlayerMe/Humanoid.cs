@@ -88,7 +88,7 @@ namespace ReadyPlayerMe.StandIn
         {
             var part = new GameObject(name);
             part.transform.SetParent(root, false);
-            part.AddComponent<SkinnedMeshRenderer>();
+            part.AddComponent<SkinnedMeshRenderer>().sharedMesh = new UnityEngine.Mesh { name = name };
         }
     }
 }

@@ -179,11 +179,34 @@ namespace UnityEngine
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
     }
 
-    /// <summary>A capsule mover, moved by the code that owns it; velocity is what was set, zero at rest.</summary>
+    /// <summary>
+    /// A capsule mover, moved by the code that owns it; velocity is what was set, zero at rest.
+    /// Its feet are at the transform's position: Move lands them on a collider below, as the
+    /// capsule would stand on it; there is no other collision.
+    /// </summary>
     public class CharacterController : Component
     {
+        /// <summary>How far above the feet the ground is looked for, as Unity's step offset.</summary>
+        const float StepOffset = 0.3f;
+
         [field: SerializeField] public float height { get; set; } = 2f;
         [field: SerializeField] public bool enabled { get; set; } = true;
         public Vector3 velocity { get; internal set; }
+        public bool isGrounded { get; private set; }
+
+        public void Move(Vector3 motion)
+        {
+            Vector3 from = transform.position;
+            Vector3 to = from + motion;
+            isGrounded = false;
+            if (motion.y <= 0f && Physics.Raycast(from + Vector3.up * StepOffset, Vector3.down, out RaycastHit hit,
+                    StepOffset - motion.y, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                to.y = hit.point.y;
+                isGrounded = true;
+            }
+            velocity = Time.deltaTime > 0f ? (to - from) / Time.deltaTime : Vector3.zero;
+            transform.position = to;
+        }
     }
 }

@@ -85,12 +85,20 @@ namespace UnityEngine
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
         [field: SerializeField] public bool updateWhenOffscreen { get; set; }
+
+        readonly System.Collections.Generic.Dictionary<int, float> blendShapeWeights = new System.Collections.Generic.Dictionary<int, float>();
+
+        public void SetBlendShapeWeight(int index, float value) => blendShapeWeights[index] = value;
     }
 
     /// <summary>A mesh: placeholder art has no vertices unless the code sets them.</summary>
     public class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
+        /// <summary>The blend shapes' names; placeholder art has none.</summary>
+        internal System.Collections.Generic.List<string> blendShapeNames { get; } = new System.Collections.Generic.List<string>();
+
+        public int GetBlendShapeIndex(string blendShapeName) => blendShapeNames.IndexOf(blendShapeName);
     }
 
     public class MeshFilter : Component
