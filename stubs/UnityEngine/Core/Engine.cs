@@ -88,6 +88,7 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string persistentDataPath => Folder("persistent");
         public static string streamingAssetsPath => Folder("StreamingAssets");
+        public static string temporaryCachePath => Folder("cache");
         public static string version { get; set; } = "1.0.0";
         /// <summary>Reachable unless a test or the host says otherwise.</summary>
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
