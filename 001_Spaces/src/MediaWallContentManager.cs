@@ -457,7 +457,7 @@ public class MediaWallContentManager : MonoBehaviour
                 Debug.Log("Successfully retrieved backend URL for media wall image: " + url, this.gameObject);
 
                 MediaContent photo = new MediaContent();
-                photo.type = ContentType.Image;
+                photo.type = ContentType.IMAGE;
                 photo.fileURL = url;
                 mediaWall.mediaContent.Add(photo);
             }

@@ -2,6 +2,7 @@ using UnityEngine;
 using Fusion;
 using Melritec.Spaces;
 using Pritatec;
+using Spaces;
 
 /// <summary>
 /// Once a room has loaded, spawns one networked quiz at each QuizHolder and makes sure one quiz

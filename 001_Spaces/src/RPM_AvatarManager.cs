@@ -20,7 +20,7 @@ public class RPM_AvatarManager : MonoBehaviour
     /// async void, so callers learn the outcome only through the callbacks. Exceptions never reach
     /// them.
     /// </summary>
-    public async void LoadAvatar(string avatarID, System.Action callbackOnSuccess, System.Action callbackOnFail)
+    public async void LoadAvatar(string avatarID, System.Action callbackOnSuccess, System.Action callbackOnFail = null)
     {
         var avatarLoadResult = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
 

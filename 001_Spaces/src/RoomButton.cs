@@ -1,9 +1,9 @@
-using Melritec.SpaceSingleton;
 using TMPro;
 using UnityEngine.UI;
 using UnityEngine;
 using UnityEngine.Events;
 using Melritec.Spaces.Platform;
+using Spaces;
 
 /// <summary>
 /// A room entry in the selection UI. It holds the bundle and load mode used when a session is
@@ -28,7 +28,7 @@ public class RoomButton : MonoBehaviour
     /// </summary>
     public void OnJoinedSession(string sessionCode)
     {
-        RoomController.instance.EnterRoom(assetBundleName + "-" + sessionCode, assetBundleName, loadMode);
+        RoomController.instance.EnterRoom(assetBundleName + "-" + sessionCode, assetBundleName, loadMode, true);
     }
 
     public void SetRoom(string title, string description, string assetBundleName, bool singleUserOnly, AssetBundleLoader.LoadMode assetBundleLoadMode, UnityAction buttonClick)

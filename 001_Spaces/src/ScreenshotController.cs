@@ -172,7 +172,7 @@ public class ScreenshotController : MonoBehaviour
     byte[] jpegData = ImageConversion.EncodeToJPG(screenShot, quality: 85);
     // The JPEG is encoded after the flash finishes. The callback receives whatever media id the
     // upload routine reports.
-    yield return MediaController.Instance.UploadFileRoutine(jpegData, ext: ".jpg", fileName: nameForMedia + ".jpg", mediaObjectIdCallback: mediaObjectIdCallback, waitForLoadMessage: waitForLoadMessage);
+    yield return MediaController.Instance.UploadFileRoutine(jpegData, fileExtension: ".jpg", objectName: nameForMedia + ".jpg", mediaObjectIdCallback: mediaObjectIdCallback, waitForLoadMessage: waitForLoadMessage);
   }
 
   /// <summary>

@@ -141,7 +141,7 @@ public class StartMenuUI : MonoBehaviour
         {
             Debug.Log("Guest User - force re-login!");
             // Keeps the guest identity so the same guest can log in again.
-            LocalPlayer.Logout(clearGuestIdentity: false);
+            LocalPlayer.Logout(false);
             SwitchToWelcomeRegister();
             yield break;
         }

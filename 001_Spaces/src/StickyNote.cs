@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Fusion;
 using Fusion.XR.Shared;
+using Melritec.Spaces;
 using Pritatec;
 using TMPro;
 using UnityEngine;
@@ -17,13 +18,13 @@ public class StickyNote : NetworkBehaviour, IPointerEnterHandler, IPointerExitHa
 {
     [SerializeField]
     [Networked(OnChanged = nameof(TextChanged))]
-    NetworkString<_512> noteText { get; set; }
+    public NetworkString<_512> noteText { get; set; }
     [SerializeField]
     [Networked(OnChanged = nameof(ColorChanged))]
-    Color noteColor { get; set; }
+    public Color noteColor { get; set; }
     [SerializeField]
     [Networked(OnChanged = nameof(SizeChanged))]
-    uint noteSize { get; set; }
+    public uint noteSize { get; set; }
 
     public GameObject noteObjectParent;
     public MeshRenderer noteMesh;

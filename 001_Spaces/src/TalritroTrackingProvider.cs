@@ -1,5 +1,6 @@
 using Melritec.Spaces;
 using Melritec.Spaces.Platform;
+using Spaces;
 using UnityEngine;
 
 /// <summary>

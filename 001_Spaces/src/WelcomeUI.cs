@@ -185,7 +185,7 @@ public class WelcomeUI : MonoBehaviour
 
     public void StartRegister()
     {
-        ModalInput.OpenInputDialog(emailPlaceholder.GetLocalizedString(), OnConfirmEnterEmail);
+        ModalInput.OpenInputDialog(emailPlaceholder.GetLocalizedString(), OnConfirmEnterEmail, null);
     }
 
     // Called by ModalInputDialog after confirmation.
@@ -219,7 +219,7 @@ public class WelcomeUI : MonoBehaviour
 
     public void StartRegistrationCode()
     {
-        ModalInput.OpenInputDialog(registrationCodePlaceholder.GetLocalizedString(), OnConfirmEnterRegistrationCode);
+        ModalInput.OpenInputDialog(registrationCodePlaceholder.GetLocalizedString(), OnConfirmEnterRegistrationCode, null);
     }
 
     // Registration code has been entered

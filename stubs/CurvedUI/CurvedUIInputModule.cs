@@ -13,4 +13,7 @@ public class CurvedUIInputModule : MonoBehaviour
 
     /// <summary>How pointers reach curved canvases; shared by all modules, as in CurvedUI.</summary>
     public static CUIControlMethod ControlMethod { get; set; } = CUIControlMethod.MOUSE;
+
+    /// <summary>The camera whose pointer rays reach the canvases.</summary>
+    public Camera EventCamera { get; set; }
 }

@@ -70,12 +70,13 @@ namespace RootMotion.FinalIK
             public float shoulderPitchOffset = -30f;
             public Vector3 wristToPalmAxis = Vector3.zero;
             public Vector3 palmToThumbAxis = Vector3.zero;
+            public AnimationCurve stretchCurve = new AnimationCurve();
         }
 
-        /// <summary>A leg's settings (the stretch curve waits for the engine stand-in's AnimationCurve).</summary>
         public class Leg
         {
             public Transform target;
+            public AnimationCurve stretchCurve = new AnimationCurve();
         }
 
         public class Locomotion

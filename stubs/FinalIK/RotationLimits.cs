@@ -52,6 +52,7 @@ namespace RootMotion.FinalIK
     public class RotationLimitSpline : RotationLimit
     {
         public float twistLimit = 180f;
+        public AnimationCurve spline = new AnimationCurve();
 
         protected override Quaternion LimitRotation(Quaternion rotation, out bool changed)
         {

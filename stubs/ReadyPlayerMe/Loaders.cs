@@ -44,13 +44,13 @@ namespace ReadyPlayerMe.Core
     }
 
     /// <summary>
-    /// Requests a 2D render of an avatar. The engine stand-in has no Texture2D yet, so no image
-    /// can be delivered: a known avatar reports its progress and then fails with
-    /// AvatarRenderError, an unknown one fails with ModelDownloadError.
+    /// Requests a 2D render of an avatar: a known avatar gives a blank placeholder portrait (no
+    /// renderer here), an unknown one fails with ModelDownloadError.
     /// </summary>
     public class AvatarRenderLoader
     {
         public event Action<float, string> ProgressChanged;
+        public event Action<Texture2D> OnCompleted;
         public event Action<FailureType, string> OnFailed;
 
         public void LoadRender(string url, AvatarRenderScene renderScene, string renderBlendShapeMesh = null, Dictionary<string, float> renderBlendShapes = null)
@@ -62,7 +62,7 @@ namespace ReadyPlayerMe.Core
                 return;
             }
             ProgressChanged?.Invoke(1f, "render");
-            OnFailed?.Invoke(FailureType.AvatarRenderError, "Renders cannot be made in the stand-in (" + url + ")");
+            OnCompleted?.Invoke(new Texture2D(256, 256));
         }
     }
 

@@ -169,7 +169,7 @@ namespace Spaces
         
         [Networked(OnChanged = nameof(PlayerInfoChanged))]
         [SerializeField]
-        private ref PlayerInfoNetworkStruct PlayerInfoRef => ref MakeRef<PlayerInfoNetworkStruct>();
+        public ref PlayerInfoNetworkStruct PlayerInfoRef => ref MakeRef<PlayerInfoNetworkStruct>();
 
         public string GetPlayerName()
         {

@@ -7,6 +7,7 @@ using Spaces.Movement;
 using Spaces.Vehicle;
 using ReadyPlayerMe.Core;
 using UnityEngine;
+using GameMode = Spaces.Gamemode.GameMode;
 
 namespace Spaces
 {

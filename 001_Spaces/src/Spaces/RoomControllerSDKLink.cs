@@ -49,12 +49,12 @@ namespace Spaces
         /// </summary>
         void LoadContent(string contentID, bool multiUser)
         {
-            _roomController.EnterLocation(contentID: contentID, isMultiUser: multiUser);
+            _roomController.EnterLocation(contentID, multiUser);
         }
 
         void LoadWorkspace(string workspaceID, bool multiUser)
         {
-            _roomController.EnterWorkspace(workspaceID: workspaceID, isMultiUser: multiUser);
+            _roomController.EnterWorkspace(workspaceID, null, multiUser);
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Spaces
         public void ActivateVRRig()
         {
             // Only one rig change at a time; requests made while busy are dropped.
-            if (CurrentState != RigManagerState.Idle)
+            if (CurrentState != State.Idle)
             {
                 Debug.LogError("Cannot activate rig. Activation already in progress");
                 return;

@@ -8,6 +8,7 @@ namespace Battlehub.RTCommon
     /// <summary>The editor's scene camera object.</summary>
     public class RTECamera : MonoBehaviour
     {
+        public Camera Camera => GetComponent<Camera>();
     }
 
     public static class RenderPipelineInfo

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Fusion;
+using UnityEngine;
 
 namespace Spaces.Common
 {
@@ -11,6 +12,9 @@ namespace Spaces.Common
     {
         public static List<SpacesPlayer> allPlayers = new List<SpacesPlayer>();
         public static SpacesPlayer LocalPlayer;
+
+        public Transform headTransform;
+        public InfoObject infoObject;
 
         /// <summary>
         /// Each client holds the state authority of the player it spawned.
