@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Spaces;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -85,19 +86,11 @@ namespace Melritec.Spaces.Platform
             }
         }
 
-        /// <summary>
-        /// Backend base URL with trailing slash. Stands in for
-        /// Singleton&lt;CustomizationLoader&gt;.Instance.customizationSetting.ServerBaseURL, which is not
-        /// in the build yet (CustomizationSetting needs AssetBundleLoader); whoever loads the
-        /// customization sets it.
-        /// </summary>
-        public static string ServerBaseURL { get; set; } = "https://backend.example/api/v1/";
+        /// <summary>Backend base URL with trailing slash, from the app's customization settings.</summary>
+        public static string ServerBaseURL => Singleton<CustomizationLoader>.Instance.customizationSetting.ServerBaseURL;
 
-        /// <summary>
-        /// Token sent while not logged in (guest login); stands in for
-        /// customizationSetting.defaultAuthToken.
-        /// </summary>
-        public static string DefaultAuthToken { get; set; }
+        /// <summary>Token sent while not logged in (guest login).</summary>
+        private static string DefaultAuthToken => Singleton<CustomizationLoader>.Instance.customizationSetting.defaultAuthToken;
 
         protected override string BaseURL => ServerBaseURL;
 
