@@ -1,18 +1,32 @@
 // The start: a console program that plays the Unity player's part. It loads the scene named on
 // the command line, then reads commands from standard input (or from the file named after "--"),
 // running one frame after each; Debug output and the results of show/tree go to the console.
+// With "--platform-data FILE" the platform stand-in is seeded from FILE; it starts when a loaded
+// CustomizationSetting points the app at this machine.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using Platform.StandIn;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 static class Program
 {
+    static PlatformServer platformServer;
+    static string platformData;
+
     static int Main(string[] args)
     {
+        int option = Array.IndexOf(args, "--platform-data");
+        if (option >= 0 && option + 1 < args.Length)
+        {
+            platformData = Path.GetFullPath(args[option + 1]);
+            args = args.Where((a, i) => i != option && i != option + 1).ToArray();
+        }
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: dotnet run --project host -- SCENE [-- COMMANDFILE]");
+            Console.Error.WriteLine("usage: dotnet run --project host -- SCENE [--platform-data FILE] [-- COMMANDFILE]");
             return 2;
         }
         // The app and every stand-in beside it, so the commands find their types by name.
@@ -37,6 +51,7 @@ static class Program
         TextReader input = separator > 0 && separator + 1 < args.Length ? File.OpenText(args[separator + 1]) : Console.In;
         bool echo = input != Console.In || Console.IsInputRedirected;
 
+        SceneManager.sceneLoaded += (loaded, mode) => StartPlatformServer();
         Runtime.LoadScene(scene);
         Runtime.Frame();
         var commands = new Commands();
@@ -51,6 +66,29 @@ static class Program
             if (!command.StartsWith("frames") && !command.StartsWith("wait")) Runtime.Frame();
         }
         Runtime.FlushRepeats();
+        platformServer?.Stop();
         return 0;
+    }
+
+    /// <summary>
+    /// Starts the platform stand-in once, when a loaded CustomizationSetting's ServerBaseURL points
+    /// at this machine (127.0.0.1 or localhost): on that port and path, seeded from --platform-data.
+    /// </summary>
+    static void StartPlatformServer()
+    {
+        if (platformServer != null) return;
+        Type settingType = AppDomain.CurrentDomain.GetAssemblies()
+            .Select(a => a.GetType("Spaces.CustomizationSetting", false))
+            .FirstOrDefault(t => t != null);
+        FieldInfo urlField = settingType?.GetField("ServerBaseURL");
+        if (urlField == null) return;
+        foreach (UnityEngine.Object setting in UnityEngine.Resources.FindObjectsOfTypeAll(settingType))
+        {
+            if (!Uri.TryCreate(urlField.GetValue(setting) as string, UriKind.Absolute, out Uri url)) continue;
+            if (url.Host != "127.0.0.1" && url.Host != "localhost") continue;
+            platformServer = new PlatformServer(url.ToString(), platformData);
+            platformServer.Start();
+            return;
+        }
     }
 }
