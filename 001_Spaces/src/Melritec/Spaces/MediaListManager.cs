@@ -1,9 +1,6 @@
-using System;
-using System.Collections;
 using Melritec.Spaces.Platform;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.UI;
 
 namespace Melritec.Spaces
@@ -33,22 +30,7 @@ namespace Melritec.Spaces
 
         private MediaWallContentManager mediaWallContentManager;
 
-        private Coroutine updateRoutine;
-
-        [Serializable]
-        private class MediaList
-        {
-            public MediaObjectEntry[] media_objects;
-        }
-
-        [Serializable]
-        private class MediaObjectEntry
-        {
-            public string identifier;
-            public string name;
-            public string mime_type;
-            public bool is_public;
-        }
+        private int listRequestCount;
 
         private void OnEnable()
         {
@@ -65,36 +47,24 @@ namespace Melritec.Spaces
         /// </summary>
         public void UpdateButtonList()
         {
-            if (updateRoutine != null)
+            int request = ++listRequestCount;
+            SpacesPlatformClient.instance.GetMediaList(msg =>
             {
-                StopCoroutine(updateRoutine);
-            }
-            updateRoutine = StartCoroutine(UpdateButtonListRoutine());
+                if (request == listRequestCount)
+                {
+                    BuildButtonList(msg.media_objects);
+                }
+            }, err => Debug.LogWarning("Could not fetch the media list: " + err, this));
         }
 
-        private IEnumerator UpdateButtonListRoutine()
+        private void BuildButtonList(SpacesPlatformClient.ApiMediaObject[] mediaObjects)
         {
-            // GET media -> {media_objects: [{identifier, name, mime_type, is_public}]}, with the
-            // platform client's token.
-            using UnityWebRequest www = UnityWebRequest.Get(SpacesPlatformClient.ServerBaseURL + "media");
-            SpacesPlatformClient.instance.AddAuthTokenToRequest(www);
-            yield return www.SendWebRequest();
-            updateRoutine = null;
-
-            if (www.result != UnityWebRequest.Result.Success)
-            {
-                Debug.LogWarning("Could not fetch the media list: " + www.error, this);
-                yield break;
-            }
-
-            MediaList mediaList = JsonUtility.FromJson<MediaList>(www.downloadHandler.text);
-
             foreach (Transform row in listParent)
             {
                 Destroy(row.gameObject);
             }
 
-            foreach (MediaObjectEntry entry in mediaList.media_objects)
+            foreach (SpacesPlatformClient.ApiMediaObject entry in mediaObjects)
             {
                 MediaController.MediaType type = (MediaController.MediaType)MediaController.Instance.ParseMimeToEnum(entry.mime_type);
                 if (!MediaListFilter.MatchFilter(type))

@@ -47,7 +47,8 @@ namespace Melritec.Spaces.Platform
      *   POST   workspaces/{id}/snapshot      <the snapshot JSON as is>        -> {message}
      *   GET    workspaces/{id}/snapshot                                       -> <the snapshot JSON as posted> ({data: […]})
      * Media
-     *   GET    media/{id}                                                     -> {media_file_url}
+     *   GET    media                                                          -> {media_objects: [{identifier, name, mime_type, is_public}]}
+ *   GET    media/{id}                                                     -> {media_file_url}
      *   GET    media/{id}/thumbnail                                           -> {thumbnail_url}
      *   POST   media                         {name, description, file (base64)} -> {message, media_object: {identifier}}
      *   PUT    media/{id}                    {is_public}                      -> {message}
@@ -441,6 +442,11 @@ namespace Melritec.Spaces.Platform
             return SendApi(UnityWebRequest.kHttpVerbGET, "workspaces?shared=" + (shared ? "true" : "false"), null, ok, err);
         }
 
+        public PlatformRequest GetMediaList(Action<ApiMessage> ok, Action<string> err)
+        {
+            return SendApi(UnityWebRequest.kHttpVerbGET, "media", null, ok, err);
+        }
+
         public PlatformRequest GetSingleWorkspaceInfo(Action<ApiMessage> ok, Action<string> err, string id)
         {
             return SendApi(UnityWebRequest.kHttpVerbGET, "workspaces/" + Escape(id), null, ok, err);
@@ -633,6 +639,7 @@ namespace Melritec.Spaces.Platform
             public string talritro_username;
 
             public ApiMediaObject media_object;
+            public ApiMediaObject[] media_objects;
             public ApiJournal journal;
             public ApiSeminar seminar;
 
@@ -649,6 +656,9 @@ namespace Melritec.Spaces.Platform
         public class ApiMediaObject
         {
             public string identifier;
+            public string name;
+            public string mime_type;
+            public bool is_public;
         }
 
         [Serializable]
