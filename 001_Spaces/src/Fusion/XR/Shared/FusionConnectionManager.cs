@@ -54,12 +54,16 @@ namespace Fusion.XR.Shared
         }
 
         /// <summary>
-        /// Ends the session; the runner's object stays for its owner to destroy.
+        /// Ends the session, if one was started (the start room has none); the runner's object
+        /// stays for its owner to destroy.
         /// </summary>
         public void Disconnect()
         {
-            runner.Shutdown(false);
-            runner = null;
+            if (runner != null)
+            {
+                runner.Shutdown(false);
+                runner = null;
+            }
 
             OnConnectionStatusChanged?.Invoke();
         }
