@@ -33,6 +33,9 @@ device RightHand ""Oculus Touch Controller""
         Runtime.Output = TextWriter.Null;
         Fusion.StandIn.Network.Install();
         Photon.StandIn.Services.Install();
+        Melritec.Spaces.SpacesNetworkIdentity.Flush();
+        // Saved state (PlayerPrefs, caches) of each test's own, empty at its start.
+        Runtime.DataFolder = Path.Combine(Path.GetTempPath(), "SpacesTests", System.Guid.NewGuid().ToString("N"));
     }
 
     protected static void Load(string name, string sceneText, bool additive = false)

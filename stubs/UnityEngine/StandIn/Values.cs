@@ -58,7 +58,7 @@ namespace UnityEngine.StandIn
         /// <summary>A GameObject by its path of names from a root, inactive ones too; the loading scene first.</summary>
         public static GameObject FindByPath(string path)
         {
-            string[] parts = path.Trim('/').Split('/');
+            string[] parts = Unquote(path).Trim('/').Split('/');
             IEnumerable<Transform> roots = (Runtime.loadingScene != null ? Runtime.loadingScene.roots : Enumerable.Empty<Transform>())
                 .Concat(Runtime.LoadedScenes().SelectMany(s => s.roots).Select(g => g.transform));
             foreach (Transform root in roots.Where(r => r.name == parts[0]))

@@ -153,6 +153,8 @@ namespace Melritec.Spaces
             var newList = new List<SpacesNetworkActiveState>(activeStates ?? new SpacesNetworkActiveState[0]);
             newList.Add(state);
             activeStates = newList.ToArray();
+            state.onValueChanged = SendUpdateToMaster;
+            state.SetCurrentStateAsOriginal();
 
             return true;
         }

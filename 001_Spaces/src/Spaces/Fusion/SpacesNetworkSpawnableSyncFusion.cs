@@ -63,6 +63,7 @@ namespace Spaces.Fusion
                 Melritec.Spaces.Common.Playmaker.SpacesNetworkPlayMakerFSM spacesNetworkPlayMakerFSM = targetIdentity.GetComponent<Melritec.Spaces.Common.Playmaker.SpacesNetworkPlayMakerFSM>();
                 Melritec.Spaces.ISpacesNetworkVariable spacesNetworkVariable = targetIdentity.GetComponent<Melritec.Spaces.ISpacesNetworkVariable>();
                 Melritec.Spaces.SpacesNetworkActiveState spacesNetworkActiveState = targetIdentity.GetComponent<Melritec.Spaces.SpacesNetworkActiveState>();
+                Melritec.Spaces.ISpacesNetworkEvent spacesNetworkEvent = targetIdentity.GetComponent<Melritec.Spaces.ISpacesNetworkEvent>();
 
                 if (spacesNetworkComponent != null)
                 {
@@ -79,6 +80,10 @@ namespace Spaces.Fusion
                 if (spacesNetworkActiveState != null)
                 {
                     UnityEngine.Object.FindFirstObjectByType<Spaces.SpacesNetworkActiveStateSyncSpawner>().SpawnStuffDuringRuntime(spacesNetworkActiveState);
+                }
+                if (spacesNetworkEvent != null)
+                {
+                    UnityEngine.Object.FindFirstObjectByType<Spaces.SpacesNetworkEventSyncSpawner>().SpawnStuffDuringRuntime(targetIdentity);
                 }
             }
             else

@@ -45,17 +45,20 @@ namespace Spaces.Fusion
         }
 
         /// <summary>
-        /// Only the state authority connects here, and only with a non-zero id; other peers connect
-        /// through OnNetworkIdChanged and Setup.
+        /// With a non-zero id, the state authority connects to the identity InitNetId stored; a
+        /// peer that has no identity yet (a late joiner: the spawn state raises no
+        /// OnNetworkIdChanged) looks it up through Setup.
         /// </summary>
         public override void Spawned()
         {
             if (SpacesNetworkId != 0)
             {
-                if (HasStateAuthority)
+                if (spacesNetworkIdentity == null)
                 {
-                    // spacesNetworkIdentity is whatever Setup or InitNetId stored earlier; if
-                    // neither ran yet it is null here.
+                    Setup();
+                }
+                else if (HasStateAuthority)
+                {
                     ConnectTo(spacesNetworkIdentity);
                 }
             }

@@ -1,0 +1,164 @@
+using System.IO;
+using System.Linq;
+using Fusion;
+using Melritec.Spaces;
+using Spaces.Fusion;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// The app's syncers end to end: the main scene enters a built-in room, its spawners create the
+/// syncers for the room's SDK components, and changes go out through the network stand-in and come
+/// in from a simulated remote player.
+/// </summary>
+public class NetworkSyncTests : EngineTest
+{
+    const string Lab = @"
+object Floor BoxCollider
+set Floor BoxCollider.size 10,0.1,10
+object Light SpacesNetworkIdentity SpacesNetworkBool
+set Light SpacesNetworkIdentity.netId 11
+object Bell SpacesNetworkIdentity SpacesNetworkEvent
+set Bell SpacesNetworkIdentity.netId 12
+object Lamp SpacesNetworkIdentity SpacesNetworkActiveState
+set Lamp SpacesNetworkIdentity.netId 13
+set Lamp SpacesNetworkActiveState.netId 13
+object Crate SpacesNetworkIdentity SpacesNetworkTransform
+set Crate SpacesNetworkIdentity.netId 14
+object Spawner SpacesNetworkRuntimeSpawnController
+";
+
+    /// <summary>The ball a spawn controller makes at runtime; its table is made by the test.</summary>
+    const string Ball = @"
+object Ball SpacesNetworkSpawnable SpacesNetworkIdentity SpacesNetworkBool SpacesNetworkEvent
+set Ball GameObject.active false
+set Ball SpacesNetworkSpawnable.id ""6f1c1d2e-0000-4000-8000-000000000001""
+asset Table SpacesNetworkSpawnablePrefabTable
+set Table spacesNetworkSpawnables [@Ball:SpacesNetworkSpawnable]
+set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
+";
+
+    /// <summary>Starts the app's main scene and enters the room as a user would, first in the session.</summary>
+    static void EnterRoom(string room)
+    {
+        string folder = Directory.GetCurrentDirectory();
+        while (!Directory.Exists(Path.Combine(folder, "host", "Scenes"))) folder = Path.GetDirectoryName(folder);
+        Runtime.SceneFolders.Add(Path.Combine(folder, "host", "Scenes"));
+        Runtime.SceneSources["Lab"] = room;
+        Runtime.LoadScene("Main_XR_Fusion");
+        Run("wait 1\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
+    }
+
+    [Fact]
+    public void RoomLoadSpawnsASyncerBoundToEachSyncedObject()
+    {
+        EnterRoom(Lab);
+
+        var light = Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"");
+        Assert.Equal(11u, light.NetworkId);
+        Assert.True(light.HasStateAuthority);
+        Assert.NotNull(Find<SpacesNetworkIdentity>("Light").checkAuthorityDelegate);
+        Assert.Equal(14u, Find<SpacesNetworkComponentSyncFusion>("\"SYNCER - Crate\"").NetworkId);
+        Assert.Equal(12u, Find<SpacesNetworkEventSyncFusion>("\"EVENT-SYNCER - Bell\"").NetworkId);
+        Assert.Single(Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>());
+    }
+
+    [Fact]
+    public void VariableChangesGoOutAndARemotePlayersChangeComesIn()
+    {
+        EnterRoom(Lab);
+        var light = Find<SpacesNetworkBool>("Light");
+        int heard = 0;
+        light.onValueChanged += v => heard++;
+
+        light.ToggleValue();
+        Run("frames 3");
+        Assert.True(Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"").networkBoolSync);
+        Assert.Equal(1, heard);
+
+        Run("remote join Bob\nremote set \"SYNCER - Light\" SpacesNetworkVariableSyncFusion.networkBoolSync false\nframes 3");
+        Assert.False(light.Value);
+        Assert.Equal(2, heard);
+    }
+
+    [Fact]
+    public void AnEventFiresOnceHereAndIsSentToTheOthers()
+    {
+        EnterRoom(Lab);
+        Run("remote join Bob");
+        var bell = Find<SpacesNetworkEvent>("Bell");
+        int rung = 0;
+        bell.onEvent.AddListener(() => rung++);
+
+        bell.Invoke();
+        Run("frames 2");
+        Assert.Equal(1, rung);
+        Assert.Contains(Runtime.Log, l => l.Contains("RPC_BroadcastEvent() sent to Proxies (Bob)"));
+
+        Run("remote rpc Bob \"EVENT-SYNCER - Bell\" SpacesNetworkEventSyncFusion.RPC_RequestTriggerEvent\nframes 2");
+        Assert.Equal(2, rung);
+    }
+
+    [Fact]
+    public void ActiveFlagsFollowTheNetworkBothWays()
+    {
+        EnterRoom(Lab);
+
+        Run("set Lamp GameObject.active false\nframes 3");
+        Assert.Contains(Runtime.Log, l => l == "[Log] Network to Local on Lamp False");
+
+        Run("remote join Bob\nremote set ActiveStateSyncer(Clone) SpacesNetworkActiveStateSyncFusion.ActiveStatesDictionary {13=true}\nframes 3");
+        Assert.True(Values.FindByPath("Lamp").activeSelf);
+    }
+
+    [Fact]
+    public void ARemotePoseIsAppliedToTheSyncedObject()
+    {
+        EnterRoom(Lab);
+        Run("remote join Bob\nremote set \"SYNCER - Crate\" SpacesNetworkComponentSyncFusion.networkTransformSync {position=(1,2,3),rotation=(0,0,0,1),scale=(1,1,1)}\nframes 30");
+        Assert.Equal(new Vector3(1, 2, 3), Values.FindByPath("Crate").transform.position);
+    }
+
+    [Fact]
+    public void ARuntimeSpawnGetsItsOwnSyncersEventsIncluded()
+    {
+        EnterRoom(Lab + Ball);
+
+        Run("call Spawner SpacesNetworkRuntimeSpawnController.SpawnPrefab 0\nframes 2");
+
+        var spawned = Find<SpacesNetworkIdentity>("Ball(Clone)");
+        Assert.NotEqual(0u, spawned.netId);
+        Assert.Equal(spawned.netId, Find<SpacesNetworkSpawnableSyncFusion>("\"Spawnable-SYNCER - Ball(Clone)\"").NetworkIdSync);
+        Assert.Equal(spawned.netId, Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Ball(Clone)\"").NetworkId);
+        Assert.Equal(spawned.netId, Find<SpacesNetworkEventSyncFusion>("\"EVENT-SYNCER - Ball(Clone)\"").NetworkId);
+    }
+
+    [Fact]
+    public void ManyActiveStatesAreSplitOverSyncersOfSixtyFour()
+    {
+        string room = Lab + string.Concat(Enumerable.Range(0, 64).Select(i => $"object S{i} SpacesNetworkIdentity SpacesNetworkActiveState\nset S{i} SpacesNetworkActiveState.netId {100 + i}\n"));
+        EnterRoom(room);
+
+        var syncers = Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>();
+        Assert.Equal(2, syncers.Length);
+    }
+
+    [Fact]
+    public void ASyncerWhoseIdentityIsMissingRetriesAndThenGivesUp()
+    {
+        EnterRoom(Lab);
+        var runner = Object.FindObjectOfType<NetworkRunner>();
+        GameObject prefab = Values.FindByPath("Prefabs/VariableSyncer");
+
+        runner.Spawn(prefab, null, null, null, (r, o) => o.GetComponent<SpacesNetworkVariableSyncFusion>().SpacesNetworkId = 99);
+        Run("wait 0.5\nobject Late SpacesNetworkIdentity SpacesNetworkInt\nset Late SpacesNetworkIdentity.netId 99");
+        SpacesNetworkIdentity.Flush();
+        Run("wait 1");
+        Assert.NotNull(Find<SpacesNetworkIdentity>("Late").checkAuthorityDelegate);
+
+        runner.Spawn(prefab, null, null, null, (r, o) => o.GetComponent<SpacesNetworkVariableSyncFusion>().SpacesNetworkId = 98);
+        Run("wait 7");
+        Assert.Contains(Runtime.Log, l => l == "[Error] Could not find SpacesNetworkIdentity for netID: 98");
+    }
+}
