@@ -135,6 +135,19 @@ set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
     }
 
     [Fact]
+    public void ARemotePlayersRuntimeSpawnIsRecreatedHere()
+    {
+        EnterRoom(Lab + Ball);
+
+        Run("remote join Bob\nremote spawn Bob Prefabs/SpawnableSyncer SpacesNetworkSpawnableSyncFusion.spawnableIdSync=6f1c1d2e-0000-4000-8000-000000000001 "
+            + "SpacesNetworkSpawnableSyncFusion.networkIdSync=500 SpacesNetworkSpawnableSyncFusion.positionSync=(1,0,2)\nframes 2");
+
+        var copy = Find<SpacesNetworkIdentity>("Ball(Clone)");
+        Assert.Equal(500u, copy.netId);
+        Assert.Equal(new Vector3(1, 0, 2), copy.transform.position);
+    }
+
+    [Fact]
     public void ManyActiveStatesAreSplitOverSyncersOfSixtyFour()
     {
         string room = Lab + string.Concat(Enumerable.Range(0, 64).Select(i => $"object S{i} SpacesNetworkIdentity SpacesNetworkActiveState\nset S{i} SpacesNetworkActiveState.netId {100 + i}\n"));

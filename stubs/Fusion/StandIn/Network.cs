@@ -84,7 +84,7 @@ namespace Fusion.StandIn
 
         static void Remote(List<string> args)
         {
-            if (args.Count == 0) throw new ArgumentException("remote join|leave|set|rpc ...");
+            if (args.Count == 0) throw new ArgumentException("remote join|leave|set|rpc|spawn ...");
             string verb = args[0];
             List<string> rest = args.Skip(1).ToList();
             switch (verb)
@@ -93,7 +93,8 @@ namespace Fusion.StandIn
                 case "leave": Leave(Need(rest, 1)[0]); break;
                 case "set": Set(rest); break;
                 case "rpc": Rpc(rest); break;
-                default: throw new ArgumentException("unknown remote command '" + verb + "' (join, leave, set, rpc)");
+                case "spawn": Spawn(rest); break;
+                default: throw new ArgumentException("unknown remote command '" + verb + "' (join, leave, set, rpc, spawn)");
             }
         }
 
@@ -211,17 +212,41 @@ namespace Fusion.StandIn
             Rpcs.Receive(from, b, m, values);
         }
 
-        /// <summary>The behaviour named by PATH and Component.rest, and the rest.</summary>
-        static (NetworkBehaviour, string) Behaviour(string path, string memberPath)
+        /// <summary>
+        /// remote spawn [NAME] PREFAB [Component.Property=VALUE ...]: an object that another player
+        /// spawned, with the networked state it gave it, arriving here as a proxy of that player.
+        /// </summary>
+        static void Spawn(List<string> args)
         {
-            GameObject go = Values.FindByPath(path) ?? throw new ArgumentException("no object at " + path);
+            NetworkRunner runner = Running();
+            RemotePlayer from = Sender(runner, args);
+            GameObject prefab = Values.FindByPath(Need(args, 1)[0]) ?? throw new ArgumentException("no object at " + args[0]);
+            runner.SpawnFor(prefab, null, null, from.Player, from.Player, (r, spawned) =>
+            {
+                foreach (string assignment in args.Skip(1))
+                {
+                    int eq = assignment.IndexOf('=');
+                    (NetworkBehaviour b, string name) = Behaviour(spawned.gameObject, assignment.Substring(0, eq));
+                    NetworkedProperty property = NetworkedProperty.Of(b.GetType()).FirstOrDefault(p => p.Name == name)
+                        ?? throw new ArgumentException(b.GetType().Name + " has no [Networked] property " + name);
+                    property.Write(b, Parse(assignment.Substring(eq + 1), property.ValueType, runner));
+                }
+            }, null);
+        }
+
+        /// <summary>The behaviour named by PATH and Component.rest, and the rest.</summary>
+        static (NetworkBehaviour, string) Behaviour(string path, string memberPath) =>
+            Behaviour(Values.FindByPath(path) ?? throw new ArgumentException("no object at " + path), memberPath);
+
+        static (NetworkBehaviour, string) Behaviour(GameObject go, string memberPath)
+        {
             string[] segments = memberPath.Split('.');
             for (int k = segments.Length - 1; k >= 1; k--)
             {
                 Type type = Values.FindType(string.Join(".", segments.Take(k)), typeof(NetworkBehaviour));
                 if (type == null) continue;
                 var b = go.GetComponent(type) as NetworkBehaviour;
-                if (b == null) throw new ArgumentException(path + " has no " + type.Name);
+                if (b == null) throw new ArgumentException(go.name + " has no " + type.Name);
                 return (b, string.Join(".", segments.Skip(k)));
             }
             throw new ArgumentException("no NetworkBehaviour named in " + memberPath);
