@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Fusion;
 using Melritec.Spaces;
 using Spaces.Fusion;
@@ -26,6 +27,8 @@ set Lamp SpacesNetworkIdentity.netId 13
 set Lamp SpacesNetworkActiveState.netId 13
 object Crate SpacesNetworkIdentity SpacesNetworkTransform
 set Crate SpacesNetworkIdentity.netId 14
+object Switch FlipSwitch SpacesNetworkFlipSwitch
+set Switch SpacesNetworkIdentity.netId 15
 object Spawner SpacesNetworkRuntimeSpawnController
 ";
 
@@ -80,6 +83,20 @@ set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
         Run("remote join Bob\nremote set \"SYNCER - Light\" SpacesNetworkVariableSyncFusion.networkBoolSync false\nframes 3");
         Assert.False(light.Value);
         Assert.Equal(2, heard);
+        Assert.False(Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"").HasStateAuthority);
+    }
+
+    [Fact]
+    public void ALocalChangeRequestsTheAuthorityARemoteHoldsAndIsSent()
+    {
+        EnterRoom(Lab);
+        Run("remote join Bob\nremote set \"SYNCER - Light\" SpacesNetworkVariableSyncFusion.networkBoolSync false\nframes 3");
+        var syncer = Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"");
+
+        Find<SpacesNetworkBool>("Light").ToggleValue();
+        Run("frames 3");
+
+        Assert.True(syncer.networkBoolSync);
     }
 
     [Fact]
@@ -113,9 +130,15 @@ set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
     }
 
     [Fact]
-    public void ARemotePoseIsAppliedToTheSyncedObject()
+    public void PropStatesGoOutAndARemotePoseComesIn()
     {
         EnterRoom(Lab);
+        Find<Pritatec.FlipSwitch>("Switch").FlipUp();
+        Run("frames 3");
+        var syncer = Find<SpacesNetworkComponentSyncFusion>("\"SYNCER - Switch\"");
+        var sent = (NetworkFlipSwitchStruct)syncer.GetType().GetProperty("networkFlipSwitchSync", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(syncer);
+        Assert.True(sent.isFlippedUp);
+
         Run("remote join Bob\nremote set \"SYNCER - Crate\" SpacesNetworkComponentSyncFusion.networkTransformSync {position=(1,2,3),rotation=(0,0,0,1),scale=(1,1,1)}\nframes 30");
         Assert.Equal(new Vector3(1, 2, 3), Values.FindByPath("Crate").transform.position);
     }
