@@ -351,11 +351,10 @@ namespace Spaces
         //Resets the local app user and the campus preference, invokes onCampusChanged and onAppUserUpdated, invalidates the user access cache and logs out at the platform
         public static void Logout(bool allDevices = false)
         {
-            // The cleared user is not saved here, so APP_USER_JSON in PlayerPrefs still holds the
-            // old user until the next Save, and no change events other than campus and app user
-            // are raised.
+            // The stored user is dropped too, so the next launch does not restore it.
             Instance.localAppUser = new SpacesPlatformClient.AppUser();
             PlayerPrefs.DeleteKey(PPREF_CAMPUS_ASSETBUNDLEIDENTIFIER);
+            PlayerPrefs.DeleteKey(APP_USER_JSON);
             OnCampusChanged?.Invoke();
             OnAppUserUpated?.Invoke();
             if (UserAccessCache.Instance != null)

@@ -253,8 +253,8 @@ namespace Melritec.Spaces.Platform
         }
 
         /// <summary>
-        /// Ends registration with the mailed key; on success the token and "Spaces.User.Email" are
-        /// stored, so the player is no longer a guest.
+        /// Ends registration with the mailed key; on success the token, "Spaces.User.Email" and the
+        /// local app user are stored, so the player is no longer a guest.
         /// </summary>
         public PlatformRequest PostFinishRegistration(Action<ApiMessage> ok, Action<string> err, string key)
         {
@@ -263,12 +263,13 @@ namespace Melritec.Spaces.Platform
             {
                 StoreToken(raw);
                 StoreEmail(msg, registerEmail);
+                if (msg.app_user != null) LocalPlayer.Instance.SetLocalAppUser(msg.app_user);
             });
         }
 
         /// <summary>
-        /// Logs in as event user; on success the token and "Spaces.User.Email" (the user's email,
-        /// else the event username) are stored.
+        /// Logs in as event user; on success the token, "Spaces.User.Email" (the user's email,
+        /// else the event username) and the local app user are stored.
         /// </summary>
         public PlatformRequest PostEventLogin(Action<ApiMessage> ok, Action<string> err, string eventCode, string username,
             string loginCode)
@@ -281,6 +282,7 @@ namespace Melritec.Spaces.Platform
             {
                 StoreToken(raw);
                 StoreEmail(msg, username);
+                if (msg.app_user != null) LocalPlayer.Instance.SetLocalAppUser(msg.app_user);
             });
         }
 
