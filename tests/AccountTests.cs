@@ -1,0 +1,456 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Melritec.Spaces;
+using Melritec.Spaces.Platform;
+using Newtonsoft.Json.Linq;
+using Platform.StandIn;
+using Spaces;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Area 4 (accounts, start and menus): the app's main scene against the platform stand-in, driven
+/// as a user clicks and types. Each test has its own server (the example seed plus an invite code)
+/// and its own PlayerPrefs folder.
+/// </summary>
+public class AccountTests : EngineTest, IDisposable
+{
+    const string Welcome = "Rigs/Desktop/StartMenu/StartWelcomeRegister";
+    const string Menu = "Rigs/Desktop/StartMenu/MainMenu";
+    const string Confirm = "Rigs/Desktop/StartMenu/ConfirmDialog";
+    const string Input = "Canvas/ModalInputDialog";
+
+    static readonly string Root = FindRoot();
+    readonly string data = Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid().ToString("N"));
+    readonly PlatformServer server;
+    readonly string baseUrl;
+    string mailedKey;
+
+    public AccountTests()
+    {
+        Directory.CreateDirectory(data);
+        Runtime.DataFolder = data;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        baseUrl = "http://127.0.0.1:" + port + "/api/v1/";
+
+        string seedDir = Path.Combine(Root, "stubs/PlatformServer");
+        JObject seed = JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
+        foreach (JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
+        seed["workspaces"][0]["invite_code"] = "TEAM42";
+        File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
+        server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
+        server.Output = line => { Match m = Regex.Match(line, @"registration key (\d+)"); if (m.Success) mailedKey = m.Groups[1].Value; };
+        server.Start();
+
+        // What a fresh process starts with: no platform client yet, nobody logged in.
+        typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
+    }
+
+    public void Dispose()
+    {
+        server.Stop();
+        Runtime.Reset();
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>The stand-ins that only the scene names (CurvedUI, HoloToolkit, ...), loaded as the host loads them.</summary>
+    static AccountTests()
+    {
+        foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            if (!Path.GetFileName(dll).StartsWith("System") && !Path.GetFileName(dll).StartsWith("Microsoft") && !Path.GetFileName(dll).StartsWith("xunit")) Assembly.LoadFrom(dll);
+    }
+
+    static string FindRoot()
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Spaces.sln"))) dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
+    /// <summary>Starts the app's main scene (as after the splash) and lets the start room and auto login run.</summary>
+    void Launch()
+    {
+        string scene = File.ReadAllText(Path.Combine(Root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3");
+    }
+
+    /// <summary>A previous launch's login, as the platform client keeps it.</summary>
+    static void StoredLogin(string token, string email)
+    {
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, token);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, email);
+    }
+
+    /// <summary>The user types into the open input dialog and confirms it.</summary>
+    static void Answer(string text)
+    {
+        Run("type " + Input + "/desktopDialog/inputField \"" + text + "\"\ncall " + Input + " ModalInputDialog.OnOK\nwait 1");
+    }
+
+    static string Text(string path) => Find<TMP_Text>(path).text;
+
+    static bool Active(string path) => Values.FindByPath(path).activeInHierarchy;
+
+    static bool Logged(string text) => Runtime.Log.Any(l => l.Contains(text));
+
+    void Register(string email)
+    {
+        Run("call " + Welcome + " WelcomeUI.StartRegister");
+        Answer(email);
+    }
+
+    void FinishRegistration(string key)
+    {
+        Run("call " + Welcome + " WelcomeUI.StartRegistrationCode");
+        Answer(key);
+    }
+
+    static void EventLogin(string code, string user, string loginCode)
+    {
+        Run("call " + Welcome + " WelcomeUI.StartEditEventCode");
+        Answer(code);
+        Run("call " + Welcome + " WelcomeUI.StartEditUsername");
+        Answer(user);
+        Run("call " + Welcome + " WelcomeUI.StartEditLoginCode");
+        Answer(loginCode);
+        Run("wait 3");
+    }
+
+    int Status(string token, string path)
+    {
+        using var http = new System.Net.Http.HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return (int)http.GetAsync(baseUrl + path).Result.StatusCode;
+    }
+
+    // 4.8
+    [Fact]
+    public void Registering_by_email_mails_a_key_and_says_so()
+    {
+        Launch();
+        Assert.True(Active(Welcome + "/container_loginScreen"));
+        Register("carol@example.com");
+        Assert.NotNull(mailedKey);
+        Assert.Equal("A key has been sent to carol@example.com", Text(Welcome + "/messageText"));
+    }
+
+    // 4.9, 4.11, 4.12
+    [Fact]
+    public void Finishing_with_the_code_asks_for_the_names_which_the_server_normalizes_then_logs_in()
+    {
+        Launch();
+        Register("carol@example.com");
+        FinishRegistration(mailedKey);
+        Assert.False(LocalPlayer.IsGuest);
+        Assert.True(Active(Welcome + "/container_additionalUserInfos"));
+        Assert.Equal("carol@example.com", Text(Welcome + "/emailDisplay"));
+
+        Run("click " + Welcome + "/userNameButton");
+        Answer("  Carol Smith ");
+        Run("click " + Welcome + "/uniqueUsernameButton");
+        Answer("Carol S!");
+        Assert.Equal("Carol Smith", Text(Welcome + "/userNameText"));
+        Assert.Equal("carol_s", Text(Welcome + "/uniqueUsernameText"));
+
+        Run("call " + Welcome + " WelcomeUI.FinalizeRegistration\nwait 2");
+        Assert.True(Active(Menu));
+        Assert.Equal("Carol Smith", Text(Menu + "/displayNameText"));
+        Assert.Equal("carol_s", Text(Menu + "/uniqueUsernameText"));
+    }
+
+    // 4.9 for a known address: the code logs the existing user in
+    [Fact]
+    public void A_known_address_logs_in_with_its_code()
+    {
+        Launch();
+        Register("alice@example.com");
+        FinishRegistration(mailedKey);
+        Run("wait 2");
+        Assert.True(Active(Menu));
+        Assert.Equal("Alice", Text(Menu + "/displayNameText"));
+    }
+
+    // 4.10
+    [Fact]
+    public void An_event_user_logs_in_gets_a_built_in_avatar_and_reaches_the_main_menu()
+    {
+        Launch();
+        EventLogin("EVENT1", "bob", "4711");
+        Run("wait 3");
+        Assert.True(LocalPlayer.IsEventParticipant);
+        Assert.StartsWith("avatar-builtin-", LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.True(Active(Menu));
+        Assert.Equal("bob", Text(Menu + "/displayNameText"));
+    }
+
+    // 4.13
+    [Fact]
+    public void The_login_screen_offers_the_options_the_settings_allow()
+    {
+        Launch();
+        Run("set Settings showEventUserLogin true\nset Settings showAppUserLogin true\ncall " + Welcome + " WelcomeUI.UpdateLoginScreen");
+        Assert.True(Active(Welcome + "/container_eventUserLogin"));
+        Assert.True(Active(Welcome + "/container_button_login_with_email"));
+        Assert.False(Active(Welcome + "/container_appUserlogin"));
+
+        Run("set Settings showEventUserLogin false\nset Settings allowGuestLogin true\ncall " + Welcome + " WelcomeUI.UpdateLoginScreen");
+        Assert.True(Active(Welcome + "/container_appUserlogin"));
+        Assert.False(Active(Welcome + "/container_eventUserLogin"));
+        Assert.False(Active(Welcome + "/container_button_login_as_event_user"));
+        Assert.True(Active(Welcome + "/container_guestLogin"));
+    }
+
+    // 4.3, 4.15: a stored login opens the main menu; the user is kept for the next launch
+    [Fact]
+    public void A_stored_login_opens_the_main_menu_and_the_user_is_restored_next_launch()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Assert.True(Active(Menu));
+        Assert.Equal("Alice", Text(Menu + "/displayNameText"));
+        Assert.Contains("\"unique_username\":\"alice\"", PlayerPrefs.GetString(LocalPlayer.APP_USER_JSON));
+
+        Runtime.Reset();
+        Launch();
+        Assert.True(Logged("Restoring AppUser info from: {\"username\":\"Alice\""));
+        Assert.True(Active(Menu));
+    }
+
+    // 4.14, non-guest: confirm with "all devices", then the user is gone here and at the server
+    [Fact]
+    public void Logging_out_on_all_devices_clears_the_user_and_drops_the_tokens()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("call " + Menu + " MainMenuUI.OnButtonLogout");
+        Assert.True(Active(Confirm + "/confirmDialogUI"));
+        Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton\nwait 3");
+
+        Assert.True(LocalPlayer.IsGuest);
+        Assert.False(PlayerPrefs.HasKey(LocalPlayer.APP_USER_JSON));
+        Assert.Equal(401, Status("alice-token", "users/me"));
+        Assert.True(Active(Welcome + "/container_loginScreen"));
+        Assert.False(Active(Menu));
+    }
+
+    // 4.14, guest: no dialog
+    [Fact]
+    public void A_guest_logs_out_without_a_dialog()
+    {
+        Launch();
+        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName Guesty\ncall Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu");
+        Run("call " + Menu + " MainMenuUI.OnButtonLogout\nwait 3");
+        Assert.False(Active(Confirm + "/confirmDialogUI"));
+        Assert.True(Active(Welcome + "/container_loginScreen"));
+        Assert.Equal("", LocalPlayer.Instance.LocalUserName ?? "");
+    }
+
+    // 4.3: 401 logs out, an unreachable backend says so
+    [Fact]
+    public void A_refused_login_logs_out_and_an_unreachable_backend_is_reported()
+    {
+        StoredLogin("stale-token", "old@example.com");
+        Launch();
+        Assert.True(Logged("Authorization to backend failed - Logging out!"));
+        Assert.True(LocalPlayer.IsGuest);
+        Run("wait 3");
+        Assert.True(Active(Welcome + "/container_loginScreen"));
+
+        Runtime.Reset();
+        server.Stop();
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Assert.Equal("Failed to connect to backend servers!", Text("Canvas/InfoPopup/messageText"));
+        Assert.False(Active(Menu));
+    }
+
+    // 4.19
+    [Fact]
+    public void The_content_list_comes_from_the_platform_and_from_the_cache_when_it_is_gone()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Assert.Equal(new[] { "campus", "meetingroom" }, ContentListManager.instance.GetContentList().Select(c => c.assetBundleName));
+
+        Runtime.Reset();
+        server.Stop();
+        Launch();
+        Assert.Equal(new[] { "campus", "meetingroom" }, ContentListManager.instance.GetContentList().Select(c => c.assetBundleName));
+        Assert.True(Logged("Loading cached roomlist from PlayerPrefs"));
+    }
+
+    // 4.20, 4.22
+    [Fact]
+    public void A_tab_shows_its_page_alone_and_the_header_shows_the_names()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Assert.Equal("alice", Text(Menu + "/uniqueUsernameText"));
+        Run("click " + Menu + "/button_Settings");
+        Assert.True(Active(Menu + "/content_Settings"));
+        Assert.False(Active(Menu + "/content_Workspaces"));
+        Assert.False(Find<Button>(Menu + "/button_Settings").interactable);
+        Assert.True(Find<Button>(Menu + "/button_Workspaces").interactable);
+
+        Run("call " + Menu + " MainMenuUI.CloseMenu\ncall " + Welcome + " WelcomeUI.UpdateLoginScreen");
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.SwitchToWelcomeRegister\ncall " + Menu + " MainMenuUI.OpenMenu");
+        Assert.False(Active(Menu));
+    }
+
+    // 4.24
+    [Fact]
+    public void An_invite_code_opens_its_workspace_and_a_bad_one_says_so()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("click " + Menu + "/button_Enter_Code");
+        Answer("WRONG");
+        Assert.Equal(Find<MainMenuUI>(Menu).invalidCodeText.GetLocalizedString(), Text("Canvas/InfoPopup/messageText"));
+
+        Run("click " + Menu + "/button_Enter_Code");
+        Answer("TEAM42");
+        Assert.Equal("Team Room", Find<RoomEnteringPopup>("Canvas/RoomEnteringPopup").roomName.text);
+    }
+
+    // 4.26
+    [Fact]
+    public void A_seminar_code_enters_the_seminar_room_and_a_wrong_one_shows_the_message()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("call Canvas/Seminar SeminarUI.StartEnterMeetingCode");
+        Answer("NOPE");
+        Assert.NotEqual("Joined", Text("Canvas/Seminar/messageText"));
+        Assert.NotEqual("", Text("Canvas/Seminar/messageText"));
+
+        Run("call Canvas/Seminar SeminarUI.StartEnterMeetingCode");
+        Answer("SEM1");
+        Run("wait 3");
+        Assert.Equal("Joined", Text("Canvas/Seminar/messageText"));
+        Assert.True(Logged("Entering Session: seminar-1, Room AssetBundle: meetingroom"));
+    }
+
+    // 4.16: a user's name goes to the server, a guest's stays here
+    [Fact]
+    public void A_new_name_is_saved_at_the_server_for_users_and_locally_for_guests()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName \"Alice B\"\nwait 1");
+        Assert.Equal("Alice B", Text(Menu + "/displayNameText"));
+        Assert.Equal("Alice B", LocalPlayer.Instance.LocalUserName);
+
+        Run("call " + Menu + " MainMenuUI.OnButtonLogout\nclick " + Confirm + "/confirmButton\nwait 3");
+        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName Guesty\nwait 1");
+        Assert.Equal("Guesty", LocalPlayer.Instance.LocalUserName);
+        Assert.StartsWith("guest#", LocalPlayer.GetLocalUniqueUserName());
+        Assert.DoesNotContain(Runtime.Log, l => l.Contains("users/me failed"));
+    }
+
+    // 4.32
+    [Fact]
+    public void Access_rights_come_from_the_server_and_are_unknown_after_invalidation()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        UserAccessCache cache = UserAccessCache.Instance;
+        Assert.True(cache.HasWorkspaceAccess("ws-team"));
+        Assert.False(cache.HasWorkspaceAccess("ws-other"));
+        Assert.True(cache.HasContentAccess("meetingroom"));
+        cache.InvalidateCache();
+        Assert.Null(cache.HasWorkspaceAccess("ws-team"));
+    }
+
+    // 4.35-4.37
+    [Fact]
+    public void Confirm_dialogs_call_back_with_their_choice_and_restore_the_menu()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        ConfirmDialog dialog = Find<ConfirmDialog>(Confirm);
+        string got = null;
+        dialog.OpenPlayerConfirmDialog("Sure?", "No", "Yes", () => got = "ok", () => got = "cancel", true);
+        Assert.False(Active(Menu));
+        Assert.False(HotkeyManager.Instance.HotkeysEnabled);
+        Run("click " + Confirm + "/cancelButton");
+        Assert.Equal("cancel", got);
+        Assert.True(Active(Menu));
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+
+        dialog.OpenObjectConfirmDialog("Delete?", "No", "Yes", () => got = "object ok", null, false);
+        Run("click " + Confirm + "/confirmButton");
+        Assert.Equal("object ok", got);
+
+        dialog.OpenDropdownDialog("Pick", "No", "Yes", i => got = "option " + i, null, new[] { "a", "b", "c" }, 0, true);
+        Run("select " + Confirm + "/dropdown 2\nclick " + Confirm + "/confirmButton");
+        Assert.Equal("option 2", got);
+
+        dialog.OpenToggleConfirmDialog(on => got = "toggle " + on, null, true, false);
+        Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton");
+        Assert.Equal("toggle True", got);
+    }
+
+    // 4.38
+    [Fact]
+    public void The_input_dialog_returns_the_text_or_cancels_and_blocks_hotkeys_meanwhile()
+    {
+        Launch();
+        ModalInputDialog dialog = Find<ModalInputDialog>(Input);
+        string got = null;
+        dialog.OpenInputDialog("Name", t => got = "ok " + t, t => got = "cancel " + t, "Bo");
+        Assert.Equal("Bo", Find<TMP_InputField>(Input + "/desktopDialog/inputField").text);
+        Assert.False(HotkeyManager.Instance.HotkeysEnabled);
+        Answer("Bob");
+        Assert.Equal("ok Bob", got);
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+        Assert.False(Active(Input + "/desktopDialog"));
+
+        dialog.OpenInputDialog("Name", t => got = "ok " + t, t => got = "cancel " + t);
+        Run("call " + Input + " ModalInputDialog.OnCancel");
+        Assert.Equal("cancel ", got);
+    }
+
+    // Rejected registration, wrong codes
+    [Fact]
+    public void Bad_addresses_and_wrong_codes_are_refused_with_a_message()
+    {
+        Launch();
+        Register("not an address");
+        Assert.Null(mailedKey);
+        Assert.DoesNotContain("sent", Text(Welcome + "/messageText"));
+
+        FinishRegistration("000000");
+        Assert.Equal("Invalid key", Text(Welcome + "/messageText"));
+        Assert.True(LocalPlayer.IsGuest);
+
+        EventLogin("EVENT1", "bob", "9999");
+        Assert.True(LocalPlayer.IsGuest);
+        Assert.False(Active(Menu));
+        Assert.NotEqual(" ", Text(Welcome + "/messageText"));
+    }
+
+    // Guest limits: a guest cannot use a user's endpoints and is not asked for the event profile
+    [Fact]
+    public void A_guest_has_no_user_access_and_its_requests_for_a_user_are_refused()
+    {
+        Launch();
+        Assert.True(LocalPlayer.IsGuest);
+        Assert.Equal(401, Status("guest-token", "users/me"));
+        Assert.Equal(200, Status("guest-token", "content"));
+        Assert.False(UserAccessCache.Instance.HasWorkspaceAccess("ws-team") == true);
+    }
+}
