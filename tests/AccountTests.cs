@@ -55,7 +55,8 @@ public class AccountTests : EngineTest, IDisposable
 
         // What a fresh process starts with: no platform client yet, nobody logged in.
         typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                     .Concat(typeof(TalritroTrackingHelper).GetFields(BindingFlags.NonPublic | BindingFlags.Static)))
             if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
     }
 
@@ -373,6 +374,22 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(cache.HasContentAccess("meetingroom"));
         cache.InvalidateCache();
         Assert.Null(cache.HasWorkspaceAccess("ws-team"));
+    }
+
+    // 4.33
+    [Fact]
+    public void Tracking_goes_to_the_platform_with_a_hyphenated_action_and_the_room_is_kept_for_leaving()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        SpacesPlatformClient.instance.PostFetchTalritroJwt(m => LocalPlayer.Instance.talritro_jwt = m.talritro_jwt, null, "launch-token");
+        Run("wait 1");
+        TalritroTrackingHelper.Submit(new TalritroTrackingHelper.TrackingData { action = TalritroTrackingHelper.TrackingAction.SUBMIT_TASK, room = "campus", task = "t1", points = 3, max_points = 5, trys = 1 });
+        Run("wait 1");
+        TalritroTrackingProvider.SubmitLeaveRoom();
+        Run("wait 1");
+        Assert.Equal(new[] { "submit-task", "leave-room" }, server.TrackingEvents.Select(e => (string)e["action_name"]));
+        Assert.All(server.TrackingEvents, e => Assert.Equal("campus", (string)e["room_name"]));
     }
 
     // 4.35-4.37
