@@ -27,6 +27,13 @@ set Origin/Hand Transform.localPosition 0,0,-1
 device RightHand ""Oculus Touch Controller""
 ";
 
+    /// <summary>The stand-ins that only scenes name (CurvedUI, HoloToolkit, ...), loaded as the host loads them.</summary>
+    static EngineTest()
+    {
+        foreach (string dll in Directory.GetFiles(System.AppContext.BaseDirectory, "*.dll"))
+            if (!Path.GetFileName(dll).StartsWith("System") && !Path.GetFileName(dll).StartsWith("Microsoft") && !Path.GetFileName(dll).StartsWith("xunit")) System.Reflection.Assembly.LoadFrom(dll);
+    }
+
     protected EngineTest()
     {
         Runtime.Reset();
