@@ -144,6 +144,39 @@ set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
     }
 
     [Fact]
+    public void RemotePropStatesReachTheirComponents()
+    {
+        EnterRoom(Lab + @"
+object Panel/Button Pressable SpacesNetworkPressable BoxCollider
+set Panel/Button Pressable.pressDepth 0.02
+set Panel/Button SpacesNetworkIdentity.netId 21
+object Knob Rotatable SpacesNetworkRotatable BoxCollider
+set Knob SpacesNetworkIdentity.netId 22
+set Knob Rotatable.localRotationAxis 0,0,1
+object Drawer KinematicPullable SpacesNetworkKinematicPullable BoxCollider
+set Drawer SpacesNetworkIdentity.netId 23
+set Drawer KinematicPullable.maxDistance 0.5
+object Socket SnapField SpacesNetworkSnapfield
+set Socket SpacesNetworkIdentity.netId 24
+object Plug Snappable SpacesNetworkSnappable SphereCollider
+set Plug SpacesNetworkIdentity.netId 25
+set Plug Transform.localPosition 0,0,2
+");
+        Run(@"remote join Bob
+remote set ""SYNCER - Button"" SpacesNetworkComponentSyncFusion.networkPressableSync {isPressed=true}
+remote set ""SYNCER - Knob"" SpacesNetworkComponentSyncFusion.networkRotatableSync {totalTurnAngle=45}
+remote set ""SYNCER - Drawer"" SpacesNetworkComponentSyncFusion.networkKinematicPullableSync {distance=0.3}
+remote set ""SYNCER - Socket"" SpacesNetworkComponentSyncFusion.networkSnapFieldSync {snappedObjectId=25,isLocked=true}
+wait 2");
+
+        Assert.Equal(0.02f, Values.FindByPath("Panel/Button").transform.localPosition.z, 3);
+        Assert.Equal(45f, Find<Pritatec.Rotatable>("Knob").TotalTurnedAngle, 1);
+        Assert.Equal(-0.3f, Values.FindByPath("Drawer").transform.localPosition.z, 3);
+        Assert.Same(Find<Pritatec.Snappable>("Plug"), Find<Pritatec.SnapField>("Socket").snappedObject);
+        Assert.True(Find<Pritatec.SnapField>("Socket").IsLocked);
+    }
+
+    [Fact]
     public void ARuntimeSpawnGetsItsOwnSyncersEventsIncluded()
     {
         EnterRoom(Lab + Ball);
