@@ -64,6 +64,26 @@ device RightHand ""Oculus Touch Controller""
     static void AssertCommandsRan(int from, string origin) =>
         Assert.DoesNotContain(Runtime.Log.Skip(from), l => l.StartsWith("[Error] " + origin + ":"));
 
+    /// <summary>The floor of a test room.</summary>
+    protected const string Floor = @"
+object Floor BoxCollider
+set Floor BoxCollider.size 20,0.1,20
+";
+
+    /// <summary>
+    /// Starts the app's main scene (host/Scenes) and enters the room scene "Lab" built into the
+    /// app, as a user would, first in its session (or alone).
+    /// </summary>
+    protected static void EnterRoom(string room, bool multiUser = true)
+    {
+        string folder = Directory.GetCurrentDirectory();
+        while (!Directory.Exists(Path.Combine(folder, "host", "Scenes"))) folder = Path.GetDirectoryName(folder);
+        Runtime.SceneFolders.Add(Path.Combine(folder, "host", "Scenes"));
+        Runtime.SceneSources["Lab"] = room;
+        Runtime.LoadScene("Main_XR_Fusion");
+        Run("wait 1\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn " + (multiUser ? "true" : "false") + " null null\nwait 8");
+    }
+
     protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];
 
     protected static T Find<T>(string path) => Values.FindByPath(path).GetComponent<T>();

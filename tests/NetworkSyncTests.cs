@@ -15,9 +15,7 @@ using Xunit;
 /// </summary>
 public class NetworkSyncTests : EngineTest
 {
-    const string Lab = @"
-object Floor BoxCollider
-set Floor BoxCollider.size 10,0.1,10
+    const string Lab = Floor + @"
 object Light SpacesNetworkIdentity SpacesNetworkBool
 set Light SpacesNetworkIdentity.netId 11
 object Bell SpacesNetworkIdentity SpacesNetworkEvent
@@ -41,17 +39,6 @@ asset Table SpacesNetworkSpawnablePrefabTable
 set Table spacesNetworkSpawnables [@Ball:SpacesNetworkSpawnable]
 set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
 ";
-
-    /// <summary>Starts the app's main scene and enters the room as a user would, first in the session.</summary>
-    static void EnterRoom(string room)
-    {
-        string folder = Directory.GetCurrentDirectory();
-        while (!Directory.Exists(Path.Combine(folder, "host", "Scenes"))) folder = Path.GetDirectoryName(folder);
-        Runtime.SceneFolders.Add(Path.Combine(folder, "host", "Scenes"));
-        Runtime.SceneSources["Lab"] = room;
-        Runtime.LoadScene("Main_XR_Fusion");
-        Run("wait 1\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
-    }
 
     [Fact]
     public void RoomLoadSpawnsASyncerBoundToEachSyncedObject()

@@ -1,0 +1,87 @@
+using Fusion;
+using Spaces;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Rooms, rigs and movement (area 5) through the app's main scene and a built-in room.
+/// </summary>
+public class RoomTests : EngineTest
+{
+    const string Lab = Floor;
+
+    [Fact]
+    public void ARoomPlayedAloneRunsInASingleSession()
+    {
+        EnterRoom(Lab, multiUser: false);
+
+        Assert.False(RoomController.InStartroom);
+        Assert.Equal("Lab", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Contains(Runtime.Log, l => l.StartsWith("[Log] [Network] Single session"));
+        Assert.Contains(Runtime.Log, l => l == "[Log] Fusion Connected in Single User Mode!");
+    }
+
+    [Fact]
+    public void ARoomThatCannotBeLoadedSaysSoAndKeepsThePlayerOnTheBackupFloor()
+    {
+        EnterRoom(Lab);
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8");
+        Run("call RoomController RoomController.EnterRoom \"nowhere\" \"Nowhere\" BuiltIn true null null\nwait 4");
+
+        Assert.Equal("<color=red>Loading room failed!</color>", Find<TMP_Text>("Canvas/LoadingRoom/Message").text);
+        Assert.Null(Object.FindObjectOfType<NetworkRunner>());
+        Assert.True(Values.FindByPath("BackupFloorPlane").activeSelf);
+    }
+
+    [Fact]
+    public void LeavingTheRoomDisconnectsAndReturnsToTheStartRoom()
+    {
+        EnterRoom(Lab);
+
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8");
+
+        Assert.True(RoomController.InStartroom);
+        Assert.Null(Object.FindObjectOfType<NetworkRunner>());
+        Assert.Contains(Runtime.Log, l => l == "[Log] Closing Chat client...");
+    }
+
+    [Fact]
+    public void TheDesktopRigWalksFliesOutsideTheStartRoomAndIsRespawnedAfterAFall()
+    {
+        EnterRoom(Lab);
+        Assert.Equal(SpacesPlayerRigType.Desktop, SpacesPlayerRig.Instance.RigType);
+
+        Run("hold W\nwait 1\nrelease W");
+        Assert.True(Values.FindByPath("Rigs/Desktop").transform.position.z > 1.5f);
+
+        Run("key F\nframes 2");
+        Assert.Equal(DesktopMovementModeController.MovementMode.Flight, Find<DesktopMovementModeController>("Rigs/Desktop").CurrentMode);
+
+        Run("move Rigs/Desktop 0,-150,0\nframes 3");
+        Assert.True(Values.FindByPath("Rigs/Desktop").transform.position.y > -1f);
+    }
+
+    [Fact]
+    public void FlightCannotBeSwitchedOnInTheStartRoom()
+    {
+        EnterRoom(Lab);
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8\nkey F\nframes 2");
+
+        Assert.Equal(DesktopMovementModeController.MovementMode.Walk, Find<DesktopMovementModeController>("Rigs/Desktop").CurrentMode);
+    }
+
+    [Fact]
+    public void TheHeightControllerRaisesAndLowersThePlayer()
+    {
+        EnterRoom(Lab);
+        var body = Find<CharacterController>("Rigs/Desktop");
+        float height = body.height;
+
+        Run("call Rigs/Desktop Melritec.Spaces.HeightController.MoveUp");
+        Assert.True(body.height > height);
+        Run("call Rigs/Desktop Melritec.Spaces.HeightController.MoveDown");
+        Assert.Equal(height, body.height, 4);
+    }
+}
