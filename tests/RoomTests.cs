@@ -84,4 +84,33 @@ public class RoomTests : EngineTest
         Run("call Rigs/Desktop Melritec.Spaces.HeightController.MoveDown");
         Assert.Equal(height, body.height, 4);
     }
+
+    [Fact]
+    public void TheRoomsTeleportMapMovesThePlayerToTheButtonsTarget()
+    {
+        EnterRoom(Lab + @"
+object Stage
+set Stage Transform.localPosition 5,0,5
+object Map SpacesTeleportMap
+object Map/ToStage SpacesTeleportMapButton
+set Map/ToStage SpacesTeleportMapButton.target @Stage
+set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
+");
+        Run("click Spawners/Markers/teleportMapRoot/Map/Stage\nframes 3");
+
+        Vector3 at = Values.FindByPath("Rigs/Desktop").transform.position;
+        Assert.Equal(5f, at.x, 2);
+        Assert.Equal(5f, at.z, 2);
+    }
+
+    [Fact]
+    public void EscapeOpensAndClosesThePlayerMenuInARoom()
+    {
+        EnterRoom(Lab);
+
+        Run("key Escape\nframes 2");
+        Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+        Run("key Escape\nframes 2");
+        Assert.False(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+    }
 }
