@@ -113,4 +113,25 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Run("key Escape\nframes 2");
         Assert.False(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
     }
+
+    [Fact]
+    public void RigsSwitchThroughTheirActivatorsAndKeepThePlayersPlace()
+    {
+        EnterRoom(Lab);
+        var manager = Object.FindObjectOfType<SpacesRigManager>();
+        int changes = 0;
+        manager.rigChanged += (sender, e) => changes++;
+        Run("move Rigs/Desktop 2,0.05,3");
+
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2");
+        Assert.Equal(SpacesPlayerRigType.Mobile, SpacesPlayerRig.Instance.RigType);
+        Assert.False(Values.FindByPath("Rigs/Desktop").activeSelf);
+        Assert.Equal(2f, Values.FindByPath("Rigs/Mobile").transform.position.x, 2);
+        Assert.False(Input.simulateMouseWithTouches);
+
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Desktop:SpacesDesktopPlayerRig\nwait 2");
+        Assert.Equal(SpacesPlayerRigType.Desktop, SpacesPlayerRig.Instance.RigType);
+        Assert.True(Input.simulateMouseWithTouches);
+        Assert.Equal(2, changes);
+    }
 }
