@@ -134,4 +134,23 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Assert.True(Input.simulateMouseWithTouches);
         Assert.Equal(2, changes);
     }
+
+    [Fact]
+    public void RoomContentReadsInputAndPausesHotkeysThroughItsReceiver()
+    {
+        EnterRoom(Lab + "object Kiosk SpacesInputReceiver\n");
+        var receiver = Find<Melritec.Spaces.SDK.SpacesInputReceiver>("Kiosk");
+
+        Assert.Same(Values.FindByPath("Rigs/Desktop"), receiver.Desktop_Rig());
+        Run("hold W\nframes 2");
+        Assert.Equal(1f, receiver.Input_Y());
+        Run("release W");
+
+        receiver.DisableHotkeysDelegate();
+        Run("key Escape\nframes 2");
+        Assert.False(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+        receiver.EnableHotkeysDelegate();
+        Run("key Escape\nframes 2");
+        Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+    }
 }
