@@ -10,6 +10,7 @@ using Melritec.Spaces.Platform;
 using Newtonsoft.Json.Linq;
 using Platform.StandIn;
 using Spaces;
+using Spaces.Common;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -46,8 +47,11 @@ public class AccountTests : EngineTest, IDisposable
 
         string seedDir = Path.Combine(Root, "stubs/PlatformServer");
         JObject seed = JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
-        foreach (JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
+        // The bundles are copied, so a test can add to its rooms.
+        foreach (JObject c in seed["content"]) File.Copy(Path.Combine(seedDir, (string)c["bundle"]), (string)(c["bundle"] = Path.Combine(data, c["assetBundleName"] + ".scene")));
         seed["workspaces"][0]["invite_code"] = "TEAM42";
+        ((JArray)seed["organizations"]).Add(new JObject { ["identifier"] = "org-other", ["name"] = "Other Org" });
+        ((JArray)seed["users"][0]["member_organizations"]).Add("Other Org");
         File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
         server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
         server.Output = line => { Match m = Regex.Match(line, @"registration key (\d+)"); if (m.Success) mailedKey = m.Groups[1].Value; };
@@ -62,6 +66,8 @@ public class AccountTests : EngineTest, IDisposable
 
     public void Dispose()
     {
+        CommandLine(null);
+        File.WriteAllLines("/tmp/a2logs/" + Guid.NewGuid().ToString("N") + ".txt", Runtime.Log); // DEBUG
         server.Stop();
         Runtime.Reset();
         Directory.Delete(data, true);
@@ -74,13 +80,22 @@ public class AccountTests : EngineTest, IDisposable
         return dir;
     }
 
+    /// <summary>The main scene pointed at this test's server, with <paramref name="settings"/> lines appended.</summary>
+    string MainScene(string settings = "") =>
+        File.ReadAllText(Path.Combine(Root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl) + settings;
+
     /// <summary>Starts the app's main scene (as after the splash) and lets the start room and auto login run.</summary>
-    void Launch()
+    void Launch(string settings = "")
     {
-        string scene = File.ReadAllText(Path.Combine(Root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
-        Load("Main_XR_Fusion", scene);
+        Load("Main_XR_Fusion", MainScene(settings));
         Run("wait 3");
     }
+
+    /// <summary>The process's command line as a launch by URL gives it (null: the real one again).</summary>
+    static void CommandLine(string url) => CommandLineArgs.SetValue(null, url == null ? RealCommandLine : new[] { "Spaces", url });
+
+    static readonly FieldInfo CommandLineArgs = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly object RealCommandLine = CommandLineArgs.GetValue(null);
 
     /// <summary>A previous launch's login, as the platform client keeps it.</summary>
     static void StoredLogin(string token, string email)
@@ -462,5 +477,243 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal(401, Status("guest-token", "users/me"));
         Assert.Equal(200, Status("guest-token", "content"));
         Assert.False(UserAccessCache.Instance.HasWorkspaceAccess("ws-team") == true);
+    }
+    const string Profile = Menu + "/content_Avatar";
+
+    // 4.28
+    [Fact]
+    public void The_profile_shows_the_user_and_asks_a_nameless_guest_for_a_name()
+    {
+        Launch();
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu\nframes 1\nclick " + Menu + "/button_Avatar\nwait 1");
+        Assert.Equal(" (Gast)", Text(Profile + "/userNameText"));
+        Assert.True(Active(Input + "/desktopDialog"));
+        Answer("Gustav");
+        Assert.Equal("Gustav (Gast)", Text(Profile + "/userNameText"));
+
+        Runtime.Reset();
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("click " + Menu + "/button_Avatar\nwait 1");
+        Assert.Equal("Alice", Text(Profile + "/userNameText"));
+        Assert.Equal("alice@example.com", Text(Profile + "/userEmailText"));
+        Assert.Equal("Organisation: Demo Org", Text(Profile + "/organizationText"));
+        Assert.Equal(LocalPlayer.LocalUserBodyHeight.ToString("F2"), Find<TMP_InputField>(Profile + "/userHeightInput").text);
+        Assert.True(Active(Profile + "/switchOrgButton"));
+    }
+
+    // 4.29
+    [Fact]
+    public void The_height_dialog_saves_the_body_height()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("click " + Menu + "/button_Avatar\nwait 1\ncall " + Profile + " ProfileWindowController.StartSetHeight");
+        Answer("1.84");
+        Assert.Equal(1.84f, LocalPlayer.LocalUserBodyHeight);
+        Assert.Equal("1.84", Find<TMP_InputField>(Profile + "/userHeightInput").text);
+    }
+
+    // 4.30: the button is VR-only (no headset here, so the desktop rig); the routine itself counts down and samples the camera
+    [Fact]
+    public void Calibration_counts_down_and_takes_the_camera_height()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("click " + Menu + "/button_Avatar\nwait 1");
+        Assert.False(Active(Profile + "/heightCallibrationButton"));
+        Run("set Rigs/Desktop/Camera Transform.localPosition 0,1.62,0\ncall " + Profile + " ProfileWindowController.CalibrateAvatarHeight\nwait 5");
+        Assert.Equal("Kalibrierung erfolgt in 1", Text("Canvas/InfoPopup/messageText"));
+        Assert.Equal(new Vector3(0, 0, 0.8f), Find<HoloToolkit.Unity.SolverBodyLock>("Canvas/InfoPopup").offset);
+        Run("wait 1.5");
+        Assert.Equal(1.62f, LocalPlayer.LocalUserBodyHeight);
+        Assert.Equal("1.62", Find<TMP_InputField>(Profile + "/userHeightInput").text);
+    }
+
+    // 4.31
+    [Fact]
+    public void Switching_the_organisation_refetches_the_user_and_goes_to_the_start_room()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        Run("click " + Menu + "/button_Avatar\nwait 1\nclick " + Profile + "/switchOrgButton");
+        Assert.True(Active(Confirm + "/confirmDialogUI"));
+        int from = Runtime.Log.Count;
+        Run("select " + Confirm + "/dropdown 1\nclick " + Confirm + "/confirmButton\nwait 3");
+        Assert.Equal("Other Org", LocalPlayer.Instance.LocalAppUser.org_name);
+        Assert.Contains(Runtime.Log.Skip(from), l => l.Contains("Switching Organisation!"));
+        Assert.Contains(Runtime.Log.Skip(from), l => l.Contains("GotoStartroom"));
+    }
+
+    // 4.34
+    [Fact]
+    public void A_room_with_event_info_lists_the_event_users_locations()
+    {
+        File.AppendAllText(Path.Combine(data, "meetingroom.scene"), "\nobject EventInfo Melritec.Spaces.EventInfo\n");
+        Launch();
+        EventLogin("EVENT1", "bob", "4711");
+        Run("call RoomController RoomController.EnterLocation meetingroom true null false\nwait 3");
+        var info = UnityEngine.Object.FindObjectOfType<Melritec.Spaces.EventInfo>(true);
+        Assert.Equal("My Test Event in Spaces", info.eventName);
+        Assert.Equal(new[] { "Campus:campus", "Meeting Room:meetingroom" }, info.exercises.Select(e => e.exerciseName + ":" + e.exerciseContentIdentifer));
+    }
+
+    // 4.4, talritro: a guest trades the launch token for a talritro JWT and takes its name
+    [Fact]
+    public void A_talritro_launch_token_gives_a_jwt_and_the_name()
+    {
+        CommandLine("melritec-spaces://launch?talritro_token=launch-token");
+        Launch();
+        Assert.StartsWith("talritro.", PlayerPrefs.GetString(SpacesPlatformClient.PPREF_TALRITRO_JWT));
+        Assert.True(LocalPlayer.Instance.IsTalritroUser);
+        Assert.True(Active(Menu));
+        Assert.Equal("trainee1", Text(Menu + "/displayNameText"));
+
+        Runtime.Reset();
+        PlayerPrefs.DeleteKey(SpacesPlatformClient.PPREF_TALRITRO_JWT);
+        CommandLine("melritec-spaces://launch?talritro_token=forged");
+        Launch();
+        Assert.False(LocalPlayer.Instance.IsTalritroUser);
+    }
+
+    // 4.4, registration_key: the mailed key in the launch URL finishes the registration
+    [Fact]
+    public void A_registration_key_in_the_launch_url_logs_the_user_in()
+    {
+        using (var http = new System.Net.Http.HttpClient())
+            http.PostAsync(baseUrl + "auth/register", new System.Net.Http.StringContent("{\"email\":\"alice@example.com\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        CommandLine("melritec-spaces://launch?registration_key=" + mailedKey);
+        Launch();
+        Run("wait 2");
+        Assert.False(LocalPlayer.IsGuest);
+        Assert.True(Active(Menu));
+        Assert.Equal("Alice", Text(Menu + "/displayNameText"));
+    }
+
+    // 4.6, 4.39
+    [Fact]
+    public void The_url_argument_gives_its_query_and_the_old_reader_nothing()
+    {
+        Launch();
+        CommandLine("melritec-spaces://open?next=location&identifier=a%20b&empty=&flag");
+        var got = CommandlineURLParameters.GetURLParameters();
+        Assert.Equal("location", got["next"]);
+        Assert.Equal("a b", got["identifier"]);
+        Assert.Equal("", got["empty="]);
+        Assert.Equal("", got["flag"]);
+        Assert.Empty(URLParameters.GetBrowserParameters());
+    }
+
+    // 4.7: on the desktop rig; VR (no headset here, so called as the rig change would) body-locked 2 m ahead
+    [Fact]
+    public void The_start_menu_sits_on_the_desktop_rig_or_ahead_in_VR_and_switches_panels()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        StartMenuUI start = FindObjectOfTypeInScene<StartMenuUI>();
+        Assert.Equal("Desktop", start.transform.parent.name);
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.ToggleMainMenu");
+        Assert.False(Active(Menu));
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.OpenMainMenu");
+        Assert.True(Active(Menu));
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.SwitchToWelcomeRegister");
+        Assert.True(Active(Welcome));
+        Assert.False(Active(Menu));
+
+        start.OnSwitchToVR();
+        Assert.Null(start.transform.parent);
+        Assert.True(start.GetComponent<HoloToolkit.Unity.SolverBodyLock>().enabled);
+        Assert.False(start.GetComponent<DesktopSolver>().enabled);
+        Assert.Equal(new Vector3(0, 0, 2), start.GetComponent<HoloToolkit.Unity.SolverBodyLock>().offset);
+    }
+
+    static T FindObjectOfTypeInScene<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
+
+    // 4.21
+    [Fact]
+    public void The_menu_loads_the_campus_image_and_greys_tabs_for_guests()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch("set Settings hasMainCampus true\n");
+        Assert.True(Logged("UpdateCI: Loading image for Campus identifier: campus"));
+        Assert.True(Find<Button>(Menu + "/button_Workspaces").interactable);
+
+        Run("call " + Menu + " MainMenuUI.OnButtonLogout\nclick " + Confirm + "/confirmButton\nwait 3");
+        Assert.False(Find<Button>(Menu + "/button_Workspaces").interactable);
+        Assert.False(Find<Button>(Menu + "/button_Content").interactable);
+        Assert.False(Find<Button>(Menu + "/button_MediaCenter").interactable);
+    }
+
+    // 4.23
+    [Fact]
+    public void Closing_the_app_quits()
+    {
+        Launch();
+        MainMenuUI.CloseApp();
+        Assert.True(Runtime.QuitRequested);
+    }
+
+    // 4.25
+    [Fact]
+    public void The_library_button_leaves_edit_mode_and_opens_the_media_center()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+        GamemodeManager.Gamemode mode = GamemodeManager.Gamemode.Edit;
+        GamemodeManager.Instance.OnGamemodeChanged += m => mode = m;
+        Run("call " + Menu + " MainMenuUI.CloseMenu\nobject Library OpenLibraryButtonHandler\ncall Library OpenLibraryButtonHandler.OpenLibrary");
+        Assert.Equal(GamemodeManager.Gamemode.Normal, mode);
+        Assert.True(Active(Menu + "/content_MediaCenter"));
+        Assert.False(Active(Menu + "/content_Workspaces"));
+    }
+
+    // 4.27
+    [Fact]
+    public void The_online_offline_toggles_follow_the_mode_and_hide_online_parts()
+    {
+        Launch();
+        SpacesConfig.OfflineMode = true;
+        try
+        {
+            Load("Toggles", "object Mode SetOnlineOfflineToggleGroup", true);
+            Run("frames 1");
+            Assert.True(Find<Toggle>("Mode/toggleOffline").isOn);
+            Assert.False(Find<Toggle>("Mode/toggleOnline").isOn);
+            Assert.False(Active("Mode/seminarButton"));
+            Assert.False(Active("Mode/sessionList"));
+        }
+        finally { SpacesConfig.OfflineMode = false; }
+    }
+
+    // 4.1
+    [Fact]
+    public void The_splash_shows_progress_and_waits_its_minimum_time_before_the_main_scene()
+    {
+        Runtime.SceneSources["Main_XR_Fusion"] = MainScene();
+        Load("Startup", File.ReadAllText(Path.Combine(Root, "host/Scenes/Startup.scene")) + "set StartupManager StartupManager.minimumSplashScreenTime 1\n");
+        Run("frames 3");
+        Assert.EndsWith("%", Text("Canvas/ProgressText"));
+        Assert.Null(FindObjectOfTypeInScene<LocalPlayer>());
+        Run("wait 1.2");
+        Assert.NotNull(FindObjectOfTypeInScene<LocalPlayer>());
+        Assert.Null(FindObjectOfTypeInScene<StartupManager>());
+    }
+
+    // 4.2
+    [Fact]
+    public void The_controllers_start_one_after_another()
+    {
+        Load("Controllers", "object Journal\nobject Screenshot\nobject Chat\nobject Edit\nobject Media\n" +
+            "set Journal GameObject.active false\nset Screenshot GameObject.active false\nset Chat GameObject.active false\nset Edit GameObject.active false\nset Media GameObject.active false\n" +
+            "object Startup Melritec.Spaces.ControllerStartup\nset Startup ControllerStartup.journalController @Journal\nset Startup ControllerStartup.screenshotController @Screenshot\n" +
+            "set Startup ControllerStartup.chatController @Chat\nset Startup ControllerStartup.editModeController @Edit\nset Startup ControllerStartup.mediaController @Media");
+        Run("frames 2");
+        Assert.True(Active("Journal"));
+        Assert.False(Active("Screenshot"));
+        Run("wait 0.52");
+        Assert.True(Active("Screenshot"));
+        Assert.False(Active("Media"));
+        Run("wait 0.35");
+        Assert.True(Active("Chat") && Active("Edit") && Active("Media"));
     }
 }

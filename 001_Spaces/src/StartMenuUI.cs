@@ -137,7 +137,8 @@ public class StartMenuUI : MonoBehaviour
                 yield break;
             }
 
-        if (LocalPlayer.IsGuest && !LocalPlayer.HasLoggedIn)
+        // A talritro launch is a login of its own: its name and token are kept.
+        if (LocalPlayer.IsGuest && !LocalPlayer.HasLoggedIn && !LocalPlayer.Instance.IsTalritroUser)
         {
             Debug.Log("Guest User - force re-login!");
             // Keeps the guest identity so the same guest can log in again.

@@ -18,6 +18,7 @@
 //   media          [{identifier, name, description, mime_type, owner, is_public, file, preview}]
 //   seminars       [{code, locationName, assetBundleName, assetBundleLoadMode, normcoreRoomName}]
 //   journals       [{owner, title, JSON}]
+//   talritro_tokens {launch token: talritro user name}, the tokens talritro launches the app with
 // File names (bundle, thumbnail, file, preview) are relative to the seed file. A user reference
 // (owner, members) is a user's uuid, email or unique_username. Missing uuids and identifiers are
 // generated. Field names are those of the platform client's answer types where it has one.
@@ -39,6 +40,7 @@ namespace Platform.StandIn
         public List<Media> media = new List<Media>();
         public List<Seminar> seminars = new List<Seminar>();
         public List<Journal> journals = new List<Journal>();
+        public Dictionary<string, string> talritro_tokens = new Dictionary<string, string>();
     }
 
     public class Organization

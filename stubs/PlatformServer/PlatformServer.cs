@@ -278,10 +278,10 @@ namespace Platform.StandIn
             else if (Is(r, "GET", "media/*")) { User u = Known(r); Answer(r, "media_file_url", MediaFileUrl(Readable(u, p[1]))); }
             else if (Is(r, "GET", "media/*/thumbnail")) { User u = Known(r); Answer(r, "thumbnail_url", BaseUrl + "files/thumbnails/media/" + Esc(Readable(u, p[1]).identifier)); }
             else if (Is(r, "GET", "invite-codes/*")) InviteCode(Known(r), r, p[1]);
+            else if (Is(r, "POST", "auth/talritro-jwt")) TalritroJwt(Known(r), r);
             else if (Is(r, "GET", "templates")) { Known(r); Answer(r, new JObject { ["templates"] = JArray.FromObject(state.templates) }); }
             // Users only
             else if (Is(r, "POST", "auth/logout")) Logout(Login(r), r);
-            else if (Is(r, "POST", "auth/talritro-jwt")) TalritroJwt(Login(r), r);
             else if (Is(r, "GET", "users/me")) Answer(r, new JObject { ["app_user"] = AppUser(Login(r)) });
             else if (Is(r, "PUT", "users/me")) UpdateMe(Login(r), r);
             else if (Is(r, "POST", "users/validate")) Validate(Login(r), r);
@@ -452,12 +452,13 @@ namespace Platform.StandIn
             Answer(r, Message(all ? "Logged out on all devices" : "Logged out"));
         }
 
+        /// <summary>A talritro launch token (its own credential, named in the seed) traded for a talritro JWT; guests too.</summary>
         void TalritroJwt(User user, Request r)
         {
-            Required(r, "token");
+            if (!state.talritro_tokens.TryGetValue(Required(r, "token"), out string name)) throw new ApiError(401, "Invalid talritro token");
             string jwt = "talritro." + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
             talritroJwts[jwt] = user;
-            Answer(r, new JObject { ["talritro_jwt"] = jwt, ["talritro_username"] = user.unique_username });
+            Answer(r, new JObject { ["talritro_jwt"] = jwt, ["talritro_username"] = name });
         }
 
         void Tracking(Request r)
