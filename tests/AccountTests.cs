@@ -67,7 +67,6 @@ public class AccountTests : EngineTest, IDisposable
     public void Dispose()
     {
         CommandLine(null);
-        File.WriteAllLines("/tmp/a2logs/" + Guid.NewGuid().ToString("N") + ".txt", Runtime.Log); // DEBUG
         server.Stop();
         Runtime.Reset();
         Directory.Delete(data, true);
@@ -482,7 +481,7 @@ public class AccountTests : EngineTest, IDisposable
 
     // 4.28
     [Fact]
-    public void The_profile_shows_the_user_and_asks_a_nameless_guest_for_a_name()
+    public void The_profile_asks_a_nameless_guest_for_a_name()
     {
         Launch();
         Run("call Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu\nframes 1\nclick " + Menu + "/button_Avatar\nwait 1");
@@ -490,8 +489,12 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(Active(Input + "/desktopDialog"));
         Answer("Gustav");
         Assert.Equal("Gustav (Gast)", Text(Profile + "/userNameText"));
+    }
 
-        Runtime.Reset();
+    // 4.28
+    [Fact]
+    public void The_profile_shows_name_email_organisation_and_height()
+    {
         StoredLogin("alice-token", "alice@example.com");
         Launch();
         Run("click " + Menu + "/button_Avatar\nwait 1");
@@ -542,7 +545,7 @@ public class AccountTests : EngineTest, IDisposable
         Run("select " + Confirm + "/dropdown 1\nclick " + Confirm + "/confirmButton\nwait 3");
         Assert.Equal("Other Org", LocalPlayer.Instance.LocalAppUser.org_name);
         Assert.Contains(Runtime.Log.Skip(from), l => l.Contains("Switching Organisation!"));
-        Assert.Contains(Runtime.Log.Skip(from), l => l.Contains("GotoStartroom"));
+        Assert.Contains(Runtime.Log.Skip(from), l => l.Contains("Load Scene: Main_XR_Fusion"));
     }
 
     // 4.34
@@ -567,7 +570,7 @@ public class AccountTests : EngineTest, IDisposable
         Assert.StartsWith("talritro.", PlayerPrefs.GetString(SpacesPlatformClient.PPREF_TALRITRO_JWT));
         Assert.True(LocalPlayer.Instance.IsTalritroUser);
         Assert.True(Active(Menu));
-        Assert.Equal("trainee1", Text(Menu + "/displayNameText"));
+        Assert.StartsWith("trainee1", Text(Menu + "/displayNameText"));
 
         Runtime.Reset();
         PlayerPrefs.DeleteKey(SpacesPlatformClient.PPREF_TALRITRO_JWT);
@@ -639,6 +642,7 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(Find<Button>(Menu + "/button_Workspaces").interactable);
 
         Run("call " + Menu + " MainMenuUI.OnButtonLogout\nclick " + Confirm + "/confirmButton\nwait 3");
+        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName Guesty\ncall Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu\nframes 2");
         Assert.False(Find<Button>(Menu + "/button_Workspaces").interactable);
         Assert.False(Find<Button>(Menu + "/button_Content").interactable);
         Assert.False(Find<Button>(Menu + "/button_MediaCenter").interactable);

@@ -356,6 +356,7 @@ namespace Spaces
             PlayerPrefs.DeleteKey(PPREF_CAMPUS_ASSETBUNDLEIDENTIFIER);
             PlayerPrefs.DeleteKey(APP_USER_JSON);
             OnCampusChanged?.Invoke();
+            OnAppUserUpated?.Invoke();
             if (UserAccessCache.Instance != null)
             {
                 UserAccessCache.Instance.InvalidateCache();
@@ -364,8 +365,6 @@ namespace Spaces
             PlayerPrefs.Save();
             
             SpacesPlatformClient.instance.Logout(allDevices);
-            // Raised once the platform login is gone, so listeners (the menu's tabs) see a guest.
-            OnAppUserUpated?.Invoke();
             ContentListManager.instance.UpdateContentList();
             // Set last, after the platform logout and content refresh have been started.
             HasLoggedIn = false;
