@@ -720,4 +720,14 @@ public class AccountTests : EngineTest, IDisposable
         Run("wait 0.35");
         Assert.True(Active("Chat") && Active("Edit") && Active("Media"));
     }
+
+    [Fact]
+    public void Going_back_to_the_start_room_loads_its_bundle_from_the_cache()
+    {
+        Launch();
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8");
+
+        Assert.True(Logged("Version is in Cache - great!"));
+        Assert.NotNull(Values.FindByPath("Ground"));
+    }
 }

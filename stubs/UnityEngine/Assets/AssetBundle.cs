@@ -43,17 +43,19 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The bundle cache: remembers which bundle versions were downloaded in this run.</summary>
+    /// <summary>The bundle cache: keeps the bundle versions downloaded in this run, by name and hash.</summary>
     public static class Caching
     {
-        static readonly HashSet<string> cached = new HashSet<string>();
+        static readonly Dictionary<string, byte[]> cached = new Dictionary<string, byte[]>();
 
-        internal static void MarkCached(string name, Hash128 hash) => cached.Add(name + "#" + hash);
+        internal static void Store(string name, Hash128 hash, byte[] body) => cached[name + "#" + hash] = body;
+
+        internal static byte[] Get(string name, Hash128 hash) => cached.TryGetValue(name + "#" + hash, out byte[] body) ? body : null;
 
         public static bool IsVersionCached(string url, Hash128 hash)
         {
             string name = url == null ? "" : url.TrimEnd('/').Split('/')[^1];
-            return cached.Contains(name + "#" + hash) || cached.Contains(url + "#" + hash);
+            return cached.ContainsKey(name + "#" + hash) || cached.ContainsKey(url + "#" + hash);
         }
 
         public static bool IsVersionCached(CachedAssetBundle cachedBundle) => IsVersionCached(cachedBundle.name, cachedBundle.hash);

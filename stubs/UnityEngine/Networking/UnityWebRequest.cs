@@ -27,6 +27,7 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> responseHeaders;
         Task<HttpResponseMessage> task;
+        byte[] cachedBody;
         bool sent;
         bool done;
 
@@ -111,9 +112,10 @@ namespace UnityEngine.Networking
             if (sent) throw new InvalidOperationException("UnityWebRequest has already been sent");
             sent = true;
             var op = new UnityWebRequestAsyncOperation(this);
+            cachedBody = (downloadHandler as DownloadHandlerAssetBundle)?.Cached;
             try
             {
-                task = client.SendAsync(BuildMessage(), method == kHttpVerbHEAD ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseContentRead);
+                if (cachedBody == null) task = client.SendAsync(BuildMessage(), method == kHttpVerbHEAD ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseContentRead);
             }
             catch (Exception e)
             {
@@ -153,6 +155,13 @@ namespace UnityEngine.Networking
         bool Advance()
         {
             if (done) return true;
+            if (cachedBody != null)
+            {
+                responseCode = 200;
+                downloadHandler.Receive(cachedBody, this);
+                Finish(Result.Success, null);
+                return true;
+            }
             float limit = timeout > 0 ? Math.Min(timeout, WaitLimit) : WaitLimit;
             try
             {
@@ -272,20 +281,31 @@ namespace UnityEngine.Networking
         AssetBundle bundle;
         readonly string url;
         readonly Hash128 hash;
+        readonly string name;
 
-        public DownloadHandlerAssetBundle(string url, uint crc) { this.url = url; }
-        public DownloadHandlerAssetBundle(string url, Hash128 hash, uint crc) { this.url = url; this.hash = hash; }
+        public DownloadHandlerAssetBundle(string url, uint crc) : this(url, default, crc) { }
+        public DownloadHandlerAssetBundle(string url, Hash128 hash, uint crc) : this(url, hash, null) { }
+
+        /// <summary>A bundle cached under its name (the URL's last segment unless named) and hash.</summary>
+        internal DownloadHandlerAssetBundle(string url, Hash128 hash, string name)
+        {
+            this.url = url;
+            this.hash = hash;
+            this.name = Uri.UnescapeDataString(name ?? (string.IsNullOrEmpty(url) ? "bundle" : url.TrimEnd('/').Split('/').Last().Split('?')[0]));
+        }
 
         public AssetBundle assetBundle => bundle;
+
+        /// <summary>The cached copy of this version, which a request loads without the network.</summary>
+        internal byte[] Cached => hash.isValid ? Caching.Get(name, hash) : null;
 
         internal override void Receive(byte[] body, UnityWebRequest request)
         {
             base.Receive(body, request);
             if (request.responseCode >= 400) return;
-            string name = url == null ? "bundle" : url.TrimEnd('/').Split('/').Last().Split('?')[0];
-            bundle = AssetBundle.FromBytes(Uri.UnescapeDataString(name), body);
+            bundle = AssetBundle.FromBytes(name, body);
             if (bundle == null) error = "The AssetBundle '" + url + "' couldn't be loaded";
-            else if (hash.isValid) Caching.MarkCached(name, hash);
+            else if (hash.isValid) Caching.Store(name, hash, body);
         }
 
         public static AssetBundle GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerAssetBundle>(www).assetBundle;
@@ -307,6 +327,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc = 0) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, hash, crc), null);
         public static UnityWebRequest GetAssetBundle(string uri, CachedAssetBundle cachedAssetBundle, uint crc = 0) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, cachedAssetBundle.hash, crc), null);
+            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, cachedAssetBundle.hash, cachedAssetBundle.name), null);
     }
 }
