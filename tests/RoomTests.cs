@@ -153,4 +153,15 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Run("key Escape\nframes 2");
         Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
     }
+
+    [Fact]
+    public void RoomContentAsksTheAppToEnterAnotherRoom()
+    {
+        EnterRoom(Lab);
+
+        Melritec.Spaces.SDK.SpacesRoomHelper.LoadContent("meetingroom", true);
+        Run("frames 2");
+
+        Assert.Contains(Runtime.Log, l => l.StartsWith("[Log] EnterRoom, NetworkRoom: ") && l.EndsWith("Room AssetBundle: meetingroom, LoadMode: OnlinePlatform"));
+    }
 }
