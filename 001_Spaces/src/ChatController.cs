@@ -775,7 +775,7 @@ public class ChatController : Singleton<ChatController>, IChatClientListener
     /// </summary>
     public bool IsLocalUserHostOrModerator()
     {
-        return _localEventUser.IsHost || _localEventUser.IsModerator;
+        return _localEventUser != null && (_localEventUser.IsHost || _localEventUser.IsModerator);
     }
 
     #region Notification Methods

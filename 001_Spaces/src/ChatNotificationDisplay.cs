@@ -69,6 +69,7 @@ public class ChatNotificationDisplay : MonoBehaviour, IChatClientListener
 
     public void UpdateDisplayExternal()
     {
+        Singleton<ChatController>.Instance.ChatVisible = !Singleton<ChatController>.Instance.ChatVisible;
         // Reads the Toggle on this object, not the serialized toggleButton; SetIsOnWithoutNotify
         // stops OnToggleButton from firing back.
         Toggle toggle = GetComponent<Toggle>();

@@ -378,6 +378,7 @@ namespace Spaces {
             Debug.Log("  -- Save target location and initiate reload ");
             RoomLoadingHelper.Instance.networkRoomName = newNetworkRoomName;
             RoomLoadingHelper.Instance.assetBundleName = assetBundleName;
+            RoomLoadingHelper.Instance.asset_bundle_identifier = assetBundleName;
             RoomLoadingHelper.Instance.assetBundleLoadMode = assetBundleLoadMode;
             RoomLoadingHelper.Instance.workspaceIdentifierToLoad = null;
             RoomLoadingHelper.Instance.loadRoomOnStartup = true;
