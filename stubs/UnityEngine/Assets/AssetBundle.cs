@@ -46,14 +46,17 @@ namespace UnityEngine
     /// <summary>The bundle cache: remembers which bundle versions were downloaded in this run.</summary>
     public static class Caching
     {
-        static readonly HashSet<string> cached = new HashSet<string>();
+        static readonly Dictionary<string, byte[]> cached = new Dictionary<string, byte[]>();
 
-        internal static void MarkCached(string name, Hash128 hash) => cached.Add(name + "#" + hash);
+        internal static void MarkCached(string name, Hash128 hash, byte[] body) => cached[name + "#" + hash] = body;
+
+        /// <summary>The cached bytes of that bundle version, or null.</summary>
+        internal static byte[] Cached(string name, Hash128 hash) => name != null && cached.TryGetValue(name + "#" + hash, out byte[] body) ? body : null;
 
         public static bool IsVersionCached(string url, Hash128 hash)
         {
             string name = url == null ? "" : url.TrimEnd('/').Split('/')[^1];
-            return cached.Contains(name + "#" + hash) || cached.Contains(url + "#" + hash);
+            return cached.ContainsKey(name + "#" + hash) || cached.ContainsKey(url + "#" + hash);
         }
 
         public static bool IsVersionCached(CachedAssetBundle cachedBundle) => IsVersionCached(cachedBundle.name, cachedBundle.hash);

@@ -111,6 +111,17 @@ namespace UnityEngine.Networking
             if (sent) throw new InvalidOperationException("UnityWebRequest has already been sent");
             sent = true;
             var op = new UnityWebRequestAsyncOperation(this);
+            if (downloadHandler is DownloadHandlerAssetBundle bundleHandler && bundleHandler.fromCache != null)
+            {
+                // A cached bundle version loads from the cache, without a request.
+                responseCode = 200;
+                responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                downloadHandler.Receive(bundleHandler.fromCache, this);
+                Finish(Result.Success, null);
+                op.advance = o => true;
+                StandIn.Runtime.AddOperation(op);
+                return op;
+            }
             try
             {
                 task = client.SendAsync(BuildMessage(), method == kHttpVerbHEAD ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseContentRead);
@@ -278,6 +289,9 @@ namespace UnityEngine.Networking
 
         public AssetBundle assetBundle => bundle;
 
+        /// <summary>The cached copy that a request for a cached bundle version loads instead of downloading.</summary>
+        internal byte[] fromCache;
+
         internal override void Receive(byte[] body, UnityWebRequest request)
         {
             base.Receive(body, request);
@@ -285,7 +299,7 @@ namespace UnityEngine.Networking
             string name = url == null ? "bundle" : url.TrimEnd('/').Split('/').Last().Split('?')[0];
             bundle = AssetBundle.FromBytes(Uri.UnescapeDataString(name), body);
             if (bundle == null) error = "The AssetBundle '" + url + "' couldn't be loaded";
-            else if (hash.isValid) Caching.MarkCached(name, hash);
+            else if (hash.isValid) Caching.MarkCached(name, hash, body);
         }
 
         public static AssetBundle GetContent(UnityWebRequest www) => GetCheckedDownloader<DownloadHandlerAssetBundle>(www).assetBundle;
@@ -306,7 +320,11 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAssetBundle(string uri, uint version, uint crc) => GetAssetBundle(uri, crc);
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc = 0) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, hash, crc), null);
-        public static UnityWebRequest GetAssetBundle(string uri, CachedAssetBundle cachedAssetBundle, uint crc = 0) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, cachedAssetBundle.hash, crc), null);
+        public static UnityWebRequest GetAssetBundle(string uri, CachedAssetBundle cachedAssetBundle, uint crc = 0)
+        {
+            byte[] cached = Caching.Cached(cachedAssetBundle.name, cachedAssetBundle.hash);
+            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET,
+                new DownloadHandlerAssetBundle(cached != null ? cachedAssetBundle.name : uri, cachedAssetBundle.hash, crc) { fromCache = cached }, null);
+        }
     }
 }
