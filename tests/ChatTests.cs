@@ -369,6 +369,24 @@ public class ChatTests : EngineTest, IDisposable
         Assert.Equal(MessageTarget.CurrentRoom, Chat.CurrentMessageTarget);
     }
 
+    // 6.17
+    [Fact]
+    public void The_chat_button_of_a_players_row_opens_a_private_chat_with_that_player()
+    {
+        BobWithCarl();
+        Run("remote join Carl\nframes 2\nremote set Carl \"Player(Carl)\" SpacesAvatarSyncFusion.PlayerInfoRef.UniqueUsername \"Carl\"\n"
+            + "remote set Carl \"Player(Carl)\" SpacesAvatarSyncFusion.PlayerInfoRef.PlayerName \"carl\"\nframes 10");
+        Button chatButton = Values.FindByPath("Canvas/PlayerMenu/Players/parent").GetComponentsInChildren<PlayerInfo>()
+            .Last(row => row.transform.Find("nameObject").GetComponent<TMP_Text>().text == "carl").transform.Find("openPrivateTextChatButton").GetComponent<Button>();
+        chatButton.onClick.Invoke();
+        Run("frames 1");
+        Assert.True(Chat.ChatVisible);
+        Assert.Equal(MessageTarget.SpecificUser, Chat.CurrentMessageTarget);
+        Assert.Equal("Carl", Chat.TargetUser.ID);
+        Assert.Equal("<b>carl</b> (Carl)", Find<TMP_Text>(Input + "/_privateMessageTargetText").text);
+        Assert.True(Find<TMP_InputField>(Input + "/_textInput").isFocused);
+    }
+
     // 6.18
     [Fact]
     public void The_toggle_button_and_Return_show_and_hide_the_chat()
