@@ -72,7 +72,9 @@ public class ChatTests : EngineTest, IDisposable
         server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
         server.Start();
 
-        // A fresh process: no platform client yet, nobody logged in.
+        // A fresh process: no platform client yet, nobody logged in, no players of earlier sessions.
+        Spaces.Common.SpacesPlayer.allPlayers.Clear();
+        foreach (FieldInfo f in typeof(Spaces.Common.GlobalEvents).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, null);
         typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                      .Concat(typeof(Melritec.Spaces.TalritroTrackingHelper).GetFields(BindingFlags.NonPublic | BindingFlags.Static)))
