@@ -730,4 +730,36 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(Logged("Version is in Cache - great!"));
         Assert.NotNull(Values.FindByPath("Ground"));
     }
+
+    [Fact]
+    public void Changing_the_user_tells_the_listeners_what_changed()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+
+        LocalPlayer.Instance.SetLocalAppUser(new SpacesPlatformClient.AppUser
+        {
+            username = "Zoe", unique_username = "zoe", rpm_avatar_id = "avatar-builtin-1",
+            event_user = new SpacesPlatformClient.EventUser { event_role = "moderator" }
+        });
+        Run("frames 2");
+
+        Assert.True(Logged("Displayname changed!") && Logged("Unique username changed!"));
+        Assert.True(Logged("EventRole changed! New Role: moderator") && Logged("Avatar ID changed! New ID: avatar-builtin-1"));
+        Assert.Equal("Zoe", Text(Menu + "/displayNameText"));
+    }
+
+    [Fact]
+    public void The_user_is_answered_from_the_stored_login()
+    {
+        StoredLogin("alice-token", "alice@example.com");
+        Launch();
+
+        Assert.False(LocalPlayer.IsGuest);
+        Assert.True(LocalPlayer.HasLoggedIn);
+        Assert.Equal("Alice", LocalPlayer.GetLocalPlayerName(true));
+        Assert.False(LocalPlayer.IsEventUser);
+        Assert.False(LocalPlayer.IsVRUSer);
+        Assert.Equal(1.7f, LocalPlayer.LocalUserBodyHeight);
+    }
 }
