@@ -164,4 +164,17 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
 
         Assert.Contains(Runtime.Log, l => l.StartsWith("[Log] EnterRoom, NetworkRoom: ") && l.EndsWith("Room AssetBundle: meetingroom, LoadMode: OnlinePlatform"));
     }
+
+    [Fact]
+    public void TheOnScreenHelpFitsTheRoomAndHToggles()
+    {
+        EnterRoom(Lab);
+        Assert.True(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
+        Assert.False(Values.FindByPath("Canvas/OnScreenHelp/startRoomInfo").activeSelf);
+
+        Run("key H\nframes 2");
+        Assert.False(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
+        Run("key H\nframes 2");
+        Assert.True(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
+    }
 }
