@@ -24,7 +24,7 @@ public class RoomTests : EngineTest
     }
 
     [Fact]
-    public void ARoomThatCannotBeLoadedSaysSoAndKeepsThePlayerOnTheBackupFloor()
+    public void ARoomThatCannotBeLoadedSaysSoAndGoesBackToTheStartRoom()
     {
         EnterRoom(Lab);
         Run("call RoomController RoomController.GotoStartroom false\nwait 8");
@@ -32,7 +32,23 @@ public class RoomTests : EngineTest
 
         Assert.Equal("<color=red>Loading room failed!</color>", Find<TMP_Text>("Canvas/LoadingRoom/Message").text);
         Assert.Null(Object.FindObjectOfType<NetworkRunner>());
-        Assert.True(Values.FindByPath("BackupFloorPlane").activeSelf);
+        Run("wait 8");
+        Assert.True(RoomController.InStartroom);
+    }
+
+    [Fact]
+    public void ARoomAloneTellsTheSdkItHasLoadedAndCanBeReloaded()
+    {
+        int loaded = 0;
+        Melritec.Spaces.SDK.SpacesHelper.OnRoomFullyLoaded = () => loaded++;
+        EnterRoom(Lab, multiUser: false);
+        Assert.Equal(1, loaded);
+
+        Melritec.Spaces.SDK.SpacesHelper.OnReloadRoomCallback();
+        Run("wait 8");
+        Assert.Contains(Runtime.Log, l => l == "[Log] Reload Room?!");
+        Assert.Equal(2, loaded);
+        Melritec.Spaces.SDK.SpacesHelper.OnRoomFullyLoaded = null;
     }
 
     [Fact]

@@ -347,8 +347,7 @@ namespace Spaces {
                 }
             }
 
-            // This is even more confusing... if using "event-grouping", then people who don't have a token will get NO Suffix?
-            else if (sessionSuffix != null && sessionSuffix != "") {
+            if (sessionSuffix != null && sessionSuffix != "") {
                 Debug.Log($"EnterLocation({assetBundleIdentifier} multiUser: {multiUser}, sessionSuffix: {sessionSuffix})");
                 EnterRoom(assetBundleIdentifier, assetBundleIdentifier, AssetBundleLoader.LoadMode.OnlinePlatform, multiUser, null, sessionSuffix);
                 return;
@@ -424,6 +423,7 @@ namespace Spaces {
 
                 if (req.webRequest.responseCode != 200 || string.IsNullOrEmpty(asset_bundle_identifier)) {
                     Debug.LogWarning("Failed to fetch AssetBundleIdentifier for Workspace: " + workspace_identifier);
+                    GotoStartroom(false);
                     yield break;
                 }
                 Debug.Log("Got AssetBundleIdentifier: " + asset_bundle_identifier);
@@ -492,6 +492,7 @@ namespace Spaces {
                 yield return new WaitForSeconds(3f);
                 ShowLoadMessage(null);
                 isLoading = false;
+                GotoStartroom(false);
                 yield break;
             }
 
@@ -585,6 +586,7 @@ namespace Spaces {
                 OnNewRoomLoaded?.Invoke();
                 // The "-single" suffix tells listeners that this load is not a shared session.
                 OnRoomLoaded?.Invoke(networkRoomName + "-single");
+                SpacesHelper.OnRoomFullyLoaded?.Invoke();
 
             } else {
                 // MULTI USER
@@ -993,7 +995,7 @@ namespace Spaces {
         }
 
         public void ReloadRoom () {
-            Debug.LogWarning("RoomController.ReloadRoom is not implemented yet!");
+            StartCoroutine(ReloadRoomRoutine());
         }
 
         public IEnumerator ReloadRoomRoutine () {

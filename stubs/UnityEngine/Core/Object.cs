@@ -82,7 +82,6 @@ namespace UnityEngine
                 foreach (Component c in go.components.ToArray())
                 {
                     if (c.destroyed || !type.IsInstanceOfType(c)) continue;
-                    if (!includeInactive && c is Behaviour b && !b.enabled) continue;
                     yield return c;
                 }
             }
