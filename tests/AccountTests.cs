@@ -762,4 +762,17 @@ public class AccountTests : EngineTest, IDisposable
         Assert.False(LocalPlayer.IsVRUSer);
         Assert.Equal(1.7f, LocalPlayer.LocalUserBodyHeight);
     }
+
+    [Fact]
+    public void The_rooms_tab_lists_the_rooms_and_a_pick_enters_it_from_its_popup()
+    {
+        Launch();
+        Run("call " + Welcome + " WelcomeUI.Login\nwait 2\ncall " + Menu + " MainMenuUI.OnButtonRooms\nwait 1");
+        Assert.Equal(2, Values.FindByPath(Menu + "/content_LearningSpaces/RoomList").transform.childCount);
+
+        Run("click \"" + Menu + "/content_LearningSpaces/RoomList/RoomButton(Clone)\"\nframes 2");
+        Assert.Equal("Campus", Find<RoomEnteringPopup>("Canvas/RoomEnteringPopup").roomName.text);
+        Run("click Canvas/RoomEnteringPopup/enterButton\nframes 2");
+        Assert.True(Logged("Room AssetBundle: campus, LoadMode: OnlinePlatform"));
+    }
 }
