@@ -37,6 +37,7 @@ static class Program
         }
         Fusion.StandIn.Network.Install();
         Photon.StandIn.Services.Install();
+        SFB.StandIn.Dialogs.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
         Runtime.SceneFolders.Add(Directory.GetCurrentDirectory());
 

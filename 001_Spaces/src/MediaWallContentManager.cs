@@ -294,6 +294,7 @@ public class MediaWallContentManager : MonoBehaviour
         
         // Save to WorkspaceObject
         wo.mediaWallActivationRadius = activationRadius;
+        mediaWall.activationRadius = activationRadius;
         List<string> ids = new List<string>();
         List<string> urls = new List<string>();
         foreach (var item in mediaItems)

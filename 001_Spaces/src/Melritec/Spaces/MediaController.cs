@@ -702,7 +702,7 @@ namespace Melritec.Spaces
             // Upload progress is polled every frame until all bytes are sent, then the request is
             // polled again until the server has answered. Each phase redraws the popup so the
             // label moves from uploading to processing.
-            while (createMediaObjectRequest.uploadProgress < 1)
+            while (createMediaObjectRequest.uploadProgress < 1 && !createMediaObjectRequest.isDone)
             {
                 ShowLoadMessage(GetLocalizedValue("Uploading"), objectName, string.Format("{0:0.0}%", createMediaObjectRequest.uploadProgress*100));
                 yield return null;
@@ -868,7 +868,7 @@ namespace Melritec.Spaces
             // This reads the current thumbnail result, so the thumbnail creator must already have
             // finished rendering.
             Platform.ServerCommunicationCore.PlatformRequest updateMediaObjectRequest = SpacesPlatformClient.instance.SetMediaObjectPreviewImage(null, null, identifier, thumbnailCreator.TextureResult.EncodeToPNG());
-            while (updateMediaObjectRequest.uploadProgress < 1)
+            while (updateMediaObjectRequest.uploadProgress < 1 && !updateMediaObjectRequest.isDone)
             {
                 yield return null;
             }

@@ -614,6 +614,8 @@ namespace Spaces.MediaWall
             var componentImagePage = Instantiate(imagePagePrefab, pageHolder, false);
             contentPages.Add(componentImagePage);
             componentImagePage.GetComponent<ImageController>().SetURL(directDownloadURL);
+            // Built under an active holder, the page ran OnEnable before its URL; FinalizePagesSetup activates it again.
+            componentImagePage.SetActive(false);
         }
 
         private void ManageMediaWallActivity()
