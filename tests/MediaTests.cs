@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using Melritec.Spaces;
+using Melritec.Spaces.Platform;
+using Newtonsoft.Json.Linq;
+using Platform.StandIn;
+using SFB;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Area 8 (media): the main scene's media centre against the platform stand-in, logged in as alice
+/// (a stored login), with a PNG and a PDF of hers in the seed.
+/// </summary>
+public class MediaTests : EngineTest, IDisposable
+{
+    const string Centre = "Rigs/Desktop/StartMenu/MainMenu/content_MediaCenter";
+    const string Rows = Centre + "/List/listParent";
+
+    readonly string data = Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N"));
+    readonly PlatformServer server;
+    readonly string baseUrl;
+
+    public MediaTests()
+    {
+        Directory.CreateDirectory(data);
+        Runtime.DataFolder = data;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        baseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api/v1/";
+        listener.Stop();
+
+        string root = AppContext.BaseDirectory;
+        while (!System.IO.File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
+        string seedDir = Path.Combine(root, "stubs/PlatformServer");
+        JObject seed = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
+        foreach (JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
+        System.IO.File.WriteAllBytes(Path.Combine(data, "doc.pdf"), System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 doc"));
+        seed["media"] = new JArray(new JObject { ["identifier"] = "media-doc", ["name"] = "doc.pdf", ["owner"] = "alice", ["file"] = "doc.pdf" });
+        System.IO.File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
+        server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json")) { Output = _ => { } };
+        server.Start();
+
+        typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        SFB.StandIn.Dialogs.Install();
+
+        Load("Main_XR_Fusion", System.IO.File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl));
+        Run("wait 3\nclick Rigs/Desktop/StartMenu/MainMenu/button_MediaCenter\nwait 1");
+    }
+
+    public void Dispose()
+    {
+        server.Stop();
+        Runtime.Reset();
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>The media list as the server keeps it for alice.</summary>
+    JArray ServerMedia()
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer alice-token");
+        return (JArray)JObject.Parse(http.GetStringAsync(baseUrl + "media").Result)["media_objects"];
+    }
+
+    static bool Exists(string path) => Values.FindByPath(path) != null;
+
+    string MakeFile(string name, int size)
+    {
+        string path = Path.Combine(data, name);
+        System.IO.File.WriteAllBytes(path, new byte[size]);
+        return path;
+    }
+
+    // 8.1: the user picks a file in the media centre; it is uploaded and the list shows it.
+    [Fact]
+    public void UploadFromFileDialogListsIt()
+    {
+        Assert.True(Exists(Rows + "/doc.pdf"));
+        StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("pic.png", 100) };
+        Run("call MediaController MediaController.OnButtonUpload\nwait 4");
+        Assert.Contains(ServerMedia(), m => (string)m["name"] == "pic.png" && (string)m["mime_type"] == "image/png");
+        Assert.True(Exists(Rows + "/pic.png"));
+        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+    }
+
+    // 8.5: a type switched off in the filter leaves its media out of the list.
+    [Fact]
+    public void FilterHidesAType()
+    {
+        Run("toggle " + Centre + "/Filter/filterPanel/pdf off");
+        Assert.Equal(0, MediaListFilter.FilterValue & (int)MediaController.MediaType.pdf);
+        Assert.False(MediaListFilter.MatchFilter(MediaController.MediaType.pdf));
+        // filterChanged is wired to the list's UpdateButtonList in the inspector.
+        Run("call " + Centre + "/List MediaListManager.UpdateButtonList\nwait 1");
+        Assert.False(Exists(Rows + "/doc.pdf"));
+        Run("toggle " + Centre + "/Filter/filterPanel/pdf on\ncall " + Centre + "/List MediaListManager.UpdateButtonList\nwait 1");
+        Assert.True(Exists(Rows + "/doc.pdf"));
+    }
+
+    // 8.4: a row's public toggle changes the medium's access; a PDF row saves the file where the user says.
+    [Fact]
+    public void AccessToggleAndPdfDownload()
+    {
+        Run("toggle " + Rows + "/doc.pdf/IsPublic on\nwait 1");
+        Assert.True((bool)ServerMedia().Single(m => (string)m["name"] == "doc.pdf")["is_public"]);
+
+        string target = Path.Combine(data, "saved.pdf");
+        StandaloneFileBrowser.SaveFilePanelAnswer = target;
+        Run("click " + Rows + "/doc.pdf\nwait 4");
+        Assert.Equal("%PDF-1.4 doc", System.IO.File.ReadAllText(target));
+        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+    }
+
+    // Rules of the upload: over the size limit nothing is sent and the user is told the limit; a cancelled dialog sends
+    // nothing; a failed upload ends with the failure shown, then the popup closes.
+    [Fact]
+    public void UploadRules()
+    {
+        StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("big.png", 5 * 1048576 + 1) };
+        Run("call MediaController MediaController.OnButtonUpload\nwait 2");
+        Assert.True(Find<TMP_Text>("Canvas/InfoPopup/messageText").text.Contains("(5 MB)"), string.Join("\n", Runtime.Log.TakeLast(15)) + "|" + Find<TMP_Text>("Canvas/InfoPopup/messageText").text);
+        Assert.Single(ServerMedia());
+
+        StandaloneFileBrowser.OpenFilePanelAnswer = null;
+        Run("call MediaController MediaController.OnButtonUpload\nwait 2");
+        Assert.Single(ServerMedia());
+
+        server.Stop();
+        StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("pic.png", 100) };
+        Run("call MediaController MediaController.OnButtonUpload\nwait 1");
+        Assert.True(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+        Run("wait 4");
+        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+    }
+}
