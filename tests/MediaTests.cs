@@ -75,6 +75,19 @@ public class MediaTests : EngineTest, IDisposable
 
     static bool Exists(string path) => Values.FindByPath(path) != null;
 
+    static bool PopupShown => Values.FindByPath("MediaController/loadingPopup").activeSelf;
+
+    /// <summary>
+    /// Runs frames until the condition holds (at most 15 s of real time): the file dialogs answer on the thread pool,
+    /// so their continuations arrive in real time, not game time.
+    /// </summary>
+    static bool Until(Func<bool> condition)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition() && clock.Elapsed.TotalSeconds < 15) Run("frames 5");
+        return condition();
+    }
+
     string MakeFile(string name, int size)
     {
         string path = Path.Combine(data, name);
@@ -88,10 +101,10 @@ public class MediaTests : EngineTest, IDisposable
     {
         Assert.True(Exists(Rows + "/doc.pdf"));
         StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("pic.png", 100) };
-        Run("call MediaController MediaController.OnButtonUpload\nwait 4");
+        Run("call MediaController MediaController.OnButtonUpload");
+        Assert.True(Until(() => Exists(Rows + "/pic.png")));
         Assert.Contains(ServerMedia(), m => (string)m["name"] == "pic.png" && (string)m["mime_type"] == "image/png");
-        Assert.True(Exists(Rows + "/pic.png"));
-        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+        Assert.True(Until(() => !PopupShown));
     }
 
     // 8.5: a type switched off in the filter leaves its media out of the list.
@@ -117,9 +130,10 @@ public class MediaTests : EngineTest, IDisposable
 
         string target = Path.Combine(data, "saved.pdf");
         StandaloneFileBrowser.SaveFilePanelAnswer = target;
-        Run("click " + Rows + "/doc.pdf\nwait 4");
+        Run("click " + Rows + "/doc.pdf");
+        Assert.True(Until(() => System.IO.File.Exists(target)));
         Assert.Equal("%PDF-1.4 doc", System.IO.File.ReadAllText(target));
-        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+        Assert.True(Until(() => !PopupShown));
     }
 
     // Rules of the upload: over the size limit nothing is sent and the user is told the limit; a cancelled dialog sends
@@ -128,8 +142,8 @@ public class MediaTests : EngineTest, IDisposable
     public void UploadRules()
     {
         StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("big.png", 5 * 1048576 + 1) };
-        Run("call MediaController MediaController.OnButtonUpload\nwait 2");
-        Assert.True(Find<TMP_Text>("Canvas/InfoPopup/messageText").text.Contains("(5 MB)"), string.Join("\n", Runtime.Log.TakeLast(15)) + "|" + Find<TMP_Text>("Canvas/InfoPopup/messageText").text);
+        Run("call MediaController MediaController.OnButtonUpload");
+        Assert.True(Until(() => Find<TMP_Text>("Canvas/InfoPopup/messageText").text.Contains("(5 MB)")));
         Assert.Single(ServerMedia());
 
         StandaloneFileBrowser.OpenFilePanelAnswer = null;
@@ -138,9 +152,9 @@ public class MediaTests : EngineTest, IDisposable
 
         server.Stop();
         StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("pic.png", 100) };
-        Run("call MediaController MediaController.OnButtonUpload\nwait 1");
-        Assert.True(Values.FindByPath("MediaController/loadingPopup").activeSelf);
-        Run("wait 4");
-        Assert.False(Values.FindByPath("MediaController/loadingPopup").activeSelf);
+        Run("call MediaController MediaController.OnButtonUpload");
+        Assert.True(Until(() => PopupShown));
+        Assert.True(Until(() => !PopupShown));
+        Assert.Contains(Runtime.Log, l => l.Contains("POST") && l.Contains("media"));
     }
 }
