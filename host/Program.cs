@@ -2,7 +2,8 @@
 // the command line, then reads commands from standard input (or from the file named after "--"),
 // running one frame after each; Debug output and the results of show/tree go to the console.
 // With "--platform-data FILE" the platform stand-in is seeded from FILE; it starts when a loaded
-// CustomizationSetting points the app at this machine.
+// CustomizationSetting points the app at this machine. "--avatar ID[:BodyType[:OutfitGender]]"
+// registers an avatar with the avatar service stand-in (ReadyPlayerMe).
 using System;
 using System.IO;
 using System.Linq;
@@ -24,9 +25,17 @@ static class Program
             platformData = Path.GetFullPath(args[option + 1]);
             args = args.Where((a, i) => i != option && i != option + 1).ToArray();
         }
+        // "--avatar ID[:BodyType[:OutfitGender]]" (repeatable): an avatar that the avatar service stand-in knows.
+        for (int i; (i = Array.IndexOf(args, "--avatar")) >= 0 && i + 1 < args.Length; args = args.Where((a, j) => j != i && j != i + 1).ToArray())
+        {
+            string[] avatar = args[i + 1].Split(':');
+            ReadyPlayerMe.StandIn.AvatarService.Register(avatar[0],
+                avatar.Length > 1 ? Enum.Parse<ReadyPlayerMe.Core.BodyType>(avatar[1]) : ReadyPlayerMe.Core.BodyType.FullBody,
+                avatar.Length > 2 ? Enum.Parse<ReadyPlayerMe.Core.OutfitGender>(avatar[2]) : ReadyPlayerMe.Core.OutfitGender.Masculine);
+        }
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: dotnet run --project host -- SCENE [--platform-data FILE] [-- COMMANDFILE]");
+            Console.Error.WriteLine("usage: dotnet run --project host -- SCENE [--platform-data FILE] [--avatar ID[:BodyType[:OutfitGender]]]... [-- COMMANDFILE]");
             return 2;
         }
         // The app and every stand-in beside it, so the commands find their types by name.
@@ -39,6 +48,7 @@ static class Program
         Photon.StandIn.Services.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
         Runtime.SceneFolders.Add(Directory.GetCurrentDirectory());
+        UnityEngine.Resources.Folders.Add(Path.Combine(AppContext.BaseDirectory, "Resources"));
 
         string scene = args[0];
         if (File.Exists(scene) || File.Exists(scene + ".scene"))

@@ -200,7 +200,7 @@ public class AccountTests : EngineTest, IDisposable
         EventLogin("EVENT1", "bob", "4711");
         Run("wait 3");
         Assert.True(LocalPlayer.IsEventParticipant);
-        Assert.StartsWith("avatar-builtin-", LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.StartsWith("avatarbuiltin", LocalPlayer.Instance.LocalAvatarIdentifier);
         Assert.True(Active(Menu));
         Assert.Equal("bob", Text(Menu + "/displayNameText"));
     }
@@ -739,13 +739,13 @@ public class AccountTests : EngineTest, IDisposable
 
         LocalPlayer.Instance.SetLocalAppUser(new SpacesPlatformClient.AppUser
         {
-            username = "Zoe", unique_username = "zoe", rpm_avatar_id = "avatar-builtin-1",
+            username = "Zoe", unique_username = "zoe", rpm_avatar_id = "avatarbuiltin00000000001",
             event_user = new SpacesPlatformClient.EventUser { event_role = "moderator" }
         });
         Run("frames 2");
 
         Assert.True(Logged("Displayname changed!") && Logged("Unique username changed!"));
-        Assert.True(Logged("EventRole changed! New Role: moderator") && Logged("Avatar ID changed! New ID: avatar-builtin-1"));
+        Assert.True(Logged("EventRole changed! New Role: moderator") && Logged("Avatar ID changed! New ID: avatarbuiltin00000000001"));
         Assert.Equal("Zoe", Text(Menu + "/displayNameText"));
     }
 

@@ -32,6 +32,10 @@ device RightHand ""Oculus Touch Controller""
     {
         foreach (string dll in Directory.GetFiles(System.AppContext.BaseDirectory, "*.dll"))
             if (!Path.GetFileName(dll).StartsWith("System") && !Path.GetFileName(dll).StartsWith("Microsoft") && !Path.GetFileName(dll).StartsWith("xunit")) System.Reflection.Assembly.LoadFrom(dll);
+        // The app's Resources folder (the assets it loads by name).
+        string folder = Directory.GetCurrentDirectory();
+        while (!Directory.Exists(Path.Combine(folder, "001_Spaces"))) folder = Path.GetDirectoryName(folder);
+        UnityEngine.Resources.Folders.Add(Path.Combine(folder, "001_Spaces", "Resources"));
     }
 
     protected EngineTest()

@@ -29,7 +29,7 @@ public class AvatarController : MonoBehaviour
         } 
     }
     public static bool IsBuiltInAvatar(string avatarID) {
-        return !BuiltInAvatars.Any(x => x.thumbnail.name == avatarID);
+        return BuiltInAvatars.Any(x => x.thumbnail.name == avatarID);
     }
     public static string RandomBuiltinAvatarID() {
         // Multiplies by count - 0.001 and truncates, so the index stays below Count. With 4

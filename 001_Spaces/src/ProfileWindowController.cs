@@ -617,8 +617,7 @@ public class ProfileWindowController : MonoBehaviour
         }
         Debug.Log("RPM: Setting selected AvatarID to " + avatarID);
 
-        // now set the player avatar ID, it's automatically instantiated at this point
-        LocalPlayer.Instance.SetLocalAvatarIdentifier (avatarID);
+        // the player avatar ID is set once the download has passed its checks
         DownloadCustomAvatar(avatarID);
     }
 
@@ -632,6 +631,7 @@ public class ProfileWindowController : MonoBehaviour
         SetFeedbackMessage(FeedbackState.LOADING);
 
         CompletionEventArgs args = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
+        if (args?.Avatar == null) { SetFeedbackMessage(FeedbackState.CODE_ERROR); previewLoadingCircle.SetActive(false); return; }
         
         // Half-body avatars are rejected here, so only full-body custom avatars reach the preview;
         // the instantiated object is destroyed rather than kept hidden.
@@ -649,6 +649,7 @@ public class ProfileWindowController : MonoBehaviour
         // does not start a second download of the same ID.
         currentPreviewAvatarID = avatarID;
         PreviewAvatar(args);
+        LocalPlayer.Instance.SetLocalAvatarIdentifier (avatarID);
 
         SetFeedbackMessage(FeedbackState.LOAD_SUCCESS);
 

@@ -24,7 +24,7 @@ public class RPM_AvatarManager : MonoBehaviour
     {
         var avatarLoadResult = await avatarLoader.GetAvatar(avatarID, Lod.Medium, TextureAtlas.Medium);
 
-        if (avatarLoadResult != null)
+        if (avatarLoadResult?.Avatar != null)
         {
             // The old avatar is replaced only after a successful load. A failed load keeps the
             // current one.

@@ -307,7 +307,9 @@ public class RPM_AvatarToPlayerRig : NetworkBehaviour
     [ContextMenu("Rescale Avatar")]
     public void RescaleAvatar()
     {
-        var vrik = avatarGO.GetComponent<VRIK>();
+        // Only a VR avatar (VRIK) is scaled to the body height; without one there is nothing to scale.
+        var vrik = avatarGO != null ? avatarGO.GetComponent<VRIK>() : null;
+        if (vrik == null) return;
 
         if (args.Metadata.OutfitGender == OutfitGender.Masculine)
         {

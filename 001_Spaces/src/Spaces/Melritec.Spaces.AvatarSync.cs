@@ -38,6 +38,8 @@ namespace Spaces
         public override void Spawned()
         {
             InitializeWhenSpawned();
+            // Fusion calls no OnChanged for the state an object spawns with, so its avatar is loaded here.
+            if (AvatarIdentifierSync.ToString() != "") UpdateAvatarModel(AvatarIdentifierSync.ToString());
             GlobalEvents.SendPlayerJoinedEvent(GetComponent<SpacesPlayer>());
         }
         

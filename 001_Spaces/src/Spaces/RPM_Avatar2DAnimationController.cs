@@ -140,7 +140,8 @@ namespace Spaces
 
             // Written before the visuals change so proxies get the same state through
             // SwitchFlightModeProxies.
-            isFlightMode = toFlight;
+            if (spacesAvatarSyncFusion.isLocalPlayer())
+                isFlightMode = toFlight;
 
             if (toFlight)
             {
@@ -243,6 +244,7 @@ namespace Spaces
             {
                 Vector3 beamOffset = new Vector3(0f, -0.2f, 0.1f);
                 interactionVisualsInstance.transform.localPosition = beamOffset;
+                SetupParticles();
                 interactionParticles.SetActive(false);
 
                 trail.gameObject.SetActive(false);
@@ -280,7 +282,8 @@ namespace Spaces
             interactionVisualsInstance.transform.localPosition = interactionVisuals.transform.localPosition;
             trail.gameObject.SetActive(false);
 
-            PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
+            if (spacesAvatarSyncFusion.isLocalPlayer())
+                PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
         }
 
         /// <summary>
@@ -425,6 +428,7 @@ namespace Spaces
             ikTarget.targetToFollow = localCharacterController.GetComponentInChildren<SYLERIX_Controller>().transform;
             ikTarget.controller = ikTarget.targetToFollow.GetComponent<SYLERIX_Controller>();
             ikTarget.targetLost += ResetIKTarget;
+            ikTarget.targetAcquired += EnablePointIK;
             ikTarget.targetGrabbed += EnableGrabIK;
         }
 
