@@ -76,15 +76,16 @@ set Floor BoxCollider.size 20,0.1,20
 
     /// <summary>
     /// Starts the app's main scene (host/Scenes) and enters the room scene "Lab" built into the
-    /// app, as a user would, first in its session (or alone).
+    /// app, as a user would, first in its session (or alone); <paramref name="beforeEntering"/> runs once the main scene is loaded.
     /// </summary>
-    protected static void EnterRoom(string room, bool multiUser = true)
+    protected static void EnterRoom(string room, bool multiUser = true, System.Action beforeEntering = null)
     {
         string folder = Directory.GetCurrentDirectory();
         while (!Directory.Exists(Path.Combine(folder, "host", "Scenes"))) folder = Path.GetDirectoryName(folder);
         Runtime.SceneFolders.Add(Path.Combine(folder, "host", "Scenes"));
         Runtime.SceneSources["Lab"] = room;
         Runtime.LoadScene("Main_XR_Fusion");
+        beforeEntering?.Invoke();
         Run("wait 1\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn " + (multiUser ? "true" : "false") + " null null\nwait 8");
     }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace ReadyPlayerMe.StandIn
 {
     /// <summary>
-    /// A plain humanoid named after its id: an "Armature" with Ready Player Me's bone names
+    /// A plain humanoid named after its id, with an Animator (as a loaded avatar has): an "Armature" with Ready Player Me's bone names
     /// (Hips, Spine, Spine1, Spine2, Neck, Head, HeadTop_End, LeftShoulder, LeftArm, LeftForeArm,
     /// LeftHand, LeftUpLeg, LeftLeg, LeftFoot, LeftToeBase, LeftToe_End and the right side) at a
     /// standing height of about 1.75, and skinned mesh renderer placeholders Wolf3D_Head,
@@ -28,6 +28,7 @@ namespace ReadyPlayerMe.StandIn
         public static GameObject Build(string id, AvatarMetadata metadata)
         {
             var root = new GameObject(id);
+            root.AddComponent<Animator>();
             Transform armature = Bone("Armature", root.transform, Vector3.zero);
             bool halfBody = metadata.BodyType == BodyType.HalfBody;
 

@@ -88,6 +88,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => parameters[name] = value;
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => parameters[name] = value;
         public float GetFloat(string name) => parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
+        public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
     }
 
     /// <summary>The legacy animation component: reports playing after Play until Stop.</summary>

@@ -1,0 +1,345 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Melritec.Spaces.Platform;
+using ReadyPlayerMe.Core;
+using ReadyPlayerMe.StandIn;
+using RootMotion.FinalIK;
+using Spaces;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Avatars (area 9) from the host's side: a guest "Alice" with a built-in avatar enters the app's
+/// built-in room in a session; her player object loads its avatar from the avatar service stand-in,
+/// a remote player "Bob" joins and writes his networked avatar state, and the profile window picks
+/// built-in and custom avatars.
+/// </summary>
+public class AvatarTests : EngineTest
+{
+    const string Builtin1 = "avatarbuiltin00000000001";
+    const string Builtin2 = "avatarbuiltin00000000002";
+    const string Builtin3 = "avatarbuiltin00000000003";
+    const string Custom = "64abcdef0123456789abcdef";
+    const string HalfBody = "HALF01";
+    const string Me = "Player(Clone)";
+    const string Bob = "Player(Bob)";
+    const string Profile = "Rigs/Desktop/StartMenu/MainMenu/content_Avatar";
+
+    public AvatarTests()
+    {
+        // What a fresh process starts with: nobody logged in, no listeners of the local player.
+        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
+        // ... and none of the players and player events of earlier sessions.
+        Spaces.Common.SpacesPlayer.allPlayers.Clear();
+        foreach (FieldInfo f in typeof(Spaces.Common.GlobalEvents).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, null);
+        AvatarService.Clear();
+        AvatarService.Register(Builtin1, BodyType.FullBody, OutfitGender.Masculine);
+        AvatarService.Register(Builtin2, BodyType.FullBody, OutfitGender.Feminine);
+        AvatarService.Register(Builtin3, BodyType.FullBody, OutfitGender.Masculine);
+        AvatarService.Register(Custom, BodyType.FullBody, OutfitGender.Feminine);
+        AvatarService.Register(HalfBody, BodyType.HalfBody, OutfitGender.Masculine);
+    }
+
+    /// <summary>
+    /// A guest in the room, first in its session, who then names herself Alice and takes the avatar
+    /// Builtin2 (so her player object publishes both); Bob joins when asked.
+    /// </summary>
+    static void Enter(bool withBob = false)
+    {
+        EnterRoom(Floor);
+        LocalPlayer.Instance.SetLocalAppUser(new SpacesPlatformClient.AppUser { username = "Alice", unique_username = "alice", rpm_avatar_id = Builtin2 });
+        Run("frames 3");
+        if (withBob) Run("remote join Bob\nframes 2");
+    }
+
+    /// <summary>No exception since the log line <paramref name="from"/> (the room here has no platform, so errors are expected).</summary>
+    static void AssertNoExceptionsSince(int from) => Assert.DoesNotContain(Runtime.Log.Skip(from), l => l.StartsWith("[Exception]"));
+
+    static SpacesAvatarSyncFusion Sync(string player) => Find<SpacesAvatarSyncFusion>(player);
+
+    static GameObject AvatarOf(string player) =>
+        Values.FindByPath(player).GetComponentsInChildren<RPM_AvatarRigReferences>().Select(r => r.gameObject).SingleOrDefault();
+
+    /// <summary>A part of the player's object wherever the avatar put it.</summary>
+    static GameObject Part(string player, string name) =>
+        Values.FindByPath(player).GetComponentsInChildren<Transform>(true).Single(t => t.name == name).gameObject;
+
+    static RPM_Avatar2DAnimationController Animation(string player) => Find<RPM_Avatar2DAnimationController>(player + "/Avatar");
+
+    static T Networked<T>(object behaviour, string property) =>
+        (T)behaviour.GetType().GetProperty(property, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(behaviour);
+
+    static bool Logged(string text) => Runtime.Log.Any(l => l.Contains(text));
+
+    // 9.1
+    [Fact]
+    public void The_local_player_publishes_name_guest_VR_hands_and_mute()
+    {
+        Enter();
+        SpacesAvatarSyncFusion me = Sync(Me);
+        Assert.Equal("Alice (Gast)", me.GetPlayerName());
+        Assert.Equal("alice", me.GetUniqueUsername());
+        Assert.True(me.PlayerInfoRef.IsGuest);
+        Assert.False(me.PlayerInfoRef.UsesVR);
+        Assert.False(me.GetPlayerIsMuted());
+        Asset<Spaces.SyncVars.BoolVar>("MuteBool").ChangeValue(true);
+        Run("frames 2");
+        Assert.True(me.GetPlayerIsMuted());
+        Assert.Equal(Builtin2, Networked<object>(me, "AvatarIdentifierSync").ToString());
+    }
+
+    // 9.2, 9.19, 9.20: the avatar that the player publishes, and a new one replacing it
+    [Fact]
+    public void The_local_avatar_loads_and_is_replaced_when_the_id_changes()
+    {
+        Enter();
+        int from = Runtime.Log.Count;
+        GameObject avatar = AvatarOf(Me);
+        Assert.Equal("RPM Custom Avatar: " + Builtin2, avatar.name);
+        Assert.Equal(Values.FindByPath(Me).transform, avatar.transform.parent);
+        Assert.False(Values.FindByPath(Me + "/AvatarInfoLabel").activeSelf);
+        Run("call " + Me + " SpacesAvatarSyncFusion.SetAvatarIdentifier \"" + Builtin1 + "\"\nframes 3");
+        Assert.Equal("RPM Custom Avatar: " + Builtin1, AvatarOf(Me).name);
+        Assert.True(avatar == null);
+        AssertNoExceptionsSince(from);
+    }
+
+    // 9.2, 9.3, 9.4: a remote player's avatar and name tag follow what he publishes
+    [Fact]
+    public void A_remote_players_avatar_and_name_tag_follow_his_networked_state()
+    {
+        Enter();
+        Spaces.Common.SpacesPlayer joined = null;
+        Spaces.Common.GlobalEvents.OnPlayerJoined += p => joined = p;
+        Run("remote join Bob\nframes 2");
+        Assert.Equal(Bob, joined.name);
+        Assert.Null(AvatarOf(Bob));
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin3 + "\"\n"
+            + "remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.PlayerName \"Bob\"\nframes 3");
+        GameObject avatar = AvatarOf(Bob);
+        Assert.Equal("RPM Custom Avatar: " + Builtin3, avatar.name);
+        TMP_Text nameTag = Part(Bob, "PlayerName").GetComponent<TMP_Text>();
+        Assert.Equal("Bob", nameTag.text);
+        Assert.True(nameTag.gameObject.activeInHierarchy);
+        Assert.Equal("HeadTop_End", nameTag.transform.parent.parent.name);
+        Assert.Equal("RPM Custom Avatar: " + Builtin2, AvatarOf(Me).name);
+        string left = null;
+        Spaces.Common.GlobalEvents.OnPlayerLeft += p => left = p.name;
+        Run("remote leave Bob\nframes 2");
+        Assert.Equal(Bob, left);
+    }
+
+    // 9.5
+    [Fact]
+    public void The_getters_answer_for_a_remote_guest_moderator()
+    {
+        Enter(withBob: true);
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.PlayerName \"Bob\"\n"
+            + "remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.IsGuest true\n"
+            + "remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.IsMuted true\n"
+            + "remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.EventRole \"moderator\"\nframes 2");
+        SpacesAvatarSyncFusion bob = Sync(Bob);
+        Assert.Equal("Bob (Gast)", bob.GetPlayerName());
+        Assert.True(bob.GetPlayerIsMuted());
+        Assert.Equal("moderator", bob.GetEventRole());
+        Assert.True(bob.IsEventHost());
+        Assert.False(Sync(Me).IsEventHost());
+    }
+
+    // 9.6: the local walk reaches the networked state and the animator; a remote one arrives at his avatar
+    [Fact]
+    public void Walking_is_animated_here_and_for_a_remote_player()
+    {
+        Enter(withBob: true);
+        Run("hold W\nframes 5");
+        Animator mine = AvatarOf(Me).GetComponent<Animator>();
+        Assert.True(mine.GetBool("IsWalking"));
+        Assert.False(mine.GetBool("IsIdle"));
+        Run("release W\nframes 3");
+        Assert.True(mine.GetBool("IsIdle"));
+
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
+            + "remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.PlayerAnimationRef.IsRunning true\nframes 2");
+        Assert.True(AvatarOf(Bob).GetComponent<Animator>().GetBool("IsRunning"));
+    }
+
+    // 9.7, 9.8: controllers by gender, first person here and third person for a remote player
+    [Fact]
+    public void The_animator_controller_follows_gender_and_view()
+    {
+        Enter(withBob: true);
+        Assert.Equal("Avatar_F", AvatarOf(Me).GetComponent<Animator>().runtimeAnimatorController.name);
+        Assert.NotNull(AvatarOf(Me).GetComponent<ArmIK>());
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
+            + "remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.isFirstPerson true\nframes 2");
+        Assert.Equal("Avatar_M", AvatarOf(Bob).GetComponent<Animator>().runtimeAnimatorController.name);
+        Run("remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.isFirstPerson false\nframes 2");
+        Assert.Equal("Avatar_M_3P", AvatarOf(Bob).GetComponent<Animator>().runtimeAnimatorController.name);
+    }
+
+    // 9.9
+    [Fact]
+    public void Pointing_and_grabbing_blend_the_arm_and_reach_other_players()
+    {
+        Enter(withBob: true);
+        DesktopAvatarIKTarget target = Find<DesktopAvatarIKTarget>(Me + "/IK Target");
+        Raise(target, "targetAcquired");
+        Run("wait 1");
+        ArmIK arm = AvatarOf(Me).GetComponent<ArmIK>();
+        Assert.Equal(0.9f, arm.solver.IKPositionWeight, 3);
+        Assert.True(Networked<RPM_Avatar2DAnimationController.PlayerIkNetworkStruct>(Animation(Me), "PlayerIkRef").IsPointing);
+        Raise(target, "targetLost");
+        Run("wait 1");
+        Assert.Equal(0f, arm.solver.IKPositionWeight, 3);
+
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
+            + "remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.PlayerIkRef.IsGrabbing true\nwait 1");
+        Assert.Equal(1f, AvatarOf(Bob).GetComponent<ArmIK>().solver.IKPositionWeight, 3);
+    }
+
+    static void Raise(object source, string eventName) =>
+        ((Action)source.GetType().GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(source))?.Invoke();
+
+    // 9.11 and the rule that a remote avatar does not hide the local third-person one
+    [Fact]
+    public void Flight_shows_a_floating_head_and_a_remote_landing_keeps_my_avatar_shown()
+    {
+        Enter(withBob: true);
+        Run("call Rigs/Desktop DesktopMovementModeController.ToggleMovementMode\nframes 2");
+        Transform armature = AvatarOf(Me).transform.Find("Armature");
+        Assert.Equal(Vector3.zero, armature.localScale);
+        Assert.Equal(AvatarOf(Me).transform, AvatarOf(Me).GetComponentsInChildren<Transform>(true).Single(t => t.name == "Head").parent);
+        Run("call Rigs/Desktop DesktopMovementModeController.ToggleMovementMode\nframes 2");
+        Assert.Equal(Vector3.one, armature.localScale);
+
+        Run("call Rigs/Desktop/Camera PlayerViewChanger.ToggleCameraZoom\nwait 2");
+        Assert.False(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
+        Assert.True(AvatarOf(Me).GetComponentsInChildren<SkinnedMeshRenderer>().All(r => r.enabled));
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
+            + "remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.isFlightMode true\nframes 2");
+        Assert.True(Part(Bob, "Trail").activeSelf);
+        Run("remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.isFlightMode false\nframes 2");
+        Assert.True(AvatarOf(Me).GetComponentsInChildren<SkinnedMeshRenderer>().All(r => r.enabled));
+    }
+
+    // 9.13
+    [Fact]
+    public void The_built_in_catalogue_comes_from_the_resources()
+    {
+        Enter();
+        Assert.Equal(4, AvatarController.BuiltInAvatars.Count);
+        Assert.True(AvatarController.IsBuiltInAvatar(Builtin3));
+        Assert.False(AvatarController.IsBuiltInAvatar(Custom));
+        Assert.Equal(Builtin1, AvatarController.BuiltInAvatarById(Builtin1).thumbnail.name);
+        Assert.StartsWith("avatarbuiltin", AvatarController.RandomBuiltinAvatarID());
+    }
+
+    /// <summary>Alice opens the avatar page of the main menu.</summary>
+    static void OpenProfile()
+    {
+        Enter();
+        LocalPlayer.HasLoggedIn = true;
+        Run("call Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu\nframes 1\nclick Rigs/Desktop/StartMenu/MainMenu/button_Avatar\nwait 2");
+    }
+
+    static GameObject Preview => Values.FindByPath(Profile + "/previewAvatarHolder").transform.Cast<Transform>().Select(t => t.gameObject).SingleOrDefault();
+
+    // 9.14, 9.15, 9.17
+    [Fact]
+    public void Picking_a_built_in_tile_saves_it_previews_it_and_changes_the_avatar()
+    {
+        OpenProfile();
+        Assert.True(Values.FindByPath(Profile + "/builtInAvatarWindow").activeSelf);
+        Assert.Equal("RPM Custom Avatar: " + Builtin2, Preview.name);
+        Assert.Equal(new Vector3(0, 0.32f, 0), Preview.transform.localPosition);
+        Assert.Equal("Preview_F", Preview.GetComponent<Animator>().runtimeAnimatorController.name);
+        string changed = null;
+        LocalPlayer.OnLocalAvatarIDChanged += id => changed = id;
+        Run("click " + Profile + "/builtInAvatarWindow/thumbnailContainer/" + Builtin3 + "\nwait 2");
+        Assert.Equal(Builtin3, changed);
+        Assert.Equal(Builtin3, LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.Equal("RPM Custom Avatar: " + Builtin3, Preview.name);
+        Assert.Equal("Preview_M", Preview.GetComponent<Animator>().runtimeAnimatorController.name);
+        Assert.Equal("RPM Custom Avatar: " + Builtin3, AvatarOf(Me).name);
+    }
+
+    /// <summary>Alice enters a code in the dialog and loads it.</summary>
+    static void EnterCode(string code)
+    {
+        Run("call " + Profile + " ProfileWindowController.StartInputCustomAvatarID\n"
+            + "type Canvas/ModalInputDialog/desktopDialog/inputField \"" + code + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nframes 2");
+    }
+
+    // 9.16, 9.18
+    [Fact]
+    public void A_custom_code_from_a_link_is_validated_downloaded_and_worn()
+    {
+        OpenProfile();
+        EnterCode("https://models.readyplayer.me/" + Custom + ".glb");
+        Assert.Equal("Eingegebener Code entspricht bekanntem Ready Player Me Format.", Find<TMP_Text>(Profile + "/codeFeedback").text);
+        Assert.True(Find<UnityEngine.UI.Button>(Profile + "/loadCustomAvatarButton").interactable);
+        Run("call " + Profile + " ProfileWindowController.LoadCustomAvatar\nwait 2");
+        Assert.Equal("Avatar erfolgreich geladen.", Find<TMP_Text>(Profile + "/codeFeedback").text);
+        Assert.Equal(Custom, LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.Equal("RPM Custom Avatar: " + Custom, Preview.name);
+        Assert.Equal("RPM Custom Avatar: " + Custom, AvatarOf(Me).name);
+    }
+
+    // Rules of 9.16: a code of no known pattern, a half body and an unknown avatar leave the avatar as it was
+    [Fact]
+    public void Wrong_codes_half_bodies_and_unknown_avatars_are_refused()
+    {
+        OpenProfile();
+        EnterCode("not-a-code");
+        Assert.Equal("Eingegebener Code entspricht keinem bekannten Ready Player Me Format.", Find<TMP_Text>(Profile + "/codeFeedback").text);
+        Assert.False(Find<UnityEngine.UI.Button>(Profile + "/loadCustomAvatarButton").interactable);
+
+        EnterCode(HalfBody);
+        Run("call " + Profile + " ProfileWindowController.LoadCustomAvatar\nwait 2");
+        Assert.StartsWith("Halfbody Avatar erkannt.", Find<TMP_Text>(Profile + "/codeFeedback").text);
+        Assert.Equal(Builtin2, LocalPlayer.Instance.LocalAvatarIdentifier);
+
+        EnterCode("ABCDEF");
+        Run("call " + Profile + " ProfileWindowController.LoadCustomAvatar\nwait 2");
+        Assert.Equal(Builtin2, LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.Equal("RPM Custom Avatar: " + Builtin2, AvatarOf(Me).name);
+    }
+
+    // Rules of 9.18: the id patterns
+    [Theory]
+    [InlineData(Custom, RPM_AvatarLoader.CODEMATCH.LONGCODE)]
+    [InlineData("https://models.readyplayer.me/" + Custom + ".glb", RPM_AvatarLoader.CODEMATCH.LONGCODE)]
+    [InlineData("ABC123", RPM_AvatarLoader.CODEMATCH.SHORTCODE)]
+    [InlineData("abc123", RPM_AvatarLoader.CODEMATCH.NO_MATCH)]
+    [InlineData("ABC1234", RPM_AvatarLoader.CODEMATCH.NO_MATCH)]
+    [InlineData("avatar-builtin-1", RPM_AvatarLoader.CODEMATCH.NO_MATCH)]
+    public void Avatar_ids_match_the_long_or_short_code(string id, RPM_AvatarLoader.CODEMATCH match)
+    {
+        Assert.Equal(match, RPM_AvatarLoader.DoesIDMatchRPMPattern(id));
+    }
+
+    // Rule of 9.19: a failed download keeps the current avatar
+    [Fact]
+    public void An_avatar_the_service_does_not_know_keeps_the_current_one()
+    {
+        Enter();
+        Run("call " + Me + " SpacesAvatarSyncFusion.SetAvatarIdentifier \"zzzzzzzzzzzzzzzzzzzzzzzz\"\nframes 3");
+        Assert.Equal("RPM Custom Avatar: " + Builtin2, AvatarOf(Me).name);
+        Assert.True(Logged("Failed to load Avatar: zzzzzzzzzzzzzzzzzzzzzzzz"));
+    }
+
+    // 9.20 with the profile's height calibration (job 4.30): a desktop avatar has no VRIK to scale
+    [Fact]
+    public void Rescaling_a_desktop_avatar_leaves_it_as_it_is()
+    {
+        Enter();
+        int from = Runtime.Log.Count;
+        Run("call " + Me + "/Avatar RPM_AvatarToPlayerRig.RescaleAvatar");
+        Assert.Equal(Vector3.one, AvatarOf(Me).transform.localScale);
+        AssertNoExceptionsSince(from);
+    }
+}
