@@ -560,7 +560,8 @@ public class ProfileWindowController : MonoBehaviour
         LocalPlayer.LocalUserBodyHeight = Camera.main.transform.localPosition.y;
         UpdateBodyHeight();
         // The avatar is rescaled right away so it matches the new height without reloading.
-        SpacesPlayer.LocalPlayer.GetComponentInChildren<RPM_AvatarToPlayerRig>().RescaleAvatar();
+        // Outside a session (the start room played alone) no player object is spawned.
+        if (SpacesPlayer.LocalPlayer != null) SpacesPlayer.LocalPlayer.GetComponentInChildren<RPM_AvatarToPlayerRig>().RescaleAvatar();
 
         solver.offset = defaultPopupOffset;
         
