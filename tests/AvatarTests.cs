@@ -226,6 +226,26 @@ public class AvatarTests : EngineTest
         Assert.True(AvatarOf(Me).GetComponentsInChildren<SkinnedMeshRenderer>().All(r => r.enabled));
     }
 
+    // Emotes: one over a remote player's head, and one in front of my own first-person camera
+    [Fact]
+    public void An_emote_shows_over_a_remote_player_and_before_my_camera()
+    {
+        Enter(withBob: true);
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
+            + "remote rpc Bob \"" + Bob + "/Avatar\" Spaces.Emote.EmoteSpawner.RpcSpawnEmote \"wave\"\nframes 1");
+        Spaces.Emote.EmoteBehaviour emote = UnityEngine.Object.FindObjectsOfType<Spaces.Emote.EmoteBehaviour>().Single();
+        Assert.Equal("EmoteWave", emote.GetComponentInChildren<UnityEngine.UI.Image>().sprite.name);
+        Vector3 headTop = Part(Bob, "HeadTop_End").transform.position + new Vector3(0, 0.3f, 0);
+        Assert.True(Vector3.Distance(headTop, emote.transform.position) < 0.001f);
+        Run("wait 3.5");
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<Spaces.Emote.EmoteBehaviour>());
+
+        Run("call \"" + Me + "/Avatar\" Spaces.Emote.EmoteSpawner.RpcSpawnEmote \"wave\"\nframes 1");
+        emote = UnityEngine.Object.FindObjectsOfType<Spaces.Emote.EmoteBehaviour>().Single();
+        Transform camera = Camera.main.transform;
+        Assert.True(Vector3.Distance(camera.position + camera.forward * 0.2f, emote.transform.position) < 0.001f);
+    }
+
     // 9.13
     [Fact]
     public void The_built_in_catalogue_comes_from_the_resources()
