@@ -52,6 +52,9 @@ public class AccountTests : EngineTest, IDisposable
         seed["workspaces"][0]["invite_code"] = "TEAM42";
         ((JArray)seed["organizations"]).Add(new JObject { ["identifier"] = "org-other", ["name"] = "Other Org" });
         ((JArray)seed["users"][0]["member_organizations"]).Add("Other Org");
+        // Alice wears a built-in avatar: for a user without one the profile picks one at random, which
+        // refetches the user and turns the main menu back to its first tab.
+        seed["users"][0]["rpm_avatar_id"] = "avatarbuiltin00000000001";
         File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
         server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
         server.Output = line => { Match m = Regex.Match(line, @"registration key (\d+)"); if (m.Success) mailedKey = m.Groups[1].Value; };
@@ -200,7 +203,7 @@ public class AccountTests : EngineTest, IDisposable
         EventLogin("EVENT1", "bob", "4711");
         Run("wait 3");
         Assert.True(LocalPlayer.IsEventParticipant);
-        Assert.StartsWith("avatar-builtin-", LocalPlayer.Instance.LocalAvatarIdentifier);
+        Assert.StartsWith("avatarbuiltin", LocalPlayer.Instance.LocalAvatarIdentifier);
         Assert.True(Active(Menu));
         Assert.Equal("bob", Text(Menu + "/displayNameText"));
     }
@@ -739,13 +742,13 @@ public class AccountTests : EngineTest, IDisposable
 
         LocalPlayer.Instance.SetLocalAppUser(new SpacesPlatformClient.AppUser
         {
-            username = "Zoe", unique_username = "zoe", rpm_avatar_id = "avatar-builtin-1",
+            username = "Zoe", unique_username = "zoe", rpm_avatar_id = "avatarbuiltin00000000001",
             event_user = new SpacesPlatformClient.EventUser { event_role = "moderator" }
         });
         Run("frames 2");
 
         Assert.True(Logged("Displayname changed!") && Logged("Unique username changed!"));
-        Assert.True(Logged("EventRole changed! New Role: moderator") && Logged("Avatar ID changed! New ID: avatar-builtin-1"));
+        Assert.True(Logged("EventRole changed! New Role: moderator") && Logged("Avatar ID changed! New ID: avatarbuiltin00000000001"));
         Assert.Equal("Zoe", Text(Menu + "/displayNameText"));
     }
 
