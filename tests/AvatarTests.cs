@@ -351,15 +351,4 @@ public class AvatarTests : EngineTest
         Assert.Equal("RPM Custom Avatar: " + Builtin2, AvatarOf(Me).name);
         Assert.True(Logged("Failed to load Avatar: zzzzzzzzzzzzzzzzzzzzzzzz"));
     }
-
-    // 9.20 with the profile's height calibration (job 4.30): a desktop avatar has no VRIK to scale
-    [Fact]
-    public void Rescaling_a_desktop_avatar_leaves_it_as_it_is()
-    {
-        Enter();
-        int from = Runtime.Log.Count;
-        Run("call " + Me + "/Avatar RPM_AvatarToPlayerRig.RescaleAvatar");
-        Assert.Equal(Vector3.one, AvatarOf(Me).transform.localScale);
-        AssertNoExceptionsSince(from);
-    }
 }

@@ -307,9 +307,7 @@ public class RPM_AvatarToPlayerRig : NetworkBehaviour
     [ContextMenu("Rescale Avatar")]
     public void RescaleAvatar()
     {
-        // Only a VR avatar (VRIK) is scaled to the body height; without one there is nothing to scale.
-        var vrik = avatarGO != null ? avatarGO.GetComponent<VRIK>() : null;
-        if (vrik == null) return;
+        var vrik = avatarGO.GetComponent<VRIK>();
 
         if (args.Metadata.OutfitGender == OutfitGender.Masculine)
         {
