@@ -39,6 +39,7 @@ static class Program
         Photon.StandIn.Services.Install();
         Runtime.SceneFolders.Add(Path.Combine(AppContext.BaseDirectory, "Scenes"));
         Runtime.SceneFolders.Add(Directory.GetCurrentDirectory());
+        UnityEngine.Resources.Folders.Add(Path.Combine(AppContext.BaseDirectory, "Resources"));
 
         string scene = args[0];
         if (File.Exists(scene) || File.Exists(scene + ".scene"))

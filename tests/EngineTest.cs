@@ -32,6 +32,10 @@ device RightHand ""Oculus Touch Controller""
     {
         foreach (string dll in Directory.GetFiles(System.AppContext.BaseDirectory, "*.dll"))
             if (!Path.GetFileName(dll).StartsWith("System") && !Path.GetFileName(dll).StartsWith("Microsoft") && !Path.GetFileName(dll).StartsWith("xunit")) System.Reflection.Assembly.LoadFrom(dll);
+        // The app's Resources folder, as the host has it.
+        string root = System.AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
+        UnityEngine.Resources.Folders.Add(Path.Combine(root, "001_Spaces", "Resources"));
     }
 
     protected EngineTest()

@@ -103,8 +103,18 @@ public class StickyNote : NetworkBehaviour, IPointerEnterHandler, IPointerExitHa
         inputDialog.OpenInputDialog(!string.IsNullOrEmpty(textObject.text) ? textObject.text : "Inhalt der Notiz", OnConfirmEditNote, null, !string.IsNullOrEmpty(textObject.text) ? textObject.text : "");
     }
 
+    public override void Spawned()
+    {
+        // the spawn state (restored or joined late) raises no change callbacks
+        if (noteColor != default)
+            Restore();
+    }
+
     public void Restore()
     {
+        color = noteColor;
+        size = (StickyNoteProperties.Size)(int)noteSize;
+        ChangeText(noteText.ToString());
         SetColor(color);
         SetSize((int)size);
     }

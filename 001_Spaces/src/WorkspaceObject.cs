@@ -25,27 +25,27 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 	};
 
 	[Networked, HideInInspector] public NetworkBool isPersisted { get; set; }
-	[Networked, HideInInspector] public NetworkString<_32> workspaceObjectName { get; set; }
-	[Networked] public uint workspaceObjectId { get; set; }
-	[Networked, HideInInspector] public NetworkString<_32> mediaObjectId { get; set; }
-	[Networked, HideInInspector] public MediaController.MediaType mediaObjectType { get; set; }
-	[Networked, HideInInspector] public Vector3 mediaObjectScale { get; set; } = Vector3.one;
-	[Networked, HideInInspector] public Color color { get; set; }
-	[Networked, HideInInspector] public NetworkBool hasColorProperty { get; set; }
-	[Networked, HideInInspector] public NetworkBool mediumIsInteractable { get; set; }
-	[Networked, HideInInspector] public WorkspaceObjectType workspaceObjectType { get; set; }
-	[Networked] public float mediaWallActivationRadius { get; set; } = 20;
+	[Networked(OnChanged = nameof(WorkspaceObjectNameChanged)), HideInInspector] public NetworkString<_32> workspaceObjectName { get; set; }
+	[Networked(OnChanged = nameof(WorkspaceObjectIdChanged))] public uint workspaceObjectId { get; set; }
+	[Networked(OnChanged = nameof(MediumIdChanged)), HideInInspector] public NetworkString<_32> mediaObjectId { get; set; }
+	[Networked(OnChanged = nameof(MediumTypeChanged)), HideInInspector] public MediaController.MediaType mediaObjectType { get; set; }
+	[Networked(OnChanged = nameof(MediumScaleChanged)), HideInInspector] public Vector3 mediaObjectScale { get; set; } = Vector3.one;
+	[Networked(OnChanged = nameof(ColorChanged)), HideInInspector] public Color color { get; set; }
+	[Networked(OnChanged = nameof(HasColorPropertyChanged)), HideInInspector] public NetworkBool hasColorProperty { get; set; }
+	[Networked(OnChanged = nameof(MediumInteractabilityChanged)), HideInInspector] public NetworkBool mediumIsInteractable { get; set; }
+	[Networked(OnChanged = nameof(WorkspaceObjectTypeChanged)), HideInInspector] public WorkspaceObjectType workspaceObjectType { get; set; }
+	[Networked(OnChanged = nameof(MediaWallActivationRadiusChanged))] public float mediaWallActivationRadius { get; set; } = 20;
     /// <summary>
     /// Holds a JSON string array in at most 512 characters; a long list of ids can overflow this
     /// capacity, so keep lists short.
     /// </summary>
-    [Networked] public NetworkString<_512> mediaWallImageIdsJson { get; set; }
-    [Networked] public NetworkString<_512> mediaWallURLsJson { get; set; }
-    [Networked] public NetworkString<_64> portalWSIdentifierNet { get; set; }
-    [Networked] public NetworkString<_64> portalTitleNet { get; set; }
-    [Networked] public NetworkBool portalAllowPublicAccessNet { get; set; } = true;
-    [Networked] public NetworkString<_64> textFieldContentNet { get; set; }
-    [Networked] public NetworkString<_64> linkNet { get; set; }
+    [Networked(OnChanged = nameof(MediaWallImageIdsChanged))] public NetworkString<_512> mediaWallImageIdsJson { get; set; }
+    [Networked(OnChanged = nameof(MediaWallURLsChanged))] public NetworkString<_512> mediaWallURLsJson { get; set; }
+    [Networked(OnChanged = nameof(PortalWSIdentifierChanged))] public NetworkString<_64> portalWSIdentifierNet { get; set; }
+    [Networked(OnChanged = nameof(PortalTitleChanged))] public NetworkString<_64> portalTitleNet { get; set; }
+    [Networked(OnChanged = nameof(PortalAllowPublicAccessChanged))] public NetworkBool portalAllowPublicAccessNet { get; set; } = true;
+    [Networked(OnChanged = nameof(TextFieldContentChanged))] public NetworkString<_64> textFieldContentNet { get; set; }
+    [Networked(OnChanged = nameof(LinkChanged))] public NetworkString<_64> linkNet { get; set; }
 
     public string[] mediaWallImageIds
     {
@@ -189,6 +189,29 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 
 		//update movable interactability
 		GetComponent<ModifiableObject>()?.InteractabilityChanged(mediumIsInteractable);
+
+		// the spawn state raises no change callbacks: media, colour, portal, link and wall settings
+		if (!string.IsNullOrEmpty(mediaObjectId.ToString()))
+		{
+			if (loadingIndicator != null)
+				loadingIndicator.SetActive(true);
+			MediaController.Instance.LoadMediaContentForWorkspaceObject(this, () => { if (loadingIndicator != null) Destroy(loadingIndicator); }, () => Debug.LogError("Loading failed, abort", this));
+		}
+		if (hasColorProperty)
+			DisplayColorChanges();
+		if (TryGetComponent(out PortalSettings portalSettings))
+		{
+			portalSettings.RefreshIdentifier();
+			portalSettings.RefresNameVisuals();
+			portalSettings.RefreshAllowPublicAccess();
+		}
+		if (TryGetComponent(out LinkButtonSettings linkButtonSettings))
+		{
+			linkButtonSettings.RefreshButtonTextVisuals();
+			linkButtonSettings.UpdateURL();
+		}
+		if (TryGetComponent(out MediaWallContentManager mediaWallContentManager))
+			mediaWallContentManager.ActivationRadius = mediaWallActivationRadius;
 
 		// register object only if it has an id
 		if (workspaceObjectId != 0)

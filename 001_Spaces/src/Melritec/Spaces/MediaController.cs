@@ -398,6 +398,7 @@ namespace Melritec.Spaces
             // This marks the object as restored from a save, and LoadGLTF uses the flag to skip
             // size normalization.
             workspaceObject.isPersisted = isRestoredFromSave;
+            workspaceObject.workspaceObjectType = props.type;
             workspaceObject.workspaceObjectName = props.name == null ? "Default" : props.name;
             workspaceObject.mediaObjectId = (props.identifier == null ? "" : props.identifier);
             // A media type of 0 has no flag set, so it defaults to glb.
