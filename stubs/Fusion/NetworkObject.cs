@@ -86,16 +86,22 @@ namespace Fusion
                 Debug.LogError("RequestStateAuthority: " + name + " is not spawned on a running NetworkRunner.");
                 return;
             }
+            releasing = false;
             if (stateAuthority == runner.LocalPlayer) return;
             SetStateAuthority(runner.LocalPlayer);
         }
 
-        /// <summary>Gives up the local player's state authority; then nobody holds it.</summary>
+        /// <summary>
+        /// Gives up the local player's state authority at the next network tick, as the shared-mode
+        /// server confirms it later (till then the local player still holds it; a request cancels it);
+        /// then nobody holds it.
+        /// </summary>
         public void ReleaseStateAuthority()
         {
-            if (!HasStateAuthority) return;
-            SetStateAuthority(PlayerRef.None);
+            if (HasStateAuthority) releasing = true;
         }
+
+        internal bool releasing;
 
         /// <summary>The behaviours of this object: on it and its children, not under a nested NetworkObject.</summary>
         internal NetworkBehaviour[] Behaviours() =>

@@ -272,6 +272,12 @@ namespace Fusion
             objects.RemoveAll(o => o == null);
             foreach (NetworkObject o in objects.ToArray())
             {
+                if (!o.releasing) continue;
+                o.releasing = false;
+                if (o.HasStateAuthority) o.SetStateAuthority(PlayerRef.None);
+            }
+            foreach (NetworkObject o in objects.ToArray())
+            {
                 if (o == null || !o.attached || !o.HasStateAuthority) continue;
                 foreach (NetworkBehaviour b in o.Behaviours()) Guard(b.FixedUpdateNetwork);
             }

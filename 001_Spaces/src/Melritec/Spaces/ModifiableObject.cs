@@ -211,6 +211,7 @@ namespace Melritec.Spaces
 
         public void SetHidden(bool state)
         {
+            ToggleView(!state);
         }
 
         public void SetLocked(bool state)

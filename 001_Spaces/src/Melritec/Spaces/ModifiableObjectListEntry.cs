@@ -159,7 +159,7 @@ namespace Melritec.Spaces
 
         public void SetLockToggle(bool state)
         {
-            lockToggle.isOn = state;
+            lockToggle.SetIsOnWithoutNotify(state);
         }
 
         public string GetCallbacks(System.Action<GamemodeManager.Gamemode> action)

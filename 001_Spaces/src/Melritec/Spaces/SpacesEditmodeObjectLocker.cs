@@ -85,7 +85,7 @@ namespace Melritec.Spaces
         {
             // Setting isOn may raise onValueChanged again and so call OnLockButton with the same
             // value.
-            toggle.isOn = locked;
+            toggle.SetIsOnWithoutNotify(locked);
         }
     }
 }
