@@ -88,6 +88,38 @@ set Floor BoxCollider.size 20,0.1,20
         Run("wait 1\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn " + (multiUser ? "true" : "false") + " null null\nwait 8");
     }
 
+    /// <summary>
+    /// The platform stand-in on a free port, seeded from the example seed (rooms' bundles from the
+    /// repo) after <paramref name="editSeed"/>, with the app as a fresh process sees it (no platform
+    /// client, nobody logged in); returns the main scene pointed at it.
+    /// </summary>
+    protected static string StartPlatform(string data, System.Action<Newtonsoft.Json.Linq.JObject> editSeed, out Platform.StandIn.PlatformServer server)
+    {
+        Directory.CreateDirectory(data);
+        Runtime.DataFolder = data;
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        string baseUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/api/v1/";
+        listener.Stop();
+        string root = System.AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
+        string seedDir = Path.Combine(root, "stubs/PlatformServer");
+        var seed = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
+        foreach (Newtonsoft.Json.Linq.JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
+        editSeed?.Invoke(seed);
+        File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
+        server = new Platform.StandIn.PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
+        server.Start();
+
+        var statics = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        Spaces.Common.SpacesPlayer.allPlayers.Clear();
+        foreach (var f in typeof(Spaces.Common.GlobalEvents).GetFields(statics & ~System.Reflection.BindingFlags.Public)) f.SetValue(null, null);
+        typeof(Melritec.Spaces.Platform.SpacesPlatformClient).GetField("_instance", statics & ~System.Reflection.BindingFlags.Public).SetValue(null, null);
+        foreach (var f in typeof(Spaces.LocalPlayer).GetFields(statics).Concat(typeof(Melritec.Spaces.TalritroTrackingHelper).GetFields(statics & ~System.Reflection.BindingFlags.Public)))
+            if (typeof(System.Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
+        return File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
+    }
+
     protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];
 
     protected static T Find<T>(string path) => Values.FindByPath(path).GetComponent<T>();

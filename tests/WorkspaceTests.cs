@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.Linq;
+using Battlehub.RTCommon;
+using Melritec.Spaces;
+using Melritec.Spaces.Platform;
+using Newtonsoft.Json.Linq;
+using Platform.StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Area 7 (workspaces and edit mode): alice, logged in from a stored login, enters her workspace
+/// ws-team of the platform stand-in, whose snapshot holds a blue sticky note.
+/// </summary>
+public class WorkspaceTests : EngineTest, IDisposable
+{
+    const string Row = "EditModeController/contentParent/Note";
+    readonly string data = Path.Combine(Path.GetTempPath(), "workspaces-" + Guid.NewGuid().ToString("N"));
+    PlatformServer server;
+
+    public void Dispose()
+    {
+        server?.Stop();
+        Runtime.Reset();
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>The seed's workspace snapshot: one large blue note "Buy milk" with id 4242.</summary>
+    static void NoteInSnapshot(JObject seed) =>
+        seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{""data"":[{""name"":""Note"",""id"":4242,""type"":4,
+            ""position"":{""x"":1,""y"":1,""z"":0},""rotation"":{""x"":0,""y"":0,""z"":0,""w"":1},""scale"":{""x"":1,""y"":1,""z"":1},
+            ""isInteractable"":true,""noteProperties"":{""isInitialized"":true,""text"":""Buy milk"",""color"":{""r"":0.4,""g"":0.7,""b"":1,""a"":1},""size"":2}}]}");
+
+    void EnterWorkspace()
+    {
+        string scene = StartPlatform(data, NoteInSnapshot, out server);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+    }
+
+    static GameObject Note => Values.FindByPath("Note");
+
+    static StickyNote Sticky => Note.GetComponent<StickyNote>();
+
+    static bool Logged(string text) => Runtime.Log.Any(l => l.Contains(text));
+
+    /// <summary>Runs the throttled dirty check to its end and asks again, as leaving does.</summary>
+    static bool Dirty()
+    {
+        WorkspaceController.Instance.WorkspaceIsDirty();
+        Run("frames 5");
+        return WorkspaceController.Instance.WorkspaceIsDirty();
+    }
+
+    // 7.2, 7.5, 7.27: the snapshot's note is spawned with its text, colour and size
+    [Fact]
+    public void Entering_a_workspace_restores_its_objects_from_the_snapshot()
+    {
+        EnterWorkspace();
+        Assert.Equal("ws-team", WorkspaceController.Instance.workspaceIdentifier);
+        Assert.Equal("Buy milk", Note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+        Assert.Equal(new Color(0.4f, 0.7f, 1, 1), Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(StickyNoteProperties.Size.large, Sticky.size);
+        Assert.Equal(new Vector3(0.2f, 0.2f, 0.2f), Sticky.noteObjectParent.transform.localScale);
+        Assert.Equal(WorkspaceObject.WorkspaceObjectType.StickyNote, Note.GetComponent<WorkspaceObject>().workspaceObjectType);
+        Assert.False(Dirty());
+    }
+
+    // 7.4: restored objects are registered by their id; a despawned one leaves the list
+    [Fact]
+    public void Workspace_objects_are_tracked_by_id()
+    {
+        EnterWorkspace();
+        Assert.Same(Note.GetComponent<WorkspaceObject>(), WorkspaceController.workspaceObjectsById[4242]);
+        Assert.NotEqual(4242u, WorkspaceController.Instance.GetNewUniqueId());
+        UnityEngine.Object.FindObjectOfType<Fusion.NetworkRunner>().Despawn(Note.GetComponent<Fusion.NetworkObject>());
+        Run("frames 2");
+        Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(4242));
+    }
+
+    // 7.28, 7.3, 7.1: a recoloured note makes the workspace dirty; saving posts the snapshot and cleans it
+    [Fact]
+    public void A_styled_note_makes_the_workspace_dirty_until_it_is_saved()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnSetColor 3\ncall Note StickyNote.OnSetSize 0\nframes 3");
+        Assert.Equal(Values.FindByPath("Note/colorButtonParent/green").GetComponent<UnityEngine.UI.Image>().color, Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(new Vector3(0.1f, 0.1f, 0.1f), Sticky.noteObjectParent.transform.localScale);
+        Assert.True(Dirty());
+
+        Run("call WorkspaceController WorkspaceController.Save\nwait 1");
+        Assert.True(Logged("WWWCallback message: Snapshot saved"));
+        Assert.False(Dirty());
+        Assert.True(Note.GetComponent<WorkspaceObject>().isPersisted);
+    }
+
+    // 7.1, 7.2: what was saved comes back on the next visit
+    [Fact]
+    public void A_saved_workspace_loads_as_it_was_saved()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnSetColor 3\nframes 3\nmove Note 2,1,3\ncall WorkspaceController WorkspaceController.Save\nwait 1");
+        Color green = Values.FindByPath("Note/colorButtonParent/green").GetComponent<UnityEngine.UI.Image>().color;
+        Run("call RoomController RoomController.GotoStartroom false\nwait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Assert.Equal(green, Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(new Vector3(2, 1, 3), Note.transform.position);
+        Assert.Equal("Buy milk", Note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.3: leaving a changed workspace saves it first
+    [Fact]
+    public void Leaving_a_dirty_workspace_saves_it()
+    {
+        EnterWorkspace();
+        Run("move Note 0,1,2\nframes 1\ncall RoomController RoomController.GotoStartroom false\nwait 3");
+        Assert.True(Logged("Workspace is dirty, Save."));
+        Assert.True(Logged("WWWCallback message: Snapshot saved"));
+    }
+
+    // 7.6: what another player writes reaches this player's object through its change handlers
+    [Fact]
+    public void Another_players_changes_to_a_workspace_object_reach_it()
+    {
+        EnterWorkspace();
+        Run("remote join Bob\nremote set Bob Note WorkspaceObject.workspaceObjectName \"Shopping\"\nframes 2");
+        Assert.NotNull(Values.FindByPath("Shopping"));
+        Run("remote set Bob Shopping WorkspaceObject.mediaObjectScale (2,2,2)\nremote set Bob Shopping StickyNote.noteText \"Buy bread\"\nframes 2");
+        GameObject note = Values.FindByPath("Shopping");
+        Assert.Equal(new Vector3(2, 2, 2), note.transform.localScale);
+        Assert.Equal("Buy bread", note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.13: Y switches to the runtime editor and back
+    [Fact]
+    public void The_edit_key_switches_edit_mode_on_and_off()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2");
+        Assert.True(Values.FindByPath("EditModeController/canvas").activeSelf);
+        Assert.True(Values.FindByPath("RuntimeEditor").activeSelf);
+        Assert.True(UnityEngine.Object.FindObjectOfType<RTECamera>(true).gameObject.activeSelf);
+        Assert.False(Values.FindByPath("Rigs/Desktop/Camera").activeSelf);
+        Run("key Y\nframes 2");
+        Assert.False(Values.FindByPath("EditModeController/canvas").activeSelf);
+        Assert.True(Values.FindByPath("Rigs/Desktop/Camera").activeSelf);
+    }
+
+    // 7.17, 7.18: a row selects its object (taking authority), hides and deletes it
+    [Fact]
+    public void The_object_list_selects_hides_and_deletes_an_object()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2\nremote join Bob\nremote set Bob Note StickyNote.noteSize 2\nframes 2");
+        Assert.False(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Run("click " + Row + "\nframes 2");
+        Assert.True(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.Contains(Note, IOC.Resolve<IRTE>().Selection.objects);
+        Assert.True(Values.FindByPath(Row + "/deleteButton").GetComponent<UnityEngine.UI.Button>().interactable);
+
+        Run("toggle " + Row + "/visibilityToggle on\nframes 1");
+        Assert.False(Sticky.noteMesh.enabled);
+        Run("toggle " + Row + "/visibilityToggle off\nframes 1");
+        Assert.True(Sticky.noteMesh.enabled);
+
+        Run("click " + Row + "/deleteButton\nframes 3");
+        Assert.Null(Values.FindByPath("Note"));
+        Assert.Null(Values.FindByPath(Row));
+        Assert.True(Dirty());
+    }
+
+    // 7.18 rules: a remote player's lock is not written back by the rows; the selecting user's toggle writes it with authority
+    [Fact]
+    public void The_lock_is_written_only_by_the_user_who_selected_the_object()
+    {
+        EnterWorkspace();
+        Run("remote join Bob\nremote set Bob Note WorkspaceObject.mediumIsInteractable false\nframes 2\nkey Y\nframes 2");
+        Assert.False(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.False(Note.GetComponent<WorkspaceObject>().mediumIsInteractable);
+        Run("click " + Row + "\nframes 2\ntoggle " + Row + "/lockToggle off\nframes 2\ntoggle " + Row + "/lockToggle on\nframes 2");
+        Assert.True(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.True(Note.GetComponent<WorkspaceObject>().mediumIsInteractable);
+    }
+}
