@@ -185,4 +185,119 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.True(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
         Assert.True(Note.GetComponent<WorkspaceObject>().mediumIsInteractable);
     }
+
+    // 7.21: the Delete key deletes the object the mouse holds
+    [Fact]
+    public void The_delete_key_deletes_a_grabbed_object()
+    {
+        EnterWorkspace();
+        Run("call Rigs/Desktop/Camera/SYLERIX_Mouse_Controller SYLERIX_Mouse_Controller.Grab @Note:Grabbable\nframes 2\nkey Delete\nframes 3");
+        Assert.Null(Values.FindByPath("Note"));
+        Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(4242));
+    }
+
+    // 7.29: holding the note's delete button for 2 s deletes it; letting go earlier keeps it
+    [Fact]
+    public void Holding_the_notes_delete_button_deletes_it()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnDeleteButtonHold\nwait 1\ncall Note StickyNote.OnDeleteButtonReleased\nwait 2");
+        Assert.NotNull(Values.FindByPath("Note"));
+        Assert.Equal(0f, Values.FindByPath("Note/deleteHandler/progressCircle").GetComponent<UnityEngine.UI.Image>().fillAmount);
+        Run("call Note StickyNote.OnDeleteButtonHold\nwait 2.5");
+        Assert.Null(Values.FindByPath("Note"));
+    }
+
+    const string Window = "Canvas/EditWorkspaceWindow";
+    const string Team = "{identifier=\"ws-team\",name=\"Team Room\",description=\"Alice's team room\",asset_bundle_identifier=\"meetingroom\",owner_uuid=\"user-alice\"}";
+
+    /// <summary>Alice in the start room with the workspace window open, as the room popup opens it.</summary>
+    void OpenWindow(Action<JObject> editSeed = null)
+    {
+        string scene = StartPlatform(data, seed => { NoteInSnapshot(seed); editSeed?.Invoke(seed); }, out server);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3\nset " + Window + " GameObject.active true");
+    }
+
+    JObject Platform(string path)
+    {
+        using var http = new System.Net.Http.HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "alice-token");
+        var answer = http.GetAsync(server.BaseUrl + path).Result;
+        return answer.IsSuccessStatusCode ? JObject.Parse(answer.Content.ReadAsStringAsync().Result) : null;
+    }
+
+    static string Text(string path) => Values.FindByPath(path).GetComponent<TMP_Text>().text;
+
+    // 7.7, 7.12: a workspace made from a template is created and listed with its owner
+    [Fact]
+    public void A_workspace_is_created_from_a_template_and_listed()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"An empty meeting room\",asset_bundle_identifier=\"meetingroom\"}");
+        Assert.Equal("Meeting", Text(Window + "/templateName"));
+        Run("type " + Window + "/createWorkspaceName \"Project X\"\ntype " + Window + "/createWorkspaceDescription \"Our project\"\nclick " + Window + "/createButton\nwait 1");
+        JToken created = Platform("workspaces")["workspaces"].Single(w => (string)w["name"] == "Project X");
+        Assert.Equal("meetingroom", (string)created["asset_bundle_identifier"]);
+
+        Run("set Rigs/Desktop/StartMenu/MainMenu/content_Workspaces GameObject.active true\nwait 1");
+        Transform list = Values.FindByPath("Rigs/Desktop/StartMenu/MainMenu/content_Workspaces/workspaceListHolder").transform;
+        Transform row = Enumerable.Range(0, list.childCount).Select(list.GetChild).Single(r => r.Find("nameText").GetComponent<TMP_Text>().text == "Project X");
+        Assert.Equal("Our project", row.Find("descriptionText").GetComponent<TMP_Text>().text);
+        Assert.Equal("Alice (alice)", row.Find("ownerText").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.8: renaming and describing a workspace saves it and updates the room popup
+    [Fact]
+    public void A_workspace_is_renamed_and_described()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_EditWorkspace " + Team);
+        Assert.Equal("Team Room", Values.FindByPath(Window + "/editWorkspaceName").GetComponent<TMP_InputField>().text);
+        Run("type " + Window + "/editWorkspaceName \"Team HQ\"\ntype " + Window + "/editWorkspaceDescription \"Where we meet\"\nclick " + Window + "/editButton\nwait 1");
+        JToken ws = Platform("workspaces/ws-team")["workspace"];
+        Assert.Equal("Team HQ", (string)ws["name"]);
+        Assert.Equal("Where we meet", (string)ws["description"]);
+        Assert.Equal("Team HQ", RoomEnteringPopup.Instance.roomName.text);
+    }
+
+    // 7.9: deleting asks first, then the workspace is gone
+    [Fact]
+    public void A_workspace_is_deleted_after_confirming()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_EditWorkspace " + Team + "\nclick " + Window + "/editWorkspaceDeleteButton\nframes 1");
+        Assert.NotNull(Platform("workspaces/ws-team"));
+        Run("click Rigs/Desktop/StartMenu/ConfirmDialog/confirmButton\nwait 1");
+        Assert.Null(Platform("workspaces/ws-team"));
+    }
+
+    // 7.10: a user found by search is added, the workspace made public, both saved
+    [Fact]
+    public void Workspace_access_adds_a_searched_user_and_the_public_flag()
+    {
+        OpenWindow(seed => ((JArray)seed["users"]).Add(JObject.Parse(@"{""uuid"":""user-carol"",""email"":""carol@example.com"",""username"":""Carol"",""unique_username"":""carol"",""org_name"":""Demo Org""}")));
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " []\n" +
+            "type " + Window + "/userNameSearch \"car\"\nwait 1");
+        Transform suggestions = Values.FindByPath(Window + "/userSuggestionDropdownHolder").transform;
+        Assert.Equal(1, suggestions.childCount);
+        Run("click " + Window + "/userSuggestionDropdownHolder/UserRow(Clone)/Button\nframes 1\ntoggle " + Window + "/workspacePublicToggle on\nclick " + Window + "/saveAccessChangesButton\nwait 1");
+        JToken ws = Platform("workspaces/ws-team");
+        Assert.True((bool)ws["workspace"]["is_public"]);
+        Assert.Contains(ws["app_users"], u => (string)u["uuid"] == "user-carol");
+    }
+
+    // 7.11: a generated invite code is shown
+    [Fact]
+    public void An_invite_code_is_generated_and_shown()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_InviteCode " + Team + "\nclick " + Window + "/generateInviteCodeButton\nwait 1");
+        string code = (string)Platform("workspaces/ws-team")["workspace"]["invite_code"];
+        Assert.False(string.IsNullOrEmpty(code));
+        Assert.Equal(code, Values.FindByPath(Window + "/inviteCodeField").GetComponent<TMP_InputField>().text);
+    }
 }
