@@ -261,7 +261,7 @@ public class WorkspaceTests : EngineTest, IDisposable
         JToken ws = Platform("workspaces/ws-team")["workspace"];
         Assert.Equal("Team HQ", (string)ws["name"]);
         Assert.Equal("Where we meet", (string)ws["description"]);
-        Assert.Equal("Team HQ", RoomEnteringPopup.Instance.roomName.text);
+        Assert.Equal("Team HQ", Spaces.RoomEnteringPopup.Instance.roomName.text);
     }
 
     // 7.9: deleting asks first, then the workspace is gone
@@ -288,6 +288,11 @@ public class WorkspaceTests : EngineTest, IDisposable
         JToken ws = Platform("workspaces/ws-team");
         Assert.True((bool)ws["workspace"]["is_public"]);
         Assert.Contains(ws["app_users"], u => (string)u["uuid"] == "user-carol");
+
+        // and removed again: the member's row, then save
+        Run("set " + Window + " GameObject.active true\ncall " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " [{uuid=\"user-carol\",username=\"Carol\"}]\n" +
+            "click " + Window + "/userListHolder/UserRow(Clone)/Button\nframes 1\nclick " + Window + "/saveAccessChangesButton\nwait 1");
+        Assert.Empty(Platform("workspaces/ws-team")["app_users"]);
     }
 
     // 7.11: a generated invite code is shown

@@ -289,7 +289,7 @@ namespace Platform.StandIn
             else if (Is(r, "GET", "users")) FindUsers(Login(r), r);
             else if (Is(r, "GET", "workspaces")) WorkspaceList(Login(r), r);
             else if (Is(r, "POST", "workspaces")) CreateWorkspace(Login(r), r);
-            else if (Is(r, "GET", "workspaces/*")) { User u = Login(r); Answer(r, new JObject { ["workspace"] = WorkspaceJson(Visible(u, p[1]), u) }); }
+            else if (Is(r, "GET", "workspaces/*")) { User u = Login(r); Workspace w = Visible(u, p[1]); Answer(r, new JObject { ["workspace"] = WorkspaceJson(w, u), ["app_users"] = new JArray(state.users.Where(m => w.members.Contains(m.uuid)).Select(AppUser)) }); }
             else if (Is(r, "PUT", "workspaces/*")) UpdateWorkspace(Login(r), r, p[1]);
             else if (Is(r, "DELETE", "workspaces/*")) DeleteWorkspace(Login(r), r, p[1]);
             else if (Is(r, "PUT", "workspaces/*/access")) WorkspaceAccess(Login(r), r, p[1]);

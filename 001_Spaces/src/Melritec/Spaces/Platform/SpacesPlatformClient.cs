@@ -37,7 +37,7 @@ namespace Melritec.Spaces.Platform
      *   POST   seminars/join                 {code}                           -> {message, seminar}
      * Workspaces
      *   GET    workspaces?shared=true|false                                   -> {workspaces}
-     *   GET    workspaces/{id}                                                -> {workspace}
+     *   GET    workspaces/{id}                                                -> {workspace, app_users} (app_users: the members)
      *   POST   workspaces                    {name, description, asset_bundle_identifier} -> {message, workspace}
      *   PUT    workspaces/{id}               {name?, description?, is_public?} -> {message, workspace}
      *   DELETE workspaces/{id}                                                -> {message}
