@@ -150,6 +150,21 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.True(Values.FindByPath("Rigs/Desktop/Camera").activeSelf);
     }
 
+    // 7.14, 7.15, 7.16: the editor's layout (hierarchy | scene | inspector, no menu or footer), a frozen hierarchy, UI scale 2
+    [Fact]
+    public void The_runtime_editor_is_laid_out_frozen_and_enlarged()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2");
+        foreach (string window in new[] { "hierarchy", "scene", "inspector", "SceneView" })
+            Assert.NotNull(Values.FindByPath("RuntimeEditor/" + window));
+        Assert.False(IOC.Resolve<Battlehub.RTEditor.IRTEAppearance>().IsMainMenuActive);
+        Assert.False(IOC.Resolve<Battlehub.RTEditor.IRTEAppearance>().IsFooterActive);
+        Assert.Equal(2f, IOC.Resolve<Battlehub.RTEditor.ISettingsComponent>().UIScale);
+        var tree = Find<Battlehub.UIControls.VirtualizingTreeView>("RuntimeEditor/HierarchyTree");
+        Assert.False(tree.CanDrag || tree.CanReorder || tree.CanReparent);
+    }
+
     // 7.17, 7.18: a row selects its object (taking authority), hides and deletes it
     [Fact]
     public void The_object_list_selects_hides_and_deletes_an_object()
