@@ -265,6 +265,23 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.Equal("Alice (alice)", row.Find("ownerText").GetComponent<TMP_Text>().text);
     }
 
+    // 7.7 rules: an event participant may not create a workspace
+    [Fact]
+    public void An_event_participant_is_refused_creating_a_workspace()
+    {
+        string scene = StartPlatform(data, null, out server);
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3");
+        foreach (var (step, answer) in new[] { ("StartEditEventCode", "EVENT1"), ("StartEditUsername", "bob"), ("StartEditLoginCode", "4711") })
+            Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI." + step + "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
+        Run("wait 3\nset " + Window + " GameObject.active true\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"\",asset_bundle_identifier=\"meetingroom\"}\n" +
+            "type " + Window + "/createWorkspaceName \"Bob's\"\nclick " + Window + "/createButton\nwait 1");
+        Assert.Equal("permission denied", Text("Canvas/InfoPopup/messageText"));
+        Assert.DoesNotContain(Platform("workspaces")["workspaces"], w => (string)w["name"] == "Bob's");
+    }
+
     // 7.8: renaming and describing a workspace saves it and updates the room popup
     [Fact]
     public void A_workspace_is_renamed_and_described()
