@@ -162,6 +162,15 @@ namespace Fusion
             networkObject.spawnedBy = owner;
             Attach(networkObject, owner, input);
             NetworkBehaviour[] behaviours = networkObject.Behaviours();
+            // The prefab's networked values are the copy's defaults, as a Fusion prefab carries them.
+            NetworkBehaviour[] originals = prefab.GetComponent<NetworkObject>()?.Behaviours() ?? new NetworkBehaviour[0];
+            for (int i = 0; i < behaviours.Length && i < originals.Length; i++)
+            {
+                foreach (StandIn.NetworkedProperty p in StandIn.NetworkedProperty.Of(behaviours[i].GetType()))
+                {
+                    if (p.Property.CanWrite) p.Write(behaviours[i], p.Read(originals[i]));
+                }
+            }
             foreach (NetworkBehaviour b in behaviours) Guard(() => b.CopyBackingFieldsToState(true));
             if (onBeforeSpawned != null) Guard(() => onBeforeSpawned(this, networkObject));
             foreach (NetworkBehaviour b in behaviours) StandIn.NetworkState.Capture(b);
@@ -270,6 +279,12 @@ namespace Fusion
             if (state == State.Starting) Begin();
             if (state != State.Running) return;
             objects.RemoveAll(o => o == null);
+            foreach (NetworkObject o in objects.ToArray())
+            {
+                if (!o.releasing) continue;
+                o.releasing = false;
+                if (o.HasStateAuthority) o.SetStateAuthority(PlayerRef.None);
+            }
             foreach (NetworkObject o in objects.ToArray())
             {
                 if (o == null || !o.attached || !o.HasStateAuthority) continue;

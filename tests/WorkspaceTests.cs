@@ -1,0 +1,340 @@
+using System;
+using System.IO;
+using System.Linq;
+using Battlehub.RTCommon;
+using Melritec.Spaces;
+using Melritec.Spaces.Platform;
+using Newtonsoft.Json.Linq;
+using Platform.StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+/// <summary>
+/// Area 7 (workspaces and edit mode): alice, logged in from a stored login, enters her workspace
+/// ws-team of the platform stand-in, whose snapshot holds a blue sticky note.
+/// </summary>
+public class WorkspaceTests : EngineTest, IDisposable
+{
+    const string Row = "EditModeController/contentParent/Note";
+    readonly string data = Path.Combine(Path.GetTempPath(), "workspaces-" + Guid.NewGuid().ToString("N"));
+    PlatformServer server;
+
+    public void Dispose()
+    {
+        server?.Stop();
+        Runtime.Reset();
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>The seed's workspace snapshot: one large blue note "Buy milk" with id 4242.</summary>
+    static void NoteInSnapshot(JObject seed) =>
+        seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{""data"":[{""name"":""Note"",""id"":4242,""type"":4,
+            ""position"":{""x"":1,""y"":1,""z"":0},""rotation"":{""x"":0,""y"":0,""z"":0,""w"":1},""scale"":{""x"":1,""y"":1,""z"":1},
+            ""isInteractable"":true,""noteProperties"":{""isInitialized"":true,""text"":""Buy milk"",""color"":{""r"":0.4,""g"":0.7,""b"":1,""a"":1},""size"":2}}]}");
+
+    void EnterWorkspace()
+    {
+        string scene = StartPlatform(data, NoteInSnapshot, out server);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+    }
+
+    static GameObject Note => Values.FindByPath("Note");
+
+    static StickyNote Sticky => Note.GetComponent<StickyNote>();
+
+    static bool Logged(string text) => Runtime.Log.Any(l => l.Contains(text));
+
+    /// <summary>Runs the throttled dirty check to its end and asks again, as leaving does.</summary>
+    static bool Dirty()
+    {
+        WorkspaceController.Instance.WorkspaceIsDirty();
+        Run("frames 5");
+        return WorkspaceController.Instance.WorkspaceIsDirty();
+    }
+
+    // 7.2, 7.5, 7.27: the snapshot's note is spawned with its text, colour and size
+    [Fact]
+    public void Entering_a_workspace_restores_its_objects_from_the_snapshot()
+    {
+        EnterWorkspace();
+        Assert.Equal("ws-team", WorkspaceController.Instance.workspaceIdentifier);
+        Assert.Equal("Buy milk", Note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+        Assert.Equal(new Color(0.4f, 0.7f, 1, 1), Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(StickyNoteProperties.Size.large, Sticky.size);
+        Assert.Equal(new Vector3(0.2f, 0.2f, 0.2f), Sticky.noteObjectParent.transform.localScale);
+        Assert.Equal(WorkspaceObject.WorkspaceObjectType.StickyNote, Note.GetComponent<WorkspaceObject>().workspaceObjectType);
+        Assert.False(Dirty());
+    }
+
+    // 7.4: restored objects are registered by their id; a despawned one leaves the list
+    [Fact]
+    public void Workspace_objects_are_tracked_by_id()
+    {
+        EnterWorkspace();
+        Assert.Same(Note.GetComponent<WorkspaceObject>(), WorkspaceController.workspaceObjectsById[4242]);
+        Assert.NotEqual(4242u, WorkspaceController.Instance.GetNewUniqueId());
+        UnityEngine.Object.FindObjectOfType<Fusion.NetworkRunner>().Despawn(Note.GetComponent<Fusion.NetworkObject>());
+        Run("frames 2");
+        Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(4242));
+    }
+
+    // 7.28, 7.3, 7.1: a recoloured note makes the workspace dirty; saving posts the snapshot and cleans it
+    [Fact]
+    public void A_styled_note_makes_the_workspace_dirty_until_it_is_saved()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnSetColor 3\ncall Note StickyNote.OnSetSize 0\nframes 3");
+        Assert.Equal(Values.FindByPath("Note/colorButtonParent/green").GetComponent<UnityEngine.UI.Image>().color, Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(new Vector3(0.1f, 0.1f, 0.1f), Sticky.noteObjectParent.transform.localScale);
+        Assert.True(Dirty());
+
+        Run("call WorkspaceController WorkspaceController.Save\nwait 1");
+        Assert.True(Logged("WWWCallback message: Snapshot saved"));
+        Assert.False(Dirty());
+        Assert.True(Note.GetComponent<WorkspaceObject>().isPersisted);
+    }
+
+    // 7.1, 7.2: what was saved comes back on the next visit
+    [Fact]
+    public void A_saved_workspace_loads_as_it_was_saved()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnSetColor 3\nframes 3\nmove Note 2,1,3\ncall WorkspaceController WorkspaceController.Save\nwait 1");
+        Color green = Values.FindByPath("Note/colorButtonParent/green").GetComponent<UnityEngine.UI.Image>().color;
+        Run("call RoomController RoomController.GotoStartroom false\nwait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Assert.Equal(green, Sticky.noteMesh.sharedMaterial.color);
+        Assert.Equal(new Vector3(2, 1, 3), Note.transform.position);
+        Assert.Equal("Buy milk", Note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.3: leaving a changed workspace saves it first
+    [Fact]
+    public void Leaving_a_dirty_workspace_saves_it()
+    {
+        EnterWorkspace();
+        Run("move Note 0,1,2\nframes 1\ncall RoomController RoomController.GotoStartroom false\nwait 3");
+        Assert.True(Logged("Workspace is dirty, Save."));
+        Assert.True(Logged("WWWCallback message: Snapshot saved"));
+    }
+
+    // 7.6: what another player writes reaches this player's object through its change handlers
+    [Fact]
+    public void Another_players_changes_to_a_workspace_object_reach_it()
+    {
+        EnterWorkspace();
+        Run("remote join Bob\nremote set Bob Note WorkspaceObject.workspaceObjectName \"Shopping\"\nframes 2");
+        Assert.NotNull(Values.FindByPath("Shopping"));
+        Run("remote set Bob Shopping WorkspaceObject.mediaObjectScale (2,2,2)\nremote set Bob Shopping StickyNote.noteText \"Buy bread\"\nframes 2");
+        GameObject note = Values.FindByPath("Shopping");
+        Assert.Equal(new Vector3(2, 2, 2), note.transform.localScale);
+        Assert.Equal("Buy bread", note.transform.Find("textObject").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.13: Y switches to the runtime editor and back
+    [Fact]
+    public void The_edit_key_switches_edit_mode_on_and_off()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2");
+        Assert.True(Values.FindByPath("EditModeController/canvas").activeSelf);
+        Assert.True(Values.FindByPath("RuntimeEditor").activeSelf);
+        Assert.True(UnityEngine.Object.FindObjectOfType<RTECamera>(true).gameObject.activeSelf);
+        Assert.False(Values.FindByPath("Rigs/Desktop/Camera").activeSelf);
+        Run("key Y\nframes 2");
+        Assert.False(Values.FindByPath("EditModeController/canvas").activeSelf);
+        Assert.True(Values.FindByPath("Rigs/Desktop/Camera").activeSelf);
+    }
+
+    // 7.14, 7.15, 7.16: the editor's layout (hierarchy | scene | inspector, no menu or footer), a frozen hierarchy, UI scale 2
+    [Fact]
+    public void The_runtime_editor_is_laid_out_frozen_and_enlarged()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2");
+        foreach (string window in new[] { "hierarchy", "scene", "inspector", "SceneView" })
+            Assert.NotNull(Values.FindByPath("RuntimeEditor/" + window));
+        Assert.False(IOC.Resolve<Battlehub.RTEditor.IRTEAppearance>().IsMainMenuActive);
+        Assert.False(IOC.Resolve<Battlehub.RTEditor.IRTEAppearance>().IsFooterActive);
+        Assert.Equal(2f, IOC.Resolve<Battlehub.RTEditor.ISettingsComponent>().UIScale);
+        var tree = Find<Battlehub.UIControls.VirtualizingTreeView>("RuntimeEditor/HierarchyTree");
+        Assert.False(tree.CanDrag || tree.CanReorder || tree.CanReparent);
+    }
+
+    // 7.17, 7.18: a row selects its object (taking authority), hides and deletes it
+    [Fact]
+    public void The_object_list_selects_hides_and_deletes_an_object()
+    {
+        EnterWorkspace();
+        Run("key Y\nframes 2\nremote join Bob\nremote set Bob Note StickyNote.noteSize 2\nframes 2");
+        Assert.False(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Run("click " + Row + "\nframes 2");
+        Assert.True(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.Contains(Note, IOC.Resolve<IRTE>().Selection.objects);
+        Assert.True(Values.FindByPath(Row + "/deleteButton").GetComponent<UnityEngine.UI.Button>().interactable);
+
+        Run("toggle " + Row + "/visibilityToggle on\nframes 1");
+        Assert.False(Sticky.noteMesh.enabled);
+        Run("toggle " + Row + "/visibilityToggle off\nframes 1");
+        Assert.True(Sticky.noteMesh.enabled);
+
+        Run("click " + Row + "/deleteButton\nframes 3");
+        Assert.Null(Values.FindByPath("Note"));
+        Assert.Null(Values.FindByPath(Row));
+        Assert.True(Dirty());
+    }
+
+    // 7.18 rules: a remote player's lock is not written back by the rows; the selecting user's toggle writes it with authority
+    [Fact]
+    public void The_lock_is_written_only_by_the_user_who_selected_the_object()
+    {
+        EnterWorkspace();
+        Run("remote join Bob\nremote set Bob Note WorkspaceObject.mediumIsInteractable false\nframes 2\nkey Y\nframes 2");
+        Assert.False(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.False(Note.GetComponent<WorkspaceObject>().mediumIsInteractable);
+        Run("click " + Row + "\nframes 2\ntoggle " + Row + "/lockToggle off\nframes 2\ntoggle " + Row + "/lockToggle on\nframes 2");
+        Assert.True(Note.GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.True(Note.GetComponent<WorkspaceObject>().mediumIsInteractable);
+    }
+
+    // 7.21: the Delete key deletes the object the mouse holds
+    [Fact]
+    public void The_delete_key_deletes_a_grabbed_object()
+    {
+        EnterWorkspace();
+        Run("call Rigs/Desktop/Camera/SYLERIX_Mouse_Controller SYLERIX_Mouse_Controller.Grab @Note:Grabbable\nframes 2\nkey Delete\nframes 3");
+        Assert.Null(Values.FindByPath("Note"));
+        Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(4242));
+    }
+
+    // 7.29: holding the note's delete button for 2 s deletes it; letting go earlier keeps it
+    [Fact]
+    public void Holding_the_notes_delete_button_deletes_it()
+    {
+        EnterWorkspace();
+        Run("call Note StickyNote.OnDeleteButtonHold\nwait 1\ncall Note StickyNote.OnDeleteButtonReleased\nwait 2");
+        Assert.NotNull(Values.FindByPath("Note"));
+        Assert.Equal(0f, Values.FindByPath("Note/deleteHandler/progressCircle").GetComponent<UnityEngine.UI.Image>().fillAmount);
+        Run("call Note StickyNote.OnDeleteButtonHold\nwait 2.5");
+        Assert.Null(Values.FindByPath("Note"));
+    }
+
+    const string Window = "Canvas/EditWorkspaceWindow";
+    const string Team = "{identifier=\"ws-team\",name=\"Team Room\",description=\"Alice's team room\",asset_bundle_identifier=\"meetingroom\",owner_uuid=\"user-alice\"}";
+
+    /// <summary>Alice in the start room with the workspace window open, as the room popup opens it.</summary>
+    void OpenWindow(Action<JObject> editSeed = null)
+    {
+        string scene = StartPlatform(data, seed => { NoteInSnapshot(seed); editSeed?.Invoke(seed); }, out server);
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+        PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3\nset " + Window + " GameObject.active true");
+    }
+
+    JObject Platform(string path)
+    {
+        using var http = new System.Net.Http.HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "alice-token");
+        var answer = http.GetAsync(server.BaseUrl + path).Result;
+        return answer.IsSuccessStatusCode ? JObject.Parse(answer.Content.ReadAsStringAsync().Result) : null;
+    }
+
+    static string Text(string path) => Values.FindByPath(path).GetComponent<TMP_Text>().text;
+
+    // 7.7, 7.12: a workspace made from a template is created and listed with its owner
+    [Fact]
+    public void A_workspace_is_created_from_a_template_and_listed()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"An empty meeting room\",asset_bundle_identifier=\"meetingroom\"}");
+        Assert.Equal("Meeting", Text(Window + "/templateName"));
+        Run("type " + Window + "/createWorkspaceName \"Project X\"\ntype " + Window + "/createWorkspaceDescription \"Our project\"\nclick " + Window + "/createButton\nwait 1");
+        JToken created = Platform("workspaces")["workspaces"].Single(w => (string)w["name"] == "Project X");
+        Assert.Equal("meetingroom", (string)created["asset_bundle_identifier"]);
+
+        Run("set Rigs/Desktop/StartMenu/MainMenu/content_Workspaces GameObject.active true\nwait 1");
+        Transform list = Values.FindByPath("Rigs/Desktop/StartMenu/MainMenu/content_Workspaces/workspaceListHolder").transform;
+        Transform row = Enumerable.Range(0, list.childCount).Select(list.GetChild).Single(r => r.Find("nameText").GetComponent<TMP_Text>().text == "Project X");
+        Assert.Equal("Our project", row.Find("descriptionText").GetComponent<TMP_Text>().text);
+        Assert.Equal("Alice (alice)", row.Find("ownerText").GetComponent<TMP_Text>().text);
+    }
+
+    // 7.7 rules: an event participant may not create a workspace
+    [Fact]
+    public void An_event_participant_is_refused_creating_a_workspace()
+    {
+        string scene = StartPlatform(data, null, out server);
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3");
+        foreach (var (step, answer) in new[] { ("StartEditEventCode", "EVENT1"), ("StartEditUsername", "bob"), ("StartEditLoginCode", "4711") })
+            Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI." + step + "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
+        Run("wait 3\nset " + Window + " GameObject.active true\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
+            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"\",asset_bundle_identifier=\"meetingroom\"}\n" +
+            "type " + Window + "/createWorkspaceName \"Bob's\"\nclick " + Window + "/createButton\nwait 1");
+        Assert.Equal("permission denied", Text("Canvas/InfoPopup/messageText"));
+        Assert.DoesNotContain(Platform("workspaces")["workspaces"], w => (string)w["name"] == "Bob's");
+    }
+
+    // 7.8: renaming and describing a workspace saves it and updates the room popup
+    [Fact]
+    public void A_workspace_is_renamed_and_described()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_EditWorkspace " + Team);
+        Assert.Equal("Team Room", Values.FindByPath(Window + "/editWorkspaceName").GetComponent<TMP_InputField>().text);
+        Run("type " + Window + "/editWorkspaceName \"Team HQ\"\ntype " + Window + "/editWorkspaceDescription \"Where we meet\"\nclick " + Window + "/editButton\nwait 1");
+        JToken ws = Platform("workspaces/ws-team")["workspace"];
+        Assert.Equal("Team HQ", (string)ws["name"]);
+        Assert.Equal("Where we meet", (string)ws["description"]);
+        Assert.Equal("Team HQ", Spaces.RoomEnteringPopup.Instance.roomName.text);
+    }
+
+    // 7.9: deleting asks first, then the workspace is gone
+    [Fact]
+    public void A_workspace_is_deleted_after_confirming()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_EditWorkspace " + Team + "\nclick " + Window + "/editWorkspaceDeleteButton\nframes 1");
+        Assert.NotNull(Platform("workspaces/ws-team"));
+        Run("click Rigs/Desktop/StartMenu/ConfirmDialog/confirmButton\nwait 1");
+        Assert.Null(Platform("workspaces/ws-team"));
+    }
+
+    // 7.10: a user found by search is added, the workspace made public, both saved
+    [Fact]
+    public void Workspace_access_adds_a_searched_user_and_the_public_flag()
+    {
+        OpenWindow(seed => ((JArray)seed["users"]).Add(JObject.Parse(@"{""uuid"":""user-carol"",""email"":""carol@example.com"",""username"":""Carol"",""unique_username"":""carol"",""org_name"":""Demo Org""}")));
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " []\n" +
+            "type " + Window + "/userNameSearch \"car\"\nwait 1");
+        Transform suggestions = Values.FindByPath(Window + "/userSuggestionDropdownHolder").transform;
+        Assert.Equal(1, suggestions.childCount);
+        Run("click " + Window + "/userSuggestionDropdownHolder/UserRow(Clone)/Button\nframes 1\ntoggle " + Window + "/workspacePublicToggle on\nclick " + Window + "/saveAccessChangesButton\nwait 1");
+        JToken ws = Platform("workspaces/ws-team");
+        Assert.True((bool)ws["workspace"]["is_public"]);
+        Assert.Contains(ws["app_users"], u => (string)u["uuid"] == "user-carol");
+
+        // and removed again: the member's row, then save
+        Run("set " + Window + " GameObject.active true\ncall " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " [{uuid=\"user-carol\",username=\"Carol\"}]\n" +
+            "click " + Window + "/userListHolder/UserRow(Clone)/Button\nframes 1\nclick " + Window + "/saveAccessChangesButton\nwait 1");
+        Assert.Empty(Platform("workspaces/ws-team")["app_users"]);
+    }
+
+    // 7.11: a generated invite code is shown
+    [Fact]
+    public void An_invite_code_is_generated_and_shown()
+    {
+        OpenWindow();
+        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_InviteCode " + Team + "\nclick " + Window + "/generateInviteCodeButton\nwait 1");
+        string code = (string)Platform("workspaces/ws-team")["workspace"]["invite_code"];
+        Assert.False(string.IsNullOrEmpty(code));
+        Assert.Equal(code, Values.FindByPath(Window + "/inviteCodeField").GetComponent<TMP_InputField>().text);
+    }
+}
