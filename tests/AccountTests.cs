@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Melritec.Spaces;
@@ -32,39 +30,23 @@ public class AccountTests : EngineTest, IDisposable
     static readonly string Root = FindRoot();
     readonly string data = Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid().ToString("N"));
     readonly PlatformServer server;
-    readonly string baseUrl;
+    readonly string mainScene;
     string mailedKey;
 
     public AccountTests()
     {
-        Directory.CreateDirectory(data);
-        Runtime.DataFolder = data;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        baseUrl = "http://127.0.0.1:" + port + "/api/v1/";
-
-        string seedDir = Path.Combine(Root, "stubs/PlatformServer");
-        JObject seed = JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
-        // The bundles are copied, so a test can add to its rooms.
-        foreach (JObject c in seed["content"]) File.Copy(Path.Combine(seedDir, (string)c["bundle"]), (string)(c["bundle"] = Path.Combine(data, c["assetBundleName"] + ".scene")));
-        seed["workspaces"][0]["invite_code"] = "TEAM42";
-        ((JArray)seed["organizations"]).Add(new JObject { ["identifier"] = "org-other", ["name"] = "Other Org" });
-        ((JArray)seed["users"][0]["member_organizations"]).Add("Other Org");
-        // Alice wears a built-in avatar: for a user without one the profile picks one at random, which
-        // refetches the user and turns the main menu back to its first tab.
-        seed["users"][0]["rpm_avatar_id"] = "avatarbuiltin00000000001";
-        File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
-        server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
+        mainScene = StartPlatform(data, seed =>
+        {
+            // The bundles are copied, so a test can add to its rooms.
+            foreach (JObject c in seed["content"]) File.Copy((string)c["bundle"], (string)(c["bundle"] = Path.Combine(data, c["assetBundleName"] + ".scene")));
+            seed["workspaces"][0]["invite_code"] = "TEAM42";
+            ((JArray)seed["organizations"]).Add(new JObject { ["identifier"] = "org-other", ["name"] = "Other Org" });
+            ((JArray)seed["users"][0]["member_organizations"]).Add("Other Org");
+            // Alice wears a built-in avatar: for a user without one the profile picks one at random, which
+            // refetches the user and turns the main menu back to its first tab.
+            seed["users"][0]["rpm_avatar_id"] = "avatarbuiltin00000000001";
+        }, out server);
         server.Output = line => { Match m = Regex.Match(line, @"registration key (\d+)"); if (m.Success) mailedKey = m.Groups[1].Value; };
-        server.Start();
-
-        // What a fresh process starts with: no platform client yet, nobody logged in.
-        typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
-                     .Concat(typeof(TalritroTrackingHelper).GetFields(BindingFlags.NonPublic | BindingFlags.Static)))
-            if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
     }
 
     public void Dispose()
@@ -84,7 +66,7 @@ public class AccountTests : EngineTest, IDisposable
 
     /// <summary>The main scene pointed at this test's server, with <paramref name="settings"/> lines appended.</summary>
     string MainScene(string settings = "") =>
-        File.ReadAllText(Path.Combine(Root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl) + settings;
+        mainScene + settings;
 
     /// <summary>Starts the app's main scene (as after the splash) and lets the start room and auto login run.</summary>
     void Launch(string settings = "")
@@ -145,7 +127,7 @@ public class AccountTests : EngineTest, IDisposable
     {
         using var http = new System.Net.Http.HttpClient();
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        return (int)http.GetAsync(baseUrl + path).Result.StatusCode;
+        return (int)http.GetAsync(server.BaseUrl + path).Result.StatusCode;
     }
 
     // 4.8
@@ -587,7 +569,7 @@ public class AccountTests : EngineTest, IDisposable
     public void A_registration_key_in_the_launch_url_logs_the_user_in()
     {
         using (var http = new System.Net.Http.HttpClient())
-            http.PostAsync(baseUrl + "auth/register", new System.Net.Http.StringContent("{\"email\":\"alice@example.com\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            http.PostAsync(server.BaseUrl + "auth/register", new System.Net.Http.StringContent("{\"email\":\"alice@example.com\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
         CommandLine("melritec-spaces://launch?registration_key=" + mailedKey);
         Launch();
         Run("wait 2");

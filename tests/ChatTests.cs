@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Melritec.Spaces.Platform;
 using Newtonsoft.Json.Linq;
@@ -54,34 +52,9 @@ public class ChatTests : EngineTest, IDisposable
     /// </summary>
     void Enter(string user = null, string settings = "")
     {
-        Directory.CreateDirectory(data);
-        Runtime.DataFolder = data;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        string baseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api/v1/";
-        listener.Stop();
-
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
-        string seedDir = Path.Combine(root, "stubs/PlatformServer");
-        JObject seed = JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
-        foreach (JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
-        seed["events"][0]["users"] = JArray.Parse(@"[{""username"":""bob"",""login_code"":""4711"",""role"":""host""},
-            {""username"":""carl"",""login_code"":""1234"",""role"":""participant""},{""username"":""mona"",""login_code"":""5555"",""role"":""moderator""}]");
-        File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
-        server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
-        server.Start();
-
-        // A fresh process: no platform client yet, nobody logged in, no players of earlier sessions.
-        Spaces.Common.SpacesPlayer.allPlayers.Clear();
-        foreach (FieldInfo f in typeof(Spaces.Common.GlobalEvents).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, null);
-        typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
-                     .Concat(typeof(Melritec.Spaces.TalritroTrackingHelper).GetFields(BindingFlags.NonPublic | BindingFlags.Static)))
-            if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
-
-        string scene = File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl)
-            + "\nset Settings enableEventChat true\n" + settings;
+        string scene = StartPlatform(data, seed => seed["events"][0]["users"] = JArray.Parse(@"[{""username"":""bob"",""login_code"":""4711"",""role"":""host""},
+            {""username"":""carl"",""login_code"":""1234"",""role"":""participant""},{""username"":""mona"",""login_code"":""5555"",""role"":""moderator""}]"),
+            out server) + "\nset Settings enableEventChat true\n" + settings;
         Load("Main_XR_Fusion", scene);
         Run("wait 3");
         if (user != null)

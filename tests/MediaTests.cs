@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using Melritec.Spaces;
 using Melritec.Spaces.Platform;
@@ -27,34 +25,21 @@ public class MediaTests : EngineTest, IDisposable
 
     readonly string data = Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N"));
     readonly PlatformServer server;
-    readonly string baseUrl;
 
     public MediaTests()
     {
-        Directory.CreateDirectory(data);
-        Runtime.DataFolder = data;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        baseUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api/v1/";
-        listener.Stop();
+        string scene = StartPlatform(data, seed =>
+        {
+            System.IO.File.WriteAllBytes(Path.Combine(data, "doc.pdf"), System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 doc"));
+            seed["media"] = new JArray(new JObject { ["identifier"] = "media-doc", ["name"] = "doc.pdf", ["owner"] = "alice", ["file"] = "doc.pdf" });
+        }, out server);
+        server.Output = _ => { };
 
-        string root = AppContext.BaseDirectory;
-        while (!System.IO.File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
-        string seedDir = Path.Combine(root, "stubs/PlatformServer");
-        JObject seed = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
-        foreach (JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
-        System.IO.File.WriteAllBytes(Path.Combine(data, "doc.pdf"), System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 doc"));
-        seed["media"] = new JArray(new JObject { ["identifier"] = "media-doc", ["name"] = "doc.pdf", ["owner"] = "alice", ["file"] = "doc.pdf" });
-        System.IO.File.WriteAllText(Path.Combine(data, "seed.json"), seed.ToString());
-        server = new PlatformServer(baseUrl, Path.Combine(data, "seed.json")) { Output = _ => { } };
-        server.Start();
-
-        typeof(SpacesPlatformClient).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
         SFB.StandIn.Dialogs.Install();
 
-        Load("Main_XR_Fusion", System.IO.File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl));
+        Load("Main_XR_Fusion", scene);
         Run("wait 3\nclick Rigs/Desktop/StartMenu/MainMenu/button_MediaCenter\nwait 1");
     }
 
@@ -70,7 +55,7 @@ public class MediaTests : EngineTest, IDisposable
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Add("Authorization", "Bearer alice-token");
-        return (JArray)JObject.Parse(http.GetStringAsync(baseUrl + "media").Result)["media_objects"];
+        return (JArray)JObject.Parse(http.GetStringAsync(server.BaseUrl + "media").Result)["media_objects"];
     }
 
     static bool Exists(string path) => Values.FindByPath(path) != null;
