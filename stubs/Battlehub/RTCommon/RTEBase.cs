@@ -89,12 +89,6 @@ namespace Battlehub.RTCommon
             get { return false; }
         }
 
-        /// <summary>The exposed objects registered with the editor.</summary>
-        public IReadOnlyList<ExposeToEditor> RegisteredObjects
-        {
-            get { return objects.Registered; }
-        }
-
         internal RuntimeObjects Objects
         {
             get { return objects; }

@@ -58,12 +58,6 @@ namespace Battlehub.RTEditor
             get { return windowManager; }
         }
 
-        /// <summary>The inspector's component editors, for the selected game object.</summary>
-        public IReadOnlyList<ComponentEditor> ComponentEditors
-        {
-            get { return componentEditors; }
-        }
-
         internal override void Register()
         {
             base.Register();

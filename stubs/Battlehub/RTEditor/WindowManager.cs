@@ -50,8 +50,6 @@ namespace Battlehub.RTEditor
             }
         }
 
-        public Transform ActiveWindow { get; private set; }
-
         /// <summary>The layout last built by a layout extension.</summary>
         public LayoutInfo Layout { get; private set; }
 
@@ -70,9 +68,7 @@ namespace Battlehub.RTEditor
 
         public Transform CreateWindow(string windowTypeName, bool isFree, RegionSplitType splitType, float flexibleSize)
         {
-            Transform window = CreateContent(windowTypeName, root);
-            ActiveWindow = window;
-            return window;
+            return CreateContent(windowTypeName, root);
         }
 
         public Transform CreatePopup(string windowTypeName, Vector2 position, bool canResize, float minWidth, float minHeight)
@@ -80,9 +76,7 @@ namespace Battlehub.RTEditor
             GameObject popup = new GameObject("Popup", typeof(RegionPopupBehaviour));
             popup.transform.SetParent(root, false);
             popup.transform.localPosition = new Vector3(position.x, position.y, 0f);
-            Transform window = CreateContent(windowTypeName, popup.transform);
-            ActiveWindow = window;
-            return window;
+            return CreateContent(windowTypeName, popup.transform);
         }
 
         /// <summary>Destroys the window, with its popup when it is in one.</summary>
@@ -102,10 +96,6 @@ namespace Battlehub.RTEditor
             {
                 Object.Destroy(content.gameObject);
             }
-            if (ActiveWindow == content)
-            {
-                ActiveWindow = windows.Count > 0 ? windows[windows.Count - 1] : null;
-            }
         }
 
         /// <summary>Makes the last window of this type the active one; false when there is none.</summary>
@@ -115,7 +105,6 @@ namespace Battlehub.RTEditor
             {
                 if (windows[i] != null && windows[i].name == windowTypeName)
                 {
-                    ActiveWindow = windows[i];
                     return true;
                 }
             }

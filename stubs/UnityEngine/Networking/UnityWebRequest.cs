@@ -37,8 +37,6 @@ namespace UnityEngine.Networking
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public int timeout { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
@@ -49,7 +47,6 @@ namespace UnityEngine.Networking
         public float uploadProgress => done ? 1f : sent ? 0.5f : 0f;
         public float downloadProgress => done ? 1f : 0f;
         public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
-        public ulong uploadedBytes => done ? (ulong)(uploadHandler?.data?.Length ?? 0) : 0;
 
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
@@ -197,8 +194,8 @@ namespace UnityEngine.Networking
 
         public void Dispose()
         {
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
     }
 

@@ -10,7 +10,6 @@ namespace TMPro
     public class TMP_InputField : InputFieldBase
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
         [Serializable]
         public class SubmitEvent : UnityEvent<string>
@@ -33,7 +32,6 @@ namespace TMPro
         }
 
         [SerializeField] ContentType m_ContentType;
-        [SerializeField] LineType m_LineType;
         [SerializeField] Graphic m_Placeholder;
         [SerializeField] TMP_Text m_TextComponent;
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
@@ -44,7 +42,6 @@ namespace TMPro
         [SerializeField] TouchScreenKeyboardEvent m_OnTouchScreenKeyboardStatusChanged = new TouchScreenKeyboardEvent();
 
         public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
         public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
         public TMP_Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
@@ -54,8 +51,8 @@ namespace TMPro
         public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
         public TouchScreenKeyboardEvent onTouchScreenKeyboardStatusChanged { get => m_OnTouchScreenKeyboardStatusChanged; set => m_OnTouchScreenKeyboardStatusChanged = value; }
 
-        public void MoveToEndOfLine(bool shift, bool ctrl) => MoveTextEnd(shift);
-        public void MoveToStartOfLine(bool shift, bool ctrl) => MoveTextStart(shift);
+        /// <summary>The stand-in has no caret to move.</summary>
+        public void MoveToEndOfLine(bool shift, bool ctrl) { }
 
         protected override void Submit(string value)
         {

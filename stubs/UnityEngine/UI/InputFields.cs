@@ -10,8 +10,6 @@ namespace UnityEngine.UI
     public abstract class InputFieldBase : Selectable, IPointerClickHandler
     {
         [SerializeField] protected string m_Text = "";
-        [SerializeField] int m_CharacterLimit;
-        [SerializeField] bool m_ReadOnly;
         bool focused;
 
         public virtual string text
@@ -20,10 +18,7 @@ namespace UnityEngine.UI
             set => SetText(value, true);
         }
 
-        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); SetText(m_Text, false); } }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
         public bool isFocused => focused;
-        public int caretPosition { get; set; }
 
         protected abstract void RaiseValueChanged(string value);
         protected abstract void RaiseEndEdit(string value);
@@ -37,10 +32,8 @@ namespace UnityEngine.UI
         protected void SetText(string value, bool sendCallback)
         {
             value ??= "";
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
             if (m_Text == value) return;
             m_Text = value;
-            caretPosition = Math.Min(caretPosition, value.Length);
             ShowText(value);
             if (sendCallback) RaiseValueChanged(value);
         }
@@ -50,7 +43,6 @@ namespace UnityEngine.UI
         {
             if (!IsActive() || !IsInteractable() || focused) return;
             focused = true;
-            caretPosition = m_Text.Length;
             RaiseSelect(m_Text);
         }
 
@@ -65,22 +57,11 @@ namespace UnityEngine.UI
 
         public virtual void Select() => ActivateInputField();
 
-        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
-
         /// <summary>What a user does at the keyboard: focus, the text typed (onValueChanged), then Enter (onEndEdit, onSubmit).</summary>
         public void TypeAndSubmit(string value)
         {
             ActivateInputField();
-            if (m_ReadOnly)
-            {
-                Debug.LogWarning(name + ": the input field is read-only");
-            }
-            else
-            {
-                SetText(value, true);
-                caretPosition = m_Text.Length;
-            }
+            SetText(value, true);
             focused = false;
             Submit(m_Text);
         }
