@@ -351,4 +351,208 @@ public class AvatarTests : EngineTest
         Assert.Equal("RPM Custom Avatar: " + Builtin2, AvatarOf(Me).name);
         Assert.True(Logged("Failed to load Avatar: zzzzzzzzzzzzzzzzzzzzzzzz"));
     }
+
+    /// <summary>
+    /// The avatar parts that work on plain objects: a URL loader below a controller, a VR IK loader
+    /// with head and hand anchors, a hand joint copy, a VR hand fading near an avatar hand, a
+    /// rotation copy and an interaction beam towards a target.
+    /// </summary>
+    const string Parts = @"
+asset Settings Spaces.CustomizationSetting
+set Settings ServerBaseURL ""http://avatars.example/api/""
+object CustomizationLoader CustomizationLoader
+set CustomizationLoader CustomizationLoader.customizationSetting @Settings
+object Controller
+set Controller Transform.position 2,1.7,3
+object UrlLoader LoadRPMAvatar
+set UrlLoader LoadRPMAvatar.avatarUrl ""https://models.readyplayer.me/" + Custom + @".glb""
+set UrlLoader LoadRPMAvatar.characterController @Controller
+object Rig/Head
+object Rig/Left
+object Rig/Right
+object IKLoader LoadRPMAvatarIK
+set IKLoader LoadRPMAvatarIK.avatarUrl """ + Builtin1 + @"""
+set IKLoader LoadRPMAvatarIK.avatarName ""IKAvatar""
+set IKLoader LoadRPMAvatarIK.characterController null
+set IKLoader LoadRPMAvatarIK.centerEyeAnchor @Rig/Head
+set IKLoader LoadRPMAvatarIK.leftHandAnchor @Rig/Left
+set IKLoader LoadRPMAvatarIK.rightHandAnchor @Rig/Right
+set IKLoader LoadRPMAvatarIK.headAnchorPositionOffset 0,-0.1,-0.1
+asset Offsets JointOffsets
+object Src/SrcHand/SrcThumb
+object Dst/Arm/DstHand
+object Transfer TransferJointRotation
+set Transfer TransferJointRotation.jointOffsets @Offsets
+set Transfer TransferJointRotation.source @Src
+set Transfer TransferJointRotation.target @Dst
+set Transfer GameObject.active false
+object VRHand/Mesh SkinnedMeshRenderer
+object AvatarHand
+object Fade ChangeVisibilityOnDistance
+set Fade ChangeVisibilityOnDistance.vrHand @VRHand
+set Fade ChangeVisibilityOnDistance.avatarHand @AvatarHand
+object CopySrc
+object CopyDst
+set CopyDst Transform.rotation 0,45,0
+object Copy RotationCopyTest
+set Copy RotationCopyTest.source @CopySrc
+set Copy RotationCopyTest.target @CopyDst
+set Copy RotationCopyTest.avatar null
+object Beam InteractionBeam LineRenderer
+object Beam/Particles ParticleSystem
+object BeamTarget
+set BeamTarget Transform.position 0,0,2
+set Beam InteractionBeam.handParticles @Beam/Particles
+set Beam InteractionBeam.target @BeamTarget
+set Beam InteractionBeam.grabColor 1,0,0,1
+set Beam InteractionBeam.hoverColor 0,0,1,1
+";
+
+    static void LoadParts()
+    {
+        Load("Parts", Parts);
+        Run("frames 3");
+    }
+
+    static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 0.001f, expected + " != " + actual);
+
+    // 9.22
+    [Fact]
+    public void A_loader_downloads_the_avatar_of_its_URL_and_places_it_below_its_controller()
+    {
+        LoadParts();
+        Assert.True(Logged("LoadAvatar_RPMCore: http://avatars.example/api/avatars/" + Custom + ".glb"));
+        AssertNear(new Vector3(2, 0.7f, 3), Values.FindByPath("MyAvatar").transform.position);
+    }
+
+    // 9.21: the VR IK loader rigs its avatar to the anchors; a head jump over 1 m resets the solver
+    [Fact]
+    public void VRIK_is_set_up_on_the_anchors_and_reset_after_a_head_jump()
+    {
+        LoadParts();
+        VRIK ik = Find<VRIK>("IKAvatar");
+        Assert.False(ik.GetComponent<Animator>().enabled);
+        Assert.Null(ik.references.neck);
+        Assert.False(ik.solver.plantFeet);
+        Assert.Equal(-Vector3.right, ik.solver.rightArm.palmToThumbAxis);
+        Assert.Equal(Values.FindByPath("Rig/Head").transform, ik.solver.spine.headTarget.parent);
+        AssertNear(new Vector3(0, -0.1f, -0.1f), ik.solver.spine.headTarget.localPosition);
+        Assert.Equal(Values.FindByPath("Rig/Right").transform, ik.solver.rightArm.target.parent);
+        Assert.Equal(Vector3.one * 0.9f, ik.references.leftHand.localScale);
+        Assert.Equal(2, ik.GetComponent<TwistRelaxer>().twistSolvers.Length);
+        Assert.True(ik.GetComponentsInChildren<SkinnedMeshRenderer>().All(r => r.updateWhenOffscreen));
+        int resets() => Runtime.Log.Count(l => l.Contains("Teleport detected! Reset solver."));
+        Run("move Rig/Head 0,0.8,0\nframes 1");
+        Assert.Equal(0, resets());
+        Run("move Rig/Head 0,2,0\nframes 1");
+        Assert.Equal(1, resets());
+    }
+
+    // 9.23: each named pair copies the source bone's rotation times its offset; a missing bone is skipped
+    [Fact]
+    public void The_hand_joints_follow_their_source_bones_with_the_offset()
+    {
+        LoadParts();
+        Run("call Offsets Add \"SrcHand\" \"DstHand\" 0,90,0\ncall Offsets Add \"SrcThumb\" \"Missing\" 0,0,0\n"
+            + "set Transfer GameObject.active true\nset Src/SrcHand Transform.rotation 30,0,0\nframes 2");
+        Quaternion expected = Quaternion.Euler(30, 0, 0) * Quaternion.Euler(0, 90, 0);
+        Assert.True(Quaternion.Angle(expected, Values.FindByPath("Dst/Arm/DstHand").transform.rotation) < 0.01f);
+        AssertNoExceptionsSince(0);
+    }
+
+    // 9.24: the VR hand is hidden within 0.15 m of the avatar hand, half faded at 0.325 m, shown beyond 0.5 m
+    [Fact]
+    public void The_VR_hand_fades_near_the_avatar_hand()
+    {
+        LoadParts();
+        Renderer hand = Find<SkinnedMeshRenderer>("VRHand/Mesh");
+        foreach ((float distance, float alpha) in new[] { (0.1f, 0f), (0.325f, 0.5f), (0.9f, 1f) })
+        {
+            Run("move AvatarHand 0,0," + distance.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\nframes 1");
+            Assert.Equal(alpha, hand.sharedMaterial.color.a, 3);
+        }
+    }
+
+    // 9.27 (dev helper): the target keeps its start offset to the source
+    [Fact]
+    public void The_rotation_copy_keeps_the_start_offset()
+    {
+        LoadParts();
+        Run("set CopySrc Transform.rotation 0,30,0\nframes 1");
+        Assert.Equal(75f, Values.FindByPath("CopyDst").transform.eulerAngles.y, 2);
+    }
+
+    // 9.10: a curve of 20 points from the hand to the target; SetColor fades the emission in 0.5 s (not while hidden)
+    [Fact]
+    public void The_beam_curves_to_its_target_and_fades_its_colour()
+    {
+        LoadParts();
+        LineRenderer line = Find<LineRenderer>("Beam");
+        Vector3[] points = (Vector3[])typeof(LineRenderer).GetField("positions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(line);
+        Assert.Equal(20, points.Length);
+        AssertNear(Vector3.zero, points[0]);
+        AssertNear(new Vector3(0, 0, 2), points[19]);
+        Run("call Beam InteractionBeam.SetColor true\nwait 0.2");
+        Color midway = line.material.GetColor("_EmissionColor");
+        Assert.True(midway.r > 0 && midway.r < 1);
+        Run("wait 0.5");
+        Assert.Equal(new Color(1, 0, 0, 1), line.material.GetColor("_EmissionColor"));
+        Run("set Beam GameObject.active false\ncall Beam InteractionBeam.SetColor false\nwait 1");
+        Assert.Equal(new Color(1, 0, 0, 1), line.material.GetColor("_EmissionColor"));
+    }
+
+    // 9.20 (VR branch, for a remote VR player), 9.21 through the rig: VRIK on his network head and
+    // hands, his hand joints copied from his network hands, his controller meshes hidden, his scale followed
+    [Fact]
+    public void A_remote_VR_players_avatar_follows_his_network_head_and_hands()
+    {
+        Enter(withBob: true);
+        Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.UsesVR true\n"
+            + "remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3");
+        VRIK ik = AvatarOf(Bob).GetComponent<VRIK>();
+        Assert.Equal(Values.FindByPath(Bob + "/Head").transform, ik.solver.spine.headTarget.parent);
+        Assert.Equal(Values.FindByPath(Bob + "/LeftHand").transform, ik.solver.leftArm.target.parent);
+        Assert.Equal(Values.FindByPath(Bob + "/LeftHand").transform, Find<TransferJointRotation>(Bob + "/Avatar/Left Hand Joint Transfer").source);
+        Assert.False(Values.FindByPath(Bob + "/LeftHand").GetComponentInChildren<SkinnedMeshRenderer>().enabled);
+        Run("remote set Bob \"" + Bob + "/Avatar\" RPM_AvatarToPlayerRig.AvatarScale 1.1,1.1,1.1\nframes 2");
+        Assert.Equal(Vector3.one * 1.1f, AvatarOf(Bob).transform.localScale);
+        Assert.Null(AvatarOf(Me).GetComponent<VRIK>());
+    }
+
+    // 9.25: my placeholder hands go once an avatar has loaded
+    [Fact]
+    public void My_placeholder_hands_hide_once_my_avatar_loads()
+    {
+        Enter();
+        Assert.False(Values.FindByPath("LocalPlayer/localPlayerHandModelLeft").activeSelf);
+        Assert.False(Values.FindByPath("LocalPlayer/localPlayerHandModelRight").activeSelf);
+    }
+
+    // 9.12: the legacy desktop controller (no caller in the app; set up here on a Legacy child of the
+    // player) rigs the avatar's right arm, animates walking from the keys and points
+    [Fact]
+    public void The_legacy_desktop_controller_rigs_the_arm_walks_and_points()
+    {
+        string folder = System.IO.Directory.GetCurrentDirectory();
+        while (!System.IO.Directory.Exists(System.IO.Path.Combine(folder, "host", "Scenes"))) folder = System.IO.Path.GetDirectoryName(folder);
+        string legacy = "Prefabs/Player/Legacy Spaces.RPM_AvatarDesktopAnimationController.";
+        Runtime.SceneSources["Main_XR_Fusion"] = System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "host", "Scenes", "Main_XR_Fusion.scene"))
+            + "\nobject Prefabs/Player/Legacy Spaces.RPM_AvatarDesktopAnimationController\nset " + legacy + "spacesAvatarSyncFusion @Prefabs/Player\n"
+            + "set " + legacy + "animController_F @Avatar_F\nset " + legacy + "animController_M @Avatar_M\nset " + legacy + "trail @Prefabs/Player/Trail\n"
+            + "set " + legacy + "rightShoulder @Prefabs/ArmLimits/Shoulder\nset " + legacy + "ikProjectionSphere @Prefabs/IKProjectionSphere\n"
+            + "set " + legacy + "interactionVisuals @Prefabs/InteractionVisuals\n";
+        Enter();
+        int from = Runtime.Log.Count;
+        Run("set \"" + Me + "/RPM Custom Avatar: " + Builtin2 + "\" GameObject.name \"LegacyAvatar\"\n"
+            + "call " + Me + "/Legacy Spaces.RPM_AvatarDesktopAnimationController.SetupDesktopAnimationControl {Avatar=@" + Me + "/LegacyAvatar,Metadata={OutfitGender=Feminine}}\n"
+            + "frames 2\nhold W\nframes 5");
+        RPM_AvatarDesktopAnimationController controller = Find<RPM_AvatarDesktopAnimationController>(Me + "/Legacy");
+        Assert.Equal("Avatar_F", AvatarOf(Me).GetComponent<Animator>().runtimeAnimatorController.name);
+        Assert.Equal(2, AvatarOf(Me).GetComponent<RPM_AvatarRigReferences>().GetRightHand.GetComponents<IKLimitEnforcer>().Length);
+        Assert.True(Networked<RPM_AvatarDesktopAnimationController.PlayerAnimationNetworkStruct>(controller, "PlayerAnimationRef").IsWalking);
+        Raise(Find<DesktopAvatarIKTarget>(Me + "/IK Target"), "targetAcquired");
+        Run("wait 1");
+        Assert.True(Networked<RPM_AvatarDesktopAnimationController.PlayerIkNetworkStruct>(controller, "PlayerIkRef").IsPointing);
+        AssertNoExceptionsSince(from);
+    }
 }

@@ -60,6 +60,7 @@ namespace ReadyPlayerMe.Core
     }
 
     /// <summary>What the service says about an avatar.</summary>
+    [System.Serializable]
     public struct AvatarMetadata
     {
         public BodyType BodyType;
@@ -73,6 +74,7 @@ namespace ReadyPlayerMe.Core
         public TextureAtlas TextureAtlas = TextureAtlas.None;
     }
 
+    [System.Serializable]
     public class CompletionEventArgs : EventArgs
     {
         public GameObject Avatar;

@@ -394,9 +394,10 @@ namespace Spaces
                 return;
 
             var desktopIkScript = desktopIkTarget.GetComponent<DesktopAvatarIKTarget>();
-            desktopIkScript.targetToFollow = localCharacterController.transform.Find("SYLERIX_Mouse_Controller");
+            desktopIkScript.targetToFollow = localCharacterController.GetComponentInChildren<SYLERIX_Controller>().transform;
             desktopIkScript.controller = desktopIkScript.targetToFollow.GetComponent<SYLERIX_Controller>();
             desktopIkScript.targetLost += ResetIKTarget;
+            desktopIkScript.targetAcquired += EnablePointIK;
             desktopIkScript.targetGrabbed += EnableGrabIK;
         }
 
