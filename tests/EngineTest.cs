@@ -112,13 +112,19 @@ set Floor BoxCollider.size 20,0.1,20
         server = new Platform.StandIn.PlatformServer(baseUrl, Path.Combine(data, "seed.json"));
         server.Start();
 
+        FreshAppStatics();
+        return File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
+    }
+
+    /// <summary>The app's statics as a fresh process has them: no platform client, nobody logged in, no players and no listeners of earlier sessions.</summary>
+    protected static void FreshAppStatics()
+    {
         var statics = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
         Spaces.Common.SpacesPlayer.allPlayers.Clear();
         foreach (var f in typeof(Spaces.Common.GlobalEvents).GetFields(statics & ~System.Reflection.BindingFlags.Public)) f.SetValue(null, null);
         typeof(Melritec.Spaces.Platform.SpacesPlatformClient).GetField("_instance", statics & ~System.Reflection.BindingFlags.Public).SetValue(null, null);
         foreach (var f in typeof(Spaces.LocalPlayer).GetFields(statics).Concat(typeof(Melritec.Spaces.TalritroTrackingHelper).GetFields(statics & ~System.Reflection.BindingFlags.Public)))
             if (typeof(System.Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
-        return File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
     }
 
     protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];

@@ -229,6 +229,7 @@ namespace Spaces
             pushToTalkToggle.onValueChanged.AddListener(OnPushToTalkToggleChanged);
 
             defaultVolumeButton.onClick.AddListener(OnDefaultVolumeButton);
+            Application.logMessageReceived += HandleLog;
 
             // The lambdas cannot be removed by RemoveListener, which is why the render buttons are
             // missing there.
@@ -248,6 +249,7 @@ namespace Spaces
             uiVolumeSlider.onValueChanged.RemoveListener(OnUiVolumeChanged);
             pushToTalkToggle.onValueChanged.RemoveListener(OnPushToTalkToggleChanged);
             defaultVolumeButton.onClick.RemoveListener(OnDefaultVolumeButton);
+            Application.logMessageReceived -= HandleLog;
         }
 
 
@@ -552,14 +554,14 @@ namespace Spaces
         /// </summary>
         public void LoadVolumeSettings()
         {
-            float masterVol = PlayerPrefs.HasKey(SETTINGS_MASTER_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MASTER_VOLUME) : masterVolumeDefault;
-            float voiceVol = PlayerPrefs.HasKey(SETTINGS_VOICE_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_VOICE_VOLUME) : voiceVolumeDefault;
-            float spatialVol = PlayerPrefs.HasKey(SETTINGS_SPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SPATIAL_VOLUME) : spatialVolumeDefault;
-            float nonspatialVol = PlayerPrefs.HasKey(SETTINGS_NONSPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_NONSPATIAL_VOLUME) : nonspatialVolumeDefault;
-            float ambientVol = PlayerPrefs.HasKey(SETTINGS_AMBIENT_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_AMBIENT_VOLUME) : ambientVolumeDefault;
-            float sfxVol = PlayerPrefs.HasKey(SETTINGS_SFX_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SFX_VOLUME) : sfxVolumeDefault;
-            float musicVol = PlayerPrefs.HasKey(SETTINGS_MUSIC_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MUSIC_VOLUME) : musicVolumeDefault;
-            float uiVol = PlayerPrefs.HasKey(SETTINGS_UI_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_UI_VOLUME) : uiVolumeDefault;
+            float masterVol = PlayerPrefs.HasKey(SETTINGS_MASTER_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MASTER_VOLUME) : ConvertToDB(masterVolumeDefault);
+            float voiceVol = PlayerPrefs.HasKey(SETTINGS_VOICE_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_VOICE_VOLUME) : ConvertToDB(voiceVolumeDefault);
+            float spatialVol = PlayerPrefs.HasKey(SETTINGS_SPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SPATIAL_VOLUME) : ConvertToDB(spatialVolumeDefault);
+            float nonspatialVol = PlayerPrefs.HasKey(SETTINGS_NONSPATIAL_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_NONSPATIAL_VOLUME) : ConvertToDB(nonspatialVolumeDefault);
+            float ambientVol = PlayerPrefs.HasKey(SETTINGS_AMBIENT_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_AMBIENT_VOLUME) : ConvertToDB(ambientVolumeDefault);
+            float sfxVol = PlayerPrefs.HasKey(SETTINGS_SFX_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_SFX_VOLUME) : ConvertToDB(sfxVolumeDefault);
+            float musicVol = PlayerPrefs.HasKey(SETTINGS_MUSIC_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_MUSIC_VOLUME) : ConvertToDB(musicVolumeDefault);
+            float uiVol = PlayerPrefs.HasKey(SETTINGS_UI_VOLUME) ? PlayerPrefs.GetFloat(SETTINGS_UI_VOLUME) : ConvertToDB(uiVolumeDefault);
 
             //Setting the mixer levels
             masterMixer.audioMixer.SetFloat(SETTINGS_MASTER_VOLUME, masterVol);
