@@ -223,6 +223,7 @@ set Radio Melritec.Spaces.SpacesAudioSource.audioChannel Music
         Run("toggle SettingsManager/pushToTalkToggle on\nframes 1");
         Assert.False(myMic.interactable);
 
+        Assert.Equal(1f, Find<AudioSource>(Me + "/Voice").spatialBlend);
         mine.SetPlayerIsInGlobalChat(true);
         Run("frames 2");
         Assert.Equal(0f, Find<AudioSource>(Me + "/Voice").spatialBlend);
