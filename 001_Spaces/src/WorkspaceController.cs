@@ -68,7 +68,7 @@ public class WorkspaceController : MonoBehaviour
 
         // Uses Newtonsoft with indentation for reading only; SaveOnline posts JsonUtility output,
         // so the two texts can differ.
-        string serializedWorkspaceContainer = JsonConvert.SerializeObject(new WorkspaceContainer(propertiesById.Values.ToList()), Formatting.Indented);
+        string serializedWorkspaceContainer = JsonConvert.SerializeObject(new WorkspaceContainer(propertiesById.Values.ToList()), Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
 
         Debug.Log("==== JSON Snapshot ====");
         Debug.Log(serializedWorkspaceContainer);

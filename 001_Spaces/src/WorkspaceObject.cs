@@ -201,7 +201,8 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 			DisplayColorChanges();
 		if (TryGetComponent(out PortalSettings portalSettings))
 		{
-			portalSettings.RefreshIdentifier();
+			if (portalWSIdentifier != "")
+				portalSettings.RefreshIdentifier();
 			portalSettings.RefresNameVisuals();
 			portalSettings.RefreshAllowPublicAccess();
 		}
