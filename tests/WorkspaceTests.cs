@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Battlehub.RTCommon;
 using Melritec.Spaces;
 using Melritec.Spaces.Platform;
@@ -34,9 +35,9 @@ public class WorkspaceTests : EngineTest, IDisposable
             ""position"":{""x"":1,""y"":1,""z"":0},""rotation"":{""x"":0,""y"":0,""z"":0,""w"":1},""scale"":{""x"":1,""y"":1,""z"":1},
             ""isInteractable"":true,""noteProperties"":{""isInitialized"":true,""text"":""Buy milk"",""color"":{""r"":0.4,""g"":0.7,""b"":1,""a"":1},""size"":2}}]}");
 
-    void EnterWorkspace()
+    void EnterWorkspace(Action<JObject> editSeed = null)
     {
-        string scene = StartPlatform(data, NoteInSnapshot, out server);
+        string scene = StartPlatform(data, seed => { NoteInSnapshot(seed); editSeed?.Invoke(seed); }, out server);
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
         Load("Main_XR_Fusion", scene);
@@ -336,5 +337,194 @@ public class WorkspaceTests : EngineTest, IDisposable
         string code = (string)Platform("workspaces/ws-team")["workspace"]["invite_code"];
         Assert.False(string.IsNullOrEmpty(code));
         Assert.Equal(code, Values.FindByPath(Window + "/inviteCodeField").GetComponent<TMP_InputField>().text);
+    }
+
+    /// <summary>Adds a portal, a link button ("Docs", https://example.org) and a cube to the seed's snapshot.</summary>
+    static void BuiltInsInSnapshot(JObject seed)
+    {
+        JArray objects = (JArray)seed["workspaces"][0]["snapshot"]["data"];
+        foreach (var (name, id, extra) in new[] { ("Portal", 11, ""), ("LinkButton", 12, @",""textFieldContent"":""Docs"",""link"":""https://example.org"""), ("Cube", 13, "") })
+            objects.Add(JObject.Parse(@"{""name"":""" + name + @""",""id"":" + id + @",""type"":1,""position"":{""x"":" + (id - 11) + @",""y"":1,""z"":2},
+                ""rotation"":{""x"":0,""y"":0,""z"":0,""w"":1},""scale"":{""x"":1,""y"":1,""z"":1},""isInteractable"":true" + extra + "}"));
+    }
+
+    /// <summary>Selects the object in the runtime editor, as a click in its scene view does.</summary>
+    static void SelectInEditor(string path) => IOC.Resolve<IRTE>().Selection.objects = new UnityEngine.Object[] { Values.FindByPath(path) };
+
+    /// <summary>Sets an inspector row of the selected object's component T (or presses a button row), as the runtime inspector does.</summary>
+    static void InspectorRow<T>(string label, object value = null)
+    {
+        var editor = ((Battlehub.RTEditor.RuntimeEditor)IOC.Resolve<Battlehub.RTEditor.IRuntimeEditor>()).ComponentEditors.Single(e => e.Components[0] is T);
+        var row = editor.Properties.Single(p => p.Label == label);
+        if (row.MemberInfo is PropertyInfo property)
+            property.SetValue(row.Targets[0], value);
+        else
+            ((MethodInfo)row.MemberInfo).Invoke(row.Targets[0], null);
+    }
+
+    static WorkspaceObject Wo(string path) => Values.FindByPath(path).GetComponent<WorkspaceObject>();
+
+    // 7.22, 7.23: the portal's rows set public access and open the workspace browser; a pick saves the target, names the
+    // portal after it and closes the browser; a title set in its row shows on its labels (not the "Lock" one) and is kept on a new pick
+    [Fact]
+    public void A_portal_is_set_up_in_the_inspector_and_its_workspace_picked_in_the_browser()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Run("key Y\nframes 2");
+        SelectInEditor("Portal");
+        InspectorRow<PortalSettings>("Allow Public Access", false);
+        InspectorRow<PortalSettings>("Open Workspace Browser");
+        Run("wait 1\nclick RuntimeEditor/Popup/SpacesWorkspaceBrowserRTE/workspaceListHolder/WorkspaceListEntry(Clone)/openWorkSpacePopupButton\nframes 2");
+        Assert.Equal("ws-team", Wo("Portal").portalWSIdentifier);
+        Assert.Equal("Team Room", Wo("Portal").portalTitle);
+        Assert.False(Wo("Portal").portalAllowPublicAccess);
+        Assert.Equal("Team Room", Find<PortalSettings>("Portal").WorkspaceName);
+        Assert.Equal("Team Room", Text("Portal/gate/title"));
+        Assert.Null(Values.FindByPath("RuntimeEditor/Popup"));
+
+        SelectInEditor("Portal");
+        InspectorRow<PortalSettings>("Portal Title", "Team Gate");
+        InspectorRow<PortalSettings>("Open Workspace Browser");
+        Run("wait 1\nclick RuntimeEditor/Popup/SpacesWorkspaceBrowserRTE/workspaceListHolder/WorkspaceListEntry(Clone)/openWorkSpacePopupButton\nframes 2");
+        Assert.Equal("Team Gate", Wo("Portal").portalTitle);
+        Assert.Equal("Team Gate", Text("Portal/gate/title"));
+        Assert.Equal("", Text("Portal/gate/lockIcon"));
+    }
+
+    // 7.24: the link button comes back with its text and URL; its rows set new ones, a URL without scheme gets "https://"
+    [Fact]
+    public void A_link_buttons_text_and_url_are_set_in_the_inspector()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Assert.Equal("Docs", Text("LinkButton/button/label"));
+        Assert.Equal("https://example.org", Find<Melritec.Spaces.UILinkButton>("LinkButton/button").url);
+        Run("key Y\nframes 2");
+        SelectInEditor("LinkButton");
+        InspectorRow<LinkButtonSettings>("Button Text", "Read");
+        InspectorRow<LinkButtonSettings>("Link URL", "example.com/docs");
+        Assert.Equal("Read", Wo("LinkButton").textFieldContent);
+        Assert.Equal("Read", Text("LinkButton/button/label"));
+        Assert.Equal("https://example.com/docs", Wo("LinkButton").link);
+        Assert.Equal("https://example.com/docs", Find<Melritec.Spaces.UILinkButton>("LinkButton/button").url);
+        InspectorRow<LinkButtonSettings>("Link URL", "http://example.com");
+        Assert.Equal("http://example.com", Wo("LinkButton").link);
+    }
+
+    // 7.25: the "Color" row tints every renderer and networks the colour; when the property goes, the colours come back
+    [Fact]
+    public void An_object_is_recoloured_and_its_colours_restored_when_the_property_goes()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Color original = Find<MeshRenderer>("Cube").sharedMaterial.color;
+        Run("key Y\nframes 2");
+        SelectInEditor("Cube");
+        InspectorRow<SpacesColorProperty>("Color", Color.red);
+        Run("frames 2");
+        Assert.Equal(Color.red, Wo("Cube").color);
+        Assert.True(Wo("Cube").hasColorProperty);
+        Assert.Equal(Color.red, Find<MeshRenderer>("Cube").sharedMaterial.color);
+        Assert.Equal(Color.red, Find<MeshRenderer>("Cube/side").sharedMaterial.color);
+
+        Run("remote join Bob\nremote set Bob Cube WorkspaceObject.hasColorProperty false\nframes 3");
+        Assert.Null(Values.FindByPath("Cube").GetComponent<SpacesColorProperty>());
+        Assert.Equal(original, Find<MeshRenderer>("Cube").sharedMaterial.color);
+        Assert.Equal(original, Find<MeshRenderer>("Cube/side").sharedMaterial.color);
+    }
+
+    // 7.26: the live preview tints the first colour property; white is skipped
+    [Fact]
+    public void A_picked_colour_is_previewed_on_the_object()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Run("object Preview SpacesColorLivePreview\ncall Preview SpacesColorLivePreview.OnColorChanged 0,0,1\nframes 2");
+        Assert.Equal(Color.blue, Find<MeshRenderer>("Cube").sharedMaterial.color);
+        Assert.Equal(Color.blue, Wo("Cube").color);
+        Run("call Preview SpacesColorLivePreview.OnColorChanged 1,1,1\nframes 2");
+        Assert.Equal(Color.blue, Find<MeshRenderer>("Cube").sharedMaterial.color);
+    }
+
+    // 7.19: a hierarchy row's lock toggle shows the object's networked lock, takes authority from another player and writes it
+    [Fact]
+    public void The_hierarchy_lock_toggle_takes_authority_and_follows_remote_changes()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Run("remote join Bob\nremote set Bob Cube WorkspaceObject.mediumIsInteractable true\nframes 2\n" +
+            "object Rows\nset Rows GameObject.active false\n" +
+            "object Rows/Row Battlehub.UIControls.VirtualizingTreeViewItem Melritec.Spaces.SpacesEditmodeObjectLocker\nobject Rows/Row/toggle Spaces_UI_Toggle\n" +
+            "set Rows/Row Melritec.Spaces.SpacesEditmodeObjectLocker.toggle @Rows/Row/toggle\n" +
+            "set Rows/Row Battlehub.UIControls.VirtualizingTreeViewItem.Item @Cube:ExposeToEditor\nset Rows GameObject.active true\nframes 2");
+        var toggle = Find<Spaces_UI_Toggle>("Rows/Row/toggle");
+        Assert.True(toggle.isOn);
+        Assert.False(Values.FindByPath("Cube").GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Run("toggle Rows/Row/toggle off\nframes 3");
+        Assert.True(Values.FindByPath("Cube").GetComponent<Fusion.NetworkObject>().HasStateAuthority);
+        Assert.False(Wo("Cube").mediumIsInteractable);
+        Run("remote set Bob Cube WorkspaceObject.mediumIsInteractable true\nframes 2");
+        Assert.True(toggle.isOn);
+    }
+
+    // 7.21: in XR, holding the primary button 3 s while grabbing deletes the object, with a progress circle; letting go earlier keeps it
+    [Fact]
+    public void Holding_the_xr_primary_button_deletes_a_grabbed_object()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Run("device RightHand \"Oculus Touch Controller\"\nobject Hand SYLERIX_XR_Controller Melritec.Spaces.DeleteHandler SphereCollider Rigidbody\n" +
+            "object Hand/Canvas\nobject Hand/progressCircle Image\nset Hand Melritec.Spaces.DeleteHandler.Canvas @Hand/Canvas\n" +
+            "set Hand Melritec.Spaces.DeleteHandler.progressCircle @Hand/progressCircle\nset Hand Rigidbody.isKinematic true\n" +
+            "call Hand SYLERIX_XR_Controller.Grab @Cube:Grabbable\nframes 2\nhold RightHand.primaryButton\nwait 1");
+        var circle = Find<UnityEngine.UI.Image>("Hand/progressCircle");
+        Assert.InRange(circle.fillAmount, 0.3f, 0.4f);
+        Run("release RightHand.primaryButton\nframes 2");
+        Assert.Equal(0f, circle.fillAmount);
+        Assert.NotNull(Values.FindByPath("Cube"));
+        Run("hold RightHand.primaryButton\nwait 3.2");
+        Assert.Null(Values.FindByPath("Cube"));
+        Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(13));
+    }
+
+    // 7.7: a template tile shows its template's name, runs its selection callback on a click and, selected, raises OnSelected
+    // with its template (nothing in the app lists templates or makes tiles: the client has no call for GET templates)
+    [Fact]
+    public void A_template_tile_shows_and_selects_its_template()
+    {
+        OpenWindow();
+        Run("object Tiles\nset Tiles GameObject.active false\nobject Tiles/Tile Spaces.Workspace.UI.TemplateButton\n" +
+            "object Tiles/Tile/templateButton Button\nobject Tiles/Tile/thumbnail Image\nobject Tiles/Tile/nameText TextMeshProUGUI\nobject Tiles/Tile/border Image\n" +
+            string.Concat(new[] { "templateButton", "thumbnail", "nameText", "border" }.Select(f => "set Tiles/Tile Spaces.Workspace.UI.TemplateButton." + f + " @Tiles/Tile/" + f + "\n")) +
+            "set Tiles GameObject.active true\nframes 1");
+        var tile = Find<Spaces.Workspace.UI.TemplateButton>("Tiles/Tile");
+        var window = Find<Spaces.Workspace.UI.EditWorkspaceWindowController>(Window);
+        tile.OnSelected += t => window.Setup_CreateWorkspace(t.Template);
+        tile.SetupTemplateButtons(new SpacesPlatformClient.Template { name = "Meeting", description = "An empty meeting room", asset_bundle_identifier = "meetingroom" }, () => tile.Select(true));
+        Assert.Equal("Meeting", Text("Tiles/Tile/nameText"));
+        Assert.False(tile.IsSelected);
+        Run("click Tiles/Tile/templateButton\nframes 1");
+        Assert.True(tile.IsSelected);
+        Assert.Equal("Meeting", Text(Window + "/templateName"));
+    }
+
+    // 7.30-7.33 (dev helpers): the bounds box matches the collider and shows in edit mode, the selection gizmo groups its
+    // handles, DumpJSON logs the snapshot, AddBoxCollider adds a collider
+    [Fact]
+    public void The_dev_helpers_draw_bounds_and_dump_the_workspace()
+    {
+        EnterWorkspace(BuiltInsInSnapshot);
+        Run("key Y\nframes 2\nset Cube Transform.localScale 2,1,1\nobject Cube BoundsGizmo\nframes 1");
+        Transform box = Find<BoundsGizmo>("Cube").GetType().GetField("boundingBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Find<BoundsGizmo>("Cube")) is GameObject b ? b.transform : null;
+        Assert.Equal(new Vector3(2, 1, 1), box.localScale);
+        Assert.False(box.gameObject.activeSelf);
+        Run("call Cube BoundsGizmo.ToggleBox true");
+        Assert.True(box.gameObject.activeSelf);
+
+        Run("object Cube/side SelectionGizmo\nframes 1");
+        Assert.Equal(8, Find<SelectionGizmo>("Cube/side").bound.Corners.Length);
+        Assert.NotNull(Values.FindByPath("Cube/side/BoundTransforms/Corners"));
+
+        Run("call WorkspaceController WorkspaceController.DumpJSON");
+        Assert.Contains(Runtime.Log, l => l.Contains("\"name\": \"Portal\""));
+
+        int colliders = Values.FindByPath("Cube").GetComponents<BoxCollider>().Length;
+        Run("call Cube ModifiableObject.AddBoxCollider");
+        Assert.Equal(colliders + 1, Values.FindByPath("Cube").GetComponents<BoxCollider>().Length);
     }
 }

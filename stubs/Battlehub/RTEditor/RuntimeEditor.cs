@@ -52,6 +52,12 @@ namespace Battlehub.RTEditor
         private SettingsComponent settings;
         private readonly List<ComponentEditor> componentEditors = new List<ComponentEditor>();
 
+        /// <summary>The inspector's component editors of the selected object.</summary>
+        public IReadOnlyList<ComponentEditor> ComponentEditors
+        {
+            get { return componentEditors; }
+        }
+
         /// <summary>The window manager of this editor.</summary>
         public WindowManager WindowManager
         {
