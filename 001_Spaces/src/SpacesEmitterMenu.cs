@@ -64,6 +64,8 @@ public class SpacesEmitterMenu : MonoBehaviour
     /// OnEnable.
     /// </summary>
     public void CleanUp() {
+        if (selectDesktop0Button) selectDesktop0Button.onClick.RemoveAllListeners();
+        if (selectDesktop1Button) selectDesktop1Button.onClick.RemoveAllListeners();
         selectDesktop0Button = null;
         selectDesktop1Button = null;
         if(overlayDesktop0Button)

@@ -218,6 +218,8 @@ namespace Fusion
         /// <summary>Despawns an object this player holds state authority over: Despawned, then destroyed.</summary>
         public void Despawn(NetworkObject networkObject)
         {
+            // Despawned callbacks that despawn their own object again: already on its way, nothing to do.
+            if (networkObject != null && networkObject.attached && !objects.Contains(networkObject)) return;
             if (networkObject == null || !networkObject.attached || networkObject.runner != this)
             {
                 Debug.LogError("Despawn: the object is not spawned on this runner.");
@@ -234,10 +236,10 @@ namespace Fusion
         internal void DespawnNow(NetworkObject networkObject, bool destroy)
         {
             NetworkBehaviour[] behaviours = networkObject.Behaviours();
+            objects.Remove(networkObject);
             foreach (NetworkBehaviour b in behaviours) Guard(() => b.Despawned(this, true));
             foreach (NetworkBehaviour b in behaviours) Guard(b.CopyStateToBackingFields);
             networkObject.attached = false;
-            objects.Remove(networkObject);
             if (destroy) Destroy(networkObject.gameObject);
         }
 
