@@ -125,4 +125,99 @@ set Screens/Wall SpacesFixedScreenSharingScreen.vrStartButton @Screens/Wall/Star
         Run("call RoomController RoomController.GotoStartroom false\nframes 2");
         Assert.Null(GameObject.Find(Share));
     }
+
+    /// <summary>
+    /// A room with link button placeholders (a world button 3 m ahead; UI buttons 60 m ahead and
+    /// behind the camera), world canvases at 10 and 80 m, media walls at 20 and 70 m and a quiz holder.
+    /// </summary>
+    const string Park = Floor + @"
+object Links/Site LinkButton
+object Links/Site/Preview
+set Links/Site LinkButton.url ""https://example.com""
+set Links/Site LinkButton.label ""Website""
+set Links/Site LinkButton.type VR
+set Links/Site Transform.localPosition 0,1,3
+object Links/Board Canvas LinkButton
+object Links/Board/Preview
+set Links/Board Canvas.renderMode WorldSpace
+set Links/Board LinkButton.url ""https://example.org/board""
+set Links/Board LinkButton.label ""Board""
+set Links/Board LinkButton.labelColor 1,0,0
+set Links/Board LinkButton.useBackground false
+set Links/Board Transform.localPosition 0,1,60
+object Behind/Board Canvas LinkButton
+object Behind/Board/Preview
+set Behind/Board Transform.localPosition 0,1,-10
+object FarCanvas Canvas
+set FarCanvas Canvas.renderMode WorldSpace
+set FarCanvas Transform.localPosition 0,1,80
+object NearCanvas Canvas
+set NearCanvas Canvas.renderMode WorldSpace
+set NearCanvas Transform.localPosition 0,1,10
+object Walls/Near Spaces.MediaWall.MediaWallController
+set Walls/Near GameObject.active false
+set Walls/Near Transform.localPosition 0,1,20
+object Walls/Far Spaces.MediaWall.MediaWallController
+set Walls/Far Transform.localPosition 0,1,70
+object Quizzes/Maths QuizHolder
+set Quizzes/Maths Transform.localPosition 3,0,3
+set Quizzes/Maths QuizHolder.quizData [{QuizQuestion=""2+2?"",QuizAnswers=[{Answer=""3"",IsCorrect=false},{Answer=""4"",IsCorrect=true}]}]
+";
+
+    // 10.19-10.21: beyond 50 m canvases are off, media walls and link buttons inactive; link buttons also out of view
+    [Fact]
+    public void DistantCanvasesMediaWallsAndLinkButtonsAreCulled()
+    {
+        EnterRoom(Park);
+        Run("wait 1");
+
+        Assert.True(Find<Canvas>("NearCanvas").enabled);
+        Assert.False(Find<Canvas>("FarCanvas").enabled);
+        Assert.True(GameObject.Find("Walls").transform.Find("Near").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Walls").transform.Find("Far").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Links/Board").transform.Find("UILinkButton(Clone)").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Behind/Board").transform.Find("UILinkButton(Clone)").gameObject.activeSelf);
+
+        // the camera walks up to the board: in range and in view again
+        Run("move Rigs/Desktop 0,0,35\nwait 1");
+        Assert.True(GameObject.Find("Links/Board").transform.Find("UILinkButton(Clone)").gameObject.activeSelf);
+        Assert.True(Find<Canvas>("FarCanvas").enabled);
+        Assert.False(GameObject.Find("Behind/Board").transform.Find("UILinkButton(Clone)").gameObject.activeSelf);
+    }
+
+    // 10.22, 10.23: placeholders get a world or UI link button with the url, label and colours; a click asks, then opens
+    [Fact]
+    public void LinkButtonsAreSpawnedOnTheirPlaceholdersAndOpenTheirLinkAfterConfirmation()
+    {
+        EnterRoom(Park);
+
+        Assert.Null(GameObject.Find("Links/Site/Preview"));
+        var site = Find<Melritec.Spaces.VRLinkButton>("Links/Site/VRLinkButton(Clone)");
+        Assert.Equal("https://example.com", site.url);
+        Assert.Equal("Website", site.label.text);
+        var board = GameObject.Find("Links/Board").GetComponentInChildren<Melritec.Spaces.UILinkButton>(true);
+        Assert.Equal("https://example.org/board", board.url);
+        Assert.Equal("Board", board.label.text);
+        Assert.Equal(Color.red, board.label.color);
+        Assert.False(board.buttonImage.enabled);
+
+        Run("call Links/Site/VRLinkButton(Clone) Melritec.Spaces.VRLinkButton.OpenConfirmDialog\nframes 1");
+        Assert.Equal("Möchten Sie den folgenden Link extern öffnen?\nhttps://example.com", Find<TextMeshProUGUI>("Rigs/Desktop/StartMenu/ConfirmDialog/textObject").text);
+        Assert.DoesNotContain("[Log] Application.OpenURL(https://example.com)", Runtime.Log);
+        Run("click Rigs/Desktop/StartMenu/ConfirmDialog/confirmButton\nframes 1");
+        Assert.Contains("[Log] Application.OpenURL(https://example.com)", Runtime.Log);
+    }
+
+    // 10.24: a quiz per holder, built from the holder's questions, and the quiz popup
+    [Fact]
+    public void QuizzesAreSpawnedAtTheirHoldersWithAPopup()
+    {
+        EnterRoom(Park);
+
+        var quiz = GameObject.Find("Quizzes/Maths").GetComponentInChildren<QuizHandler>();
+        Assert.Equal(new Vector3(3, 0, 3), quiz.transform.position);
+        Assert.Equal("2+2?", Assert.Single(quiz.quizData).QuizQuestion);
+        Assert.True(quiz.Object.HasStateAuthority);
+        Assert.NotNull(QuizPopup.Instance);
+    }
 }
