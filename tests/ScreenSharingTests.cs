@@ -220,4 +220,143 @@ set Quizzes/Maths QuizHolder.quizData [{QuizQuestion=""2+2?"",QuizAnswers=[{Answ
         Assert.True(quiz.Object.HasStateAuthority);
         Assert.NotNull(QuizPopup.Instance);
     }
+
+    // 10.30: the laser shows the info of what it hits and ends there
+    [Fact]
+    public void TheInfoBeamShowsTheInfoOfWhatItPointsAt()
+    {
+        Load("Beam", @"
+object Pointer InfoBeam
+object Pointer/LaserBeamTransform
+object Pointer/LaserBeamTransform/LaserBeam
+object Pointer/LaserBeamDot
+set Pointer InfoBeam.raycastLayerMask -1
+set Pointer InfoBeam.hideWhenNotAimingAtObject true
+object Sign BoxCollider InfoObject
+object Sign/Tag
+set Sign Transform.localPosition 0,0,3
+set Sign InfoObject.info @Sign/Tag
+");
+        Run("frames 2");
+        Assert.True(GameObject.Find("Sign/Tag").activeSelf);
+        Assert.Equal(2.5f, GameObject.Find("Pointer/LaserBeamTransform").transform.localScale.z, 3);
+
+        Run("move Pointer 5,0,0\nwait 1.5");
+        Assert.False(GameObject.Find("Sign").transform.Find("Tag").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Pointer").transform.Find("LaserBeamDot").gameObject.activeSelf);
+    }
+
+    // 10.31: the name tag of a player near the view centre within 15 m
+    [Fact]
+    public void NameTagsShowForPlayersInViewNearby()
+    {
+        EnterRoom(Floor);
+        Run("remote join Bob\nframes 2\nmove Player(Bob) 0,0,5\nframes 2");
+        Assert.True(GameObject.Find("Player(Bob)/AvatarInfoLabel").activeSelf);
+
+        Run("move Player(Bob) 0,0,20\nwait 1.5");
+        Assert.False(GameObject.Find("Player(Bob)").transform.Find("AvatarInfoLabel").gameObject.activeSelf);
+        Run("move Player(Bob) 8,0,5\nwait 1.5");
+        Assert.False(GameObject.Find("Player(Bob)").transform.Find("AvatarInfoLabel").gameObject.activeSelf);
+    }
+
+    // 10.32: a focused field turns the hotkeys and the rig off until it loses focus (no headset: no VR keyboard)
+    [Fact]
+    public void TypingInAFieldLocksHotkeysUntilItLosesFocus()
+    {
+        EnterRoom(Floor + "object Form/Name TMP_InputField Spaces.SpacesInputFieldSettings\n");
+        var field = Find<TMP_InputField>("Form/Name");
+
+        field.onSelect.Invoke("");
+        Assert.False(HotkeyManager.Instance.HotkeysEnabled);
+        field.onDeselect.Invoke("");
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+    }
+
+    // 10.33, 10.35, 10.36, 10.40, 10.42: mallets, curved world UI, scroll pass-through, the screen-share action button, spinner
+    [Fact]
+    public void SmallUiHelpersDoTheirOneThing()
+    {
+        EnterRoom(Floor + @"
+object Board Canvas
+set Board Canvas.renderMode WorldSpace
+set Board GameObject.layer 5
+object Hud Canvas
+set Hud GameObject.layer 5
+object Keyboard ShowHideMallets
+object Keyboard/malletLeft
+object Keyboard/malletRight
+object List ScrollRect
+object List/Field TMP_InputField InputFieldScrollPassThrough
+object Actions ActionButtonManager
+object Actions/screenshareButton Button
+set Actions/screenshareButton GameObject.active false
+object Spinner TurnImage
+set Spinner TurnImage.turnStep 0,0,-30
+");
+        Assert.Equal(0, Find<CurvedUI.CurvedUISettings>("Board").Angle);
+        Assert.Null(Find<CurvedUI.CurvedUISettings>("Hud"));
+
+        Assert.True(GameObject.Find("Keyboard/malletLeft").activeSelf);
+        Find<ShowHideMallets>("Keyboard").enabled = false;
+        Assert.False(GameObject.Find("Keyboard").transform.Find("malletRight").gameObject.activeSelf);
+
+        Find<InputFieldScrollPassThrough>("List/Field").OnScroll(new UnityEngine.EventSystems.PointerEventData(null) { scrollDelta = new Vector2(0, -50) });
+        Assert.Equal(0.5f, Find<UnityEngine.UI.ScrollRect>("List").verticalNormalizedPosition, 3);
+
+        Assert.True(GameObject.Find("Actions/screenshareButton").activeSelf);
+
+        Quaternion before = GameObject.Find("Spinner").transform.localRotation;
+        Run("wait 0.5");
+        float turned = Quaternion.Angle(before, GameObject.Find("Spinner").transform.localRotation);
+        Assert.True(turned >= 119.9f && System.Math.Abs(turned / 30 - System.Math.Round(turned / 30)) < 0.01, "turned " + turned);
+    }
+
+    // 10.41: a hand's toucher starts, keeps and ends touches on touchables
+    [Fact]
+    public void AHandsToucherForwardsTouches()
+    {
+        Load("Touch", @"
+object Hand Fusion.XR.Shared.Rig.HardwareHand
+object Hand/Tip Toucher SphereCollider Rigidbody
+set Hand/Tip SphereCollider.isTrigger true
+set Hand/Tip SphereCollider.radius 0.05
+set Hand/Tip Rigidbody.isKinematic true
+set Hand/Tip Transform.localPosition 0,0,-1
+object Bell Touchable BoxCollider
+set Bell BoxCollider.size 0.2,0.2,0.2
+");
+        var bell = Find<Touchable>("Bell");
+        var seen = new System.Collections.Generic.List<string>();
+        bell.onTouchStart.AddListener(t => seen.Add("start " + t.hardwareHand.name));
+        bell.onTouchStay.AddListener(t => { if (!seen.Contains("stay")) seen.Add("stay"); });
+        bell.onTouchEnd.AddListener(t => seen.Add("end"));
+
+        Run("move Hand/Tip 0,0,0\nframes 3\nmove Hand/Tip 0,0,-1\nframes 2");
+        Assert.Equal(new[] { "start Hand", "stay", "end" }, seen);
+    }
+
+    // 10.46: a grabbable carried over the pad tints it blue, dropped there green, and sits 0.2 above it
+    [Fact]
+    public void AGrabbableDroppedOnTheTestPadIsTintedAndPlacedOnIt()
+    {
+        Load("Drag", Hand + @"
+object Ball Grabbable SphereCollider
+set Ball GameObject.layer 8
+set Ball SphereCollider.radius 0.1
+set Ball Rigidbody.useGravity false
+set Ball Grabbable.attachEaseInTime 0
+object Pad Spaces.Testing.GrabbableDragOverTest BoxCollider MeshRenderer
+set Pad BoxCollider.isTrigger true
+set Pad BoxCollider.size 0.5,0.5,0.5
+set Pad Transform.localPosition 2,0,0
+");
+        var pad = Find<MeshRenderer>("Pad");
+        Run("frames 1\nmove Origin/Hand 0,0,-0.12\nhold RightHand.triggerButton\nframes 2\nmove Origin/Hand 2,0,-0.12\nframes 3");
+        Assert.Equal(Color.blue, pad.PropertyBlock.GetColor("_BaseColor"));
+
+        Run("release RightHand.triggerButton\nframes 1");
+        Assert.Equal(Color.green, pad.PropertyBlock.GetColor("_Color"));
+        Assert.Equal(new Vector3(2, 0.2f, 0), Find<Transform>("Ball").position);
+    }
 }
