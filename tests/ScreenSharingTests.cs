@@ -252,12 +252,12 @@ set Sign InfoObject.info @Sign/Tag
     {
         EnterRoom(Floor);
         Run("remote join Bob\nframes 2\nmove Player(Bob) 0,0,5\nframes 2");
-        Assert.True(GameObject.Find("Player(Bob)/AvatarInfoLabel").activeSelf);
+        Assert.True(GameObject.Find("Player(Bob)/InfoTag").activeSelf);
 
         Run("move Player(Bob) 0,0,20\nwait 1.5");
-        Assert.False(GameObject.Find("Player(Bob)").transform.Find("AvatarInfoLabel").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Player(Bob)").transform.Find("InfoTag").gameObject.activeSelf);
         Run("move Player(Bob) 8,0,5\nwait 1.5");
-        Assert.False(GameObject.Find("Player(Bob)").transform.Find("AvatarInfoLabel").gameObject.activeSelf);
+        Assert.False(GameObject.Find("Player(Bob)").transform.Find("InfoTag").gameObject.activeSelf);
     }
 
     // 10.32: a focused field turns the hotkeys and the rig off until it loses focus (no headset: no VR keyboard)
