@@ -1,3 +1,4 @@
+using System.Linq;
 using Fusion;
 using Spaces;
 using TMPro;
@@ -219,6 +220,22 @@ set Quizzes/Maths QuizHolder.quizData [{QuizQuestion=""2+2?"",QuizAnswers=[{Answ
         Assert.Equal("2+2?", Assert.Single(quiz.quizData).QuizQuestion);
         Assert.True(quiz.Object.HasStateAuthority);
         Assert.NotNull(QuizPopup.Instance);
+    }
+
+    // 10.24: only the room's first user spawns the quizzes; a quiz that another player spawned takes the questions of
+    // the holder it stands on
+    [Fact]
+    public void AQuizSpawnedByAnotherPlayerTakesItsHoldersQuestions()
+    {
+        EnterRoom(Park + @"object Quizzes/Door QuizHolder
+set Quizzes/Door QuizHolder.quizData [{QuizQuestion=""Open?"",QuizAnswers=[{Answer=""Yes"",IsCorrect=true}]}]
+");
+        Assert.Equal(2, Object.FindObjectsOfType<QuizHandler>().Length);
+
+        Run("remote join Bob\nremote spawn Bob Prefabs/Quiz\nframes 1");
+
+        var bobs = Object.FindObjectsOfType<QuizHandler>().Single(q => !q.Object.HasStateAuthority);
+        Assert.Equal("Open?", Assert.Single(bobs.quizData).QuizQuestion);
     }
 
     // 10.30: the laser shows the info of what it hits and ends there

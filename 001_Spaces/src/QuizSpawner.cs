@@ -16,7 +16,9 @@ public class QuizSpawner : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        FindObjectOfType<RoomController>().OnRoomLoaded += SpawnQuiz;
+        // Only the client that set up the room spawns the quizzes; every peer needs the popup.
+        FindObjectOfType<RoomController>().OnNewRoomLoaded += () => SpawnQuiz(null);
+        FindObjectOfType<RoomController>().OnRoomLoaded += CreatePopup;
     }
 
     public void SpawnQuiz(string roonName)
@@ -36,9 +38,14 @@ public class QuizSpawner : MonoBehaviour
                 q.GetComponent<QuizHandler>().quizData = quiz.quizData;
                 q.GetComponent<QuizHandler>().UpdateQuiz();
             }
+        }
+    }
 
-            // The popup is only created when at least one quiz was spawned and no instance exists
-            // yet.
+    void CreatePopup(string roomName)
+    {
+        // The popup is only created when the room has a quiz and no instance exists yet.
+        if (FindObjectsOfType<QuizHolder>().Length > 0)
+        {
             if(QuizPopup.Instance == null)
             {
                 Instantiate(quizPopupPrefab);

@@ -22,6 +22,18 @@ public class QuizHandler : NetworkBehaviour
         audioSource.playOnAwake = false;
     }
 
+    public override void Spawned()
+    {
+        // A peer that did not spawn the quiz takes the questions from the QuizHolder it stands on.
+        foreach (var holder in FindObjectsOfType<QuizHolder>())
+        {
+            if (holder.transform.position == transform.position && (quizData == null || quizData.Length == 0))
+            {
+                quizData = holder.quizData;
+            }
+        }
+    }
+
 
     public QuizData[] quizData;
 
