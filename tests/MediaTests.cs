@@ -24,7 +24,7 @@ public class MediaTests : EngineTest, IDisposable
     const string Rows = Centre + "/List/listParent";
 
     readonly string data = Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N"));
-    readonly PlatformServer server;
+    PlatformServer server;
 
     public MediaTests()
     {
@@ -54,7 +54,7 @@ public class MediaTests : EngineTest, IDisposable
     JArray ServerMedia()
     {
         using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("Authorization", "Bearer alice-token");
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + PlayerPrefs.GetString(SpacesPlatformClient.PPREF_AUTH_TOKEN));
         return (JArray)JObject.Parse(http.GetStringAsync(server.BaseUrl + "media").Result)["media_objects"];
     }
 
@@ -141,5 +141,116 @@ public class MediaTests : EngineTest, IDisposable
         Assert.True(Until(() => PopupShown));
         Assert.True(Until(() => !PopupShown));
         Assert.Contains(Runtime.Log, l => l.Contains("POST") && l.Contains("media"));
+    }
+
+    // Journal (8.18-8.24): the main scene started again against a server of its own, logged in as the event user bob
+    // (EVENT1 / bob / 4711) through the welcome screen; bob owns a small PNG.
+    const string Journal = "Canvas/Journal/Panel";
+    const string Entries = Journal + "/Entries";
+
+    void StartAsEventUser(JObject journal = null)
+    {
+        server.Stop();
+        Runtime.Reset();
+        string folder = Path.Combine(data, "event");
+        string scene = StartPlatform(folder, seed =>
+        {
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "pic.png"), Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg=="));
+            seed["media"] = new JArray(new JObject { ["identifier"] = "media-pic", ["name"] = "pic.png", ["owner"] = "bob", ["file"] = "pic.png" });
+            if (journal != null) seed["journals"] = new JArray(new JObject { ["owner"] = "bob", ["title"] = journal["title"], ["JSON"] = journal.ToString() });
+        }, out server);
+        server.Output = _ => { };
+        foreach (string name in new[] { "cachedJournalJson", "initialLoadCompleted", "journalModifiedSinceLastSave" })
+            typeof(JournalController).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        SFB.StandIn.Dialogs.Install();
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3");
+        foreach (string answer in new[] { "EventCode EVENT1", "Username bob", "LoginCode 4711" })
+            Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI.StartEdit" + answer.Split(' ')[0] +
+                "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer.Split(' ')[1] + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
+        Run("wait 4");
+    }
+
+    /// <summary>Bob's journal as the server keeps it.</summary>
+    JObject ServerJournal()
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + PlayerPrefs.GetString(SpacesPlatformClient.PPREF_AUTH_TOKEN));
+        string json = (string)JObject.Parse(http.GetStringAsync(server.BaseUrl + "journal").Result)["journal"]["JSON"];
+        return json == "" ? null : JObject.Parse(json);
+    }
+
+    static bool JournalOpen => Values.FindByPath(Journal).activeSelf;
+
+    static Transform[] JournalEntries => Values.FindByPath(Entries).transform.Cast<Transform>().ToArray();
+
+    // 8.18-8.21, 8.23: the journal loads at the start (panel closed), the button opens it with the entries, typing turns
+    // the hotkeys off, an entry added below lands below, Escape closes and saves the changed journal, an unchanged one is
+    // not sent again.
+    [Fact]
+    public void JournalOpensWithItsEntriesAndSavesEdits()
+    {
+        StartAsEventUser(JObject.Parse("{title: 'Old', entries: [{type: 'text', content: 'hello'}, {type: 'image', content: 'media-pic'}]}"));
+        Assert.True(Values.FindByPath("Canvas/JournalToggleButton").activeSelf);
+        Run("click Canvas/JournalToggleButton\nwait 2");
+        Assert.True(JournalOpen);
+        Assert.Equal("Old", Find<TMP_InputField>(Journal + "/Title").text);
+        Assert.Equal(new[] { "JournalText(Clone)", "JournalImage(Clone)" }, JournalEntries.Select(e => e.name));
+        Assert.NotNull(JournalEntries[1].GetComponentInChildren<RawImage>().texture);
+
+        Run("type " + Entries + "/JournalText(Clone)/inputField \"hello world\"");
+        Assert.Contains(Runtime.Log, l => l.Contains("Disable Hotkeys"));
+        Run("call JournalController JournalController.SetTitle \"New\"");
+        JournalEntries[0].GetComponent<JournalEntry>().AddTextFieldBelow();
+        Assert.Equal(new[] { "JournalText(Clone)", "JournalText(Clone)", "JournalImage(Clone)" }, JournalEntries.Select(e => e.name));
+        Run("key Escape\nwait 2");
+        Assert.False(JournalOpen);
+        Assert.Equal("{\"title\":\"New\",\"entries\":[{\"type\":\"text\",\"content\":\"hello world\"},{\"type\":\"text\",\"content\":\"\"},{\"type\":\"image\",\"content\":\"media-pic\"}]}",
+            ServerJournal().ToString(Newtonsoft.Json.Formatting.None));
+
+        Run("click Canvas/JournalToggleButton\nwait 1\nclick Canvas/JournalToggleButton\nwait 1");
+        Assert.Contains(Runtime.Log, l => l.Contains("Using RAM cached journal"));
+        Assert.Contains(Runtime.Log, l => l.Contains("Journal content unchanged, skipping save"));
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && l.Contains("Journal"));
+    }
+
+    // 8.17, 8.22, 8.24: a screenshot from the journal is uploaded as "yyyy-MM-dd_HH-mm.jpg" and becomes an image entry;
+    // the PDF export is saved where the user says.
+    [Fact]
+    public void JournalScreenshotEntryAndPdfExport()
+    {
+        StartAsEventUser();
+        Run("click Canvas/JournalToggleButton\nwait 1\ncall JournalController JournalController.AddScreenshotOnTop\nwait 6");
+        JournalImageField shot() => JournalEntries.Select(e => e.GetComponent<JournalImageField>()).SingleOrDefault(f => f != null);
+        Assert.True(Until(() => shot()?.GetImageID() != null));
+        Assert.True(JournalOpen);
+        string id = shot().GetImageID();
+        Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d\.jpg$", (string)ServerMedia().Single(m => (string)m["identifier"] == id)["name"]);
+
+        string target = Path.Combine(data, "journal.pdf");
+        StandaloneFileBrowser.SaveFilePanelAnswer = target;
+        Run("call JournalController JournalController.DownloadPDF");
+        Assert.True(Until(() => System.IO.File.Exists(target)));
+        Assert.StartsWith("%PDF", System.IO.File.ReadAllText(target));
+        Assert.Equal(id, (string)ServerJournal()["entries"].Single(e => (string)e["type"] == "image")["content"]);
+    }
+
+    // Journal rules: a user who is no event user gets neither the button nor the panel; with the server unreachable the
+    // journal comes from Journal.json in the data folder.
+    [Fact]
+    public void JournalRules()
+    {
+        Assert.False(Values.FindByPath("Canvas/JournalToggleButton").activeSelf);
+        Run("call JournalController JournalController.ToggleJournal");
+        Assert.False(JournalOpen);
+        Assert.Contains(Runtime.Log, l => l.Contains("Won't open Journal"));
+
+        StartAsEventUser();
+        System.IO.File.WriteAllText(Path.Combine(Application.persistentDataPath, "Journal.json"), "{\"title\":\"Offline\",\"entries\":[{\"type\":\"text\",\"content\":\"saved here\"}]}");
+        server.Stop();
+        Run("click Canvas/JournalToggleButton\nwait 2");
+        Assert.Equal("Offline", Find<TMP_InputField>(Journal + "/Title").text);
+        Assert.Equal("saved here", JournalEntries.Single().GetComponent<JournalTextField>().GetText());
     }
 }

@@ -479,7 +479,7 @@ namespace Melritec.Spaces
                     // The input field is written as well, because SetText alone only updates the
                     // stored entry. This assignment also fires onValueChanged, which calls SetText
                     // again with the same value.
-                    textField.GetComponentInChildren<TMP_InputField>().text = entry.content;
+                    textField.GetComponentInChildren<TMP_InputField>(true).text = entry.content;
                 }
                 else if (entry.type == "image")
                 {
@@ -652,9 +652,8 @@ namespace Melritec.Spaces
 
         public void AddTextFieldBelow(JournalEntry entryAbove)
         {
-            // The new entry takes entryAbove's sibling index, and entryAbove and everything after
-            // it shift one place later.
-            int index = entryAbove.transform.GetSiblingIndex();
+            // The new entry goes right after entryAbove; everything after it shifts one place later.
+            int index = entryAbove.transform.GetSiblingIndex() + 1;
             GameObject newEntry = Instantiate(journalTextEntryPrefab, inWorldMode ? inWorldContentParent : contentParent);
             newEntry.transform.SetSiblingIndex(index);
             if (inWorldMode)
@@ -670,7 +669,7 @@ namespace Melritec.Spaces
 
         public JournalImageField AddImageFieldBelow(JournalEntry entryAbove, bool isScreenShot = false)
         {
-            int index = entryAbove.transform.GetSiblingIndex();
+            int index = entryAbove.transform.GetSiblingIndex() + 1;
             GameObject newEntry = Instantiate(journalImageEntryPrefab, inWorldMode ? inWorldContentParent : contentParent);
             newEntry.transform.SetSiblingIndex(index);
             SetupNewEntry(newEntry, !isScreenShot);
@@ -686,7 +685,7 @@ namespace Melritec.Spaces
             if (newEntry is JournalTextField)
             {
                 // This keeps the entry's stored text in step with every edit in its input field.
-                newEntry.GetComponentInChildren<TMP_InputField>().onValueChanged.AddListener((text) =>
+                newEntry.GetComponentInChildren<TMP_InputField>(true).onValueChanged.AddListener((text) =>
                 {
                     (newEntry as JournalTextField).SetText(text);
                 });

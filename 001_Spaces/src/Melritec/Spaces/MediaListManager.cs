@@ -72,7 +72,7 @@ namespace Melritec.Spaces
 
                 GameObject rowObject = Instantiate(mediaButtonPrefab, listParent);
                 rowObject.name = entry.name;
-                rowObject.GetComponentInChildren<TMP_Text>().text = entry.name;
+                rowObject.GetComponentInChildren<TMP_Text>(true).text = entry.name;
 
                 MediaPreview preview = rowObject.GetComponentInChildren<MediaPreview>(true);
                 preview.defaultIcon.sprite = thumbnailManager.GetThumbnail(type);
