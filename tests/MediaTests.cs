@@ -148,23 +148,36 @@ public class MediaTests : EngineTest, IDisposable
     const string Journal = "Canvas/Journal/Panel";
     const string Entries = Journal + "/Entries";
 
-    void StartAsEventUser(JObject journal = null)
+    /// <summary>
+    /// Starts the main scene again against a server of its own (PlayerPrefs in their own folder), whose seed has a
+    /// 4x2 PNG for bob and one for alice, and what <paramref name="edit"/> adds.
+    /// </summary>
+    void Restart(Action<JObject, string> edit)
     {
         server.Stop();
         Runtime.Reset();
-        string folder = Path.Combine(data, "event");
+        string folder = Path.Combine(data, "restart");
         string scene = StartPlatform(folder, seed =>
         {
             System.IO.File.WriteAllBytes(Path.Combine(folder, "pic.png"), Convert.FromBase64String(
                 "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg=="));
-            seed["media"] = new JArray(new JObject { ["identifier"] = "media-pic", ["name"] = "pic.png", ["owner"] = "bob", ["file"] = "pic.png" });
-            if (journal != null) seed["journals"] = new JArray(new JObject { ["owner"] = "bob", ["title"] = journal["title"], ["JSON"] = journal.ToString() });
+            seed["media"] = new JArray(new JObject { ["identifier"] = "media-pic", ["name"] = "pic.png", ["owner"] = "bob", ["file"] = "pic.png" },
+                new JObject { ["identifier"] = "media-apic", ["name"] = "wide.png", ["owner"] = "alice", ["file"] = "pic.png" });
+            edit?.Invoke(seed, folder);
         }, out server);
         server.Output = _ => { };
-        foreach (string name in new[] { "cachedJournalJson", "initialLoadCompleted", "journalModifiedSinceLastSave" })
-            typeof(JournalController).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         SFB.StandIn.Dialogs.Install();
         Load("Main_XR_Fusion", scene);
+    }
+
+    void StartAsEventUser(JObject journal = null)
+    {
+        foreach (string name in new[] { "cachedJournalJson", "initialLoadCompleted", "journalModifiedSinceLastSave" })
+            typeof(JournalController).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Restart((seed, _) =>
+        {
+            if (journal != null) seed["journals"] = new JArray(new JObject { ["owner"] = "bob", ["title"] = journal["title"], ["JSON"] = journal.ToString() });
+        });
         Run("wait 3");
         foreach (string answer in new[] { "EventCode EVENT1", "Username bob", "LoginCode 4711" })
             Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI.StartEdit" + answer.Split(' ')[0] +
@@ -252,5 +265,31 @@ public class MediaTests : EngineTest, IDisposable
         Run("click Canvas/JournalToggleButton\nwait 2");
         Assert.Equal("Offline", Find<TMP_InputField>(Journal + "/Title").text);
         Assert.Equal("saved here", JournalEntries.Single().GetComponent<JournalTextField>().GetText());
+    }
+
+    // 8.3: a workspace's image medium shows on its quad at the image's aspect; a GLB medium is read through the glTF
+    // reader into child objects and gets a collider.
+    [Fact]
+    public void WorkspaceMediaShowImageAtAspectAndModel()
+    {
+        Restart((seed, folder) =>
+        {
+            // One triangle, 2 units wide.
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "tri.glb"), Convert.FromBase64String(
+                "Z2xURgIAAADIAQAAiAEAAEpTT057ImFzc2V0IjogeyJ2ZXJzaW9uIjogIjIuMCJ9LCAic2NlbmVzIjogW3sibm9kZXMiOiBbMF19XSwgInNjZW5lIjogMCwgIm5vZGVzIjogW3sibmFtZSI6ICJUcmkiLCAibWVzaCI6IDB9XSwgIm1lc2hlcyI6IFt7InByaW1pdGl2ZXMiOiBbeyJhdHRyaWJ1dGVzIjogeyJQT1NJVElPTiI6IDB9fV19XSwgImJ1ZmZlcnMiOiBbeyJieXRlTGVuZ3RoIjogMzZ9XSwgImJ1ZmZlclZpZXdzIjogW3siYnVmZmVyIjogMCwgImJ5dGVPZmZzZXQiOiAwLCAiYnl0ZUxlbmd0aCI6IDM2fV0sICJhY2Nlc3NvcnMiOiBbeyJidWZmZXJWaWV3IjogMCwgImNvbXBvbmVudFR5cGUiOiA1MTI2LCAiY291bnQiOiAzLCAidHlwZSI6ICJWRUMzIiwgIm1pbiI6IFswLCAwLCAwXSwgIm1heCI6IFsyLCAyLCAwXX1dfSQAAABCSU4AAAAAAAAAAAAAAAAAAAAAQAAAAAAAAAAAAAAAAAAAAEAAAAAA"));
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+            ((JArray)seed["media"]).Add(new JObject { ["identifier"] = "media-tri", ["name"] = "tri.glb", ["owner"] = "alice", ["file"] = "tri.glb" });
+            seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [
+                {name: 'wide.png', id: 11, type: 0, identifier: 'media-apic', mediumType: 4, position: {x: 0, y: 1, z: 2}, isInteractable: true},
+                {name: 'tri.glb', id: 12, type: 0, identifier: 'media-tri', mediumType: 2, position: {x: 2, y: 1, z: 2}, isInteractable: true}]}");
+        });
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Transform quad = Values.FindByPath("wide.png/Quad").transform;
+        Assert.Equal(new Vector3(2, 1, 1), quad.localScale);
+        Assert.NotNull(quad.GetComponent<MeshRenderer>().material.mainTexture);
+        GameObject model = Values.FindByPath("tri.glb");
+        Assert.True(Until(() => model.GetComponent<BoxCollider>() != null));
+        Assert.NotEmpty(model.transform.Cast<Transform>());
     }
 }
