@@ -292,4 +292,35 @@ public class MediaTests : EngineTest, IDisposable
         Assert.True(Until(() => model.GetComponent<BoxCollider>() != null));
         Assert.NotEmpty(model.transform.Cast<Transform>());
     }
+
+    // 8.7-8.9, 8.11, 8.12: a room's content holder gets a networked wall in its place with a page per item (a media id
+    // resolved through the platform, a URL, a Google Drive video link made direct); an image that fails shows the error
+    // sprite; paging reaches the other players' value and theirs this one.
+    [Fact]
+    public void RoomMediaWallBuildsItsPagesAndPagesTogether()
+    {
+        Restart((seed, folder) =>
+        {
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        });
+        Runtime.SceneSources["Lab"] = "object Wall MediaWall SpacesNetworkIdentity MeshRenderer\nset Wall SpacesNetworkIdentity.netId 31\n" +
+            "set Wall Transform.localPosition 0,1,3\nset Wall MediaWall.mediaContent [{type=IMAGE,fileURL=\"media-apic\"}," +
+            "{type=IMAGE,fileURL=\"" + server.BaseUrl + "files/media/none/x.png\"},{type=VIDEO,fileURL=\"https://drive.google.com/file/d/ABC_12-x/view?usp=sharing\"}]";
+        Run("wait 3\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
+        const string Wall = "MediaWall(Clone)";
+        Assert.False(Values.FindByPath("Wall").activeSelf);
+        Transform[] pages = Values.FindByPath(Wall + "/pageHolder").transform.Cast<Transform>().ToArray();
+        Assert.Equal(new[] { "MediaWallImagePage(Clone)", "MediaWallImagePage(Clone)", "MediaWallVideoPage(Clone)" }, pages.Select(p => p.name));
+        Assert.True(Until(() => pages[0].Find("ownImage").GetComponent<Image>().sprite != null));
+        Assert.Equal("https://drive.google.com/uc?export=download&id=ABC_12-x", pages[2].GetComponent<UnityEngine.Video.VideoPlayer>().url);
+
+        Run("click " + Wall + "/controls/nextButton\nframes 3");
+        Assert.Equal(new[] { false, true, false }, pages.Select(p => p.gameObject.activeSelf));
+        Assert.True(Until(() => !pages[1].Find("ownImage").GetComponent<Image>().enabled && pages[1].Find("loadingCircle").gameObject.activeSelf));
+
+        Run("remote join Bob\nremote set Bob " + Wall + " Spaces.MediaWall.MediaWallController.ActivePage 2\nframes 3");
+        Assert.Equal(new[] { false, false, true }, pages.Select(p => p.gameObject.activeSelf));
+        Assert.Equal("https://example.com/a.png", Spaces.MediaWall.MediaWallUtility.ConvertURLToDirectDownloadLink("https://example.com/a.png"));
+    }
 }
