@@ -322,5 +322,28 @@ public class MediaTests : EngineTest, IDisposable
         Run("remote join Bob\nremote set Bob " + Wall + " Spaces.MediaWall.MediaWallController.ActivePage 2\nframes 3");
         Assert.Equal(new[] { false, false, true }, pages.Select(p => p.gameObject.activeSelf));
         Assert.Equal("https://example.com/a.png", Spaces.MediaWall.MediaWallUtility.ConvertURLToDirectDownloadLink("https://example.com/a.png"));
+
+        // 8.10: mute, hover and distance are local.
+        Run("toggle " + Wall + "/controls/muteToggle on\nframes 1");
+        Assert.True(pages[2].GetComponent<AudioSource>().mute);
+        Find<Spaces.MediaWall.MediaWallController>(Wall).OnPointerEnter(null);
+        Run("wait 1");
+        Assert.Equal(1f, Find<CanvasGroup>(Wall + "/controls").alpha);
+        Run("move Rigs/Desktop 0,1,40");
+        Spaces.MediaWall.MediaWallController.LocalPlayer.transform.position = new Vector3(0, 1, 40);
+        Run("frames 1");
+        Assert.False(Values.FindByPath(Wall + "/pageHolder").activeSelf);
+    }
+
+    // 8.17: the screenshot sequence blinks its dot, captures the camera and uploads "yyyy-MM-dd_HH-mm.jpg".
+    [Fact]
+    public void ScreenshotIsUploadedNamedAfterItsTime()
+    {
+        Run("call ScreenshotController ScreenshotController.TriggerScreenshotSequence\nwait 1");
+        Assert.True(Values.FindByPath("ScreenshotController/visuals").activeSelf);
+        Run("wait 5");
+        Assert.True(Until(() => ServerMedia().Count == 2));
+        Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d\.jpg$", (string)ServerMedia().Single(m => (string)m["name"] != "doc.pdf")["name"]);
+        Assert.False(Values.FindByPath("ScreenshotController/visuals").activeSelf);
     }
 }
