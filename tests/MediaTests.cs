@@ -346,4 +346,35 @@ public class MediaTests : EngineTest, IDisposable
         Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d\.jpg$", (string)ServerMedia().Single(m => (string)m["name"] != "doc.pdf")["name"]);
         Assert.False(Values.FindByPath("ScreenshotController/visuals").activeSelf);
     }
+
+    // 8.15, 8.13: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
+    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object.
+    [Fact]
+    public void WorkspaceMediaWallRestoresAndSavesItsContent()
+    {
+        const string Id = "0123456789abcdef0123456789abcdef";
+        Restart((seed, folder) =>
+        {
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+            ((JArray)seed["media"]).Add(new JObject { ["identifier"] = Id, ["name"] = "w.png", ["owner"] = "alice", ["file"] = "pic.png" });
+            seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [{name: 'MediaWall', id: 21, type: 1, position: {x: 0, y: 1, z: 3},
+                isInteractable: true, activationRadius: 7, mediaWallImageIds: ['" + Id + @"'], mediaWallURLs: ['https://example.com/more']}]}");
+        });
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Assert.Equal(new[] { "Image(Clone)" }, Values.FindByPath("MediaWall/Wall/pageHolder").transform.Cast<Transform>().Select(p => p.name));
+        Assert.Equal(server.BaseUrl + "files/media/" + Id + "/w.png", Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").mediaContent.Single().fileURL);
+        Assert.Equal("https://example.com/more", Find<UILinkButton>("MediaWall/Wall/controls/linkButton/button").url);
+
+        var manager = Find<MediaWallContentManager>("MediaWall");
+        manager.ActivationRadius = 3;
+        var rows = manager.MediaItemsDisplay;
+        rows[0] = new MediaItemDisplay(rows[0].displayName, "https://example.org/x");
+        manager.MediaItemsDisplay = rows;
+        Run("wait 2");
+        var wo = Find<WorkspaceObject>("MediaWall");
+        Assert.Equal(3f, wo.mediaWallActivationRadius);
+        Assert.Equal(new[] { "https://example.org/x" }, wo.mediaWallURLs);
+        Assert.Equal(3f, Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").activationRadius);
+    }
 }
