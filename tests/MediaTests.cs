@@ -347,8 +347,9 @@ public class MediaTests : EngineTest, IDisposable
         Assert.False(Values.FindByPath("ScreenshotController/visuals").activeSelf);
     }
 
-    // 8.15, 8.13: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
-    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object.
+    // 8.15, 8.13, 8.14: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
+    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object; a
+    // medium picked in the content browser is added.
     [Fact]
     public void WorkspaceMediaWallRestoresAndSavesItsContent()
     {
@@ -376,5 +377,11 @@ public class MediaTests : EngineTest, IDisposable
         Assert.Equal(3f, wo.mediaWallActivationRadius);
         Assert.Equal(new[] { "https://example.org/x" }, wo.mediaWallURLs);
         Assert.Equal(3f, Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").activationRadius);
+
+        // 8.14: in edit mode the wall's content browser adds the picked medium.
+        Run("key Y\nframes 2\ncall MediaWall MediaWallContentManager.OpenContentBrowser\nwait 2");
+        Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/w.png\nwait 2");
+        Assert.Equal(new[] { Id, Id }, wo.mediaWallImageIds);
+        Assert.Equal(2, Values.FindByPath("MediaWall/Wall/pageHolder").transform.childCount);
     }
 }
