@@ -24,7 +24,7 @@ public class MediaTests : EngineTest, IDisposable
     const string Rows = Centre + "/List/listParent";
 
     readonly string data = Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N"));
-    readonly PlatformServer server;
+    PlatformServer server;
 
     public MediaTests()
     {
@@ -54,7 +54,7 @@ public class MediaTests : EngineTest, IDisposable
     JArray ServerMedia()
     {
         using var http = new HttpClient();
-        http.DefaultRequestHeaders.Add("Authorization", "Bearer alice-token");
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + PlayerPrefs.GetString(SpacesPlatformClient.PPREF_AUTH_TOKEN));
         return (JArray)JObject.Parse(http.GetStringAsync(server.BaseUrl + "media").Result)["media_objects"];
     }
 
@@ -141,5 +141,247 @@ public class MediaTests : EngineTest, IDisposable
         Assert.True(Until(() => PopupShown));
         Assert.True(Until(() => !PopupShown));
         Assert.Contains(Runtime.Log, l => l.Contains("POST") && l.Contains("media"));
+    }
+
+    // Journal (8.18-8.24): the main scene started again against a server of its own, logged in as the event user bob
+    // (EVENT1 / bob / 4711) through the welcome screen; bob owns a small PNG.
+    const string Journal = "Canvas/Journal/Panel";
+    const string Entries = Journal + "/Entries";
+
+    /// <summary>
+    /// Starts the main scene again against a server of its own (PlayerPrefs in their own folder), whose seed has a
+    /// 4x2 PNG for bob and one for alice, and what <paramref name="edit"/> adds.
+    /// </summary>
+    void Restart(Action<JObject, string> edit)
+    {
+        server.Stop();
+        Runtime.Reset();
+        string folder = Path.Combine(data, "restart");
+        string scene = StartPlatform(folder, seed =>
+        {
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "pic.png"), Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg=="));
+            seed["media"] = new JArray(new JObject { ["identifier"] = "media-pic", ["name"] = "pic.png", ["owner"] = "bob", ["file"] = "pic.png" },
+                new JObject { ["identifier"] = "media-apic", ["name"] = "wide.png", ["owner"] = "alice", ["file"] = "pic.png" });
+            edit?.Invoke(seed, folder);
+        }, out server);
+        server.Output = _ => { };
+        SFB.StandIn.Dialogs.Install();
+        Load("Main_XR_Fusion", scene);
+    }
+
+    void StartAsEventUser(JObject journal = null)
+    {
+        foreach (string name in new[] { "cachedJournalJson", "initialLoadCompleted", "journalModifiedSinceLastSave" })
+            typeof(JournalController).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Restart((seed, _) =>
+        {
+            if (journal != null) seed["journals"] = new JArray(new JObject { ["owner"] = "bob", ["title"] = journal["title"], ["JSON"] = journal.ToString() });
+        });
+        Run("wait 3");
+        foreach (string answer in new[] { "EventCode EVENT1", "Username bob", "LoginCode 4711" })
+            Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI.StartEdit" + answer.Split(' ')[0] +
+                "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer.Split(' ')[1] + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
+        Run("wait 4");
+    }
+
+    /// <summary>Bob's journal as the server keeps it.</summary>
+    JObject ServerJournal()
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + PlayerPrefs.GetString(SpacesPlatformClient.PPREF_AUTH_TOKEN));
+        string json = (string)JObject.Parse(http.GetStringAsync(server.BaseUrl + "journal").Result)["journal"]["JSON"];
+        return json == "" ? null : JObject.Parse(json);
+    }
+
+    static bool JournalOpen => Values.FindByPath(Journal).activeSelf;
+
+    static Transform[] JournalEntries => Values.FindByPath(Entries).transform.Cast<Transform>().ToArray();
+
+    // 8.18-8.21, 8.23: the journal loads at the start (panel closed), the button opens it with the entries, typing turns
+    // the hotkeys off, an entry added below lands below, Escape closes and saves the changed journal, an unchanged one is
+    // not sent again.
+    [Fact]
+    public void JournalOpensWithItsEntriesAndSavesEdits()
+    {
+        StartAsEventUser(JObject.Parse("{title: 'Old', entries: [{type: 'text', content: 'hello'}, {type: 'image', content: 'media-pic'}]}"));
+        Assert.True(Values.FindByPath("Canvas/JournalToggleButton").activeSelf);
+        Run("click Canvas/JournalToggleButton\nwait 2");
+        Assert.True(JournalOpen);
+        Assert.Equal("Old", Find<TMP_InputField>(Journal + "/Title").text);
+        Assert.Equal(new[] { "JournalText(Clone)", "JournalImage(Clone)" }, JournalEntries.Select(e => e.name));
+        Assert.NotNull(JournalEntries[1].GetComponentInChildren<RawImage>().texture);
+
+        Run("type " + Entries + "/JournalText(Clone)/inputField \"hello world\"");
+        Assert.Contains(Runtime.Log, l => l.Contains("Disable Hotkeys"));
+        Run("call JournalController JournalController.SetTitle \"New\"");
+        JournalEntries[0].GetComponent<JournalEntry>().AddTextFieldBelow();
+        Assert.Equal(new[] { "JournalText(Clone)", "JournalText(Clone)", "JournalImage(Clone)" }, JournalEntries.Select(e => e.name));
+        Run("key Escape\nwait 2");
+        Assert.False(JournalOpen);
+        Assert.Equal("{\"title\":\"New\",\"entries\":[{\"type\":\"text\",\"content\":\"hello world\"},{\"type\":\"text\",\"content\":\"\"},{\"type\":\"image\",\"content\":\"media-pic\"}]}",
+            ServerJournal().ToString(Newtonsoft.Json.Formatting.None));
+
+        Run("click Canvas/JournalToggleButton\nwait 1\nclick Canvas/JournalToggleButton\nwait 1");
+        Assert.Contains(Runtime.Log, l => l.Contains("Using RAM cached journal"));
+        Assert.Contains(Runtime.Log, l => l.Contains("Journal content unchanged, skipping save"));
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && l.Contains("Journal"));
+    }
+
+    // 8.17, 8.22, 8.24: a screenshot from the journal is uploaded as "yyyy-MM-dd_HH-mm.jpg" and becomes an image entry;
+    // the PDF export is saved where the user says.
+    [Fact]
+    public void JournalScreenshotEntryAndPdfExport()
+    {
+        StartAsEventUser();
+        Run("click Canvas/JournalToggleButton\nwait 1\ncall JournalController JournalController.AddScreenshotOnTop\nwait 6");
+        JournalImageField shot() => JournalEntries.Select(e => e.GetComponent<JournalImageField>()).SingleOrDefault(f => f != null);
+        Assert.True(Until(() => shot()?.GetImageID() != null));
+        Assert.True(JournalOpen);
+        string id = shot().GetImageID();
+        Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d\.jpg$", (string)ServerMedia().Single(m => (string)m["identifier"] == id)["name"]);
+
+        string target = Path.Combine(data, "journal.pdf");
+        StandaloneFileBrowser.SaveFilePanelAnswer = target;
+        Run("call JournalController JournalController.DownloadPDF");
+        Assert.True(Until(() => System.IO.File.Exists(target)));
+        Assert.StartsWith("%PDF", System.IO.File.ReadAllText(target));
+        Assert.Equal(id, (string)ServerJournal()["entries"].Single(e => (string)e["type"] == "image")["content"]);
+    }
+
+    // Journal rules: a user who is no event user gets neither the button nor the panel; with the server unreachable the
+    // journal comes from Journal.json in the data folder.
+    [Fact]
+    public void JournalRules()
+    {
+        Assert.False(Values.FindByPath("Canvas/JournalToggleButton").activeSelf);
+        Run("call JournalController JournalController.ToggleJournal");
+        Assert.False(JournalOpen);
+        Assert.Contains(Runtime.Log, l => l.Contains("Won't open Journal"));
+
+        StartAsEventUser();
+        System.IO.File.WriteAllText(Path.Combine(Application.persistentDataPath, "Journal.json"), "{\"title\":\"Offline\",\"entries\":[{\"type\":\"text\",\"content\":\"saved here\"}]}");
+        server.Stop();
+        Run("click Canvas/JournalToggleButton\nwait 2");
+        Assert.Equal("Offline", Find<TMP_InputField>(Journal + "/Title").text);
+        Assert.Equal("saved here", JournalEntries.Single().GetComponent<JournalTextField>().GetText());
+    }
+
+    // 8.3: a workspace's image medium shows on its quad at the image's aspect; a GLB medium is read through the glTF
+    // reader into child objects and gets a collider.
+    [Fact]
+    public void WorkspaceMediaShowImageAtAspectAndModel()
+    {
+        Restart((seed, folder) =>
+        {
+            // One triangle, 2 units wide.
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "tri.glb"), Convert.FromBase64String(
+                "Z2xURgIAAADIAQAAiAEAAEpTT057ImFzc2V0IjogeyJ2ZXJzaW9uIjogIjIuMCJ9LCAic2NlbmVzIjogW3sibm9kZXMiOiBbMF19XSwgInNjZW5lIjogMCwgIm5vZGVzIjogW3sibmFtZSI6ICJUcmkiLCAibWVzaCI6IDB9XSwgIm1lc2hlcyI6IFt7InByaW1pdGl2ZXMiOiBbeyJhdHRyaWJ1dGVzIjogeyJQT1NJVElPTiI6IDB9fV19XSwgImJ1ZmZlcnMiOiBbeyJieXRlTGVuZ3RoIjogMzZ9XSwgImJ1ZmZlclZpZXdzIjogW3siYnVmZmVyIjogMCwgImJ5dGVPZmZzZXQiOiAwLCAiYnl0ZUxlbmd0aCI6IDM2fV0sICJhY2Nlc3NvcnMiOiBbeyJidWZmZXJWaWV3IjogMCwgImNvbXBvbmVudFR5cGUiOiA1MTI2LCAiY291bnQiOiAzLCAidHlwZSI6ICJWRUMzIiwgIm1pbiI6IFswLCAwLCAwXSwgIm1heCI6IFsyLCAyLCAwXX1dfSQAAABCSU4AAAAAAAAAAAAAAAAAAAAAQAAAAAAAAAAAAAAAAAAAAEAAAAAA"));
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+            ((JArray)seed["media"]).Add(new JObject { ["identifier"] = "media-tri", ["name"] = "tri.glb", ["owner"] = "alice", ["file"] = "tri.glb" });
+            seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [
+                {name: 'wide.png', id: 11, type: 0, identifier: 'media-apic', mediumType: 4, position: {x: 0, y: 1, z: 2}, isInteractable: true},
+                {name: 'tri.glb', id: 12, type: 0, identifier: 'media-tri', mediumType: 2, position: {x: 2, y: 1, z: 2}, isInteractable: true}]}");
+        });
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Transform quad = Values.FindByPath("wide.png/Quad").transform;
+        Assert.Equal(new Vector3(2, 1, 1), quad.localScale);
+        Assert.NotNull(quad.GetComponent<MeshRenderer>().material.mainTexture);
+        GameObject model = Values.FindByPath("tri.glb");
+        Assert.True(Until(() => model.GetComponent<BoxCollider>() != null));
+        Assert.NotEmpty(model.transform.Cast<Transform>());
+    }
+
+    // 8.7-8.9, 8.11, 8.12: a room's content holder gets a networked wall in its place with a page per item (a media id
+    // resolved through the platform, a URL, a Google Drive video link made direct); an image that fails shows the error
+    // sprite; paging reaches the other players' value and theirs this one.
+    [Fact]
+    public void RoomMediaWallBuildsItsPagesAndPagesTogether()
+    {
+        Restart((seed, folder) =>
+        {
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        });
+        Runtime.SceneSources["Lab"] = "object Wall MediaWall SpacesNetworkIdentity MeshRenderer\nset Wall SpacesNetworkIdentity.netId 31\n" +
+            "set Wall Transform.localPosition 0,1,3\nset Wall MediaWall.mediaContent [{type=IMAGE,fileURL=\"media-apic\"}," +
+            "{type=IMAGE,fileURL=\"" + server.BaseUrl + "files/media/none/x.png\"},{type=VIDEO,fileURL=\"https://drive.google.com/file/d/ABC_12-x/view?usp=sharing\"}]";
+        Run("wait 3\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
+        const string Wall = "MediaWall(Clone)";
+        Assert.False(Values.FindByPath("Wall").activeSelf);
+        Transform[] pages = Values.FindByPath(Wall + "/pageHolder").transform.Cast<Transform>().ToArray();
+        Assert.Equal(new[] { "MediaWallImagePage(Clone)", "MediaWallImagePage(Clone)", "MediaWallVideoPage(Clone)" }, pages.Select(p => p.name));
+        Assert.True(Until(() => pages[0].Find("ownImage").GetComponent<Image>().sprite != null));
+        Assert.Equal("https://drive.google.com/uc?export=download&id=ABC_12-x", pages[2].GetComponent<UnityEngine.Video.VideoPlayer>().url);
+
+        Run("click " + Wall + "/controls/nextButton\nframes 3");
+        Assert.Equal(new[] { false, true, false }, pages.Select(p => p.gameObject.activeSelf));
+        Assert.True(Until(() => !pages[1].Find("ownImage").GetComponent<Image>().enabled && pages[1].Find("loadingCircle").gameObject.activeSelf));
+
+        Run("remote join Bob\nremote set Bob " + Wall + " Spaces.MediaWall.MediaWallController.ActivePage 2\nframes 3");
+        Assert.Equal(new[] { false, false, true }, pages.Select(p => p.gameObject.activeSelf));
+        Assert.Equal("https://example.com/a.png", Spaces.MediaWall.MediaWallUtility.ConvertURLToDirectDownloadLink("https://example.com/a.png"));
+
+        // 8.10: mute, hover and distance are local.
+        Run("toggle " + Wall + "/controls/muteToggle on\nframes 1");
+        Assert.True(pages[2].GetComponent<AudioSource>().mute);
+        Find<Spaces.MediaWall.MediaWallController>(Wall).OnPointerEnter(null);
+        Run("wait 1");
+        Assert.Equal(1f, Find<CanvasGroup>(Wall + "/controls").alpha);
+        Run("move Rigs/Desktop 0,1,40");
+        Spaces.MediaWall.MediaWallController.LocalPlayer.transform.position = new Vector3(0, 1, 40);
+        Run("frames 1");
+        Assert.False(Values.FindByPath(Wall + "/pageHolder").activeSelf);
+    }
+
+    // 8.17: the screenshot sequence blinks its dot, captures the camera and uploads "yyyy-MM-dd_HH-mm.jpg".
+    [Fact]
+    public void ScreenshotIsUploadedNamedAfterItsTime()
+    {
+        Run("call ScreenshotController ScreenshotController.TriggerScreenshotSequence\nwait 1");
+        Assert.True(Values.FindByPath("ScreenshotController/visuals").activeSelf);
+        Run("wait 5");
+        Assert.True(Until(() => ServerMedia().Count == 2));
+        Assert.Matches(@"^\d{4}-\d\d-\d\d_\d\d-\d\d\.jpg$", (string)ServerMedia().Single(m => (string)m["name"] != "doc.pdf")["name"]);
+        Assert.False(Values.FindByPath("ScreenshotController/visuals").activeSelf);
+    }
+
+    // 8.15, 8.13, 8.14: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
+    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object; a
+    // medium picked in the content browser is added.
+    [Fact]
+    public void WorkspaceMediaWallRestoresAndSavesItsContent()
+    {
+        const string Id = "0123456789abcdef0123456789abcdef";
+        Restart((seed, folder) =>
+        {
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+            ((JArray)seed["media"]).Add(new JObject { ["identifier"] = Id, ["name"] = "w.png", ["owner"] = "alice", ["file"] = "pic.png" });
+            seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [{name: 'MediaWall', id: 21, type: 1, position: {x: 0, y: 1, z: 3},
+                isInteractable: true, activationRadius: 7, mediaWallImageIds: ['" + Id + @"'], mediaWallURLs: ['https://example.com/more']}]}");
+        });
+        Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
+        Assert.Equal(new[] { "Image(Clone)" }, Values.FindByPath("MediaWall/Wall/pageHolder").transform.Cast<Transform>().Select(p => p.name));
+        Assert.Equal(server.BaseUrl + "files/media/" + Id + "/w.png", Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").mediaContent.Single().fileURL);
+        Assert.Equal("https://example.com/more", Find<UILinkButton>("MediaWall/Wall/controls/linkButton/button").url);
+
+        var manager = Find<MediaWallContentManager>("MediaWall");
+        manager.ActivationRadius = 3;
+        var rows = manager.MediaItemsDisplay;
+        rows[0] = new MediaItemDisplay(rows[0].displayName, "https://example.org/x");
+        manager.MediaItemsDisplay = rows;
+        Run("wait 2");
+        var wo = Find<WorkspaceObject>("MediaWall");
+        Assert.Equal(3f, wo.mediaWallActivationRadius);
+        Assert.Equal(new[] { "https://example.org/x" }, wo.mediaWallURLs);
+        Assert.Equal(3f, Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").activationRadius);
+
+        // 8.14: in edit mode the wall's content browser adds the picked medium.
+        Run("key Y\nframes 2\ncall MediaWall MediaWallContentManager.OpenContentBrowser\nwait 2");
+        Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/w.png\nwait 2");
+        Assert.Equal(new[] { Id, Id }, wo.mediaWallImageIds);
+        Assert.Equal(2, Values.FindByPath("MediaWall/Wall/pageHolder").transform.childCount);
     }
 }
