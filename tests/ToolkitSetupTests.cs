@@ -76,7 +76,7 @@ set Switcher XRDesktopSwitcher.localPlayerHeadVR @Rigs/VR/Head
         Assert.False(switcher.IsVRActive);
         Assert.Equal(0, PlayerPrefs.GetInt("isFirstRun", 1));
 
-        Run("call Switcher XRDesktopSwitcher.ToggleMode\nframes 2");
+        Run("device Head Headset\ncall Switcher XRDesktopSwitcher.ToggleMode\nframes 2");
         Assert.True(switcher.IsVRActive);
         Assert.False(Values.FindByPath("Rigs/Desktop").activeSelf);
         Assert.True(Values.FindByPath("Rigs/VR").activeSelf);

@@ -110,6 +110,7 @@ namespace UnityEngine.XR
 
         internal static void Clear()
         {
+            Management.XRManagerSettings.stopped = false;
             devices.Clear();
             deviceConnected = null;
         }
@@ -117,7 +118,8 @@ namespace UnityEngine.XR
 
     public static class XRSettings
     {
-        public static bool isDeviceActive => false;
+        /// <summary>A headset is connected (the host's "device Head NAME") and XR has not been stopped.</summary>
+        public static bool isDeviceActive => InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid && !Management.XRManagerSettings.stopped;
     }
 
     public static class XRDevice
@@ -134,7 +136,7 @@ namespace UnityEngine.XR.Management
 
     public class XRManagerSettings : ScriptableObject
     {
-        bool running;
+        internal static bool stopped;
 
         public XRLoader activeLoader { get; private set; }
         public bool isInitializationComplete => activeLoader != null;
@@ -148,17 +150,17 @@ namespace UnityEngine.XR.Management
 
         public void InitializeLoaderSync()
         {
-            if (activeLoader != null) return;
+            if (activeLoader != null || !InputDevices.GetDeviceAtXRNode(XRNode.Head).isValid) return;
             activeLoader = CreateInstance<XRLoader>();
             activeLoader.name = "XR loader stand-in";
         }
 
-        public void StartSubsystems() => running = activeLoader != null;
-        public void StopSubsystems() => running = false;
+        public void StartSubsystems() => stopped = activeLoader == null;
+        public void StopSubsystems() => stopped = true;
 
         public void DeinitializeLoader()
         {
-            running = false;
+            stopped = true;
             activeLoader = null;
         }
     }
