@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Fusion;
 using Spaces;
 using TMPro;
@@ -8,7 +10,7 @@ using Xunit;
 /// <summary>
 /// Rooms, rigs and movement (area 5) through the app's main scene and a built-in room.
 /// </summary>
-public class RoomTests : EngineTest
+public class RoomTests : EngineTest, System.IDisposable
 {
     const string Lab = Floor;
 
@@ -192,5 +194,157 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Assert.False(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
         Run("key H\nframes 2");
         Assert.True(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
+    }
+    // ---- Area 5 rest: rooms of the platform stand-in ----
+
+    readonly string data = Path.Combine(Path.GetTempPath(), "rooms-" + System.Guid.NewGuid().ToString("N"));
+    Platform.StandIn.PlatformServer server;
+
+    public void Dispose()
+    {
+        server?.Stop();
+        Runtime.Reset();
+        if (Directory.Exists(data)) Directory.Delete(data, true);
+    }
+
+    /// <summary>The main scene against the platform stand-in, as a guest, as alice (stored login) or as bob (event login).</summary>
+    void StartApp(string user = null, System.Action<Newtonsoft.Json.Linq.JObject> editSeed = null)
+    {
+        string scene = StartPlatform(data, editSeed, out server);
+        if (user == "alice")
+        {
+            PlayerPrefs.SetString(Melritec.Spaces.Platform.SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
+            PlayerPrefs.SetString(Melritec.Spaces.Platform.SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
+        }
+        Load("Main_XR_Fusion", scene);
+        Run("wait 3");
+        if (user == "bob")
+            foreach (var (step, answer) in new[] { ("StartEditEventCode", "EVENT1"), ("StartEditUsername", "bob"), ("StartEditLoginCode", "4711") })
+                Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI." + step + "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
+        if (user == "bob") Run("wait 3");
+    }
+
+    static string Session => Object.FindObjectOfType<Fusion.XR.Shared.FusionConnectionManager>().roomName;
+
+    static bool Logged(string line) => Runtime.Log.Any(l => l.EndsWith("] " + line));
+
+    // 5.2: a location is entered through a reload of the main scene, in the session name[-suffix]
+    [Fact]
+    public void ALocationIsEnteredInItsSession()
+    {
+        StartApp();
+        Run("call RoomController RoomController.EnterLocation \"meetingroom\" true \"s1\" false\nwait 8");
+
+        Assert.False(RoomController.InStartroom);
+        Assert.Equal("MeetingRoom", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal("meetingroom-s1", Session);
+        Assert.True(Object.FindObjectOfType<NetworkRunner>().IsConnectedToServer);
+    }
+
+    // 5.3: a workspace's room comes from the platform; its session is "ws-<id>" and the first client spawns the syncer
+    [Fact]
+    public void AWorkspaceIsEnteredInItsOwnSessionAndTheFirstClientRestoresIt()
+    {
+        StartApp("alice");
+        Run("call RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 10");
+
+        Assert.Equal("MeetingRoom", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal("ws-ws-team", Session);
+        Assert.NotNull(Object.FindObjectOfType<Melritec.Spaces.WorkspaceSyncer>());
+        Assert.Equal("ws-team", WorkspaceController.Instance.workspaceIdentifier);
+        Assert.True(Logged("WorkspacesController: Load Snapshot Online"));
+    }
+
+    // 5.4: a user enters the organisation's campus; without one (setting off) the shared default campus, at the spawn location asked for
+    [Fact]
+    public void TheCampusIsTheOrganisationsElseTheDefaultOne()
+    {
+        StartApp("alice");
+        Run("call RoomController RoomController.EnterCampus null\nwait 10");
+        Assert.Equal("Campus", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal("campus-org-demo", Session);
+
+        Run("set Settings useOrgCampus false\ncall RoomController RoomController.EnterCampus \"Stage\"\nwait 10");
+        Assert.Equal("campus-default", Session);
+        Assert.Equal(8f, Values.FindByPath("Rigs/Desktop").transform.position.z, 1);
+    }
+
+    // 5.4, 5.2 rules for event users: the event's room token groups them; the event campus is a workspace
+    [Fact]
+    public void EventUsersAreGroupedByTheirRoomTokenAndEnterTheEventCampusWorkspace()
+    {
+        StartApp("bob", seed => seed["events"][0]["campus_workspace_identifier"] = "ws-team");
+        Run("call RoomController RoomController.EnterLocation \"meetingroom\" true null true\nwait 8");
+        Assert.Equal("meetingroom-event1-room", Session);
+
+        Run("call RoomController RoomController.EnterCampus null\nwait 10");
+        Assert.True(Logged("Load Event Campus as Workspace"));
+        Assert.Equal("ws-ws-team", Session);
+    }
+    // 5.7: the first user of a shared room spawns the syncvar syncer
+    [Fact]
+    public void TheFirstUserOfASharedRoomSetsItUp()
+    {
+        EnterRoom(Lab);
+
+        Assert.Equal("lab", Session);
+        Assert.True(Object.FindObjectOfType<NetworkRunner>().IsConnectedToServer);
+        Assert.Single(Object.FindObjectsOfType<Spaces.FusionSyncvarSyncer>());
+        Assert.True(Logged("First user!"));
+    }
+
+    // 5.7 rule: no connection within 30 s says "Connection failed!" and goes back to the start room
+    [Fact]
+    public void ASharedRoomThatCannotConnectGivesUpAfterThirtySeconds()
+    {
+        EnterRoom(Lab, beforeEntering: () => Fusion.StandIn.Network.ServerDown = true);
+        Assert.False(Logged("Timeout while trying to connect."));
+        Run("wait 26");
+        Assert.True(Logged("Timeout while trying to connect."));
+        Assert.Equal("Connection failed!", Find<TMP_Text>("Canvas/InfoPopup/messageText").text);
+        Run("wait 8");
+        Assert.True(RoomController.InStartroom);
+    }
+
+    // 5.10: the watchdog notices the lost connection and goes back to the start room
+    [Fact]
+    public void ALostConnectionIsNoticedAndTheStartRoomLoaded()
+    {
+        EnterRoom(Lab);
+        Run("remote server down\nwait 4");
+        Assert.Equal("Connection lost!", Find<TMP_Text>("Canvas/InfoPopup/messageText").text);
+        Run("wait 8");
+        Assert.True(RoomController.InStartroom);
+    }
+
+    // 5.11: the room info travels as "ROOM_INVITE|json", matches the room it came from, and joins it
+    [Fact]
+    public void RoomInfoForInvitesMatchesTheRoomAndJoinsIt()
+    {
+        EnterRoom(Lab);
+        string invite = RoomController.instance.GetCurrentRoomInfo().ToInviteString();
+        Assert.StartsWith("ROOM_INVITE|{", invite);
+        var info = RoomController.RoomInviteInfo.FromInviteString(invite);
+        Assert.True(RoomController.instance.IsInRoom(info));
+        Assert.False(RoomController.instance.IsInRoom(new RoomController.RoomInviteInfo { roomType = RoomController.RoomType.Workspace, identifier = "ws-team" }));
+        Assert.Null(RoomController.RoomInviteInfo.FromInviteString("hello"));
+
+        RoomController.instance.JoinRoom(new RoomController.RoomInviteInfo { roomType = RoomController.RoomType.Content, identifier = "meetingroom", isMultiUser = true, sessionSuffix = "s1" });
+        Run("frames 2");
+        Assert.Contains(Runtime.Log, l => l == "[Log] EnterLocation(meetingroom multiUser: True, sessionSuffix: s1)");
+    }
+
+    // 5.8: a guest gets the first-time help on every entry, a user only on the first one
+    [Fact]
+    public void TheFirstTimeHelpOpensForGuestsAlwaysAndForUsersOnce()
+    {
+        EnterRoom(Lab);
+        Assert.True(Values.FindByPath("Canvas/FirstTimeUserHelp").activeSelf);
+
+        StartApp("alice");
+        Run("call RoomController RoomController.EnterLocation \"meetingroom\" true null false\nwait 8");
+        Assert.True(Values.FindByPath("Canvas/FirstTimeUserHelp").activeSelf);
+        Run("call Canvas/FirstTimeUserHelp Spaces.UI.FirstTimeUserHelpUI.Close\ncall RoomController RoomController.EnterLocation \"meetingroom\" true null false\nwait 8");
+        Assert.False(Values.FindByPath("Canvas/FirstTimeUserHelp").activeSelf);
     }
 }

@@ -276,7 +276,7 @@ namespace Fusion
         /// <summary>One network tick: start if asked, FixedUpdateNetwork, then change detection.</summary>
         internal void Tick()
         {
-            if (state == State.Starting) Begin();
+            if (state == State.Starting && !(StandIn.Network.ServerDown && mode == GameMode.Shared)) Begin();
             if (state != State.Running) return;
             objects.RemoveAll(o => o == null);
             foreach (NetworkObject o in objects.ToArray())

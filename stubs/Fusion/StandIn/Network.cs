@@ -24,6 +24,8 @@ namespace Fusion.StandIn
     public static class Network
     {
         static bool hooked;
+        /// <summary>The host's "remote server down": sessions end and shared sessions cannot start.</summary>
+        public static bool ServerDown;
         static readonly List<(NetworkObject target, float deadline, TaskCompletionSource<bool> done)> waiters =
             new List<(NetworkObject, float, TaskCompletionSource<bool>)>();
 
@@ -36,6 +38,7 @@ namespace Fusion.StandIn
             HookTick();
             Commands.Extra["remote"] = Remote;
             waiters.Clear();
+            ServerDown = false;
             NetworkRunner.instances.RemoveAll(r => r == null);
         }
 
@@ -94,7 +97,8 @@ namespace Fusion.StandIn
                 case "set": Set(rest); break;
                 case "rpc": Rpc(rest); break;
                 case "spawn": Spawn(rest); break;
-                default: throw new ArgumentException("unknown remote command '" + verb + "' (join, leave, set, rpc, spawn)");
+                case "server": ServerDown = Need(rest, 1)[0] == "down"; if (ServerDown) foreach (NetworkRunner r in NetworkRunner.instances.ToArray()) if (r != null && r.IsConnectedToServer) r.Shutdown(false); break;
+                default: throw new ArgumentException("unknown remote command '" + verb + "' (join, leave, set, rpc, spawn, server)");
             }
         }
 
