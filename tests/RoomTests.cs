@@ -347,4 +347,80 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Run("call Canvas/FirstTimeUserHelp Spaces.UI.FirstTimeUserHelpUI.Close\ncall RoomController RoomController.EnterLocation \"meetingroom\" true null false\nwait 8");
         Assert.False(Values.FindByPath("Canvas/FirstTimeUserHelp").activeSelf);
     }
+    /// <summary>A room with portals: to alice's workspace ws-team and to a secret one (both checked), and a public one to the meeting room.</summary>
+    const string PortalRoom = Floor + @"
+object ToTeam Melritec.Spaces.Portal BoxCollider
+set ToTeam Melritec.Spaces.Portal.workspaceIdentifier ""ws-team""
+set ToTeam Melritec.Spaces.Portal.allowPublicAccess false
+set ToTeam BoxCollider.isTrigger true
+set ToTeam BoxCollider.size 2,2,1
+set ToTeam Transform.localPosition 0,1,5
+object ToSecret Melritec.Spaces.Portal BoxCollider
+set ToSecret Melritec.Spaces.Portal.workspaceIdentifier ""ws-secret""
+set ToSecret Melritec.Spaces.Portal.allowPublicAccess false
+set ToSecret BoxCollider.isTrigger true
+set ToSecret BoxCollider.size 2,2,1
+set ToSecret Transform.localPosition 0,1,-5
+object ToMeeting Melritec.Spaces.Portal BoxCollider
+set ToMeeting Melritec.Spaces.Portal.contentIdentifier ""meetingroom""
+set ToMeeting Melritec.Spaces.Portal.contentInstanceToken ""p1""
+set ToMeeting BoxCollider.isTrigger true
+set ToMeeting BoxCollider.size 2,2,1
+set ToMeeting Transform.localPosition 5,1,0
+";
+
+    /// <summary>Alice (or a guest) in the built-in room with portals, against the platform stand-in.</summary>
+    void EnterPortalRoom(string user = "alice")
+    {
+        StartApp(user);
+        Runtime.SceneSources["Lab"] = PortalRoom;
+        Run("call RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
+    }
+
+    // 5.18: walking into a portal of a workspace one may enter enters it
+    [Fact]
+    public void WalkingIntoAPortalEntersItsWorkspace()
+    {
+        EnterPortalRoom();
+        Assert.NotNull(Values.FindByPath("ToTeam").GetComponent<Melritec.Spaces.PortalHandler>());
+
+        Run("move Rigs/Desktop 0,0.05,5\nwait 10");
+
+        Assert.True(Logged("Player entered portal: ToTeam"));
+        Assert.Equal("ws-ws-team", Session);
+    }
+
+    // 5.18 rule: a public portal enters its location without a check, in the session of its instance token
+    [Fact]
+    public void APublicPortalEntersItsLocationInstance()
+    {
+        EnterPortalRoom();
+        Run("move Rigs/Desktop 5,0.05,0\nwait 10");
+        Assert.Equal("meetingroom-p1", Session);
+    }
+
+    // 5.19: a portal to a workspace one has no access to is denied and lets nobody through; a refresh checks again
+    [Fact]
+    public void APortalWithoutAccessIsDeniedAndWithoutTheListClosed()
+    {
+        EnterPortalRoom();
+        Assert.True(Logged("PortalHandler: Access denied to portal destination."));
+        Run("move Rigs/Desktop 0,0.05,-5\nwait 4");
+        Assert.True(Logged("PortalHandler: User does not have access to this portal destination."));
+        Assert.Equal("lab", Session);
+
+        int denied = Runtime.Log.Count(l => l.EndsWith("Access denied to portal destination."));
+        Run("call ToSecret Melritec.Spaces.PortalHandler.RefreshAccessCheck\nwait 2");
+        Assert.Equal(denied + 1, Runtime.Log.Count(l => l.EndsWith("Access denied to portal destination.")));
+    }
+
+    // 5.19 rule: a guest, whose workspace list the platform refuses, finds a checked portal closed
+    [Fact]
+    public void AGuestFindsACheckedPortalClosed()
+    {
+        EnterPortalRoom(user: null);
+        Assert.True(Logged("PortalHandler: Portal closed due to backend connection failure."));
+        Run("move Rigs/Desktop 0,0.05,5\nwait 4");
+        Assert.Equal("lab", Session);
+    }
 }
