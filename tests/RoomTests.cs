@@ -423,4 +423,64 @@ set ToMeeting Transform.localPosition 5,1,0
         Run("move Rigs/Desktop 0,0.05,5\nwait 4");
         Assert.Equal("lab", Session);
     }
+    // 5.36: M mutes and unmutes, or talks while held with push-to-talk; Y toggles edit mode
+    [Fact]
+    public void TheActionHotkeysMuteTalkAndToggleEditMode()
+    {
+        // Earlier tests' settings listeners (a static event) are gone with their scenes
+        foreach (var f in typeof(Spaces.SettingsManager).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+            .Concat(typeof(Spaces.Voice.PushToTalkController).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)))
+            if (typeof(System.Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
+        EnterRoom(Lab);
+        var mute = Asset<Spaces.SyncVars.BoolVar>("MuteBool");
+        Run("key M\nframes 2");
+        Assert.True(mute.Value);
+        Run("key M\nframes 2");
+        Assert.False(mute.Value);
+
+        var modes = new System.Collections.Generic.List<GamemodeManager.Gamemode>();
+        GamemodeManager.Instance.OnGamemodeChanged += modes.Add;
+        Run("key Y\nframes 2\nkey Y\nframes 2");
+        Assert.Equal(new[] { GamemodeManager.Gamemode.Edit, GamemodeManager.Gamemode.Normal }, modes);
+
+        Run("call SettingsManager SettingsManager.OnPushToTalkToggleChanged true\nhold M\nwait 1");
+        Assert.True(Spaces.Voice.PushToTalkController.IsTalking);
+        Assert.False(mute.Value);
+        Run("release M\nwait 1");
+        Assert.True(mute.Value);
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && l.Contains("TalkRoutine"));
+    }
+
+    // 5.37: Tab, Delete, H, Return and Escape are heard by whoever listens
+    [Fact]
+    public void KeyPressesRaiseTheHotkeyEvents()
+    {
+        EnterRoom(Lab);
+        var heard = new System.Collections.Generic.List<string>();
+        var keys = HotkeyManager.Instance;
+        keys.OnChangePlayerViewHotkeyDown += () => heard.Add("view");
+        keys.OnDeleteHotkeyDown += () => heard.Add("delete");
+        keys.OnToggleHelpDown += () => heard.Add("help");
+        keys.OnToggleChatDown += () => heard.Add("chat");
+        keys.OnEscapeDown += () => heard.Add("escape");
+        keys.OnClosePopup += () => heard.Add("close");
+
+        Run("key Tab\nframes 1\nkey Delete\nframes 1\nkey H\nframes 1\nkey Return\nframes 1\nkey Escape\nframes 1");
+
+        Assert.Equal(new[] { "view", "delete", "help", "chat", "escape", "close" }, heard);
+    }
+
+    // 5.38: while typing, hotkeys and the rig pause, then come back
+    [Fact]
+    public void HotkeysAndTheRigPauseWhileTyping()
+    {
+        EnterRoom(Lab);
+        Run("call HotkeyManager HotkeyManager.DisableHotkeysAndRig\nhold W\nwait 1\nrelease W\nkey Escape\nframes 2");
+        Assert.Equal(0f, Values.FindByPath("Rigs/Desktop").transform.position.z, 2);
+        Assert.False(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+
+        Run("call HotkeyManager HotkeyManager.EnableHotkeysAndRig\nhold W\nwait 1\nrelease W\nkey Escape\nframes 2");
+        Assert.True(Values.FindByPath("Rigs/Desktop").transform.position.z > 1.5f);
+        Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
+    }
 }
