@@ -483,4 +483,22 @@ set ToMeeting Transform.localPosition 5,1,0
         Assert.True(Values.FindByPath("Rigs/Desktop").transform.position.z > 1.5f);
         Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
     }
+    // 5.33: the view key pulls the camera back behind the player, a wall (tagged Teleport) caps it, the key again returns
+    [Fact]
+    public void TheViewKeyPullsTheCameraBackUpToTheWalls()
+    {
+        EnterRoom(Lab);
+        var camera = Values.FindByPath("Rigs/Desktop/Camera").transform;
+
+        Run("key Tab\nwait 2");
+        Assert.Equal(-1.5f, camera.localPosition.z, 1);
+        Assert.False(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
+
+        Run("object Wall BoxCollider\nset Wall GameObject.tag \"Teleport\"\nset Wall BoxCollider.size 4,4,0.2\nset Wall Transform.localPosition 0,1.5,-0.8\nwait 2");
+        Assert.InRange(camera.localPosition.z, -0.8f, -0.01f);
+
+        Run("key Tab\nwait 2");
+        Assert.Equal(0f, camera.localPosition.z, 2);
+        Assert.True(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
+    }
 }
