@@ -501,4 +501,13 @@ set ToMeeting Transform.localPosition 5,1,0
         Assert.Equal(0f, camera.localPosition.z, 2);
         Assert.True(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
     }
+    // 5.17: a bundle's thumbnail from the platform fills the Image, also when it was asked for while hidden
+    [Fact]
+    public void ABundlePreviewShowsTheBundlesThumbnail()
+    {
+        StartApp();
+        Run("object Thumb Image AssetBundlePreview\nset Thumb GameObject.active false\ncall Thumb AssetBundlePreview.SetIdentifier \"meetingroom\"\nset Thumb GameObject.active true\nwait 2");
+
+        Assert.EndsWith("files/thumbnails/content/meetingroom", Find<UnityEngine.UI.Image>("Thumb").sprite.name);
+    }
 }
