@@ -510,4 +510,40 @@ set ToMeeting Transform.localPosition 5,1,0
 
         Assert.EndsWith("files/thumbnails/content/meetingroom", Find<UnityEngine.UI.Image>("Thumb").sprite.name);
     }
+    // 5.28-5.31: on the mobile rig the stick walks (after its dead zone), the pad turns, the run button toggles sprint and its icon
+    [Fact]
+    public void TheMobileRigWalksWithTheStickTurnsWithThePadAndRuns()
+    {
+        EnterRoom(Lab);
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2");
+        var stick = Find<Spaces.MobileControls.VirtualThumbstick>("Rigs/Mobile/Controls/Stick");
+        var pad = Find<Spaces.MobileControls.VirtualTouchpad>("Rigs/Mobile/Controls/Pad");
+        var rig = Find<Spaces.Spaces2DPlayerController>("Rigs/Mobile");
+        UnityEngine.EventSystems.PointerEventData At(float x, float y) => new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = new Vector2(x, y) };
+
+        stick.OnPointerDown(At(0, 0));
+        stick.OnDrag(At(0, 20));
+        Assert.Equal(Vector2.zero, stick.Value);
+        stick.OnDrag(At(0, 120));
+        Assert.Equal(new Vector2(0, 1), stick.Value);
+        Run("wait 1");
+        Assert.True(Values.FindByPath("Rigs/Mobile").transform.position.z > 1f);
+        stick.OnPointerUp(At(0, 120));
+        Assert.False(stick.IsPressed);
+        Run("frames 1");
+        Assert.Equal(Vector2.zero, rig.moveInput);
+
+        float turned = rig.Rotation;
+        pad.OnPointerDown(At(10, 0));
+        Run("frames 1");
+        pad.OnDrag(At(50, 0));
+        Run("frames 1");
+        Assert.Equal(turned + 10f, rig.Rotation, 2);
+        pad.OnPointerUp(At(50, 0));
+        Assert.Equal(Vector2.zero, pad.Value);
+
+        Run("click Rigs/Mobile/Controls/_walkModeButton");
+        Assert.True(rig.SprintInput);
+        Assert.Equal("_runSprite", Find<UnityEngine.UI.Image>("Rigs/Mobile/Controls/_walkModeIcon").sprite.name);
+    }
 }
