@@ -546,4 +546,35 @@ set ToMeeting Transform.localPosition 5,1,0
         Assert.True(rig.SprintInput);
         Assert.Equal("_runSprite", Find<UnityEngine.UI.Image>("Rigs/Mobile/Controls/_walkModeIcon").sprite.name);
     }
+    // 5.26: the local player's anchors follow the current rig's root and head
+    [Fact]
+    public void TheLocalAnchorsFollowTheCurrentRig()
+    {
+        EnterRoom(Lab + @"
+object Anchors Spaces.PlayerRig.SpacesRigAnchorManager
+object Anchors/Root
+object Anchors/Head
+set Anchors Spaces.PlayerRig.SpacesRigAnchorManager._localPlayerRoot @Anchors/Root
+set Anchors Spaces.PlayerRig.SpacesRigAnchorManager._localPlayerHead @Anchors/Head
+");
+        Transform root = Values.FindByPath("Rigs/Desktop/Root").transform;
+        Assert.NotNull(SpacesPlayerRig.Instance.Head.Find("Head"));
+
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2");
+        Assert.Same(Values.FindByPath("Rigs/Mobile").transform, root.parent);
+    }
+
+    // 5.27: on the mobile rig (tablets) the listed action buttons are locked when their bar shows
+    [Fact]
+    public void ActionButtonsAreLockedOnTablets()
+    {
+        EnterRoom(Lab + @"
+object Bar Spaces.TEMP_DeactivateActionButtonsOnTablet
+object Bar/Share Spaces_UI_Button
+set Bar GameObject.active false
+set Bar Spaces.TEMP_DeactivateActionButtonsOnTablet._featureButtonsToDeactivate [@Bar/Share]
+");
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2\nset Bar GameObject.active true\nframes 1");
+        Assert.False(Find<Spaces_UI_Button>("Bar/Share").interactable);
+    }
 }
