@@ -577,4 +577,12 @@ set Bar Spaces.TEMP_DeactivateActionButtonsOnTablet._featureButtonsToDeactivate 
         Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2\nset Bar GameObject.active true\nframes 1");
         Assert.False(Find<Spaces_UI_Button>("Bar/Share").interactable);
     }
+    // 5.44: the dev helper switches the rig when its rig type is changed in the inspector during play
+    [Fact]
+    public void TheRigTestHelperSwitchesTheRig()
+    {
+        EnterRoom(Lab + "object RigTest Spaces.Testing.SpacesRigManagerTest\n");
+        Run("set RigTest Spaces.Testing.SpacesRigManagerTest._rigType Mobile\ncall RigTest Spaces.Testing.SpacesRigManagerTest.OnValidate\nwait 2");
+        Assert.Equal(SpacesPlayerRigType.Mobile, SpacesRigManager.Instance.CurrentRigType);
+    }
 }
