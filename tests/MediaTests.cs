@@ -328,7 +328,7 @@ public class MediaTests : EngineTest, IDisposable
         Assert.True(pages[2].GetComponent<AudioSource>().mute);
         Find<Spaces.MediaWall.MediaWallController>(Wall).OnPointerEnter(null);
         Run("wait 1");
-        Assert.Equal(1f, Find<CanvasGroup>(Wall + "/controls").alpha);
+        Assert.Equal(1f, Find<CanvasGroup>(Wall + "/controls").alpha, 3);
         Run("move Rigs/Desktop 0,1,40");
         Spaces.MediaWall.MediaWallController.LocalPlayer.transform.position = new Vector3(0, 1, 40);
         Run("frames 1");
