@@ -30,12 +30,7 @@ public class AvatarTests : EngineTest
 
     public AvatarTests()
     {
-        // What a fresh process starts with: nobody logged in, no listeners of the local player.
-        foreach (FieldInfo f in typeof(LocalPlayer).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-            if (typeof(Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
-        // ... and none of the players and player events of earlier sessions.
-        Spaces.Common.SpacesPlayer.allPlayers.Clear();
-        foreach (FieldInfo f in typeof(Spaces.Common.GlobalEvents).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, null);
+        FreshAppStatics();
         AvatarService.Clear();
         AvatarService.Register(Builtin1, BodyType.FullBody, OutfitGender.Masculine);
         AvatarService.Register(Builtin2, BodyType.FullBody, OutfitGender.Feminine);
