@@ -274,9 +274,7 @@ public class MediaTests : EngineTest, IDisposable
     {
         Restart((seed, folder) =>
         {
-            // One triangle, 2 units wide.
-            System.IO.File.WriteAllBytes(Path.Combine(folder, "tri.glb"), Convert.FromBase64String(
-                "Z2xURgIAAADIAQAAiAEAAEpTT057ImFzc2V0IjogeyJ2ZXJzaW9uIjogIjIuMCJ9LCAic2NlbmVzIjogW3sibm9kZXMiOiBbMF19XSwgInNjZW5lIjogMCwgIm5vZGVzIjogW3sibmFtZSI6ICJUcmkiLCAibWVzaCI6IDB9XSwgIm1lc2hlcyI6IFt7InByaW1pdGl2ZXMiOiBbeyJhdHRyaWJ1dGVzIjogeyJQT1NJVElPTiI6IDB9fV19XSwgImJ1ZmZlcnMiOiBbeyJieXRlTGVuZ3RoIjogMzZ9XSwgImJ1ZmZlclZpZXdzIjogW3siYnVmZmVyIjogMCwgImJ5dGVPZmZzZXQiOiAwLCAiYnl0ZUxlbmd0aCI6IDM2fV0sICJhY2Nlc3NvcnMiOiBbeyJidWZmZXJWaWV3IjogMCwgImNvbXBvbmVudFR5cGUiOiA1MTI2LCAiY291bnQiOiAzLCAidHlwZSI6ICJWRUMzIiwgIm1pbiI6IFswLCAwLCAwXSwgIm1heCI6IFsyLCAyLCAwXX1dfSQAAABCSU4AAAAAAAAAAAAAAAAAAAAAQAAAAAAAAAAAAAAAAAAAAEAAAAAA"));
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "tri.glb"), Convert.FromBase64String(TriangleGlb));
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
             ((JArray)seed["media"]).Add(new JObject { ["identifier"] = "media-tri", ["name"] = "tri.glb", ["owner"] = "alice", ["file"] = "tri.glb" });
@@ -348,8 +346,8 @@ public class MediaTests : EngineTest, IDisposable
     }
 
     // 8.15, 8.13, 8.14: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
-    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object; a
-    // medium picked in the content browser is added.
+    // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object (8.16: a
+    // link without protocol saved as https); a medium picked in the content browser is added.
     [Fact]
     public void WorkspaceMediaWallRestoresAndSavesItsContent()
     {
@@ -370,7 +368,7 @@ public class MediaTests : EngineTest, IDisposable
         var manager = Find<MediaWallContentManager>("MediaWall");
         manager.ActivationRadius = 3;
         var rows = manager.MediaItemsDisplay;
-        rows[0] = new MediaItemDisplay(rows[0].displayName, "https://example.org/x");
+        rows[0] = new MediaItemDisplay(rows[0].displayName, " example.org/x\n");
         manager.MediaItemsDisplay = rows;
         Run("wait 2");
         var wo = Find<WorkspaceObject>("MediaWall");
@@ -383,5 +381,43 @@ public class MediaTests : EngineTest, IDisposable
         Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/w.png\nwait 2");
         Assert.Equal(new[] { Id, Id }, wo.mediaWallImageIds);
         Assert.Equal(2, Values.FindByPath("MediaWall/Wall/pageHolder").transform.childCount);
+    }
+
+    /// <summary>One triangle, 2 units wide, as a GLB.</summary>
+    const string TriangleGlb =
+        "Z2xURgIAAADIAQAAiAEAAEpTT057ImFzc2V0IjogeyJ2ZXJzaW9uIjogIjIuMCJ9LCAic2NlbmVzIjogW3sibm9kZXMiOiBbMF19XSwgInNjZW5lIjogMCwgIm5vZGVzIjogW3sibmFtZSI6ICJUcmkiLCAibWVzaCI6IDB9XSwgIm1lc2hlcyI6IFt7InByaW1pdGl2ZXMiOiBbeyJhdHRyaWJ1dGVzIjogeyJQT1NJVElPTiI6IDB9fV19XSwgImJ1ZmZlcnMiOiBbeyJieXRlTGVuZ3RoIjogMzZ9XSwgImJ1ZmZlclZpZXdzIjogW3siYnVmZmVyIjogMCwgImJ5dGVPZmZzZXQiOiAwLCAiYnl0ZUxlbmd0aCI6IDM2fV0sICJhY2Nlc3NvcnMiOiBbeyJidWZmZXJWaWV3IjogMCwgImNvbXBvbmVudFR5cGUiOiA1MTI2LCAiY291bnQiOiAzLCAidHlwZSI6ICJWRUMzIiwgIm1pbiI6IFswLCAwLCAwXSwgIm1heCI6IFsyLCAyLCAwXX1dfSQAAABCSU4AAAAAAAAAAAAAAAAAAAAAQAAAAAAAAAAAAAAAAAAAAEAAAAAA";
+
+    static string Thumbnail(PlatformServer server, string id) => server.BaseUrl + "files/thumbnails/media/" + id;
+
+    // 8.6: a row shows its medium's thumbnail from the platform in its preview; without one the preview hides and the
+    // type's icon beside it shows.
+    [Fact]
+    public void RowShowsThumbnailElseTypeIcon()
+    {
+        const string Row = Rows + "/doc.pdf";
+        Assert.True(Until(() => Values.FindByPath(Row + "/defaultIcon").activeSelf));
+        Assert.False(Values.FindByPath(Row + "/Preview").activeSelf);
+        Assert.Equal("PDF", Find<Image>(Row + "/defaultIcon").sprite.name);
+
+        SpacesPlatformClient.instance.SetMediaObjectPreviewImage(null, null, "media-doc", new byte[] { 1 });
+        Run("wait 1\ncall " + Centre + "/List MediaListManager.UpdateButtonList\nwait 1");
+        Assert.True(Until(() => Find<Image>(Row + "/Preview").sprite?.name == Thumbnail(server, "media-doc")));
+        Assert.True(Values.FindByPath(Row + "/Preview").activeSelf);
+        Assert.False(Values.FindByPath(Row + "/defaultIcon").activeSelf);
+    }
+
+    // 8.2: a file handed over by code ("PATH NAME") takes the same upload; a model gets a rendered thumbnail, which its
+    // row then shows.
+    [Fact]
+    public void UploadFromCodeMakesAModelThumbnail()
+    {
+        string path = Path.Combine(data, "tri.glb");
+        System.IO.File.WriteAllBytes(path, Convert.FromBase64String(TriangleGlb));
+        Run("call MediaController MediaController.OnFileUpload \"" + path + " Triangle\"");
+        Assert.True(Until(() => Exists(Rows + "/tri.glb")));
+        string id = (string)ServerMedia().Single(m => (string)m["name"] == "tri.glb")["identifier"];
+        Assert.True(Until(() => Find<Image>(Rows + "/tri.glb/Preview").sprite?.name == Thumbnail(server, id)));
+        Assert.True(Until(() => !PopupShown));
+        AssertNoErrors();
     }
 }

@@ -276,7 +276,7 @@ namespace Platform.StandIn
             else if (Is(r, "POST", "seminars/join")) JoinSeminar(Known(r), r);
             else if (Is(r, "GET", "media")) MediaList(Known(r), r);
             else if (Is(r, "GET", "media/*")) { User u = Known(r); Answer(r, "media_file_url", MediaFileUrl(Readable(u, p[1]))); }
-            else if (Is(r, "GET", "media/*/thumbnail")) { User u = Known(r); Answer(r, "thumbnail_url", BaseUrl + "files/thumbnails/media/" + Esc(Readable(u, p[1]).identifier)); }
+            else if (Is(r, "GET", "media/*/thumbnail")) { Media m = Readable(Known(r), p[1]); Answer(r, "thumbnail_url", m.previewBytes == null ? null : BaseUrl + "files/thumbnails/media/" + Esc(m.identifier)); }
             else if (Is(r, "GET", "invite-codes/*")) InviteCode(Known(r), r, p[1]);
             else if (Is(r, "POST", "auth/talritro-jwt")) TalritroJwt(Known(r), r);
             else if (Is(r, "GET", "templates")) { Known(r); Answer(r, new JObject { ["templates"] = JArray.FromObject(state.templates) }); }
