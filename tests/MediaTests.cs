@@ -302,7 +302,7 @@ public class MediaTests : EngineTest, IDisposable
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
         });
-        Runtime.SceneSources["Lab"] = "object Wall MediaWall SpacesNetworkIdentity MeshRenderer\nset Wall SpacesNetworkIdentity.netId 31\n" +
+        Runtime.SceneSources["Lab"] = Floor + "object Wall MediaWall SpacesNetworkIdentity MeshRenderer\nset Wall SpacesNetworkIdentity.netId 31\n" +
             "set Wall Transform.localPosition 0,1,3\nset Wall MediaWall.mediaContent [{type=IMAGE,fileURL=\"media-apic\"}," +
             "{type=IMAGE,fileURL=\"" + server.BaseUrl + "files/media/none/x.png\"},{type=VIDEO,fileURL=\"https://drive.google.com/file/d/ABC_12-x/view?usp=sharing\"}]";
         Run("wait 3\ncall RoomController RoomController.EnterRoom \"lab\" \"Lab\" BuiltIn true null null\nwait 8");
