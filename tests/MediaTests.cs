@@ -262,8 +262,8 @@ public class MediaTests : EngineTest, IDisposable
         StartAsEventUser();
         System.IO.File.WriteAllText(Path.Combine(Application.persistentDataPath, "Journal.json"), "{\"title\":\"Offline\",\"entries\":[{\"type\":\"text\",\"content\":\"saved here\"}]}");
         server.Stop();
-        Run("click Canvas/JournalToggleButton\nwait 2");
-        Assert.Equal("Offline", Find<TMP_InputField>(Journal + "/Title").text);
+        Run("click Canvas/JournalToggleButton");
+        Assert.True(Until(() => Find<TMP_InputField>(Journal + "/Title").text == "Offline"));
         Assert.Equal("saved here", JournalEntries.Single().GetComponent<JournalTextField>().GetText());
     }
 
