@@ -585,4 +585,117 @@ set Bar Spaces.TEMP_DeactivateActionButtonsOnTablet._featureButtonsToDeactivate 
         Run("set RigTest Spaces.Testing.SpacesRigManagerTest._rigType Mobile\ncall RigTest Spaces.Testing.SpacesRigManagerTest.OnValidate\nwait 2");
         Assert.Equal(SpacesPlayerRigType.Mobile, SpacesRigManager.Instance.CurrentRigType);
     }
+    // 5.30-5.31: on the mobile rig the keys walk (and stop on release), the mouse turns and tilts only with the right button held, the jump button jumps
+    [Fact]
+    public void TheMobileRigWalksWithKeysLooksWithTheRightMouseButtonAndJumps()
+    {
+        EnterRoom(Lab);
+        Run("call RigManager SpacesRigManager.ActivateRig @Rigs/Mobile:SpacesMobilePlayerRig\nwait 2");
+        var rig = Find<Spaces.Spaces2DPlayerController>("Rigs/Mobile");
+        Transform body = Values.FindByPath("Rigs/Mobile").transform;
+
+        Run("hold W\nwait 1\nrelease W\nframes 1");
+        Assert.True(body.position.z > 1.5f);
+        Assert.Equal(Vector2.zero, rig.moveInput);
+
+        float turned = rig.Rotation;
+        Run("look 5 2\nframes 1");
+        Assert.Equal(turned, rig.Rotation);
+        Run("hold Mouse1\nlook 5 2\nframes 1\nrelease Mouse1");
+        Assert.Equal(turned + 10f, rig.Rotation, 2);
+        Assert.Equal(-4f, rig.CameraRotation.y, 2);
+
+        float ground = body.position.y;
+        Run("click Rigs/Mobile/Controls/_jumpButton\nframes 10");
+        Assert.True(body.position.y > ground + 0.3f);
+    }
+    // 5.33: the mouse wheel pulls the camera back to the zoomed-out view, further, then in to first person; not while the left button is held
+    [Fact]
+    public void TheMouseWheelZoomsTheViewOutAndIn()
+    {
+        EnterRoom(Lab);
+        var camera = Values.FindByPath("Rigs/Desktop/Camera").transform;
+        var view = Find<PlayerViewChanger>("Rigs/Desktop/Camera");
+
+        Run("hold Mouse0\nscroll -0.1\nwait 1\nrelease Mouse0\nframes 1");
+        Assert.Equal(0f, camera.localPosition.z, 2);
+
+        Run("scroll -0.1\nwait 2");
+        Assert.Equal(-1.5f, camera.localPosition.z, 1);
+        Assert.False(view.IsFirstPersonView);
+        Run("scroll -0.1\nwait 2");
+        Assert.Equal(-2.5f, camera.localPosition.z, 1);
+
+        Run("scroll 0.1\nframes 1\nscroll 0.1\nwait 2");
+        Assert.InRange(camera.localPosition.z, -0.01f, 0f);
+        Assert.True(view.IsFirstPersonView);
+    }
+    /// <summary>A motion mode as a rig would have one (the app declares none).</summary>
+    class TestMotionMode : Spaces.MotionMode { }
+
+    // 5.32: the motion controller keeps one mode active and tells which mode was active before
+    [Fact]
+    public void TheMotionControllerKeepsOneModeActive()
+    {
+        var go = new GameObject("Motion");
+        var controller = go.AddComponent<Spaces.MotionController>();
+        var walk = go.AddComponent<TestMotionMode>();
+        var fly = go.AddComponent<TestMotionMode>();
+        var previous = new System.Collections.Generic.List<Spaces.MotionMode>();
+        controller.motionModeChanged += (c, mode) => previous.Add(mode);
+
+        controller.SetMotionMode(walk);
+        controller.SetMotionMode(fly);
+        Assert.False(walk.IsActive);
+        Assert.True(fly.IsActive);
+
+        controller.SetMotionMode(null);
+        Assert.False(fly.IsActive);
+        Assert.Equal(new Spaces.MotionMode[] { null, walk, fly }, previous);
+    }
+    // 5.42: the throw hints show while the mouse holds a grabbable that is thrown on release, not one that stays kinematic
+    [Fact]
+    public void ThrowHintsShowWhileHoldingAThrowableGrabbable()
+    {
+        EnterRoom(Lab + @"
+object Ball Grabbable SphereCollider
+set Ball GameObject.layer 8
+set Ball SphereCollider.radius 0.2
+set Ball Rigidbody.useGravity false
+set Ball Transform.localPosition 0,0.05,1
+object Hint
+set Canvas/OnScreenHelp OnScreenHelp.throwInfos [@Hint]
+");
+        var help = Find<OnScreenHelp>("Canvas/OnScreenHelp");
+        var hint = Values.FindByPath("Hint");
+
+        Run("hold Mouse0\nframes 3");
+        help.CheckThrowInfoShow();
+        Assert.True(hint.activeSelf);
+
+        Run("release Mouse0\nframes 3");
+        help.CheckThrowInfoShow();
+        Assert.False(hint.activeSelf);
+
+        Find<Pritatec.Grabbable>("Ball").StayKinematicAfterGrab = true;
+        Run("hold Mouse0\nframes 3");
+        help.CheckThrowInfoShow();
+        Assert.False(hint.activeSelf);
+    }
+    // 5.43: after the bundle cache is cleared the start room's bundle is downloaded again instead of taken from the cache
+    [Fact]
+    public void AClearedBundleCacheDownloadsTheRoomAgain()
+    {
+        StartApp();
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8");
+        Assert.True(Logged("Version is in Cache - great!"));
+
+        Run("call RoomController AssetBundleLoader.ClearCache");
+        Assert.True(Logged("ClearCache, result: True"));
+        int cleared = Runtime.Log.Count;
+        Run("call RoomController RoomController.GotoStartroom false\nwait 8");
+        var reload = Runtime.Log.Skip(cleared).ToList();
+        Assert.DoesNotContain("[Log] Version is in Cache - great!", reload);
+        Assert.Contains("[Log] Got assetBundleURL: " + server.BaseUrl + "files/bundles/campus", reload);
+    }
 }

@@ -23,6 +23,8 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> pressQueue = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> releaseQueue = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        static readonly Dictionary<string, float> axisQueue = new Dictionary<string, float>();
 
         public static Vector3 mousePosition { get; internal set; }
         public static bool simulateMouseWithTouches { get; set; } = true;
@@ -42,19 +44,24 @@ namespace UnityEngine
                 case "Vertical":
                     return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
                 default:
-                    return 0f;
+                    return axes.TryGetValue(axisName, out float value) ? value : 0f;
             }
         }
 
         /// <summary>Presses a key from the next frame on (the host's hold; key is a hold released a frame later).</summary>
         public static void Press(KeyCode key) => pressQueue.Add(key);
         public static void Release(KeyCode key) => releaseQueue.Add(key);
+        /// <summary>Sets an axis such as "Mouse X" or "Mouse ScrollWheel" for the next frame only (the host's mouse moves).</summary>
+        public static void MoveAxis(string axisName, float value) => axisQueue[axisName] = value;
 
         /// <summary>Moves queued presses and releases into the frame that starts now.</summary>
         internal static void NewFrame()
         {
             down.Clear();
             up.Clear();
+            axes.Clear();
+            foreach (var axis in axisQueue) axes[axis.Key] = axis.Value;
+            axisQueue.Clear();
             foreach (KeyCode key in pressQueue)
             {
                 if (held.Add(key)) down.Add(key);
@@ -74,6 +81,8 @@ namespace UnityEngine
             up.Clear();
             pressQueue.Clear();
             releaseQueue.Clear();
+            axes.Clear();
+            axisQueue.Clear();
             mousePosition = Vector3.zero;
         }
     }

@@ -59,6 +59,8 @@ namespace UnityEngine.StandIn
                     case "hold": Key(Need(args, 1)[0], true, false); break;
                     case "release": Key(Need(args, 1)[0], false, true); break;
                     case "mouse": Mouse(Need(args, 1)[0]); break;
+                    case "scroll": Input.MoveAxis("Mouse ScrollWheel", float.Parse(Need(args, 1)[0], System.Globalization.CultureInfo.InvariantCulture)); break;
+                    case "look": Input.MoveAxis("Mouse X", float.Parse(Need(args, 2)[0], System.Globalization.CultureInfo.InvariantCulture)); Input.MoveAxis("Mouse Y", float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture)); break;
                     case "move": FindObject(Need(args, 2)[0]).transform.position = (Vector3)Values.Parse(args[1], typeof(Vector3)); break;
                     case "device": XR.InputDevices.Connect(Enum.Parse<XR.XRNode>(Need(args, 2)[0]), Values.Unquote(string.Join(" ", args.Skip(1)))); break;
                     case "frames": for (int i = int.Parse(Need(args, 1)[0]); i > 0 && !Runtime.quitRequested; i--) Runtime.Frame(); break;
