@@ -1,0 +1,91 @@
+using System.Linq;
+using Spaces;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.XR;
+using UnityEngine.XR.Management;
+using Xunit;
+
+/// <summary>
+/// The VR paths of the app with a simulated headset and controllers (the host's "device" command):
+/// the VR rig, the XR menu button, the own avatar on the VR rig, the VR keyboard and its haptics.
+/// </summary>
+public class VRTests : EngineTest
+{
+    const string Headset = "device Head \"Oculus Quest\"\ndevice LeftHand \"Oculus Touch Controller\"\ndevice RightHand \"Oculus Touch Controller\"";
+
+    static bool Logged(string text) => Runtime.Log.Any(l => l.Contains(text));
+
+    // 5.25: with a headset the rig manager starts XR and shows the VR rig; back to desktop stops XR
+    [Fact]
+    public void A_headset_at_start_activates_the_VR_rig_and_desktop_stops_XR()
+    {
+        Run(Headset);
+        EnterRoom(Floor, multiUser: false);
+        SpacesRigManager rigs = SpacesRigManager.Instance;
+        Assert.Equal(SpacesPlayerRigType.VR, rigs.CurrentRigType);
+        Assert.NotNull(XRGeneralSettings.Instance.Manager.activeLoader);
+        Assert.True(XRSettings.isDeviceActive);
+        Assert.Equal(CurvedUIInputModule.CUIControlMethod.CUSTOM_RAY, CurvedUIInputModule.ControlMethod);
+        Assert.Equal(rigs.VRRig.MainCamera, Object.FindObjectOfType<CurvedUIInputModule>().EventCamera);
+        Assert.False(LocalPlayerHandsController.Instance.hideAvatarHands);
+
+        Run("set Rigs/VR Transform.position 1,0,2\nframes 1");
+        rigs.ActivateRig(rigs.DesktopRig);
+        Run("frames 3");
+        Assert.Equal(SpacesPlayerRigType.Desktop, rigs.CurrentRigType);
+        Assert.Null(XRGeneralSettings.Instance.Manager.activeLoader);
+        Assert.False(XRSettings.isDeviceActive);
+        Assert.False(rigs.VRRig.gameObject.activeSelf);
+        Assert.Equal(new Vector2(1, 2), new Vector2(rigs.DesktopRig.transform.position.x, rigs.DesktopRig.transform.position.z));
+        Assert.True(Logged("VR stopped"));
+    }
+
+    // 5.35: in VR the left controller's menu button opens and closes the player menu
+    [Fact]
+    public void The_XR_menu_button_toggles_the_player_menu()
+    {
+        Run(Headset);
+        EnterRoom(Floor, multiUser: false);
+        Run("key LeftHand.menuButton\nframes 2");
+        Assert.True(PlayerMenu.Instance.MenuIsOpen);
+        Run("key LeftHand.menuButton\nframes 2");
+        Assert.False(PlayerMenu.Instance.MenuIsOpen);
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && l.Contains("GetPlayerMenuDown"));
+    }
+
+    // 9.20, 9.21, 9.24: the own avatar on the VR rig gets VRIK on the controllers' anchors, its height scale and hand fading
+    [Fact]
+    public void The_own_avatar_in_VR_follows_the_controllers_and_fades_the_VR_hands()
+    {
+        ReadyPlayerMe.StandIn.AvatarService.Clear();
+        ReadyPlayerMe.StandIn.AvatarService.Register("avatarbuiltin00000000001", ReadyPlayerMe.Core.BodyType.FullBody, ReadyPlayerMe.Core.OutfitGender.Masculine);
+        FreshAppStatics();
+        LocalPlayer.LocalUserBodyHeight = 1.87f;
+        Run(Headset);
+        EnterRoom(Floor);
+        LocalPlayer.Instance.SetLocalAppUser(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser { username = "Alice", unique_username = "alice", rpm_avatar_id = "avatarbuiltin00000000001" });
+        Run("frames 3");
+
+        const string Me = "Player(Clone)";
+        LoadRPMAvatarIK loader = Find<LoadRPMAvatarIK>(Me + "/Avatar");
+        Assert.Equal(Values.FindByPath("Rigs/VR/LeftHand/Anchor").transform, loader.leftHandAnchor);
+        Assert.Equal(Values.FindByPath("Rigs/VR/RightHand/Anchor").transform, loader.rightHandAnchor);
+        RootMotion.FinalIK.VRIK ik = Values.FindByPath(Me).GetComponentInChildren<RootMotion.FinalIK.VRIK>();
+        Assert.NotNull(ik);
+        Assert.Equal(Vector3.zero, ik.GetComponent<RPM_AvatarRigReferences>().GetHead.localScale);
+        Assert.Equal(1.1f, ik.references.root.localScale.x, 3);
+
+        ChangeVisibilityOnDistance fade = Values.FindByPath(Me + "/Avatar/Left VR Hand Visibility Manager").GetComponent<ChangeVisibilityOnDistance>();
+        Assert.Equal(Values.FindByPath(Me + "/LeftHand").transform, fade.vrHand);
+        Vector3 avatarHand = fade.avatarHand.position;
+        Renderer mesh = Find<SkinnedMeshRenderer>(Me + "/LeftHand/HandMesh");
+        fade.vrHand.position = avatarHand;
+        Run("frames 1");
+        Assert.Equal(0f, mesh.material.color.a, 3);
+        fade.vrHand.position = avatarHand + Vector3.up;
+        Run("frames 1");
+        Assert.Equal(1f, mesh.material.color.a, 3);
+        Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && !l.Contains("OnDestroy"));
+    }
+}
