@@ -88,4 +88,99 @@ public class VRTests : EngineTest
         Assert.Equal(1f, mesh.material.color.a, 3);
         Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && !l.Contains("OnDestroy"));
     }
+
+    // 10.1: on the VR rig push-to-talk stays off and the microphone open, even with the setting on
+    [Fact]
+    public void Push_to_talk_does_not_act_in_VR()
+    {
+        FreshAppStatics();
+        Run(Headset);
+        EnterRoom(Floor, multiUser: false);
+        Run("toggle SettingsManager/pushToTalkToggle on\nframes 1");
+        Assert.True(SettingsManager.UsePushToTalk);
+        Assert.False(Spaces.Voice.PushToTalkController.PushToTalkEnabled);
+        Assert.False(Asset<Spaces.SyncVars.BoolVar>("MuteBool").Value);
+    }
+
+    // 10.32: a focused field opens the VR keyboard with its text and locks the hotkeys; confirm writes the text back
+    [Fact]
+    public void A_focused_field_opens_the_VR_keyboard_and_takes_its_text()
+    {
+        Run(Headset);
+        EnterRoom(Floor + "object Canvas Canvas\nobject Canvas/Field TMP_InputField Spaces.SpacesInputFieldSettings\nset Canvas/Field TMP_InputField.text \"old\"\n", multiUser: false);
+        VRKB.KeyboardBehaviour keyboard = Object.FindObjectOfType<VRKB.KeyboardBehaviour>(true);
+        Run("mouse Canvas/Field\nwait 0.1");
+        Assert.True(keyboard.gameObject.activeSelf);
+        Assert.Equal("old", keyboard.Text);
+        Assert.False(HotkeyManager.Instance.HotkeysEnabled);
+        keyboard.OnConfirm.Invoke("new text");
+        Assert.Equal("new text", Find<TMPro.TMP_InputField>("Canvas/Field").text);
+        Assert.False(keyboard.gameObject.activeSelf);
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+    }
+
+    // 10.34: a key pressed by a controller's collider vibrates that controller; other colliders do nothing
+    [Fact]
+    public void A_key_press_vibrates_the_pressing_controller()
+    {
+        Load("Keys", "object Haptics VRKB.HapticsManagerOculus\nobject Key VRKB.KeyBehaviour\nobject Hand VRKB.OculusControllerBehaviour\nobject Hand/Tip SphereCollider\nobject Stick SphereCollider\n");
+        var haptics = Find<VRKB.HapticsManagerOculus>("Haptics");
+        haptics.OnKeyPress(Find<VRKB.KeyBehaviour>("Key"), Find<SphereCollider>("Hand/Tip"), false);
+        haptics.OnKeyPress(Find<VRKB.KeyBehaviour>("Key"), Find<SphereCollider>("Stick"), false);
+        Assert.Equal(1, Find<VRKB.OculusControllerBehaviour>("Hand").Vibrations);
+        AssertNoErrors();
+    }
+
+    // 8.23: in VR the journal's title and text fields type through the VR keyboard
+    [Fact]
+    public void Journal_fields_type_through_the_VR_keyboard()
+    {
+        Run(Headset);
+        EnterRoom(Floor, multiUser: false);
+        var journal = Find<Melritec.Spaces.JournalController>("JournalController");
+        VRKB.KeyboardBehaviour keyboard = Object.FindObjectOfType<VRKB.KeyboardBehaviour>(true);
+        var title = Find<TMPro.TMP_InputField>("JournalController/inWorldTitleField");
+        title.text = "Day 1";
+        journal.OnXRTitleFieldFocusStart();
+        Assert.True(keyboard.gameObject.activeSelf);
+        Assert.Equal("Day 1", keyboard.Text);
+        keyboard.OnConfirm.Invoke("Day 2");
+        Assert.Equal("Day 2", title.text);
+        journal.OnXRTitleFieldFocusEnd();
+        Assert.False(keyboard.gameObject.activeSelf);
+
+        var field = Object.FindObjectOfType<Melritec.Spaces.JournalTextField>();
+        var input = field.GetComponentInChildren<TMPro.TMP_InputField>();
+        input.text = "notes";
+        input.onSelect.Invoke(input.text);
+        Assert.True(keyboard.gameObject.activeSelf);
+        Assert.Equal("notes", keyboard.Text);
+        keyboard.OnConfirm.Invoke("more notes");
+        Assert.Equal("more notes", field.GetText());
+        Assert.Equal("more notes", input.text);
+        input.onDeselect.Invoke(input.text);
+        Assert.False(keyboard.gameObject.activeSelf);
+        keyboard.OnConfirm.Invoke("later");
+        Assert.Equal("more notes", field.GetText());
+    }
+
+    // 8.23, 4.x dialogs: in VR the input dialog asks through the VR keyboard, not the desktop dialog
+    [Fact]
+    public void The_input_dialog_uses_the_VR_keyboard()
+    {
+        Run(Headset);
+        EnterRoom(Floor, multiUser: false);
+        var dialog = Find<ModalInputDialog>("Canvas/ModalInputDialog");
+        string answer = null;
+        dialog.OpenInputDialog("Name", s => answer = s, null, "Al");
+        Assert.True(dialog.xrKeyboard.gameObject.activeSelf);
+        Assert.False(dialog.desktopDialog.activeSelf);
+        Assert.Equal("Name", dialog.xrKeyboard.PlaceholderText);
+        Assert.Equal("Al", dialog.xrKeyboard.Text);
+        dialog.xrKeyboard.OnConfirm.Invoke("Alice");
+        Run("frames 1");
+        Assert.Equal("Alice", answer);
+        Assert.False(dialog.xrKeyboard.gameObject.activeSelf);
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+    }
 }

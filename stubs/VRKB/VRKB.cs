@@ -37,9 +37,13 @@ namespace VRKB
     /// <summary>A controller that presses keys.</summary>
     public class OculusControllerBehaviour : MonoBehaviour
     {
-        /// <summary>A haptic pulse; no device is driven in the stand-in.</summary>
+        /// <summary>The haptic pulses given so far (what the controller would have shown).</summary>
+        public int Vibrations;
+
+        /// <summary>A haptic pulse; no device is driven in the stand-in, the pulse is counted.</summary>
         public void Vibrate()
         {
+            Vibrations++;
         }
     }
 }
