@@ -201,8 +201,7 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 			DisplayColorChanges();
 		if (TryGetComponent(out PortalSettings portalSettings))
 		{
-			if (portalWSIdentifier != "")
-				portalSettings.RefreshIdentifier();
+			portalSettings.RefreshIdentifier();
 			portalSettings.RefresNameVisuals();
 			portalSettings.RefreshAllowPublicAccess();
 		}
