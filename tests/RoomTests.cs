@@ -97,9 +97,11 @@ public class RoomTests : EngineTest, System.IDisposable
         var body = Find<CharacterController>("Rigs/Desktop");
         float height = body.height;
 
-        Run("call Rigs/Desktop Melritec.Spaces.HeightController.MoveUp");
-        Assert.True(body.height > height);
-        Run("call Rigs/Desktop Melritec.Spaces.HeightController.MoveDown");
+        Run("hold E\nframes 3\nrelease E");
+        Assert.Equal(height + 0.03f, body.height, 4);
+        Run("hold Q\nframes 3\nrelease Q");
+        Assert.Equal(height, body.height, 4);
+        Run("call HotkeyManager HotkeyManager.DisableUpHotkey\nhold E\nframes 3\nrelease E");
         Assert.Equal(height, body.height, 4);
     }
 

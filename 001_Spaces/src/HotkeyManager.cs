@@ -670,6 +670,17 @@ public class HotkeyManager : Singleton<HotkeyManager>
             }
         }
 
+        // Height steps repeat every frame while the key is held.
+        if (Input.GetKey(upHotkey) && enableUpHotkey)
+        {
+            heightController.MoveUp();
+        }
+
+        if (Input.GetKey(downHotkey) && enableDownHotkey)
+        {
+            heightController.MoveDown();
+        }
+
         if (Input.GetKeyDown(changePlayerViewHotkey))
         {
             if (enableChangePlayerViewHotkey)

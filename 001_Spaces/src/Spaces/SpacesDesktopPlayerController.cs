@@ -93,9 +93,8 @@ namespace Spaces
 
         private void Walk()
         {
-            m_IsCrouching = movementEnabled && Input.GetKey(m_CrouchKey);
+            SetCrouching(movementEnabled && Input.GetKey(m_CrouchKey));
             m_IsSprinting = movementEnabled && !m_IsCrouching && Input.GetKey(m_SprintKey);
-            m_CharacterController.height = m_IsCrouching ? m_CrouchHeight : m_StandingHeight;
 
             float speed = m_IsCrouching ? m_CrouchSpeed : m_IsSprinting ? m_RunSpeed : m_WalkSpeed;
             Vector3 move = (transform.forward * m_Input.y + transform.right * m_Input.x) * speed;
@@ -118,12 +117,23 @@ namespace Spaces
             m_CharacterController.Move(move * Time.deltaTime);
         }
 
+        /// <summary>
+        /// Writes the height only when crouching starts or ends, so the standing height keeps the
+        /// HeightController's steps.
+        /// </summary>
+        private void SetCrouching(bool crouching)
+        {
+            if (crouching == m_IsCrouching) return;
+            if (crouching) m_StandingHeight = m_CharacterController.height;
+            m_CharacterController.height = crouching ? m_CrouchHeight : m_StandingHeight;
+            m_IsCrouching = crouching;
+        }
+
         private void Fly()
         {
-            m_IsCrouching = false;
+            SetCrouching(false);
             m_IsSprinting = false;
             m_VerticalSpeed = 0f;
-            m_CharacterController.height = m_StandingHeight;
 
             // Forward follows the camera's tilt, so looking up and walking forward climbs.
             Vector3 move = m_CameraPivot.forward * m_Input.y + m_CameraPivot.right * m_Input.x;
