@@ -46,7 +46,7 @@ namespace UnityEngine.StandIn
         /// <summary>Assets made by the "asset" command, referable as @NAME.</summary>
         public static readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
         /// <summary>The stand-in's data folder: PlayerPrefs and Application.persistentDataPath.</summary>
-        public static string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SpacesStandIn");
+        public static string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SpacesStandIn");
         /// <summary>Where Debug output goes; every line is also kept in Log.</summary>
         public static TextWriter Output = Console.Out;
         public static readonly List<string> Log = new List<string>();
