@@ -27,7 +27,6 @@ public class AccountTests : EngineTest, IDisposable
     const string Confirm = "Rigs/Desktop/StartMenu/ConfirmDialog";
     const string Input = "Canvas/ModalInputDialog";
 
-    static readonly string Root = FindRoot();
     readonly string data = Path.Combine(Path.GetTempPath(), "accounts-" + Guid.NewGuid().ToString("N"));
     readonly PlatformServer server;
     readonly string mainScene;
@@ -55,13 +54,6 @@ public class AccountTests : EngineTest, IDisposable
         server.Stop();
         Runtime.Reset();
         Directory.Delete(data, true);
-    }
-
-    static string FindRoot()
-    {
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Spaces.sln"))) dir = Path.GetDirectoryName(dir);
-        return dir;
     }
 
     /// <summary>The main scene pointed at this test's server, with <paramref name="settings"/> lines appended.</summary>

@@ -528,10 +528,8 @@ set Beam InteractionBeam.hoverColor 0,0,1,1
     [Fact]
     public void The_legacy_desktop_controller_rigs_the_arm_walks_and_points()
     {
-        string folder = System.IO.Directory.GetCurrentDirectory();
-        while (!System.IO.Directory.Exists(System.IO.Path.Combine(folder, "host", "Scenes"))) folder = System.IO.Path.GetDirectoryName(folder);
         string legacy = "Prefabs/Player/Legacy Spaces.RPM_AvatarDesktopAnimationController.";
-        Runtime.SceneSources["Main_XR_Fusion"] = System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "host", "Scenes", "Main_XR_Fusion.scene"))
+        Runtime.SceneSources["Main_XR_Fusion"] = System.IO.File.ReadAllText(System.IO.Path.Combine(Root, "host", "Scenes", "Main_XR_Fusion.scene"))
             + "\nobject Prefabs/Player/Legacy Spaces.RPM_AvatarDesktopAnimationController\nset " + legacy + "spacesAvatarSyncFusion @Prefabs/Player\n"
             + "set " + legacy + "animController_F @Avatar_F\nset " + legacy + "animController_M @Avatar_M\nset " + legacy + "trail @Prefabs/Player/Trail\n"
             + "set " + legacy + "rightShoulder @Prefabs/ArmLimits/Shoulder\nset " + legacy + "ikProjectionSphere @Prefabs/IKProjectionSphere\n"

@@ -27,15 +27,23 @@ set Origin/Hand Transform.localPosition 0,0,-1
 device RightHand ""Oculus Touch Controller""
 ";
 
+    /// <summary>The repository's folder (the one holding Spaces.sln).</summary>
+    protected static readonly string Root = FindRoot();
+
+    static string FindRoot()
+    {
+        string dir = System.AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Spaces.sln"))) dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
     /// <summary>The stand-ins that only scenes name (CurvedUI, HoloToolkit, ...), loaded as the host loads them.</summary>
     static EngineTest()
     {
         foreach (string dll in Directory.GetFiles(System.AppContext.BaseDirectory, "*.dll"))
             if (!Path.GetFileName(dll).StartsWith("System") && !Path.GetFileName(dll).StartsWith("Microsoft") && !Path.GetFileName(dll).StartsWith("xunit")) System.Reflection.Assembly.LoadFrom(dll);
         // The app's Resources folder (the assets it loads by name).
-        string folder = Directory.GetCurrentDirectory();
-        while (!Directory.Exists(Path.Combine(folder, "001_Spaces"))) folder = Path.GetDirectoryName(folder);
-        UnityEngine.Resources.Folders.Add(Path.Combine(folder, "001_Spaces", "Resources"));
+        UnityEngine.Resources.Folders.Add(Path.Combine(Root, "001_Spaces", "Resources"));
     }
 
     protected EngineTest()
@@ -80,9 +88,7 @@ set Floor BoxCollider.size 20,0.1,20
     /// </summary>
     protected static void EnterRoom(string room, bool multiUser = true, System.Action beforeEntering = null)
     {
-        string folder = Directory.GetCurrentDirectory();
-        while (!Directory.Exists(Path.Combine(folder, "host", "Scenes"))) folder = Path.GetDirectoryName(folder);
-        Runtime.SceneFolders.Add(Path.Combine(folder, "host", "Scenes"));
+        Runtime.SceneFolders.Add(Path.Combine(Root, "host", "Scenes"));
         Runtime.SceneSources["Lab"] = room;
         Runtime.LoadScene("Main_XR_Fusion");
         beforeEntering?.Invoke();
@@ -102,9 +108,7 @@ set Floor BoxCollider.size 20,0.1,20
         listener.Start();
         string baseUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/api/v1/";
         listener.Stop();
-        string root = System.AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Spaces.sln"))) root = Path.GetDirectoryName(root);
-        string seedDir = Path.Combine(root, "stubs/PlatformServer");
+        string seedDir = Path.Combine(Root, "stubs/PlatformServer");
         var seed = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(seedDir, "seed.example.json")));
         foreach (Newtonsoft.Json.Linq.JObject c in seed["content"]) c["bundle"] = Path.Combine(seedDir, (string)c["bundle"]);
         editSeed?.Invoke(seed);
@@ -113,7 +117,7 @@ set Floor BoxCollider.size 20,0.1,20
         server.Start();
 
         FreshAppStatics();
-        return File.ReadAllText(Path.Combine(root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
+        return File.ReadAllText(Path.Combine(Root, "host/Scenes/Main_XR_Fusion.scene")).Replace("http://127.0.0.1:8085/api/v1/", baseUrl);
     }
 
     /// <summary>The app's statics as a fresh process has them: no platform client, nobody logged in, no players and no listeners of earlier sessions.</summary>
