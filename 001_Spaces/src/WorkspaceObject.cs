@@ -192,11 +192,7 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 
 		// the spawn state raises no change callbacks: media, colour, portal, link and wall settings
 		if (!string.IsNullOrEmpty(mediaObjectId.ToString()))
-		{
-			if (loadingIndicator != null)
-				loadingIndicator.SetActive(true);
-			MediaController.Instance.LoadMediaContentForWorkspaceObject(this, () => { if (loadingIndicator != null) Destroy(loadingIndicator); }, () => Debug.LogError("Loading failed, abort", this));
-		}
+			LoadMedium();
 		if (hasColorProperty)
 			DisplayColorChanges();
 		if (TryGetComponent(out PortalSettings portalSettings))
@@ -255,25 +251,30 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 		Debug.Log($"WorkspaceObjectTypeChanged");
 	}
 
+	[PreserveAttribute]
+	protected static void MediumIdChanged(Changed<WorkspaceObject> changed)
+	{
+		changed.Behaviour.LoadMedium();
+	}
+
 	/// <summary>
 	/// Shows the loading indicator before loading starts; on success the indicator is destroyed,
 	/// not hidden, so it shows only for the first load.
 	/// </summary>
-	[PreserveAttribute]
-	protected static void MediumIdChanged(Changed<WorkspaceObject> changed)
+	private void LoadMedium()
 	{
-		if (changed.Behaviour.loadingIndicator != null)
-			changed.Behaviour.loadingIndicator.SetActive(true);
+		if (loadingIndicator != null)
+			loadingIndicator.SetActive(true);
 
-        MediaController.Instance.LoadMediaContentForWorkspaceObject(changed.Behaviour, () =>
+        MediaController.Instance.LoadMediaContentForWorkspaceObject(this, () =>
         {
-            if (changed.Behaviour.loadingIndicator != null)
-                Destroy(changed.Behaviour.loadingIndicator);
+            if (loadingIndicator != null)
+                Destroy(loadingIndicator);
         }, () =>
         {
             // On failure the indicator stays visible; DisplayColorChangesRoutine gives up waiting
             // for it after 10 seconds.
-            Debug.LogError("Loading failed, abort", changed.Behaviour);
+            Debug.LogError("Loading failed, abort", this);
         });
 	}
 
