@@ -29,7 +29,6 @@ namespace Platform.StandIn
 
         /// <summary>The base URL the client uses, with trailing slash, e.g. http://127.0.0.1:8085/api/.</summary>
         public string BaseUrl { get; }
-        public bool IsRunning => listener != null && listener.IsListening;
 
         readonly object gate = new object();
         readonly string seedFolder;
