@@ -327,10 +327,12 @@ public class MediaTests : EngineTest, IDisposable
         Find<Spaces.MediaWall.MediaWallController>(Wall).OnPointerEnter(null);
         Run("wait 1");
         Assert.Equal(1f, Find<CanvasGroup>(Wall + "/controls").alpha, 3);
-        Run("move Rigs/Desktop 0,1,40");
-        Spaces.MediaWall.MediaWallController.LocalPlayer.transform.position = new Vector3(0, 1, 40);
-        Run("frames 1");
+        // The player object follows the rig: walking back out of the wall's radius hides its pages, walking in shows them.
+        Run("hold S\nwait 2.5\nrelease S\nframes 2");
+        Assert.True(Spaces.MediaWall.MediaWallController.LocalPlayer.transform.position.z < -2);
         Assert.False(Values.FindByPath(Wall + "/pageHolder").activeSelf);
+        Run("hold W\nwait 2.5\nrelease W\nframes 2");
+        Assert.True(Values.FindByPath(Wall + "/pageHolder").activeSelf);
     }
 
     // 8.17: the screenshot sequence blinks its dot, captures the camera and uploads "yyyy-MM-dd_HH-mm.jpg".

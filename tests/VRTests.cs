@@ -80,11 +80,13 @@ public class VRTests : EngineTest
         Assert.Equal(Values.FindByPath(Me + "/LeftHand").transform, fade.vrHand);
         Vector3 avatarHand = fade.avatarHand.position;
         Renderer mesh = Find<SkinnedMeshRenderer>(Me + "/LeftHand/HandMesh");
-        fade.vrHand.position = avatarHand;
-        Run("frames 1");
+        // The network hand follows the VR controller.
+        Transform controller = Values.FindByPath("Rigs/VR/LeftHand").transform;
+        controller.position = avatarHand;
+        Run("frames 2");
         Assert.Equal(0f, mesh.material.color.a, 3);
-        fade.vrHand.position = avatarHand + Vector3.up;
-        Run("frames 1");
+        controller.position = avatarHand + Vector3.up;
+        Run("frames 2");
         Assert.Equal(1f, mesh.material.color.a, 3);
         Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && !l.Contains("OnDestroy"));
     }
