@@ -54,21 +54,24 @@ set Spawner SpacesNetworkRuntimeSpawnController.prefabTable @Table
         Assert.Single(Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>());
     }
 
+    // 3.5: the light starts on, so the bind sends true and the toggle turns it off everywhere
     [Fact]
     public void VariableChangesGoOutAndARemotePlayersChangeComesIn()
     {
-        EnterRoom(Lab);
+        EnterRoom(Lab + "set Light SpacesNetworkBool.value true\n");
         var light = Find<SpacesNetworkBool>("Light");
+        var syncer = Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"");
+        Assert.True(syncer.networkBoolSync);
         int heard = 0;
         light.onValueChanged += v => heard++;
 
         light.ToggleValue();
         Run("frames 3");
-        Assert.True(Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"").networkBoolSync);
+        Assert.False(syncer.networkBoolSync);
         Assert.Equal(1, heard);
 
-        Run("remote join Bob\nremote set \"SYNCER - Light\" SpacesNetworkVariableSyncFusion.networkBoolSync false\nframes 3");
-        Assert.False(light.Value);
+        Run("remote join Bob\nremote set \"SYNCER - Light\" SpacesNetworkVariableSyncFusion.networkBoolSync true\nframes 3");
+        Assert.True(light.Value);
         Assert.Equal(2, heard);
         Assert.False(Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Light\"").HasStateAuthority);
     }

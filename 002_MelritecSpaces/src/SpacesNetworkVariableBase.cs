@@ -18,7 +18,8 @@ namespace Melritec.Spaces
         protected T value;
 
         /// <summary>
-        /// The value the syncer sends: set by a local write before it is sent.
+        /// The value the syncer sends: the start value (so the first bind sends it), then set by a
+        /// local write before it is sent.
         /// </summary>
         [HideInInspector]
         public T newSyncValue;
@@ -67,6 +68,11 @@ namespace Melritec.Spaces
                     sendUpdateDelegate();
                 }
             }
+        }
+
+        protected virtual void Awake()
+        {
+            newSyncValue = value;
         }
 
         public virtual void OnEnable()
