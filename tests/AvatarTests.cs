@@ -145,7 +145,7 @@ public class AvatarTests : EngineTest
         Assert.False(Sync(Me).IsEventHost());
     }
 
-    // 9.6: the local walk reaches the networked state and the animator; a remote one arrives at his avatar
+    // 9.6: the local walk and jump reach the networked state and the animator; a remote one arrives at his avatar
     [Fact]
     public void Walking_is_animated_here_and_for_a_remote_player()
     {
@@ -156,6 +156,9 @@ public class AvatarTests : EngineTest
         Assert.False(mine.GetBool("IsIdle"));
         Run("release W\nframes 3");
         Assert.True(mine.GetBool("IsIdle"));
+        Run("key Space\nframes 2");
+        Assert.True(mine.GetBool("IsJumping"));
+        Assert.True(Networked<RPM_Avatar2DAnimationController.PlayerAnimationNetworkStruct>(Animation(Me), "PlayerAnimationRef").IsJumping);
 
         Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"
             + "remote set Bob \"" + Bob + "/Avatar\" Spaces.RPM_Avatar2DAnimationController.PlayerAnimationRef.IsRunning true\nframes 2");

@@ -15,7 +15,8 @@ namespace Spaces
         [SerializeField] private float _walkSpeed = 2f;
         [SerializeField] private float _runSpeed = 5f;
         [SerializeField] private float _crouchSpeed = 1f;
-        [SerializeField] private float _jumpSpeed = 5f;
+        // Well above 5, the vertical speed that RPM_Avatar2DAnimationController animates as a jump.
+        [SerializeField] private float _jumpSpeed = 10f;
         [SerializeField] private float _gravityMultiplier = 2f;
         [SerializeField] private float _stickToGroundForce = 10f;
         [SerializeField] private float _crouchHeight = 1f;

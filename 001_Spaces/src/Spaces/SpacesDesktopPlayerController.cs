@@ -16,7 +16,8 @@ namespace Spaces
         [SerializeField] private float m_RunSpeed = 5f;
         [SerializeField] private float m_CrouchSpeed = 1f;
         [SerializeField] private float m_FlySpeed = 5f;
-        [SerializeField] private float m_JumpSpeed = 5f;
+        // Well above 5, the vertical speed that RPM_Avatar2DAnimationController animates as a jump.
+        [SerializeField] private float m_JumpSpeed = 10f;
         [SerializeField] private float m_GravityMultiplier = 2f;
         [SerializeField] private float m_StickToGroundForce = 10f;
         [SerializeField] private float m_CrouchHeight = 1f;
