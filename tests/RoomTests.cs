@@ -665,23 +665,17 @@ set Ball GameObject.layer 8
 set Ball SphereCollider.radius 0.2
 set Ball Rigidbody.useGravity false
 set Ball Transform.localPosition 0,0.05,1
-object Hint
-set Canvas/OnScreenHelp OnScreenHelp.throwInfos [@Hint]
 ");
-        var help = Find<OnScreenHelp>("Canvas/OnScreenHelp");
-        var hint = Values.FindByPath("Hint");
+        var hint = Values.FindByPath("Canvas/OnScreenHelp/throwInfo");
 
         Run("hold Mouse0\nframes 3");
-        help.CheckThrowInfoShow();
         Assert.True(hint.activeSelf);
 
         Run("release Mouse0\nframes 3");
-        help.CheckThrowInfoShow();
         Assert.False(hint.activeSelf);
 
         Find<Pritatec.Grabbable>("Ball").StayKinematicAfterGrab = true;
         Run("hold Mouse0\nframes 3");
-        help.CheckThrowInfoShow();
         Assert.False(hint.activeSelf);
     }
     // 5.43: after the bundle cache is cleared the start room's bundle is downloaded again instead of taken from the cache

@@ -28,6 +28,10 @@ public class OnScreenHelp : MonoBehaviour
     Singleton<GamemodeManager>.Instance.OnGamemodeChanged += GamemodeChanged;
     RoomController.instance.OnStartLoading += HideHelp;
     RoomController.instance.OnRoomLoaded += OnRoomLoaded;
+    // The mouse hand's grab and release show or hide the throw hints (its rig may still be inactive).
+    mouseController = FindObjectOfType<SYLERIX_Mouse_Controller>(true);
+    mouseController.OnGrab.AddListener(CheckThrowInfoShow);
+    mouseController.OnRelease.AddListener(CheckThrowInfoShow);
     // Start help is shown until the first room loads or the game mode changes.
     UpdateOnscreenHelp(HelpType.Start);
   }
