@@ -353,9 +353,11 @@ public class ChatTests : EngineTest, IDisposable
             + "remote set Carl \"Player(Carl)\" SpacesAvatarSyncFusion.PlayerInfoRef.PlayerName \"carl\"\nframes 10");
         Button chatButton = Values.FindByPath("Canvas/PlayerMenu/Players/parent").GetComponentsInChildren<PlayerInfo>()
             .Last(row => row.transform.Find("nameObject").GetComponent<TMP_Text>().text == "carl").transform.Find("openPrivateTextChatButton").GetComponent<Button>();
+        Run("set Canvas/Chat GameObject.active false");
         chatButton.onClick.Invoke();
         Run("frames 1");
         Assert.True(Chat.ChatVisible);
+        Assert.True(Values.FindByPath("Canvas/Chat").activeSelf);
         Assert.Equal(MessageTarget.SpecificUser, Chat.CurrentMessageTarget);
         Assert.Equal("Carl", Chat.TargetUser.ID);
         Assert.Equal("<b>carl</b> (Carl)", Find<TMP_Text>(Input + "/_privateMessageTargetText").text);
@@ -372,10 +374,12 @@ public class ChatTests : EngineTest, IDisposable
         Assert.True(Values.FindByPath("Canvas/ChatToggle/activeIcon").activeSelf);
         Run("key Return\nframes 1");
         Assert.False(Chat.ChatVisible);
+        Assert.False(Values.FindByPath("Canvas/Chat").activeSelf);
         Assert.False(Find<UnityEngine.UI.Toggle>("Canvas/ChatToggle").isOn);
         Assert.True(Values.FindByPath("Canvas/ChatToggle/inactiveIcon").activeSelf);
         Run("key Return\nframes 1");
         Assert.True(Chat.ChatVisible);
+        Assert.True(Values.FindByPath("Canvas/Chat").activeSelf);
     }
 
     // 6.19

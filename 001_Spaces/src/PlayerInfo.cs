@@ -128,8 +128,8 @@ public class PlayerInfo : MonoBehaviour
         ChatUserInfo userInfo = Singleton<ChatController>.Instance.GetUserinfo(spacesAvatarSync.GetUniqueUsername());
         Singleton<ChatController>.Instance.SetMessageTargetToUser(userInfo);
 
-        // In VR the chat panel has to be opened through the parent PlayerMenu; that call expects
-        // one to exist above this entry.
+        // ChatVisible shows the chat panel on every rig; in VR the parent PlayerMenu is opened
+        // with it, and that call expects one to exist above this entry.
         if (Spaces.SpacesRigManager.Instance.CurrentRigType == Spaces.SpacesPlayerRigType.VR)
         {
             GetComponentInParent<Spaces.PlayerMenu>().OpenChatPanel();

@@ -33,6 +33,13 @@ namespace Spaces
         {
             // HotkeyManager reads the menu button through this menu and toggles it.
             Singleton<HotkeyManager>.Instance.InitPlayerMenu(this);
+            // The chat panel follows the chat's visibility (chat toggle, Return, a player's chat button).
+            Singleton<ChatController>.Instance.visibilityChagned += OnChatVisibilityChanged;
+        }
+
+        private void OnChatVisibilityChanged(ChatController chatController)
+        {
+            chatPanel.SetActive(chatController.ChatVisible);
         }
 
         public void Open()
