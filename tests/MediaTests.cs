@@ -99,10 +99,9 @@ public class MediaTests : EngineTest, IDisposable
         Run("toggle " + Centre + "/Filter/filterPanel/pdf off");
         Assert.Equal(0, MediaListFilter.FilterValue & (int)MediaController.MediaType.pdf);
         Assert.False(MediaListFilter.MatchFilter(MediaController.MediaType.pdf));
-        // filterChanged is wired to the list's UpdateButtonList in the inspector.
-        Run("call " + Centre + "/List MediaListManager.UpdateButtonList\nwait 1");
+        Run("wait 1");
         Assert.False(Exists(Rows + "/doc.pdf"));
-        Run("toggle " + Centre + "/Filter/filterPanel/pdf on\ncall " + Centre + "/List MediaListManager.UpdateButtonList\nwait 1");
+        Run("toggle " + Centre + "/Filter/filterPanel/pdf on\nwait 1");
         Assert.True(Exists(Rows + "/doc.pdf"));
     }
 

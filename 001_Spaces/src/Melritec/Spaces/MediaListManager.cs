@@ -11,8 +11,7 @@ namespace Melritec.Spaces
     /// passes MediaListFilter: name, MediaPreview thumbnail with the type icon as fallback, and a
     /// public/private toggle. A picked row goes to the media wall being edited, else to the
     /// journal's image entry (journal browser), else a PDF is downloaded. The list is fetched again
-    /// on enable, after uploads and when the filter changes (filterChanged wired to
-    /// UpdateButtonList).
+    /// on enable, after uploads and when its filter changes (filterChanged).
     /// </summary>
     public class MediaListManager : MonoBehaviour
     {
@@ -28,9 +27,21 @@ namespace Melritec.Spaces
         [SerializeField]
         private MediaThumbnailManager thumbnailManager;
 
+        [SerializeField]
+        private MediaListFilter mediaListFilter;
+
         private MediaWallContentManager mediaWallContentManager;
 
         private int listRequestCount;
+
+        private void Awake()
+        {
+            // The runtime editor's media browser has no filter.
+            if (mediaListFilter != null)
+            {
+                mediaListFilter.filterChanged.AddListener(UpdateButtonList);
+            }
+        }
 
         private void OnEnable()
         {
