@@ -132,6 +132,7 @@ set Screens/Wall SpacesFixedScreenSharingScreen.vrStartButton @Screens/Wall/Star
     /// behind the camera), world canvases at 10 and 80 m, media walls at 20 and 70 m and a quiz holder.
     /// </summary>
     const string Park = Floor + @"
+set Floor BoxCollider.size 20,0.1,100
 object Links/Site LinkButton
 object Links/Site/Preview
 set Links/Site LinkButton.url ""https://example.com""
