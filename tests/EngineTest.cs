@@ -125,7 +125,7 @@ set Floor BoxCollider.size 20,0.1,20
     {
         var statics = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
         Spaces.Common.SpacesPlayer.allPlayers.Clear();
-        foreach (var f in typeof(Spaces.Common.GlobalEvents).GetFields(statics & ~System.Reflection.BindingFlags.Public)) f.SetValue(null, null);
+        foreach (var f in typeof(Spaces.Common.GlobalEvents).GetFields(statics & ~System.Reflection.BindingFlags.Public).Concat(typeof(Melritec.Spaces.SDK.SpacesRoomHelper).GetFields(statics & ~System.Reflection.BindingFlags.Public))) f.SetValue(null, null);
         typeof(Melritec.Spaces.Platform.SpacesPlatformClient).GetField("_instance", statics & ~System.Reflection.BindingFlags.Public).SetValue(null, null);
         foreach (var f in typeof(Spaces.LocalPlayer).GetFields(statics).Concat(typeof(Melritec.Spaces.TalritroTrackingHelper).GetFields(statics & ~System.Reflection.BindingFlags.Public)))
             if (typeof(System.Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);

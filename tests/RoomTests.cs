@@ -174,15 +174,18 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Assert.True(Find<PlayerMenu>("Canvas/PlayerMenu").MenuIsOpen);
     }
 
+    // 5.13: room content asks the app to enter another room, once, also after the main scene reloaded (entering the room)
     [Fact]
     public void RoomContentAsksTheAppToEnterAnotherRoom()
     {
+        FreshAppStatics();
         EnterRoom(Lab);
+        int from = Runtime.Log.Count;
 
         Melritec.Spaces.SDK.SpacesRoomHelper.LoadContent("meetingroom", true);
         Run("frames 2");
 
-        Assert.Contains(Runtime.Log, l => l.StartsWith("[Log] EnterRoom, NetworkRoom: ") && l.EndsWith("Room AssetBundle: meetingroom, LoadMode: OnlinePlatform"));
+        Assert.Single(Runtime.Log.Skip(from), l => l.StartsWith("[Log] EnterRoom, NetworkRoom: ") && l.EndsWith("Room AssetBundle: meetingroom, LoadMode: OnlinePlatform"));
     }
 
     [Fact]

@@ -340,6 +340,11 @@ namespace UnityEngine.StandIn
                             if (c.enableCalled) { c.enableCalled = false; Messages.Send(c, "OnDisable"); }
                         }
                     }
+                    // As in Unity, every component gets OnDestroy while the others are still there.
+                    foreach (GameObject g in all)
+                    {
+                        foreach (Component c in g.components.ToArray()) if (c.awoken) Messages.Send(c, "OnDestroy");
+                    }
                     foreach (GameObject g in all)
                     {
                         foreach (Component c in g.components.ToArray()) DestroyComponent(c, false);
@@ -358,6 +363,7 @@ namespace UnityEngine.StandIn
                     break;
                 case Component component:
                     if (component.enableCalled) { component.enableCalled = false; Messages.Send(component, "OnDisable"); }
+                    if (component.awoken) Messages.Send(component, "OnDestroy");
                     DestroyComponent(component, true);
                     break;
                 default:
@@ -371,7 +377,6 @@ namespace UnityEngine.StandIn
         static void DestroyComponent(Component c, bool detach)
         {
             if (c is Transform) return;
-            if (c.awoken) Messages.Send(c, "OnDestroy");
             if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
             c.destroyed = true;
             behaviours.Remove(c);
