@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Platform.StandIn;
-using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 static class Program
@@ -62,7 +61,8 @@ static class Program
         TextReader input = separator > 0 && separator + 1 < args.Length ? File.OpenText(args[separator + 1]) : Console.In;
         bool echo = input != Console.In || Console.IsInputRedirected;
 
-        SceneManager.sceneLoaded += (loaded, mode) => StartPlatformServer();
+        // Before the scene's objects wake, so that the server listens for their first requests.
+        Runtime.SceneMade += StartPlatformServer;
         Runtime.LoadScene(scene);
         Runtime.Frame();
         var commands = new Commands();

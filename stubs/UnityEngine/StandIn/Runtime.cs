@@ -56,6 +56,9 @@ namespace UnityEngine.StandIn
         /// <summary>Raised on each fixed step after physics: the network stand-in's tick.</summary>
         public static event Action NetworkTick;
 
+        /// <summary>Raised when a loaded scene's objects are made and its references filled, before they wake.</summary>
+        public static event Action SceneMade;
+
         /// <summary>Forgets every object, scene, asset and time: a fresh player, as for each test.</summary>
         public static void Reset()
         {
@@ -575,6 +578,7 @@ namespace UnityEngine.StandIn
                 scene.loading = false;
             }
             if (mode == LoadSceneMode.Single || activeScene == null) SetActiveScene(scene);
+            SceneMade?.Invoke();
             // A scene wakes as a whole, in script execution order.
             Activate(scene.roots.ToArray().Where(r => IsLive(r.gameObject)).SelectMany(r => r.gameObject.SelfAndDescendants(false)).SelectMany(g => g.components).ToArray());
             SceneManager.RaiseSceneLoaded(new Scene(scene), mode);
