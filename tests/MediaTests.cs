@@ -347,7 +347,7 @@ public class MediaTests : EngineTest, IDisposable
 
     // 8.15, 8.13, 8.14: a workspace's media wall restores its items from the snapshot (the media id resolved, the link on the
     // link button, the radius); a radius and a link edited in the inspector rows go back to the workspace object (8.16: a
-    // link without protocol saved as https); a medium picked in the content browser is added.
+    // link without protocol saved as https); a medium uploaded in the run and picked in the content browser is added and shown.
     [Fact]
     public void WorkspaceMediaWallRestoresAndSavesItsContent()
     {
@@ -357,6 +357,7 @@ public class MediaTests : EngineTest, IDisposable
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
             ((JArray)seed["media"]).Add(new JObject { ["identifier"] = Id, ["name"] = "w.png", ["owner"] = "alice", ["file"] = "pic.png" });
+            System.IO.File.Copy(Path.Combine(folder, "pic.png"), Path.Combine(folder, "up.png"));
             seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [{name: 'MediaWall', id: 21, type: 1, position: {x: 0, y: 1, z: 3},
                 isInteractable: true, activationRadius: 7, mediaWallImageIds: ['" + Id + @"'], mediaWallURLs: ['https://example.com/more']}]}");
         });
@@ -377,9 +378,11 @@ public class MediaTests : EngineTest, IDisposable
         Assert.Equal(3f, Find<Melritec.Spaces.MediaWall>("MediaWall/Wall").activationRadius);
 
         // 8.14: in edit mode the wall's content browser adds the picked medium.
+        Run("call MediaController MediaController.OnFileUpload \"" + Path.Combine(data, "restart", "up.png") + " Up\"");
+        Assert.True(Until(() => ServerMedia().Any(m => (string)m["name"] == "up.png")));
         Run("key Y\nframes 2\ncall MediaWall MediaWallContentManager.OpenContentBrowser\nwait 2");
-        Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/w.png\nwait 2");
-        Assert.Equal(new[] { Id, Id }, wo.mediaWallImageIds);
+        Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/up.png\nwait 2");
+        Assert.Equal(new[] { Id, (string)ServerMedia().Single(m => (string)m["name"] == "up.png")["identifier"] }, wo.mediaWallImageIds);
         Assert.Equal(2, Values.FindByPath("MediaWall/Wall/pageHolder").transform.childCount);
     }
 

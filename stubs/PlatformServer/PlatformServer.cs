@@ -114,6 +114,9 @@ namespace Platform.StandIn
 
         string NewId(string kind) => kind + "-" + nextId++;
 
+        /// <summary>Media ids have 32 characters, as the app expects (MediaWallContentManager loads no others).</summary>
+        static string NewMediaId() => Guid.NewGuid().ToString("N");
+
         string NewCode(int length, string alphabet)
         {
             var sb = new StringBuilder();
@@ -144,7 +147,7 @@ namespace Platform.StandIn
             }
             foreach (Media m in state.media)
             {
-                if (string.IsNullOrEmpty(m.identifier)) m.identifier = NewId("media");
+                if (string.IsNullOrEmpty(m.identifier)) m.identifier = NewMediaId();
                 m.owner = UserRef(m.owner)?.uuid ?? m.owner;
                 if (m.file != null) m.bytes = File.ReadAllBytes(SeedPath(m.file));
                 if (m.preview != null) m.previewBytes = File.ReadAllBytes(SeedPath(m.preview));
@@ -760,7 +763,7 @@ namespace Platform.StandIn
             if (bytes.Length == 0) throw new ApiError(400, "file is empty");
             var m = new Media
             {
-                identifier = NewId("media"), name = name, description = r.Str("description") ?? "", mime_type = MimeType(name),
+                identifier = NewMediaId(), name = name, description = r.Str("description") ?? "", mime_type = MimeType(name),
                 owner = user.uuid, bytes = bytes
             };
             state.media.Add(m);
