@@ -227,15 +227,20 @@ public class WorkspaceTests : EngineTest, IDisposable
     const string Window = "Canvas/EditWorkspaceWindow";
     const string Team = "{identifier=\"ws-team\",name=\"Team Room\",description=\"Alice's team room\",asset_bundle_identifier=\"meetingroom\",owner_uuid=\"user-alice\"}";
 
-    /// <summary>Alice in the start room with the workspace window open, as the room popup opens it.</summary>
-    void OpenWindow(Action<JObject> editSeed = null)
+    /// <summary>Alice in the start room with the workspace window open (unless not <paramref name="open"/>), as the room popup opens it.</summary>
+    void OpenWindow(Action<JObject> editSeed = null, bool open = true)
     {
         string scene = StartPlatform(data, seed => { NoteInSnapshot(seed); editSeed?.Invoke(seed); }, out server);
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
         Load("Main_XR_Fusion", scene);
-        Run("wait 3\nset " + Window + " GameObject.active true");
+        Run("wait 3" + (open ? "\nset " + Window + " GameObject.active true" : ""));
     }
+
+    const string Tile = Window + "/promptPage/templateButtonHolder/TemplateButton(Clone)";
+
+    /// <summary>The menu's create button opens the window on a tile per template; the seed's one is picked.</summary>
+    static void PickTemplate() => Run("click Rigs/Desktop/StartMenu/MainMenu/button_CreateWorkspace\nwait 1\nclick " + Tile + "/templateButton");
 
     JObject Platform(string path)
     {
@@ -247,19 +252,19 @@ public class WorkspaceTests : EngineTest, IDisposable
 
     static string Text(string path) => Values.FindByPath(path).GetComponent<TMP_Text>().text;
 
-    // 7.7, 7.12: a workspace made from a template is created and listed with its owner
+    // 7.7, 7.12: the menu's create button opens the window on the platform's template tiles; the picked template's
+    // workspace is created (once) and listed with its owner
     [Fact]
     public void A_workspace_is_created_from_a_template_and_listed()
     {
-        OpenWindow();
-        Run("call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
-            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"An empty meeting room\",asset_bundle_identifier=\"meetingroom\"}");
+        OpenWindow(open: false);
+        PickTemplate();
+        Assert.Equal("Meeting", Text(Tile + "/nameText"));
         Assert.Equal("Meeting", Text(Window + "/templateName"));
         Run("type " + Window + "/createWorkspaceName \"Project X\"\ntype " + Window + "/createWorkspaceDescription \"Our project\"\nclick " + Window + "/createButton\nwait 1");
         JToken created = Platform("workspaces")["workspaces"].Single(w => (string)w["name"] == "Project X");
         Assert.Equal("meetingroom", (string)created["asset_bundle_identifier"]);
 
-        Run("set Rigs/Desktop/StartMenu/MainMenu/content_Workspaces GameObject.active true\nwait 1");
         Transform list = Values.FindByPath("Rigs/Desktop/StartMenu/MainMenu/content_Workspaces/workspaceListHolder").transform;
         Transform row = Enumerable.Range(0, list.childCount).Select(list.GetChild).Single(r => r.Find("nameText").GetComponent<TMP_Text>().text == "Project X");
         Assert.Equal("Our project", row.Find("descriptionText").GetComponent<TMP_Text>().text);
@@ -275,10 +280,9 @@ public class WorkspaceTests : EngineTest, IDisposable
         Run("wait 3");
         foreach (var (step, answer) in new[] { ("StartEditEventCode", "EVENT1"), ("StartEditUsername", "bob"), ("StartEditLoginCode", "4711") })
             Run("call Rigs/Desktop/StartMenu/StartWelcomeRegister WelcomeUI." + step + "\ntype Canvas/ModalInputDialog/desktopDialog/inputField \"" + answer + "\"\ncall Canvas/ModalInputDialog ModalInputDialog.OnOK\nwait 1");
-        Run("wait 3\nset " + Window + " GameObject.active true\n" +
-            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.InitCreateWorkspaceButton\n" +
-            "call " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_CreateWorkspace {name=\"Meeting\",description=\"\",asset_bundle_identifier=\"meetingroom\"}\n" +
-            "type " + Window + "/createWorkspaceName \"Bob's\"\nclick " + Window + "/createButton\nwait 1");
+        Run("wait 3");
+        PickTemplate();
+        Run("type " + Window + "/createWorkspaceName \"Bob's\"\nclick " + Window + "/createButton\nwait 1");
         Assert.Equal("permission denied", Text("Canvas/InfoPopup/messageText"));
         Assert.DoesNotContain(Platform("workspaces")["workspaces"], w => (string)w["name"] == "Bob's");
     }
@@ -480,27 +484,6 @@ public class WorkspaceTests : EngineTest, IDisposable
         Run("hold RightHand.primaryButton\nwait 3.2");
         Assert.Null(Values.FindByPath("Cube"));
         Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(13));
-    }
-
-    // 7.7: a template tile shows its template's name, runs its selection callback on a click and, selected, raises OnSelected
-    // with its template (nothing in the app lists templates or makes tiles: the client has no call for GET templates)
-    [Fact]
-    public void A_template_tile_shows_and_selects_its_template()
-    {
-        OpenWindow();
-        Run("object Tiles\nset Tiles GameObject.active false\nobject Tiles/Tile Spaces.Workspace.UI.TemplateButton\n" +
-            "object Tiles/Tile/templateButton Button\nobject Tiles/Tile/thumbnail Image\nobject Tiles/Tile/nameText TextMeshProUGUI\nobject Tiles/Tile/border Image\n" +
-            string.Concat(new[] { "templateButton", "thumbnail", "nameText", "border" }.Select(f => "set Tiles/Tile Spaces.Workspace.UI.TemplateButton." + f + " @Tiles/Tile/" + f + "\n")) +
-            "set Tiles GameObject.active true\nframes 1");
-        var tile = Find<Spaces.Workspace.UI.TemplateButton>("Tiles/Tile");
-        var window = Find<Spaces.Workspace.UI.EditWorkspaceWindowController>(Window);
-        tile.OnSelected += t => window.Setup_CreateWorkspace(t.Template);
-        tile.SetupTemplateButtons(new SpacesPlatformClient.Template { name = "Meeting", description = "An empty meeting room", asset_bundle_identifier = "meetingroom" }, () => tile.Select(true));
-        Assert.Equal("Meeting", Text("Tiles/Tile/nameText"));
-        Assert.False(tile.IsSelected);
-        Run("click Tiles/Tile/templateButton\nframes 1");
-        Assert.True(tile.IsSelected);
-        Assert.Equal("Meeting", Text(Window + "/templateName"));
     }
 
     // 7.30-7.33 (dev helpers): the bounds box matches the collider and shows in edit mode, the selection gizmo groups its

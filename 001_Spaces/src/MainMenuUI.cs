@@ -3,6 +3,7 @@ using Melritec.Spaces;
 using Melritec.Spaces.Platform;
 using Spaces;
 using Spaces.Common;
+using Spaces.Workspace.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -162,6 +163,7 @@ public class MainMenuUI: MonoBehaviour
         AddTriggerEvents(button_Close_Window, EventTriggerType.PointerClick, OnButtonClose);
         AddTriggerEvents(button_Close_App, EventTriggerType.PointerClick, CloseApp);
         AddTriggerEvents(button_Enter_Code, EventTriggerType.PointerClick, EnterCode);
+        AddTriggerEvents(button_CreateWorkspace, EventTriggerType.PointerClick, OnButtonCreateWorkspace);
     }
 
     /// <summary>
@@ -311,6 +313,17 @@ public class MainMenuUI: MonoBehaviour
         {
             vrStartButton.SetActive(true);
         }
+    }
+
+    /// <summary>
+    /// UI Button Handler - 'Create Workspace' Button
+    /// </summary>
+    public void OnButtonCreateWorkspace()
+    {
+        // The workspace window opens on its prompt page, where the user picks a template.
+        var editWorkspaceWindow = FindObjectOfType<EditWorkspaceWindowController>(true);
+        editWorkspaceWindow.gameObject.SetActive(true);
+        editWorkspaceWindow.ShowPrompt();
     }
 
     /// <summary>

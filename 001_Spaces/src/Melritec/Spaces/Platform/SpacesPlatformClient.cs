@@ -46,6 +46,7 @@ namespace Melritec.Spaces.Platform
      *   GET    invite-codes/{code}                                            -> {message, workspace}
      *   POST   workspaces/{id}/snapshot      <the snapshot JSON as is>        -> {message}
      *   GET    workspaces/{id}/snapshot                                       -> <the snapshot JSON as posted> ({data: […]})
+     *   GET    templates                                                      -> {templates}
      * Media
      *   GET    media                                                          -> {media_objects: [{identifier, name, mime_type, is_public}]}
  *   GET    media/{id}                                                     -> {media_file_url}
@@ -449,6 +450,14 @@ namespace Melritec.Spaces.Platform
             return SendApi(UnityWebRequest.kHttpVerbGET, "media", null, ok, err);
         }
 
+        /// <summary>
+        /// The templates a workspace can be created from.
+        /// </summary>
+        public PlatformRequest GetTemplates(Action<ApiMessage> ok, Action<string> err)
+        {
+            return SendApi(UnityWebRequest.kHttpVerbGET, "templates", null, ok, err);
+        }
+
         public PlatformRequest GetSingleWorkspaceInfo(Action<ApiMessage> ok, Action<string> err, string id)
         {
             return SendApi(UnityWebRequest.kHttpVerbGET, "workspaces/" + Escape(id), null, ok, err);
@@ -648,6 +657,7 @@ namespace Melritec.Spaces.Platform
             public Content[] content;
             public Space[] spaces;
             public Workspace[] workspaces;
+            public Template[] templates;
             public AppUser[] app_users;
 
             public Workspace workspace;

@@ -32,6 +32,11 @@ namespace Spaces.Workspace.UI
         [Space]
         [SerializeField] private ConfirmDialog confirmDialog;
 
+        [Header("Prompt elements")]
+        [SerializeField] private RectTransform templateButtonHolder;
+        [SerializeField] private TemplateButton templateButtonPrefab;
+        private List<TemplateButton> templateButtons = new();
+
         [Header("Create elements")]
         [SerializeField] private Image templateThumbnail;
         [SerializeField] private TMP_Text templateName;
@@ -77,6 +82,8 @@ namespace Spaces.Workspace.UI
 
         void Awake()
         {
+            // - Create menu
+            InitCreateWorkspaceButton();
             // - Edit menu
             editButton.onClick.AddListener(UpdateWorkspace);
             editWorkspaceDeleteButton.onClick.AddListener(DeleteWorkspace);
@@ -125,9 +132,32 @@ namespace Spaces.Workspace.UI
             createButton.onClick.AddListener(CreateWorkspace);
         }
 
+        /// <summary>
+        /// Shows the prompt page with a tile per platform template; a picked tile sets up the create
+        /// page for its template.
+        /// </summary>
         public void ShowPrompt()
         {
             ShowEditPage(true);
+            SpacesPlatformClient.instance.GetTemplates((SpacesPlatformClient.ApiMessage msg) => { PopulateTemplateButtons(msg.templates); }, null);
+        }
+
+        private void PopulateTemplateButtons(SpacesPlatformClient.Template[] templates)
+        {
+            foreach (TemplateButton templateButton in templateButtons)
+            {
+                Destroy(templateButton.gameObject);
+            }
+            templateButtons.Clear();
+
+            foreach (SpacesPlatformClient.Template template in templates)
+            {
+                TemplateButton templateButton = Instantiate(templateButtonPrefab, templateButtonHolder);
+                templateButton.gameObject.SetActive(true);
+                templateButton.OnSelected += (selected) => Setup_CreateWorkspace(selected.Template);
+                templateButton.SetupTemplateButtons(template, () => templateButton.Select(true));
+                templateButtons.Add(templateButton);
+            }
         }
 
         /// <summary>
