@@ -56,6 +56,9 @@ namespace UnityEngine.StandIn
         /// <summary>Raised on each fixed step after physics: the network stand-in's tick.</summary>
         public static event Action NetworkTick;
 
+        /// <summary>Raised when a loaded scene's objects are made and its references filled, before they wake.</summary>
+        public static event Action SceneMade;
+
         /// <summary>Forgets every object, scene, asset and time: a fresh player, as for each test.</summary>
         public static void Reset()
         {
@@ -340,6 +343,11 @@ namespace UnityEngine.StandIn
                             if (c.enableCalled) { c.enableCalled = false; Messages.Send(c, "OnDisable"); }
                         }
                     }
+                    // As in Unity, every component gets OnDestroy while the others are still there.
+                    foreach (GameObject g in all)
+                    {
+                        foreach (Component c in g.components.ToArray()) if (c.awoken) Messages.Send(c, "OnDestroy");
+                    }
                     foreach (GameObject g in all)
                     {
                         foreach (Component c in g.components.ToArray()) DestroyComponent(c, false);
@@ -358,6 +366,7 @@ namespace UnityEngine.StandIn
                     break;
                 case Component component:
                     if (component.enableCalled) { component.enableCalled = false; Messages.Send(component, "OnDisable"); }
+                    if (component.awoken) Messages.Send(component, "OnDestroy");
                     DestroyComponent(component, true);
                     break;
                 default:
@@ -371,7 +380,6 @@ namespace UnityEngine.StandIn
         static void DestroyComponent(Component c, bool detach)
         {
             if (c is Transform) return;
-            if (c.awoken) Messages.Send(c, "OnDestroy");
             if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
             c.destroyed = true;
             behaviours.Remove(c);
@@ -570,6 +578,7 @@ namespace UnityEngine.StandIn
                 scene.loading = false;
             }
             if (mode == LoadSceneMode.Single || activeScene == null) SetActiveScene(scene);
+            SceneMade?.Invoke();
             // A scene wakes as a whole, in script execution order.
             Activate(scene.roots.ToArray().Where(r => IsLive(r.gameObject)).SelectMany(r => r.gameObject.SelfAndDescendants(false)).SelectMany(g => g.components).ToArray());
             SceneManager.RaiseSceneLoaded(new Scene(scene), mode);
