@@ -145,8 +145,10 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal("carol@example.com", Text(Welcome + "/emailDisplay"));
 
         Run("click " + Welcome + "/userNameButton");
+        Assert.Equal("Display name", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("  Carol Smith ");
         Run("click " + Welcome + "/uniqueUsernameButton");
+        Assert.Equal("User ID", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("Carol S!");
         Assert.Equal("Carol Smith", Text(Welcome + "/userNameText"));
         Assert.Equal("carol_s", Text(Welcome + "/uniqueUsernameText"));
@@ -223,6 +225,8 @@ public class AccountTests : EngineTest, IDisposable
         Launch();
         Run("call " + Menu + " MainMenuUI.OnButtonLogout");
         Assert.True(Active(Confirm + "/confirmDialogUI"));
+        Assert.Equal("Do you want to log out?", Text(Confirm + "/titleObject"));
+        Assert.Equal("Log out", Find<Text>(Confirm + "/confirmButton/Label").text);
         Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton\nwait 3");
 
         Assert.True(LocalPlayer.IsGuest);
@@ -303,8 +307,9 @@ public class AccountTests : EngineTest, IDisposable
         StoredLogin("alice-token", "alice@example.com");
         Launch();
         Run("click " + Menu + "/button_Enter_Code");
+        Assert.Equal("Enter the invite code", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("WRONG");
-        Assert.Equal(Find<MainMenuUI>(Menu).invalidCodeText.GetLocalizedString(), Text("Canvas/InfoPopup/messageText"));
+        Assert.Equal("This invite code is not valid.", Text("Canvas/InfoPopup/messageText"));
 
         Run("click " + Menu + "/button_Enter_Code");
         Answer("TEAM42");
@@ -432,7 +437,7 @@ public class AccountTests : EngineTest, IDisposable
         Launch();
         Register("not an address");
         Assert.Null(mailedKey);
-        Assert.DoesNotContain("sent", Text(Welcome + "/messageText"));
+        Assert.Equal("Please enter a valid e-mail address.", Text(Welcome + "/messageText"));
 
         FinishRegistration("000000");
         Assert.Equal("Invalid key", Text(Welcome + "/messageText"));

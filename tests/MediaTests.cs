@@ -128,7 +128,7 @@ public class MediaTests : EngineTest, IDisposable
     {
         StandaloneFileBrowser.OpenFilePanelAnswer = new[] { MakeFile("big.png", 5 * 1048576 + 1) };
         Run("call MediaController MediaController.OnButtonUpload");
-        Assert.True(Until(() => Find<TMP_Text>("Canvas/InfoPopup/messageText").text.Contains("(5 MB)")));
+        Assert.True(Until(() => Find<TMP_Text>("Canvas/InfoPopup/messageText").text == "The file is too large to upload. \n(5 MB)"));
         Assert.Single(ServerMedia());
 
         StandaloneFileBrowser.OpenFilePanelAnswer = null;

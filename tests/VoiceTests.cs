@@ -174,21 +174,19 @@ set Radio Melritec.Spaces.SpacesAudioSource.audioChannel Music
         Assert.Contains("<color=red>no network</color>\n", log);
     }
 
-    // 10.9
+    // 10.9: Deutsch from the dropdown turns the app's texts German; a locale the dropdown does not offer falls back to English
     [Fact]
     public void The_language_dropdown_sets_the_locale_and_falls_back_to_english()
     {
-        Locale german = Locale.CreateLocale("de"), french = Locale.CreateLocale("fr");
-        LocalizationSettings.AvailableLocales.Locales.Add(german);
-        LocalizationSettings.AvailableLocales.Locales.Add(french);
         EnterRoom(Room);
         Run("call SettingsManager SettingsManager.GeneralSettingsButton\nframes 1");
         const string dropdown = "SettingsManager/GeneralSettingsTabObj/Language/dropdown";
         Assert.Equal(new[] { "English", "Deutsch" }, Find<TMP_Dropdown>(dropdown).options.Select(o => o.text));
-        Run("select " + dropdown + " 1");
+        Run("select " + dropdown + " 1\ncall Rigs/Desktop/StartMenu/MainMenu MainMenuUI.EnterCode");
         Assert.Equal("de", LocalizationSettings.SelectedLocale.Identifier.Code);
+        Assert.Equal("Einladungscode eingeben", Find<TMP_Text>("Canvas/ModalInputDialog/desktopDialog/inputField/Placeholder").text);
         // A locale the dropdown does not offer: English instead.
-        LocalizationSettings.SelectedLocale = french;
+        LocalizationSettings.SelectedLocale = Locale.CreateLocale("fr");
         Assert.Equal(0, Find<TMP_Dropdown>(dropdown).value);
         Assert.Equal("en", LocalizationSettings.SelectedLocale.Identifier.Code);
     }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Localization package (UnityEngine.Localization): locales, the selected one,
-// and localized strings read from string tables that the host or a test fills.
+// and localized strings read from string tables. The project's locales and tables are its
+// Localization Settings asset, a Resources asset (LocalizationSettings.asset) that lists them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,8 +33,7 @@ namespace UnityEngine.Localization
     }
 
     /// <summary>
-    /// A string of a table, in the selected locale. The stand-in's tables are
-    /// LocalizationSettings.StringTables; a missing entry reads as its key.
+    /// A string of a table, in the selected locale; a missing entry reads as its key.
     /// </summary>
     [Serializable]
     public class LocalizedString
@@ -45,41 +45,51 @@ namespace UnityEngine.Localization
     }
 }
 
+namespace UnityEngine.Localization.Tables
+{
+    [Serializable]
+    public class TableEntryData
+    {
+        [SerializeField] internal string m_Key = "";
+        [SerializeField] internal string m_Localized = "";
+    }
+
+    /// <summary>One table of a collection in one locale; each entry holds its key (Unity keeps the keys in a shared table).</summary>
+    public class StringTable : ScriptableObject
+    {
+        [SerializeField] internal string m_TableCollectionName = "";
+        [SerializeField] internal LocaleIdentifier m_LocaleId;
+        [SerializeField] internal List<TableEntryData> m_TableData = new List<TableEntryData>();
+    }
+}
+
 namespace UnityEngine.Localization.Settings
 {
+    [Serializable]
     public class AvailableLocales
     {
-        public List<Locale> Locales { get; } = new List<Locale>();
+        [SerializeField] List<Locale> m_Locales = new List<Locale>();
+
+        public List<Locale> Locales => m_Locales;
 
         public Locale GetLocale(string code) => Locales.FirstOrDefault(l => l != null && l.Identifier.Code == code);
     }
 
-    public static class LocalizationSettings
+    /// <summary>The project's Localization Settings asset: its locales and string tables.</summary>
+    public class LocalizationSettings : ScriptableObject
     {
-        static Locale selected;
-        static AvailableLocales available;
+        [SerializeField] AvailableLocales m_AvailableLocales = new AvailableLocales();
+        [SerializeField] List<Tables.StringTable> m_StringTables = new List<Tables.StringTable>();
 
-        /// <summary>The stand-in's string tables: locale code, table name, entry key → text.</summary>
-        public static readonly Dictionary<string, Dictionary<string, Dictionary<string, string>>> StringTables =
-            new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
+        static LocalizationSettings instance;
+        static Locale selected;
 
         public static event Action<Locale> SelectedLocaleChanged;
 
-        /// <summary>The locales of the project (English unless the host or a test adds others).</summary>
-        public static AvailableLocales AvailableLocales
-        {
-            get
-            {
-                if (available == null)
-                {
-                    available = new AvailableLocales();
-                    Locale en = Locale.CreateLocale("en");
-                    en.name = "English (en)";
-                    available.Locales.Add(en);
-                }
-                return available;
-            }
-        }
+        /// <summary>The project's settings asset, loaded at the first use (without one: no locales, no tables).</summary>
+        static LocalizationSettings Instance => instance ??= Resources.Load<LocalizationSettings>("LocalizationSettings") ?? CreateInstance<LocalizationSettings>();
+
+        public static AvailableLocales AvailableLocales => Instance.m_AvailableLocales;
 
         public static Locale SelectedLocale
         {
@@ -95,18 +105,15 @@ namespace UnityEngine.Localization.Settings
         internal static string Lookup(string table, string entry)
         {
             string code = SelectedLocale != null ? SelectedLocale.Identifier.Code : "";
-            if (StringTables.TryGetValue(code, out var tables) && tables.TryGetValue(table ?? "", out var entries) && entries.TryGetValue(entry ?? "", out string text))
-            {
-                return text;
-            }
-            return entry ?? "";
+            Tables.StringTable found = Instance.m_StringTables.FirstOrDefault(t => t.m_LocaleId.Code == code && t.m_TableCollectionName == table);
+            Tables.TableEntryData data = found?.m_TableData.FirstOrDefault(e => e.m_Key == entry);
+            return data != null ? data.m_Localized : entry ?? "";
         }
 
         internal static void Reset()
         {
+            instance = null;
             selected = null;
-            available = null;
-            StringTables.Clear();
             SelectedLocaleChanged = null;
         }
     }
