@@ -499,20 +499,20 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal("1.84", Find<TMP_InputField>(Profile + "/userHeightInput").text);
     }
 
-    // 4.30: the button is VR-only (no headset here, so the desktop rig); the routine itself counts down and samples the camera
+    // 4.30: in VR the profile's calibration button counts down and takes the headset's height
     [Fact]
     public void Calibration_counts_down_and_takes_the_camera_height()
     {
         StoredLogin("alice-token", "alice@example.com");
+        Run("device Head \"Oculus Quest\"");
         Launch();
-        Run("click " + Menu + "/button_Avatar\nwait 1");
-        Assert.False(Active(Profile + "/heightCallibrationButton"));
-        Run("set Rigs/Desktop/Camera Transform.localPosition 0,1.62,0\ncall " + Profile + " ProfileWindowController.CalibrateAvatarHeight\nwait 5");
+        const string VRProfile = "StartMenu/MainMenu/content_Avatar";
+        Run("click StartMenu/MainMenu/button_Avatar\nwait 1\nset Rigs/VR/Camera Transform.localPosition 0,1.62,0\nclick " + VRProfile + "/heightCallibrationButton\nwait 5");
         Assert.Equal("Kalibrierung erfolgt in 1", Text("Canvas/InfoPopup/messageText"));
         Assert.Equal(new Vector3(0, 0, 0.8f), Find<HoloToolkit.Unity.SolverBodyLock>("Canvas/InfoPopup").offset);
         Run("wait 1.5");
         Assert.Equal(1.62f, LocalPlayer.LocalUserBodyHeight);
-        Assert.Equal("1.62", Find<TMP_InputField>(Profile + "/userHeightInput").text);
+        Assert.Equal("1.62", Find<TMP_InputField>(VRProfile + "/userHeightInput").text);
     }
 
     // 4.31

@@ -463,16 +463,18 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.True(toggle.isOn);
     }
 
-    // 7.21: in XR, holding the primary button 3 s while grabbing deletes the object, with a progress circle; letting go earlier keeps it
+    // 7.21: in VR the hand that touches an object grabs it with the trigger; holding the primary button 3 s then deletes it, with
+    // the hand's progress circle; letting go earlier keeps it
     [Fact]
     public void Holding_the_xr_primary_button_deletes_a_grabbed_object()
     {
+        Run("device Head \"Oculus Quest\"\ndevice RightHand \"Oculus Touch Controller\"");
         EnterWorkspace(BuiltInsInSnapshot);
-        Run("device RightHand \"Oculus Touch Controller\"\nobject Hand SYLERIX_XR_Controller Melritec.Spaces.DeleteHandler SphereCollider Rigidbody\n" +
-            "object Hand/Canvas\nobject Hand/progressCircle Image\nset Hand Melritec.Spaces.DeleteHandler.Canvas @Hand/Canvas\n" +
-            "set Hand Melritec.Spaces.DeleteHandler.progressCircle @Hand/progressCircle\nset Hand Rigidbody.isKinematic true\n" +
-            "call Hand SYLERIX_XR_Controller.Grab @Cube:Grabbable\nframes 2\nhold RightHand.primaryButton\nwait 1");
-        var circle = Find<UnityEngine.UI.Image>("Hand/progressCircle");
+        Run("move Rigs/VR/RightHand 2,1,2\nframes 2\nhold RightHand.triggerButton\nframes 2");
+        Assert.True(Find<Pritatec.Grabbable>("Cube").IsGrabbed);
+        Run("hold RightHand.primaryButton\nwait 1");
+        var circle = Find<UnityEngine.UI.Image>("Rigs/VR/RightHand/Canvas/progressCircle");
+        Assert.True(circle.gameObject.activeInHierarchy);
         Assert.InRange(circle.fillAmount, 0.3f, 0.4f);
         Run("release RightHand.primaryButton\nframes 2");
         Assert.Equal(0f, circle.fillAmount);
