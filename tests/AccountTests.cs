@@ -314,6 +314,7 @@ public class AccountTests : EngineTest, IDisposable
         Run("click " + Menu + "/button_Enter_Code");
         Answer("TEAM42");
         Assert.Equal("Team Room", Find<RoomEnteringPopup>("Canvas/RoomEnteringPopup").roomName.text);
+        Assert.True(Active("Canvas/RoomEnteringPopup/workspaceOwnerButtons"));
     }
 
     // 4.26

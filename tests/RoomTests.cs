@@ -196,6 +196,14 @@ set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
         Assert.False(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
         Run("key H\nframes 2");
         Assert.True(Values.FindByPath("Canvas/OnScreenHelp/multiUserInfo").activeSelf);
+
+        // 5.41: an event user's help shows the journal button, which opens the journal
+        LocalPlayer.Instance.SetLocalAppUser(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser { username = "bob", event_user = new Melritec.Spaces.Platform.SpacesPlatformClient.EventUser { event_role = "participant" } });
+        Run("key H\nframes 2\nkey H\nframes 2");
+        GameObject journalButton = Find<OnScreenHelp>("Canvas/OnScreenHelp").singleUserJournalButton;
+        Assert.True(journalButton.activeInHierarchy);
+        journalButton.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(Values.FindByPath("Canvas/Journal/Panel").activeSelf);
     }
     // ---- Area 5 rest: rooms of the platform stand-in ----
 

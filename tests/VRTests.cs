@@ -102,19 +102,22 @@ public class VRTests : EngineTest
         Assert.False(Asset<Spaces.SyncVars.BoolVar>("MuteBool").Value);
     }
 
-    // 10.32: a focused field opens the VR keyboard with its text and locks the hotkeys; confirm writes the text back
+    // 10.32, 6.6: a focused field (the chat's message field) opens the VR keyboard with its text and locks the hotkeys; confirm
+    // writes the text back
     [Fact]
     public void A_focused_field_opens_the_VR_keyboard_and_takes_its_text()
     {
         Run(Headset);
-        EnterRoom(Floor + "object Canvas Canvas\nobject Canvas/Field TMP_InputField Spaces.SpacesInputFieldSettings\nset Canvas/Field TMP_InputField.text \"old\"\n", multiUser: false);
+        EnterRoom(Floor, multiUser: false);
+        const string Field = "Canvas/Chat/Input/_textInput";
+        Run("call Canvas/PlayerMenu PlayerMenu.OpenChatPanel\nframes 1\nset " + Field + " TMP_InputField.text \"old\"");
         VRKB.KeyboardBehaviour keyboard = Object.FindObjectOfType<VRKB.KeyboardBehaviour>(true);
-        Run("mouse Canvas/Field\nwait 0.1");
+        Run("mouse " + Field + "\nwait 0.1");
         Assert.True(keyboard.gameObject.activeSelf);
         Assert.Equal("old", keyboard.Text);
         Assert.False(HotkeyManager.Instance.HotkeysEnabled);
         keyboard.OnConfirm.Invoke("new text");
-        Assert.Equal("new text", Find<TMPro.TMP_InputField>("Canvas/Field").text);
+        Assert.Equal("new text", Find<TMPro.TMP_InputField>(Field).text);
         Assert.False(keyboard.gameObject.activeSelf);
         Assert.True(HotkeyManager.Instance.HotkeysEnabled);
     }
@@ -131,12 +134,16 @@ public class VRTests : EngineTest
         AssertNoErrors();
     }
 
-    // 8.23: in VR the journal's title and text fields type through the VR keyboard
+    // 8.23: in VR the journal's title and text fields type through the VR keyboard; the in-world journal opens without its image
+    // browser, so leaving a field closes the keyboard
     [Fact]
     public void Journal_fields_type_through_the_VR_keyboard()
     {
         Run(Headset);
         EnterRoom(Floor, multiUser: false);
+        LocalPlayer.Instance.SetLocalAppUser(new Melritec.Spaces.Platform.SpacesPlatformClient.AppUser { username = "bob", event_user = new Melritec.Spaces.Platform.SpacesPlatformClient.EventUser { event_role = "participant" } });
+        Run("click Canvas/JournalToggleButton\nwait 1");
+        Assert.True(Values.FindByPath("Canvas/Journal/InWorldPanel").activeSelf);
         var journal = Find<Melritec.Spaces.JournalController>("JournalController");
         VRKB.KeyboardBehaviour keyboard = Object.FindObjectOfType<VRKB.KeyboardBehaviour>(true);
         var title = Find<TMPro.TMP_InputField>("JournalController/inWorldTitleField");
