@@ -145,8 +145,10 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal("carol@example.com", Text(Welcome + "/emailDisplay"));
 
         Run("click " + Welcome + "/userNameButton");
+        Assert.Equal("Display name", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("  Carol Smith ");
         Run("click " + Welcome + "/uniqueUsernameButton");
+        Assert.Equal("User ID", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("Carol S!");
         Assert.Equal("Carol Smith", Text(Welcome + "/userNameText"));
         Assert.Equal("carol_s", Text(Welcome + "/uniqueUsernameText"));
@@ -223,6 +225,8 @@ public class AccountTests : EngineTest, IDisposable
         Launch();
         Run("call " + Menu + " MainMenuUI.OnButtonLogout");
         Assert.True(Active(Confirm + "/confirmDialogUI"));
+        Assert.Equal("Do you want to log out?", Text(Confirm + "/titleObject"));
+        Assert.Equal("Log out", Find<Text>(Confirm + "/confirmButton/Label").text);
         Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton\nwait 3");
 
         Assert.True(LocalPlayer.IsGuest);
@@ -303,12 +307,14 @@ public class AccountTests : EngineTest, IDisposable
         StoredLogin("alice-token", "alice@example.com");
         Launch();
         Run("click " + Menu + "/button_Enter_Code");
+        Assert.Equal("Enter the invite code", Text(Input + "/desktopDialog/inputField/Placeholder"));
         Answer("WRONG");
-        Assert.Equal(Find<MainMenuUI>(Menu).invalidCodeText.GetLocalizedString(), Text("Canvas/InfoPopup/messageText"));
+        Assert.Equal("This invite code is not valid.", Text("Canvas/InfoPopup/messageText"));
 
         Run("click " + Menu + "/button_Enter_Code");
         Answer("TEAM42");
         Assert.Equal("Team Room", Find<RoomEnteringPopup>("Canvas/RoomEnteringPopup").roomName.text);
+        Assert.True(Active("Canvas/RoomEnteringPopup/workspaceOwnerButtons"));
     }
 
     // 4.26
@@ -432,7 +438,7 @@ public class AccountTests : EngineTest, IDisposable
         Launch();
         Register("not an address");
         Assert.Null(mailedKey);
-        Assert.DoesNotContain("sent", Text(Welcome + "/messageText"));
+        Assert.Equal("Please enter a valid e-mail address.", Text(Welcome + "/messageText"));
 
         FinishRegistration("000000");
         Assert.Equal("Invalid key", Text(Welcome + "/messageText"));
@@ -494,20 +500,20 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal("1.84", Find<TMP_InputField>(Profile + "/userHeightInput").text);
     }
 
-    // 4.30: the button is VR-only (no headset here, so the desktop rig); the routine itself counts down and samples the camera
+    // 4.30: in VR the profile's calibration button counts down and takes the headset's height
     [Fact]
     public void Calibration_counts_down_and_takes_the_camera_height()
     {
         StoredLogin("alice-token", "alice@example.com");
+        Run("device Head \"Oculus Quest\"");
         Launch();
-        Run("click " + Menu + "/button_Avatar\nwait 1");
-        Assert.False(Active(Profile + "/heightCallibrationButton"));
-        Run("set Rigs/Desktop/Camera Transform.localPosition 0,1.62,0\ncall " + Profile + " ProfileWindowController.CalibrateAvatarHeight\nwait 5");
+        const string VRProfile = "StartMenu/MainMenu/content_Avatar";
+        Run("click StartMenu/MainMenu/button_Avatar\nwait 1\nset Rigs/VR/Camera Transform.localPosition 0,1.62,0\nclick " + VRProfile + "/heightCallibrationButton\nwait 5");
         Assert.Equal("Kalibrierung erfolgt in 1", Text("Canvas/InfoPopup/messageText"));
         Assert.Equal(new Vector3(0, 0, 0.8f), Find<HoloToolkit.Unity.SolverBodyLock>("Canvas/InfoPopup").offset);
         Run("wait 1.5");
         Assert.Equal(1.62f, LocalPlayer.LocalUserBodyHeight);
-        Assert.Equal("1.62", Find<TMP_InputField>(Profile + "/userHeightInput").text);
+        Assert.Equal("1.62", Find<TMP_InputField>(VRProfile + "/userHeightInput").text);
     }
 
     // 4.31
