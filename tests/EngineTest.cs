@@ -131,6 +131,14 @@ set Floor BoxCollider.size 20,0.1,20
             if (typeof(System.Delegate).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(bool)) f.SetValue(null, f.FieldType == typeof(bool) ? false : null);
     }
 
+    /// <summary>Runs frames until the condition holds, for what comes back in real time (downloads); false after 15 s.</summary>
+    protected static bool Until(System.Func<bool> condition)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition() && clock.Elapsed.TotalSeconds < 15) Run("frames 5");
+        return condition();
+    }
+
     protected static T Asset<T>(string name) => (T)(object)Runtime.Assets[name];
 
     protected static T Find<T>(string path) => Values.FindByPath(path).GetComponent<T>();

@@ -66,13 +66,6 @@ public class MediaTests : EngineTest, IDisposable
     /// Runs frames until the condition holds (at most 15 s of real time): the file dialogs answer on the thread pool,
     /// so their continuations arrive in real time, not game time.
     /// </summary>
-    static bool Until(Func<bool> condition)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!condition() && clock.Elapsed.TotalSeconds < 15) Run("frames 5");
-        return condition();
-    }
-
     string MakeFile(string name, int size)
     {
         string path = Path.Combine(data, name);

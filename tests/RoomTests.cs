@@ -519,8 +519,9 @@ set ToMeeting Transform.localPosition 5,1,0
     public void ABundlePreviewShowsTheBundlesThumbnail()
     {
         StartApp();
-        Run("object Thumb Image AssetBundlePreview\nset Thumb GameObject.active false\ncall Thumb AssetBundlePreview.SetIdentifier \"meetingroom\"\nset Thumb GameObject.active true\nwait 2");
+        Run("object Thumb Image AssetBundlePreview\nset Thumb GameObject.active false\ncall Thumb AssetBundlePreview.SetIdentifier \"meetingroom\"\nset Thumb GameObject.active true");
 
+        Assert.True(Until(() => Find<UnityEngine.UI.Image>("Thumb").sprite != null));
         Assert.EndsWith("files/thumbnails/content/meetingroom", Find<UnityEngine.UI.Image>("Thumb").sprite.name);
     }
     // 5.28-5.31: on the mobile rig the stick walks (after its dead zone), the pad turns, the run button toggles sprint and its icon
