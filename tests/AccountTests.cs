@@ -227,7 +227,9 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(Active(Confirm + "/confirmDialogUI"));
         Assert.Equal("Do you want to log out?", Text(Confirm + "/titleObject"));
         Assert.Equal("Log out", Find<Text>(Confirm + "/confirmButton/Label").text);
-        Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton\nwait 3");
+        Assert.Equal("Log out on all devices", Text(Confirm + "/toggleText"));
+        Assert.True(Find<Toggle>(Confirm + "/toggleOption").isOn);
+        Run("click " + Confirm + "/confirmButton\nwait 3");
 
         Assert.True(LocalPlayer.IsGuest);
         Assert.False(PlayerPrefs.HasKey(LocalPlayer.APP_USER_JSON));

@@ -206,6 +206,8 @@ namespace Melritec.Spaces
 
             titleObject.text = titleText;
             textObject.text = descriptionText;
+            this.toggleText.text = toggleText;
+            toggleOption.isOn = toggleDefault;
 
             toggleOption.gameObject.SetActive(true);
 
