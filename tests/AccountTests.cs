@@ -153,10 +153,21 @@ public class AccountTests : EngineTest, IDisposable
         Assert.Equal("Carol Smith", Text(Welcome + "/userNameText"));
         Assert.Equal("carol_s", Text(Welcome + "/uniqueUsernameText"));
 
+        // Someone takes the ID meanwhile: the server's refusal is shown.
+        using (var http = new System.Net.Http.HttpClient())
+        {
+            http.DefaultRequestHeaders.Add("Authorization", "Bearer alice-token");
+            http.PutAsync(server.BaseUrl + "users/me", new System.Net.Http.StringContent("{\"unique_username\":\"carol_s\"}", System.Text.Encoding.UTF8, "application/json")).Wait();
+        }
+        Run("call " + Welcome + " WelcomeUI.FinalizeRegistration\nwait 2");
+        Assert.Equal("The unique username carol_s is taken", Text(Welcome + "/messageText"));
+        Run("click " + Welcome + "/uniqueUsernameButton");
+        Answer("carol_s2");
+
         Run("call " + Welcome + " WelcomeUI.FinalizeRegistration\nwait 2");
         Assert.True(Active(Menu));
         Assert.Equal("Carol Smith", Text(Menu + "/displayNameText"));
-        Assert.Equal("carol_s", Text(Menu + "/uniqueUsernameText"));
+        Assert.Equal("carol_s2", Text(Menu + "/uniqueUsernameText"));
     }
 
     // 4.9 for a known address: the code logs the existing user in
@@ -243,7 +254,8 @@ public class AccountTests : EngineTest, IDisposable
     public void A_guest_logs_out_without_a_dialog()
     {
         Launch();
-        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName Guesty\ncall Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu");
+        Run("call LocalPlayer LocalPlayer.SetLocalPlayerName Guesty\ncall Rigs/Desktop/StartMenu StartMenuUI.SwitchToMainMenu\nframes 2");
+        Assert.True(Active(Menu + "/content_Avatar"));
         Run("call " + Menu + " MainMenuUI.OnButtonLogout\nwait 3");
         Assert.False(Active(Confirm + "/confirmDialogUI"));
         Assert.True(Active(Welcome + "/container_loginScreen"));
@@ -400,15 +412,27 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(Active(Menu));
         Assert.True(HotkeyManager.Instance.HotkeysEnabled);
 
+        // A follow-up question from OK stays open and gives its own answer; then hotkeys are back.
+        dialog.OpenPlayerConfirmDialog("Sure?", "No", "Yes", () => dialog.OpenObjectConfirmDialog("Really?", "No", "Yes", () => got = "follow-up ok", null, true), null, true);
+        Run("click " + Confirm + "/confirmButton");
+        Assert.True(Active(Confirm + "/confirmDialogUI"));
+        Run("click " + Confirm + "/confirmButton");
+        Assert.Equal("follow-up ok", got);
+        Assert.True(HotkeyManager.Instance.HotkeysEnabled);
+
+        // The menu closed since: an object dialog leaves it closed.
+        Run("call " + Menu + " MainMenuUI.CloseMenu");
         dialog.OpenObjectConfirmDialog("Delete?", "No", "Yes", () => got = "object ok", null, false);
         Run("click " + Confirm + "/confirmButton");
         Assert.Equal("object ok", got);
+        Assert.False(Active(Menu));
 
         dialog.OpenDropdownDialog("Pick", "No", "Yes", i => got = "option " + i, null, new[] { "a", "b", "c" }, 0, true);
         Run("select " + Confirm + "/dropdown 2\nclick " + Confirm + "/confirmButton");
         Assert.Equal("option 2", got);
 
         dialog.OpenToggleConfirmDialog(on => got = "toggle " + on, null, true, false);
+        Assert.True(Find<TextMeshProUGUI>(Confirm + "/textObject").enabled);
         Run("toggle " + Confirm + "/toggleOption on\nclick " + Confirm + "/confirmButton");
         Assert.Equal("toggle True", got);
     }

@@ -142,6 +142,8 @@ public class MainMenuUI: MonoBehaviour
         LocalPlayer.OnLocalDisplayNameChanged -= UpdateDisplayname;
         LocalPlayer.OnLocalUniqueNameChanged -= UpdateUniqueUsername;
         LocalPlayer.OnAppUserUpated -= UpdateCI;
+        var connectionManager = FindObjectOfType<FusionConnectionManager>();
+        if (connectionManager != null) connectionManager.OnConnectionStatusChanged -= UpdateScreen;
 
         // Cancels avatar loads still running for this menu.
         avatarLoader.cancelTokenSource.Cancel();
@@ -345,12 +347,12 @@ public class MainMenuUI: MonoBehaviour
         Debug.Log("MainMenuUI: UpdateCI");
 
         // UpdateCI first runs from Start, after the first OnEnable, so without a main campus it
-        // replaces whatever tab OnEnable picked with Workspaces. The role-based tab adjustments
-        // below run only when a main campus exists.
+        // moves to Workspaces only from the hidden campus page and keeps the tab OnEnable picked.
+        // The role-based tab adjustments below run only when a main campus exists.
         if (!CustomizationLoader.Instance.customizationSetting.hasMainCampus)
         {
             button_Campus.gameObject.SetActive(false);
-            OnButtonWorkpaces();
+            if (content_Campus.activeSelf) OnButtonWorkpaces();
         } else
         {
             if (CustomizationLoader.Instance.customizationSetting.useOrgCampus && LocalPlayer.GetCampusIdentifier() != null && LocalPlayer.GetCampusIdentifier() != "")

@@ -404,15 +404,15 @@ public class WelcomeUI : MonoBehaviour
     private void ValidateAppUserInfo(string username, string uniqueUsername)
     {
         // Only the success callback updates the fields, and it writes back the server's values,
-        // which can differ from what was typed. The failure callback is null, so a rejected value
-        // leaves the fields unchanged and shows no message.
+        // which can differ from what was typed. A rejected value leaves the fields unchanged and
+        // shows the server's message.
         SpacesPlatformClient.instance.ValidateAppUser(
             (SpacesPlatformClient.ApiMessage msg) =>
             {
                 userNameText.text = msg.app_user.username;
                 uniqueUsernameText.text = msg.app_user.unique_username;
             },
-            null,
+            CallbackOnFail,
             username,
             uniqueUsername
         );
@@ -427,20 +427,21 @@ public class WelcomeUI : MonoBehaviour
         }
 
         // Validation runs again before saving, and the saved names are the ones the server returns
-        // rather than the field texts. The login routine starts only after the update succeeds.
+        // rather than the field texts. The login routine starts only after the update succeeds;
+        // a rejection shows the server's message.
         SpacesPlatformClient.instance.ValidateAppUser((SpacesPlatformClient.ApiMessage msg) =>
             {
                 SpacesPlatformClient.instance.UpdateAppUser(
                     (SpacesPlatformClient.ApiMessage a) => { 
                         StartCoroutine(LoginRoutine());
                     },
-                    null,
+                    CallbackOnFail,
                     msg.app_user.username,
                     msg.app_user.unique_username,
                     null
                     );
             },
-            null,
+            CallbackOnFail,
             userNameText.text,
             uniqueUsernameText.text
         );

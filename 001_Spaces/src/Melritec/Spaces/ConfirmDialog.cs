@@ -207,6 +207,8 @@ namespace Melritec.Spaces
             titleObject.text = titleText;
             textObject.text = descriptionText;
             this.toggleText.text = toggleText;
+
+            textObject.enabled = true;
             toggleOption.isOn = toggleDefault;
 
             toggleOption.gameObject.SetActive(true);
@@ -223,34 +225,40 @@ namespace Melritec.Spaces
         }
 
         /// <summary>
-        /// Callbacks run before the dialog closes. A callback that opens another dialog here has
-        /// its callbacks cleared and its panel hidden by the two calls below.
+        /// Callbacks run after the dialog has closed, so a callback that opens another dialog
+        /// keeps it open, with its own callbacks and the hotkey state this dialog restored.
         /// </summary>
         void OnOK()
         {
-            if (callbackOnOK != null)
-                callbackOnOK();
-
-            if (dropdownCallbackOnOK != null)
-                dropdownCallbackOnOK(dropdown.value);
+            UnityAction ok = callbackOnOK;
+            UnityAction<int> dropdownOk = dropdownCallbackOnOK;
 
             // Cleared so that a second click before the panel hides cannot fire the callbacks
             // again.
             RemoveButtonCallbacks();
             CloseDialog();
+
+            if (ok != null)
+                ok();
+
+            if (dropdownOk != null)
+                dropdownOk(dropdown.value);
         }
 
         void OnCancel()
         {
             Debug.Log("OnCancel", this);
-            if (callbackOnCancel != null)
-                callbackOnCancel();
-
-            if (dropdownCallbackOnCancel != null)
-                dropdownCallbackOnCancel(dropdown.value);
+            UnityAction cancel = callbackOnCancel;
+            UnityAction<int> dropdownCancel = dropdownCallbackOnCancel;
 
             RemoveButtonCallbacks();
             CloseDialog();
+
+            if (cancel != null)
+                cancel();
+
+            if (dropdownCancel != null)
+                dropdownCancel(dropdown.value);
         }
 
         void CloseDialog()
@@ -283,6 +291,10 @@ namespace Melritec.Spaces
                 playerMenu.Open();
 
             }
+
+            // Reopened once: a later dialog that closed no menu must not reopen them.
+            wasStartMenuOpen = false;
+            wasPlayerMenuOpen = false;
         }
 
         void RemoveButtonCallbacks()
