@@ -218,6 +218,17 @@ public class MediaTests : EngineTest, IDisposable
         Assert.Contains(Runtime.Log, l => l.Contains("Using RAM cached journal"));
         Assert.Contains(Runtime.Log, l => l.Contains("Journal content unchanged, skipping save"));
         Assert.DoesNotContain(Runtime.Log, l => l.StartsWith("[Exception]") && l.Contains("Journal"));
+
+        // A save that fails is kept: reopened with the server back, the edit shows and the next close sends it.
+        Run("click Canvas/JournalToggleButton\nwait 1\ntype " + Entries + "/JournalText(Clone)/inputField \"offline edit\"");
+        server.Stop();
+        Run("key Escape");
+        Assert.True(Until(() => Runtime.Log.Any(l => l.Contains("Failed to save Journal"))));
+        server.Start();
+        Run("click Canvas/JournalToggleButton\nwait 1");
+        Assert.Equal("offline edit", JournalEntries[0].GetComponent<JournalTextField>().GetText());
+        Run("key Escape");
+        Assert.True(Until(() => (string)ServerJournal()["entries"][0]["content"] == "offline edit"));
     }
 
     // 8.17, 8.22, 8.24: a screenshot from the journal is uploaded as "yyyy-MM-dd_HH-mm.jpg" and becomes an image entry;
@@ -239,6 +250,10 @@ public class MediaTests : EngineTest, IDisposable
         Assert.True(Until(() => System.IO.File.Exists(target)));
         Assert.StartsWith("%PDF", System.IO.File.ReadAllText(target));
         Assert.Equal(id, (string)ServerJournal()["entries"].Single(e => (string)e["type"] == "image")["content"]);
+
+        // An image picked in the browser, which closes before it has loaded, stays and gets its image.
+        Run("call JournalController JournalController.AddImageFieldOnTop\nwait 2\nclick " + Journal + "/Browser/List/listParent/pic.png\ncall JournalController JournalController.CloseMediaBrowser");
+        Assert.True(Until(() => JournalEntries.Any(e => e.GetComponent<JournalImageField>()?.GetImageID() == "media-pic" && e.GetComponentInChildren<RawImage>().texture != null)));
     }
 
     // Journal rules: a user who is no event user gets neither the button nor the panel; with the server unreachable the

@@ -81,7 +81,7 @@ namespace Melritec.Spaces
         private static bool initialLoadCompleted;
         /// <summary>
         /// Set when a changed save is sent and cleared only in that save's success callback. While
-        /// it is set, LoadJournal goes back to the backend instead of using cachedJournalJson.
+        /// it is set, SaveJournal sends cachedJournalJson again even when the journal is unchanged.
         /// </summary>
         private static bool journalModifiedSinceLastSave;
 
@@ -245,8 +245,8 @@ namespace Melritec.Spaces
                 activeJournal = journals[0];
             }
 
-            // The journal reloads on every open. While no save is pending it comes from the RAM
-            // cache; otherwise it is fetched from the backend.
+            // The journal reloads on every open. Once loaded it comes from the RAM cache, which holds
+            // the last saved or loaded JSON; otherwise it is fetched from the backend.
             LoadJournal();
         }
 
@@ -322,9 +322,8 @@ namespace Melritec.Spaces
             string json = JsonUtility.ToJson(serializable, true);
             
             // The cache is updated before the request completes. If the save fails, the dirty flag
-            // stays set, so the next LoadJournal fetches from the backend rather than trusting
-            // this unsent JSON.
-            if (!string.Equals(cachedJournalJson, json))
+            // stays set, so the next SaveJournal sends this JSON again even when nothing changed.
+            if (!string.Equals(cachedJournalJson, json) || journalModifiedSinceLastSave)
             {
                 cachedJournalJson = json;
                 journalModifiedSinceLastSave = true;
@@ -345,10 +344,10 @@ namespace Melritec.Spaces
 
         public void LoadJournal()
         {
-            // The cache is used only after a completed load and with no save still pending. For
-            // example, reopening right after a successful save reuses the saved JSON without a
-            // network call.
-            if (initialLoadCompleted && !journalModifiedSinceLastSave && !string.IsNullOrEmpty(cachedJournalJson))
+            // The cache is used after a completed load, also while a save is pending or has failed,
+            // as it holds the user's last edits. For example, reopening right after a save reuses
+            // the saved JSON without a network call.
+            if (initialLoadCompleted && !string.IsNullOrEmpty(cachedJournalJson))
             {
                 Debug.Log("Using RAM cached journal (no changes since last save)");
                 ProcessJournalJson(cachedJournalJson, "RAM Cache");
@@ -700,8 +699,8 @@ namespace Melritec.Spaces
         }
         
         /// <summary>
-        /// Applies the image to whichever field is active. For a network load, that field is read
-        /// again when the load finishes, not at the time of this call.
+        /// Applies the image to whichever field is active at the time of this call, also when a
+        /// network load finishes later.
         /// </summary>
         public void SetImageContent(string mediaObjectID)
         {
@@ -720,12 +719,14 @@ namespace Melritec.Spaces
                 return;
             }
 
+            // The ID is set at once, so closing the browser before the load finishes keeps the
+            // entry, and the image goes to the field that was active when it was picked.
+            JournalImageField imageField = activeImageField;
+            imageField.SetImageID(mediaObjectID);
             StartCoroutine(LoadImageContent(mediaObjectID,
                 texture => {
-                    // If the media browser has closed in the meantime, activeImageField is null by
-                    // the time this runs.
-                    activeImageField.SetImage(texture);
-                    activeImageField.SetImageID(mediaObjectID);
+                    if (imageField == null) return;
+                    imageField.SetImage(texture);
                     Debug.Log("Texture loaded successfully!");
                 },
                 () => {
