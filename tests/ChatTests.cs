@@ -334,6 +334,9 @@ public class ChatTests : EngineTest, IDisposable
         Run("select " + Input + "/_targetDropdown 2\nframes 1");
         Assert.Equal(MessageTarget.CurrentEvent, Chat.CurrentMessageTarget);
         Run("select " + Input + "/_targetDropdown 1\nframes 1");
+        Chat.RequestInputFocus();
+        Assert.Equal(2, Find<TMP_Dropdown>(Input + "/_targetDropdown").value);
+        Run("select " + Input + "/_targetDropdown 1\nframes 1");
         Assert.True(Values.FindByPath("Canvas/Chat/UserSearch").activeSelf);
         Transform results = Values.FindByPath("Canvas/Chat/UserSearch/_resultsParent").transform;
         Assert.Equal(1, results.childCount); // carl, not bob himself

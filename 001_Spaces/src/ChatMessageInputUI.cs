@@ -107,10 +107,11 @@ public class ChatMessageInputUI : MonoBehaviour
 
     protected void OnRequestInputFocus(ChatController controller)
     {
-        // A focus request leaves user search, because the text input is not active in that mode.
+        // A focus request leaves user search, because the text input is not active in that mode;
+        // the mode and dropdown go back to the controller's current target.
         if (_mode == Mode.UserSearch)
         {
-            ChangeMode(Mode.PublicChat);
+            OnMessageTargetChanged(_controller);
         }
         _textInput.Select();
         _textInput.ActivateInputField();
