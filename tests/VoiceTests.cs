@@ -246,14 +246,20 @@ set Radio Melritec.Spaces.SpacesAudioSource.audioChannel Music
 asset Settings Spaces.CustomizationSetting
 set Settings secondaryButtonColor 0,0,1
 set Settings secondaryButtonTextColor 1,1,0
+set Settings mainForegroundColor 0,1,1
 object CustomizationLoader CustomizationLoader
 set CustomizationLoader CustomizationLoader.customizationSetting @Settings
 object Button Image CustomColor
 object Button/Label TextMeshProUGUI
-set Button CustomColor.colorSelection SecondaryButtonColor");
+set Button CustomColor.colorSelection SecondaryButtonColor
+object Panel Image CustomColor
+object Panel/Label TextMeshProUGUI
+set Panel CustomColor.colorSelection MainBackgroundColor");
         Run("frames 1");
         Assert.Equal(new Color(0, 0, 1), Find<Image>("Button").color);
         Assert.Equal(new Color(1, 1, 0), Find<TextMeshProUGUI>("Button/Label").color);
+        Assert.Equal(new Color(0.15f, 0.15f, 0.15f, 0.8f), Find<Image>("Panel").color);
+        Assert.Equal(new Color(0, 1, 1), Find<TextMeshProUGUI>("Panel/Label").color);
     }
 
     // 10.39, 10.43-10.45: the developer helpers log what they measure

@@ -32,6 +32,16 @@ public class CustomColor : MonoBehaviour
                 colorSelected = CustomizationLoader.Instance.customizationSetting.secondaryButtonColor;
                 colorTextSelected = CustomizationLoader.Instance.customizationSetting.secondaryButtonTextColor;
                 break;
+
+            case ColorSelection.MainBackgroundColor:
+                colorSelected = CustomizationLoader.Instance.customizationSetting.mainBackgroundColor;
+                colorTextSelected = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
+                break;
+
+            case ColorSelection.MainForegroundColor:
+                colorSelected = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
+                colorTextSelected = CustomizationLoader.Instance.customizationSetting.mainForegroundColor;
+                break;
         }
 
         //Update Color

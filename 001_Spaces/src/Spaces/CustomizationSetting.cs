@@ -18,7 +18,7 @@ namespace Spaces
         public Color secondaryButtonTextColor = Color.white;
         
         public Color mainBackgroundColor = new Color(0.15f, 0.15f, 0.15f, 0.8f);
-        public Color mainForegroundColor = new Color32(1, 1, 1, 255);
+        public Color mainForegroundColor = new Color32(255, 255, 255, 255);
 
         [Header("Start Room")]
         public string startRoom;
