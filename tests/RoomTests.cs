@@ -481,6 +481,8 @@ set ToMeeting Transform.localPosition 5,1,0
         Run("key Tab\nframes 1\nkey Delete\nframes 1\nkey H\nframes 1\nkey Return\nframes 1\nkey Escape\nframes 1");
 
         Assert.Equal(new[] { "view", "delete", "help", "chat", "escape", "close" }, heard);
+        Run("call HotkeyManager HotkeyManager.DisableClosePopupHotkey\nkey Escape\nframes 1");
+        Assert.Equal(new[] { "view", "delete", "help", "chat", "escape", "close", "escape" }, heard);
     }
 
     // 5.38: while typing, hotkeys and the rig pause, then come back

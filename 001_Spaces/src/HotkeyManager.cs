@@ -110,6 +110,7 @@ public class HotkeyManager : Singleton<HotkeyManager>
     public bool EditmodeHotkeyEnabled => enableEditHotkey;
     bool enableMenuHotkey = true;
     bool enableChatHotkey = true;
+    bool enableClosePopupHotkey = true;
 
     protected override void Awake()
     {
@@ -387,12 +388,12 @@ public class HotkeyManager : Singleton<HotkeyManager>
 
     public void DisableClosePopupHotkey()
     {
-        enableChatHotkey = true;
+        enableClosePopupHotkey = false;
     }
 
     public void EnableClosePopupHotkey()
     {
-        enableChatHotkey = false;
+        enableClosePopupHotkey = true;
     }
 
     public void EnableForcedFirstPerson()
@@ -697,8 +698,8 @@ public class HotkeyManager : Singleton<HotkeyManager>
             }
         }
 
-        // Help, chat and close-popup only raise events and ignore their own enable flags.
-        // Subscribers decide what happens.
+        // Help and chat only raise events and ignore their own enable flags; close-popup is
+        // raised only while enabled. Subscribers decide what happens.
         if (Input.GetKeyDown(toggleHelpHotkey))
         {
             OnToggleHelpDown?.Invoke();
@@ -709,7 +710,7 @@ public class HotkeyManager : Singleton<HotkeyManager>
             OnToggleChatDown?.Invoke();
         }
 
-        if(Input.GetKeyDown(closePopupHotkey))
+        if(Input.GetKeyDown(closePopupHotkey) && enableClosePopupHotkey)
         {
             OnClosePopup?.Invoke();
         }
