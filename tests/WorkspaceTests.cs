@@ -412,6 +412,8 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.Equal("https://example.com/docs", Find<Melritec.Spaces.UILinkButton>("LinkButton/button").url);
         InspectorRow<LinkButtonSettings>("Link URL", "http://example.com");
         Assert.Equal("http://example.com", Wo("LinkButton").link);
+        InspectorRow<LinkButtonSettings>("Link URL", "www.example.com");
+        Assert.Equal("https://www.example.com", Wo("LinkButton").link);
     }
 
     // 7.25: the "Color" row tints every renderer and networks the colour; when the property goes, the colours come back

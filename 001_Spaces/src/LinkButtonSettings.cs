@@ -107,8 +107,7 @@ public class LinkButtonSettings : MonoBehaviour
     url = url.Replace("\n", "").Replace("\r", "").Trim();
     // Check if URL already has a protocol (case-insensitive)
     if (url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
-        url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-        url.StartsWith("www.", StringComparison.OrdinalIgnoreCase))
+        url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
     {
       return url;
     }
