@@ -93,6 +93,8 @@ public class PlayerInfo : MonoBehaviour
         // for microphone synchronization from network we need to await a little at this point
         // so that all variables are already set.
         await UniTask.Delay(100);
+        // The entry may have been destroyed during the wait.
+        if (this == null) return;
 
         // initialize
         UpdatePlayerInfo();

@@ -549,8 +549,7 @@ namespace Spaces
 
         /// <summary>
         /// Saved values are in dB and go straight to the mixer, and the sliders get the linear
-        /// value back. Defaults are used for keys never saved, although the defaults are slider
-        /// values, not dB.
+        /// value back. Defaults are used for keys never saved, converted from slider values to dB.
         /// </summary>
         public void LoadVolumeSettings()
         {
