@@ -38,6 +38,9 @@ public class MediaTests : EngineTest, IDisposable
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
         PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
         SFB.StandIn.Dialogs.Install();
+        // The built-in avatars, as the README's start registers them: alice has none, so her menu opens on the profile,
+        // which gives her one of them.
+        for (int i = 1; i <= 4; i++) ReadyPlayerMe.StandIn.AvatarService.Register("avatarbuiltin0000000000" + i);
 
         Load("Main_XR_Fusion", scene);
         Run("wait 3\nclick Rigs/Desktop/StartMenu/MainMenu/button_MediaCenter\nwait 1");

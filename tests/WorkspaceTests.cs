@@ -257,7 +257,8 @@ public class WorkspaceTests : EngineTest, IDisposable
     [Fact]
     public void A_workspace_is_created_from_a_template_and_listed()
     {
-        OpenWindow(open: false);
+        // Alice wears a built-in avatar, so her menu opens on the workspace list (a user without one gets the profile).
+        OpenWindow(seed => seed["users"][0]["rpm_avatar_id"] = "avatarbuiltin00000000001", open: false);
         PickTemplate();
         Assert.Equal("Meeting", Text(Tile + "/nameText"));
         Assert.Equal("Meeting", Text(Window + "/templateName"));
