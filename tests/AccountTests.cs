@@ -41,8 +41,8 @@ public class AccountTests : EngineTest, IDisposable
             seed["workspaces"][0]["invite_code"] = "TEAM42";
             ((JArray)seed["organizations"]).Add(new JObject { ["identifier"] = "org-other", ["name"] = "Other Org" });
             ((JArray)seed["users"][0]["member_organizations"]).Add("Other Org");
-            // Alice wears a built-in avatar: for a user without one the profile picks one at random, which
-            // refetches the user and turns the main menu back to its first tab.
+            // Alice wears a built-in avatar: a user without one has the main menu open on the profile, which
+            // picks one at random and refetches the user.
             seed["users"][0]["rpm_avatar_id"] = "avatarbuiltin00000000001";
         }, out server);
         server.Output = line => { Match m = Regex.Match(line, @"registration key (\d+)"); if (m.Success) mailedKey = m.Groups[1].Value; };
