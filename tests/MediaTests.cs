@@ -260,7 +260,7 @@ public class MediaTests : EngineTest, IDisposable
     }
 
     // 8.3: a workspace's image medium shows on its quad at the image's aspect; a GLB medium is read through the glTF
-    // reader into child objects and gets a collider.
+    // reader into child objects and gets a collider; one that is no model fails to its object.
     [Fact]
     public void WorkspaceMediaShowImageAtAspectAndModel()
     {
@@ -270,9 +270,11 @@ public class MediaTests : EngineTest, IDisposable
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_AUTH_TOKEN, "alice-token");
             PlayerPrefs.SetString(SpacesPlatformClient.PPREF_USER_EMAIL, "alice@example.com");
             ((JArray)seed["media"]).Add(new JObject { ["identifier"] = "media-tri", ["name"] = "tri.glb", ["owner"] = "alice", ["file"] = "tri.glb" });
+            ((JArray)seed["media"]).Add(new JObject { ["identifier"] = "media-bad", ["name"] = "bad.glb", ["owner"] = "alice", ["file"] = "pic.png" });
             seed["workspaces"][0]["snapshot"] = JObject.Parse(@"{data: [
                 {name: 'wide.png', id: 11, type: 0, identifier: 'media-apic', mediumType: 4, position: {x: 0, y: 1, z: 2}, isInteractable: true},
-                {name: 'tri.glb', id: 12, type: 0, identifier: 'media-tri', mediumType: 2, position: {x: 2, y: 1, z: 2}, isInteractable: true}]}");
+                {name: 'tri.glb', id: 12, type: 0, identifier: 'media-tri', mediumType: 2, position: {x: 2, y: 1, z: 2}, isInteractable: true},
+                {name: 'bad.glb', id: 13, type: 0, identifier: 'media-bad', mediumType: 2, position: {x: 4, y: 1, z: 2}, isInteractable: true}]}");
         });
         Run("wait 3\ncall RoomController RoomController.EnterWorkspace \"ws-team\" null true\nwait 8");
         Transform quad = Values.FindByPath("wide.png/Quad").transform;
@@ -281,6 +283,7 @@ public class MediaTests : EngineTest, IDisposable
         GameObject model = Values.FindByPath("tri.glb");
         Assert.True(Until(() => model.GetComponent<BoxCollider>() != null));
         Assert.NotEmpty(model.transform.Cast<Transform>());
+        Assert.True(Until(() => Runtime.Log.Any(l => l.Contains("Loading failed, abort"))));
     }
 
     // 8.7-8.9, 8.11, 8.12: a room's content holder gets a networked wall in its place with a page per item (a media id
@@ -403,18 +406,21 @@ public class MediaTests : EngineTest, IDisposable
         Assert.False(Values.FindByPath(Row + "/defaultIcon").activeSelf);
     }
 
-    // 8.2: a file handed over by code ("PATH NAME") takes the same upload; a model gets a rendered thumbnail, which its
-    // row then shows.
+    // 8.2: a file handed over by code ("PATH NAME", the path may hold spaces, the name may be left out) takes the same
+    // upload; a model gets a rendered thumbnail, which its row then shows.
     [Fact]
     public void UploadFromCodeMakesAModelThumbnail()
     {
-        string path = Path.Combine(data, "tri.glb");
+        string path = Path.Combine(Directory.CreateDirectory(Path.Combine(data, "my models")).FullName, "tri.glb");
         System.IO.File.WriteAllBytes(path, Convert.FromBase64String(TriangleGlb));
         Run("call MediaController MediaController.OnFileUpload \"" + path + " Triangle\"");
         Assert.True(Until(() => Exists(Rows + "/tri.glb")));
         string id = (string)ServerMedia().Single(m => (string)m["name"] == "tri.glb")["identifier"];
         Assert.True(Until(() => Find<Image>(Rows + "/tri.glb/Preview").sprite?.name == Thumbnail(server, id)));
         Assert.True(Until(() => !PopupShown));
+        System.IO.File.Copy(path, Path.Combine(data, "tri2.glb"));
+        Run("call MediaController MediaController.OnFileUpload \"" + Path.Combine(data, "tri2.glb") + "\"");
+        Assert.True(Until(() => Exists(Rows + "/tri2.glb")));
         AssertNoErrors();
     }
 }

@@ -480,12 +480,11 @@ namespace Melritec.Spaces
             gltfAsset.LoadOnStartup = false;
             gltfAsset.Url = url;
 
-            // When loading fails, CallbackOnFail is never invoked, so callers learn about success
-            // only through the success callback.
             var success = await gltfAsset.Load(url);
             if (!success)
             {
                 Debug.LogError("Loading of object failed, abort!", rootObject);
+                CallbackOnFail?.Invoke();
                 return;
             }
 
@@ -513,6 +512,7 @@ namespace Melritec.Spaces
             if (tex == null)
             {
                 Debug.LogError("Loading of image failed, abort!", rootObject);
+                CallbackOnFail?.Invoke();
                 return false;
             }
 
@@ -576,6 +576,7 @@ namespace Melritec.Spaces
             if (url == null)
             {
                 Debug.LogWarning("Failed to retrieve backend URL for media object.", workspaceObject);
+                CallbackOnFail?.Invoke();
                 yield break;
             }
 
@@ -624,9 +625,10 @@ namespace Melritec.Spaces
         {
             Debug.Log("OnFileUpload(" + url + ")");
 
-            // Expects "path name" separated by a single space. A path that contains spaces is
-            // split wrongly, and input without a space has no data[1].
-            string[] data = url.Split(' ');
+            // Expects "path name" separated at the last space, so the path may contain spaces;
+            // input without a space is a path with no name.
+            int split = url.LastIndexOf(' ');
+            string[] data = split < 0 ? new[] { url, null } : new[] { url.Substring(0, split), url.Substring(split + 1) };
 
             StartCoroutine(UploadFileRoutine(data[0], objectName: data[1]));
         }
