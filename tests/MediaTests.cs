@@ -381,6 +381,10 @@ public class MediaTests : EngineTest, IDisposable
         Run("click RuntimeEditor/Popup/SpacesMediaBrowserRTE/listParent/up.png\nwait 2");
         Assert.Equal(new[] { Id, (string)ServerMedia().Single(m => (string)m["name"] == "up.png")["identifier"] }, wo.mediaWallImageIds);
         Assert.Equal(2, Values.FindByPath("MediaWall/Wall/pageHolder").transform.childCount);
+
+        // a list longer than the networked field keeps the items that fit
+        Run(string.Concat(Enumerable.Repeat("call MediaWall MediaWallContentManager.AddMedia \"" + Id + "\"\n", 13)) + "frames 2");
+        Assert.Equal(14, wo.GetProperties().mediaWallImageIds.Length);
     }
 
     /// <summary>One triangle, 2 units wide, as a GLB.</summary>

@@ -36,8 +36,8 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 	[Networked(OnChanged = nameof(WorkspaceObjectTypeChanged)), HideInInspector] public WorkspaceObjectType workspaceObjectType { get; set; }
 	[Networked(OnChanged = nameof(MediaWallActivationRadiusChanged))] public float mediaWallActivationRadius { get; set; } = 20;
     /// <summary>
-    /// Holds a JSON string array in at most 512 characters; a long list of ids can overflow this
-    /// capacity, so keep lists short.
+    /// Holds a JSON string array in at most 512 characters; items of a longer list that do not fit
+    /// are left out, so keep lists short.
     /// </summary>
     [Networked(OnChanged = nameof(MediaWallImageIdsChanged))] public NetworkString<_512> mediaWallImageIdsJson { get; set; }
     [Networked(OnChanged = nameof(MediaWallURLsChanged))] public NetworkString<_512> mediaWallURLsJson { get; set; }
@@ -94,7 +94,15 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
         // Null and empty arrays both become an empty string, so the networked field never holds
         // "[]" for an empty list; the getter turns either form back into an empty array.
         if (array == null || array.Length == 0) return "";
-            return JsonConvert.SerializeObject(array);
+        // The last items are left out until the list fits the 512 networked characters, as a
+        // list cut off there would read back empty.
+        string json = JsonConvert.SerializeObject(array);
+        int count = array.Length;
+        while (json.Length > 512)
+            json = JsonConvert.SerializeObject(array.Take(--count).ToArray());
+        if (count < array.Length)
+            Debug.LogWarning($"Only {count} of {array.Length} items fit the networked list; the rest are not kept.", this);
+        return json;
     }
 
     private string[] DeserializeStringArray(string json)
@@ -636,24 +644,18 @@ public class WorkspaceObjectProperties
             return false;
         }
 
-        // When both image id lists are null the method returns here and the URL lists are never
-        // compared.
-        if (mediaWallImageIds == null && other.mediaWallImageIds == null)
-        {
-            return true;
-        }
-
-        if (mediaWallImageIds == null || other.mediaWallImageIds == null)
+        // Two null image id lists are alike; the URL lists are compared after them either way.
+        if ((mediaWallImageIds == null) != (other.mediaWallImageIds == null))
         {
             return false;
         }
 
-        if (mediaWallImageIds.Length != other.mediaWallImageIds.Length)
+        if (mediaWallImageIds != null && mediaWallImageIds.Length != other.mediaWallImageIds.Length)
         {
             return false;
         }
 
-        for (int i = 0; i < mediaWallImageIds.Length; i++)
+        for (int i = 0; mediaWallImageIds != null && i < mediaWallImageIds.Length; i++)
         {
             if (mediaWallImageIds[i] != other.mediaWallImageIds[i])
             {
