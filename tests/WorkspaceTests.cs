@@ -72,19 +72,26 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.False(Dirty());
     }
 
-    // 7.4: restored objects are registered by their id; a despawned one leaves the list
+    // 7.4, 7.3: restored objects are registered by their id; one another player adds while a throttled dirty check runs
+    // makes the workspace dirty; a despawned one leaves the list
     [Fact]
     public void Workspace_objects_are_tracked_by_id()
     {
-        EnterWorkspace();
+        EnterWorkspace(BuiltInsInSnapshot);
         Assert.Same(Note.GetComponent<WorkspaceObject>(), WorkspaceController.workspaceObjectsById[4242]);
         Assert.NotEqual(4242u, WorkspaceController.Instance.GetNewUniqueId());
+        Run("remote join Bob\nframes 1");
+        WorkspaceController.Instance.WorkspaceIsDirty();
+        Run("frames 2\nremote spawn Bob Cube WorkspaceObject.isPersisted=false WorkspaceObject.workspaceObjectId=77\nframes 5");
+        Assert.True(WorkspaceController.workspaceObjectsById.ContainsKey(77));
+        Assert.True(Dirty());
         UnityEngine.Object.FindObjectOfType<Fusion.NetworkRunner>().Despawn(Note.GetComponent<Fusion.NetworkObject>());
         Run("frames 2");
         Assert.False(WorkspaceController.workspaceObjectsById.ContainsKey(4242));
     }
 
-    // 7.28, 7.3, 7.1: a recoloured note makes the workspace dirty; saving posts the snapshot and cleans it
+    // 7.28, 7.3, 7.1: a recoloured note makes the workspace dirty, also after a save that failed; saving posts the
+    // snapshot and cleans it
     [Fact]
     public void A_styled_note_makes_the_workspace_dirty_until_it_is_saved()
     {
@@ -92,6 +99,10 @@ public class WorkspaceTests : EngineTest, IDisposable
         Run("call Note StickyNote.OnSetColor 3\ncall Note StickyNote.OnSetSize 0\nframes 3");
         Assert.Equal(Values.FindByPath("Note/colorButtonParent/green").GetComponent<UnityEngine.UI.Image>().color, Sticky.noteMesh.sharedMaterial.color);
         Assert.Equal(new Vector3(0.1f, 0.1f, 0.1f), Sticky.noteObjectParent.transform.localScale);
+        server.Stop();
+        Run("call WorkspaceController WorkspaceController.Save");
+        Assert.True(Until(() => !WorkspaceController.Instance.IsSaving));
+        server.Start();
         Assert.True(Dirty());
 
         Run("call WorkspaceController WorkspaceController.Save\nwait 1");
@@ -330,6 +341,11 @@ public class WorkspaceTests : EngineTest, IDisposable
         Run("set " + Window + " GameObject.active true\ncall " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " [{uuid=\"user-carol\",username=\"Carol\"}]\n" +
             "click " + Window + "/userListHolder/UserRow(Clone)/Button\nframes 1\nclick " + Window + "/saveAccessChangesButton\nwait 1");
         Assert.Empty(Platform("workspaces/ws-team")["app_users"]);
+
+        // a member update the platform refuses (the member's account is gone) keeps the window open with the change
+        Run("set " + Window + " GameObject.active true\ncall " + Window + " Spaces.Workspace.UI.EditWorkspaceWindowController.Setup_AccessWorkspace " + Team + " [{uuid=\"user-gone\",username=\"Gone\"}]\n" +
+            "click " + Window + "/userListHolder/UserRow(Clone)/Button\nframes 1\nclick " + Window + "/saveAccessChangesButton\nwait 1");
+        Assert.True(Values.FindByPath(Window).activeSelf);
     }
 
     // 7.11: a generated invite code is shown
@@ -447,7 +463,8 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.Equal(Color.blue, Find<MeshRenderer>("Cube").sharedMaterial.color);
     }
 
-    // 7.19: a hierarchy row's lock toggle shows the object's networked lock, takes authority from another player and writes it
+    // 7.19: a hierarchy row's lock toggle shows the object's networked lock, takes authority from another player and writes it;
+    // a destroyed row no longer listens to the object
     [Fact]
     public void The_hierarchy_lock_toggle_takes_authority_and_follows_remote_changes()
     {
@@ -465,6 +482,9 @@ public class WorkspaceTests : EngineTest, IDisposable
         Assert.False(Wo("Cube").mediumIsInteractable);
         Run("remote set Bob Cube WorkspaceObject.mediumIsInteractable true\nframes 2");
         Assert.True(toggle.isOn);
+        UnityEngine.Object.Destroy(Values.FindByPath("Rows"));
+        Run("frames 1");
+        Assert.Null(Wo("Cube").OnInteractabilityChanged);
     }
 
     // 7.21: in VR the hand that touches an object grabs it with the trigger; holding the primary button 3 s then deletes it, with
@@ -489,7 +509,8 @@ public class WorkspaceTests : EngineTest, IDisposable
     }
 
     // 7.30-7.33 (dev helpers): the bounds box matches the collider and shows in edit mode, the selection gizmo groups its
-    // handles, DumpJSON logs the snapshot, AddBoxCollider adds a collider
+    // handles and puts its corners on the collider's, RecalculateCollider fits the renderers, DumpJSON logs the snapshot,
+    // AddBoxCollider adds a collider
     [Fact]
     public void The_dev_helpers_draw_bounds_and_dump_the_workspace()
     {
@@ -503,10 +524,17 @@ public class WorkspaceTests : EngineTest, IDisposable
 
         Run("object Cube/side SelectionGizmo\nframes 1");
         Assert.Equal(8, Find<SelectionGizmo>("Cube/side").bound.Corners.Length);
+        Bounds side = Find<BoxCollider>("Cube/side").bounds;
+        Assert.Equal(new[] { side.min, side.max }, new[] { Find<SelectionGizmo>("Cube/side").bound.Corners[2], Find<SelectionGizmo>("Cube/side").bound.Corners[5] });
         Assert.NotNull(Values.FindByPath("Cube/side/BoundTransforms/Corners"));
 
         Run("call WorkspaceController WorkspaceController.DumpJSON");
         Assert.Contains(Runtime.Log, l => l.Contains("\"name\": \"Portal\""));
+
+        Run("call Cube ModifiableObject.RecalculateCollider");
+        Bounds both = Find<MeshRenderer>("Cube").bounds;
+        both.Encapsulate(Find<MeshRenderer>("Cube/side").bounds);
+        Assert.Equal(both.size, Find<BoxCollider>("Cube").bounds.size);
 
         int colliders = Values.FindByPath("Cube").GetComponents<BoxCollider>().Length;
         Run("call Cube ModifiableObject.AddBoxCollider");

@@ -84,6 +84,8 @@ public class WorkspaceController : MonoBehaviour
             return;
         }
 
+        // The saved baseline comes back if the post fails, so the unsaved changes stay dirty.
+        Dictionary<uint, WorkspaceObjectProperties> savedBaseline = propertiesById;
         UpdateWorkspaceObjectsById();
         UpdatePropertiesById();
 
@@ -109,6 +111,7 @@ public class WorkspaceController : MonoBehaviour
             syncer?.SetSavedAt();
         }, (msg) => {
             IsSaving = false;
+            propertiesById = savedBaseline;
             LogMessageCallback(msg);
         }, workspaceIdentifier, serializedWorkspaceContainer);
     }
@@ -305,8 +308,17 @@ public class WorkspaceController : MonoBehaviour
             yield break;
         }
 
-        foreach(WorkspaceObject wo in workspaceObjectsById.Values)
+        // A copy, as objects can register or leave while the throttled check waits a frame; one
+        // destroyed meanwhile has left the workspace, which makes it dirty.
+        foreach(WorkspaceObject wo in workspaceObjectsById.Values.ToList())
         {
+            if (wo == null)
+            {
+                isDirty = true;
+                dirtyCheckRoutine = null;
+                yield break;
+            }
+
             // Relies on the properties type's Equals to compare the current state with the saved
             // one.
             if(!propertiesById.ContainsKey(wo.workspaceObjectId) || !wo.GetProperties().Equals(propertiesById[wo.workspaceObjectId]))
