@@ -444,9 +444,10 @@ namespace Spaces.Workspace.UI
         }
 
         /// <summary>
-        /// Sends the member diff only if something changed, then always sends the public flag via
-        /// UpdateWorkspace (name and description null). The two requests are not chained, and the
-        /// pending lists are cleared only when the second succeeds.
+        /// Sends the member diff only if something changed, then the public flag via
+        /// UpdateWorkspace (name and description null) once the member diff is saved. The pending
+        /// lists are cleared only when the second succeeds, so a failed request keeps them and the
+        /// window open.
         /// </summary>
         public void UpdateWorkspaceAccess(){
             string[] users_to_add= null;
@@ -469,22 +470,30 @@ namespace Spaces.Workspace.UI
             if (users_to_add != null || users_to_remove != null)
             {
                 SpacesPlatformClient.instance.UpdateWorkspaceAccess(
-                    (SpacesPlatformClient.ApiMessage msg) => { },
+                    (SpacesPlatformClient.ApiMessage msg) => { UpdatePublicFlag(); },
                     null,
                     currentWorkspace.identifier,
                     users_to_add,
                     users_to_remove
                 );
             }
-            SpacesPlatformClient.instance.UpdateWorkspace(
-                (SpacesPlatformClient.ApiMessage msg) => {
-                    addedUsersToWorkspace.Clear();
-                    removedUsersFromWorkspace.Clear();
-                    CloseWindow();
-                },
-                null,
-                currentWorkspace.identifier, null, null, workspacePublicToggle.isOn
-            );
+            else
+            {
+                UpdatePublicFlag();
+            }
+
+            void UpdatePublicFlag()
+            {
+                SpacesPlatformClient.instance.UpdateWorkspace(
+                    (SpacesPlatformClient.ApiMessage msg) => {
+                        addedUsersToWorkspace.Clear();
+                        removedUsersFromWorkspace.Clear();
+                        CloseWindow();
+                    },
+                    null,
+                    currentWorkspace.identifier, null, null, workspacePublicToggle.isOn
+                );
+            }
         }
 
         public void Setup_InviteCode(Melritec.Spaces.Platform.SpacesPlatformClient.Workspace workspace)
