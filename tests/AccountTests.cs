@@ -354,7 +354,7 @@ public class AccountTests : EngineTest, IDisposable
         Assert.DoesNotContain(Runtime.Log, l => l.Contains("users/me failed"));
     }
 
-    // 4.32
+    // 4.32: also a cache invalidated while a fetch runs ends with the user's own workspaces
     [Fact]
     public void Access_rights_come_from_the_server_and_are_unknown_after_invalidation()
     {
@@ -366,6 +366,11 @@ public class AccountTests : EngineTest, IDisposable
         Assert.True(cache.HasContentAccess("meetingroom"));
         cache.InvalidateCache();
         Assert.Null(cache.HasWorkspaceAccess("ws-team"));
+
+        cache.FetchWorkspaceAccess();
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); cache.IsWorkspaceFetchInProgress && clock.Elapsed.TotalSeconds < 15; Run("frames 1"))
+            cache.InvalidateCache();
+        Assert.True(cache.HasWorkspaceAccess("ws-team"));
     }
 
     // 4.33

@@ -133,10 +133,10 @@ namespace Melritec.Spaces
                 (msg) =>
                 {
                     // Own and shared lists are fetched one after the other and merged into the
-                    // same set; the cache only becomes valid after the second call returns.
-                    AddWorkspacesToCache(msg.workspaces);
+                    // same set when the second call returns, so a cache invalidated in between
+                    // does not lose the own ones; the cache only becomes valid then.
                     // Now fetch shared workspaces
-                    FetchSharedWorkspaces();
+                    FetchSharedWorkspaces(msg.workspaces);
                 },
                 (error) =>
                 {
@@ -155,11 +155,12 @@ namespace Melritec.Spaces
         /// Passes true as the last argument where the first fetch passed false; the set is the
         /// union of both results, duplicates collapsing in the HashSet.
         /// </summary>
-        private void FetchSharedWorkspaces()
+        private void FetchSharedWorkspaces(Melritec.Spaces.Platform.SpacesPlatformClient.Workspace[] ownWorkspaces)
         {
             Melritec.Spaces.Platform.SpacesPlatformClient.instance.GetWorkspaceList(
                 (msg) =>
                 {
+                    AddWorkspacesToCache(ownWorkspaces);
                     AddWorkspacesToCache(msg.workspaces);
                     workspaceCacheValid = true;
                     workspaceFetchInProgress = false;
@@ -168,11 +169,12 @@ namespace Melritec.Spaces
                 },
                 (error) =>
                 {
-                    // Unlike the first call, a shared-list failure leaves
-                    // LastWorkspaceFetchSucceeded true and the cache valid, holding only the
-                    // user's own workspaces.
+                    // A shared-list failure leaves the cache valid, holding only the user's own
+                    // workspaces, and LastWorkspaceFetchSucceeded false.
                     Debug.LogError($"UserAccessCache: Failed to fetch shared workspace list: {error}");
                     // Still mark cache as valid with whatever we have
+                    AddWorkspacesToCache(ownWorkspaces);
+                    lastWorkspaceFetchSucceeded = false;
                     workspaceCacheValid = true;
                     workspaceFetchInProgress = false;
                     OnWorkspaceCacheUpdated?.Invoke();
