@@ -60,8 +60,8 @@ namespace Melritec.Spaces
             }
 
             SetName(name);
-            // With lockToggle.isOn assigned with notification, any change fires OnLockButton,
-            // which writes the networked lock field. That write needs state authority.
+            // Set without notification, so showing the state does not write the networked lock
+            // field back (that write needs state authority).
             SetLockToggle(modObject.Interactable != null ? modObject.Interactable.IsInteractable : false);
         }
 
@@ -83,7 +83,8 @@ namespace Melritec.Spaces
         private void OnDestroy()
         {
             Debug.Log($"### OnDestroy {name}...", this);
-            GamemodeManager.Instance.OnGamemodeChanged -= GamemodeChanged;
+            if (GamemodeManager.Instance != null)
+                GamemodeManager.Instance.OnGamemodeChanged -= GamemodeChanged;
             transform.parent.GetComponent<ToggleGroup>().UnregisterToggle(GetComponent<Toggle>());
 
             // remove UI-Toggle listeners (Visibility, Lock)

@@ -58,6 +58,11 @@ namespace Melritec.Spaces
             {
                 toggle.onValueChanged.RemoveListener(OnLockButton);
             }
+
+            if (_workspaceObject != null)
+            {
+                _workspaceObject.OnInteractabilityChanged -= SetState;
+            }
         }
 
         public void OnLockButton(bool locked)
@@ -83,8 +88,8 @@ namespace Melritec.Spaces
         
         public void SetState(bool locked)
         {
-            // Setting isOn may raise onValueChanged again and so call OnLockButton with the same
-            // value.
+            // Without notification, so a network change does not call OnLockButton and write the
+            // value back.
             toggle.SetIsOnWithoutNotify(locked);
         }
     }
