@@ -79,7 +79,8 @@ public class BoundsGizmo : MonoBehaviour {
 
     public virtual void ToggleBox(bool state) {
 
-        if (!GetComponent<ModifiableObject>().isModifiable)
+        // Only showing needs a modifiable object; hiding always goes through.
+        if (state && !GetComponent<ModifiableObject>().isModifiable)
             return;
 
         if(boundingBox != null) 

@@ -25,9 +25,9 @@ public class SelectionGizmo : BoundsGizmo {
 
     private void CalcPositons() {
 
-        // bounds is already in world space, yet BoundTransforms passes these points through
-        // TransformPoint again.
-        Bounds bounds = boxCollider.bounds;
+        // The collider's own local box; BoundTransforms passes its points through the collider
+        // transform's TransformPoint into world space.
+        Bounds bounds = new Bounds(boxCollider.center, boxCollider.size);
 
 
         Vector3 center = bounds.center;
@@ -36,7 +36,7 @@ public class SelectionGizmo : BoundsGizmo {
         bound = new BoundTransforms(
             center, 
             extents, 
-            this.transform, 
+            boxCollider.transform, 
             this.boundingBox
             );
 
@@ -147,8 +147,8 @@ public class BoundTransforms {
         Vector3 bottomSideOrientation = -boundingBox.transform.up;
         Vector3 leftSideOrientation = -boundingBox.transform.right;
         Vector3 rightSideOrientation = boundingBox.transform.right;
-        Vector3 frontSideOrientation = boundingBox.transform.forward;
-        Vector3 backSideOrientation = -boundingBox.transform.forward;
+        Vector3 frontSideOrientation = -boundingBox.transform.forward;
+        Vector3 backSideOrientation = boundingBox.transform.forward;
 
         SideOrientations = new Vector3[] { topSideOrientation, bottomSideOrientation, leftSideOrientation, rightSideOrientation, frontSideOrientation, backSideOrientation };
     }

@@ -333,11 +333,11 @@ namespace Melritec.Spaces
 
                 if(TryGetComponent(out BoxCollider boxCollider))
                 {
-                    // The center is converted to local space, but the size is assigned from
-                    // world-space extents without dividing by the scale. For example, a 2 m world
-                    // extent at scale 2 gives a local size of 2, which shows as 4 m.
+                    // The center and size are converted to local space; the size is divided by
+                    // the world scale, so a 4 m world size at scale 2 gives a local size of 2.
                     boxCollider.center = transform.InverseTransformPoint(combinedBounds.center);
-                    boxCollider.size = combinedBounds.extents*2;
+                    Vector3 scale = transform.lossyScale;
+                    boxCollider.size = new Vector3(combinedBounds.size.x / scale.x, combinedBounds.size.y / scale.y, combinedBounds.size.z / scale.z);
                 }
             }
         }
