@@ -55,6 +55,16 @@ namespace Melritec.Spaces
                 grabbable.OnReleased += OnReleased;
             }
         }
+
+        private void OnDisable()
+        {
+            // Undone here, so each OnEnable subscribes once
+            if (grabbable)
+            {
+                grabbable.OnGrabbed -= OnGrabbed;
+                grabbable.OnReleased -= OnReleased;
+            }
+        }
         
         /// <summary>
         /// Callback fired when item is grabbed
