@@ -265,6 +265,7 @@ set Button CustomColor.colorSelection SecondaryButtonColor");
         Assert.True(Logged("{\"testEnum\":1,\"xEnum\":2}"));
         Assert.True(Logged("Is match a success: True"));
         Assert.Equal(EnumTest.MyTestEnum.three, Newtonsoft.Json.JsonConvert.DeserializeObject<EnumTest.TestClass>("{\"testEnum\":3}").testEnum);
+        Assert.Equal(EnumTest.MyTestEnum.two, Newtonsoft.Json.JsonConvert.DeserializeObject<EnumTest.MyTestEnum?>("2"));
         Run("wait 34");
         Assert.True(Logged("Min FPS: 50"));
     }

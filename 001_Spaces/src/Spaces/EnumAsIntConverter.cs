@@ -20,6 +20,8 @@ namespace Spaces
             if (reader.Value == null)
                 return null;
 
+            // A nullable enum property reads as its enum.
+            objectType = Nullable.GetUnderlyingType(objectType) ?? objectType;
             var val = Convert.ToInt32(reader.Value);
             // Numbers that match no member of the enum read as null instead of an undefined enum
             // value.
