@@ -509,8 +509,8 @@ public class WorkspaceTests : EngineTest, IDisposable
     }
 
     // 7.30-7.33 (dev helpers): the bounds box matches the collider and shows in edit mode, the selection gizmo groups its
-    // handles and puts its corners on the collider's, RecalculateCollider fits the renderers, DumpJSON logs the snapshot,
-    // AddBoxCollider adds a collider
+    // handles and puts its corners on the collider's, RecalculateCollider fits the renderers, DumpJSON logs the snapshot
+    // (the rescaled cube still unsaved), AddBoxCollider adds a collider
     [Fact]
     public void The_dev_helpers_draw_bounds_and_dump_the_workspace()
     {
@@ -530,6 +530,7 @@ public class WorkspaceTests : EngineTest, IDisposable
 
         Run("call WorkspaceController WorkspaceController.DumpJSON");
         Assert.Contains(Runtime.Log, l => l.Contains("\"name\": \"Portal\""));
+        Assert.True(Dirty());
 
         Run("call Cube ModifiableObject.RecalculateCollider");
         Bounds both = Find<MeshRenderer>("Cube").bounds;

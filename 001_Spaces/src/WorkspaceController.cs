@@ -61,6 +61,8 @@ public class WorkspaceController : MonoBehaviour
             return;
         }
 
+        // The saved baseline comes back after the dump, so dumping does not make changes read clean.
+        Dictionary<uint, WorkspaceObjectProperties> savedBaseline = propertiesById;
         UpdateWorkspaceObjectsById();
         UpdatePropertiesById();
 
@@ -73,6 +75,7 @@ public class WorkspaceController : MonoBehaviour
         Debug.Log("==== JSON Snapshot ====");
         Debug.Log(serializedWorkspaceContainer);
         Debug.Log("=======================");
+        propertiesById = savedBaseline;
     }
 
     public void SaveOnline()
