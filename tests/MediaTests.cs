@@ -325,6 +325,22 @@ public class MediaTests : EngineTest, IDisposable
         Assert.False(Values.FindByPath(Wall + "/pageHolder").activeSelf);
         Run("hold W\nwait 2.5\nrelease W\nframes 2");
         Assert.True(Values.FindByPath(Wall + "/pageHolder").activeSelf);
+
+        // An image page whose download failed shows its image once a retry succeeds.
+        var url = typeof(Spaces.MediaWall.ImageController).GetField("url", BindingFlags.NonPublic | BindingFlags.Instance);
+        pages[1].GetComponent<Spaces.MediaWall.ImageController>().SetURL((string)url.GetValue(pages[0].GetComponent<Spaces.MediaWall.ImageController>()));
+        Run("click " + Wall + "/controls/nextButton\nframes 2\nclick " + Wall + "/controls/nextButton\nframes 2");
+        Assert.True(Until(() => pages[1].Find("ownImage").GetComponent<Image>().sprite != null));
+        Assert.True(pages[1].Find("ownImage").GetComponent<Image>().enabled);
+        // A video page shown again before it is prepared keeps its render texture.
+        Texture videoTexture = pages[2].Find("videoScreen").GetComponent<RawImage>().texture;
+        pages[2].GetComponent<Spaces.MediaWall.VideoController>().SetupVideo("https://example.com/b.mp4");
+        Run("remote set Bob " + Wall + " Spaces.MediaWall.MediaWallController.ActivePage 2\nframes 3");
+        Assert.Same(videoTexture, pages[2].Find("videoScreen").GetComponent<RawImage>().texture);
+        // The content updated again while its media ids still resolve is built once.
+        Run("call " + Wall + " Spaces.MediaWall.MediaWallController.UpdateMediaWallContent\ncall " + Wall + " Spaces.MediaWall.MediaWallController.UpdateMediaWallContent\nwait 3");
+        Assert.Equal(3, Values.FindByPath(Wall + "/pageHolder").transform.childCount);
+        Assert.Equal(3, Values.FindByPath(Wall + "/controls/pointListHolder").transform.childCount);
     }
 
     // 8.17: the screenshot sequence blinks its dot, captures the camera and uploads "yyyy-MM-dd_HH-mm.jpg".

@@ -115,7 +115,14 @@ object Map SpacesTeleportMap
 object Map/ToStage SpacesTeleportMapButton
 set Map/ToStage SpacesTeleportMapButton.target @Stage
 set Map/ToStage SpacesTeleportMapButton.buttonText ""Stage""
+object Map/Later SpacesTeleportMapButton
+set Map/Later SpacesTeleportMapButton.target @Stage
+set Map/Later SpacesTeleportMapButton.buttonText ""Later""
+set Map/Later GameObject.active false
 ");
+        // an inactive placeholder is replaced too, by an inactive button
+        Assert.False(Values.FindByPath("Spawners/Markers/teleportMapRoot/Map/Later").activeSelf);
+        Assert.NotNull(Find<UnityEngine.UI.Button>("Spawners/Markers/teleportMapRoot/Map/Later"));
         Run("click Spawners/Markers/teleportMapRoot/Map/Stage\nframes 3");
 
         Vector3 at = Values.FindByPath("Rigs/Desktop").transform.position;

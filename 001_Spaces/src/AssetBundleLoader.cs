@@ -217,7 +217,7 @@ public class AssetBundleLoader : MonoBehaviour
             {
                 Debug.LogWarning("OffLineMode and AssetBundle not in Cache");
                 progressUpdate?.Invoke("Not found in local cache!");
-                yield return null;
+                yield break;
             }
         }
         else
@@ -303,6 +303,7 @@ public class AssetBundleLoader : MonoBehaviour
             PlayerPrefs.SetString(bundleName + ".hash", versionInServer.ToString());
             PlayerPrefs.Save();
         }
+        www.Dispose();
     }
 
     IEnumerator TryLoadFromStreamingAssets(string bundleName, Action<string> progressUpdate)

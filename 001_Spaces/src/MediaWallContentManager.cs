@@ -325,7 +325,7 @@ public class MediaWallContentManager : MonoBehaviour
     {
         wo.RequestAuthority();
         Debug.Log("UpdateContent");
-        if (isChangingContent)
+        if (isChangingContent && updateContent != null)
         {
             // Stops an update already running so two saves cannot interleave.
             StopCoroutine(updateContent);

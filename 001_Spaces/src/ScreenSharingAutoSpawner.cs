@@ -14,6 +14,11 @@ public class ScreenSharingAutoSpawner : MonoBehaviour
         FindObjectOfType<RoomController>().OnNewRoomLoaded += SpawnScreenSharingScreens;
     }
 
+    private void OnDestroy()
+    {
+        if (RoomController.instance != null) RoomController.instance.OnNewRoomLoaded -= SpawnScreenSharingScreens;
+    }
+
     /// <summary>
     /// Spawns one networked screen for every marker in the loaded room, inactive markers included.
     /// </summary>

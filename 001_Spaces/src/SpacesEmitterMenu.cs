@@ -194,6 +194,7 @@ public class SpacesEmitterMenu : MonoBehaviour
             ChangeScreenUIVisibility(1, false);
             overlayDesktop0Button?.gameObject.SetActive(true);
             overlayDesktop1Button?.gameObject.SetActive(false);
+            emitter.offlinePreview = overlayDesktop0Button.GetComponentInChildren<UwcWindowTexture>();
         }
         else if (index == 1)
         {

@@ -35,6 +35,15 @@ namespace Spaces
             mainMenu = FindObjectOfType<StartMenuUI>();
         }
 
+        private void OnDestroy()
+        {
+            if (RoomController.instance != null)
+            {
+                RoomController.instance.OnRoomLoaded -= InitTeleportMap;
+                RoomController.instance.OnRoomLeft -= DestroyMap;
+            }
+        }
+
         /// <summary>
         /// Runs on every RoomController.OnRoomLoaded; roomName is not used.
         /// </summary>
@@ -42,7 +51,7 @@ namespace Spaces
         {
             // Each placeholder is destroyed once replaced, so a later room load only finds that
             // room's placeholders.
-            var mapButtons = FindObjectsOfType<SpacesTeleportMapButton>();
+            var mapButtons = FindObjectsOfType<SpacesTeleportMapButton>(true);
 
             foreach (var mapButton in mapButtons)
             {

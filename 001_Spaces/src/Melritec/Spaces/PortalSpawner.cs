@@ -25,12 +25,16 @@ namespace Melritec.Spaces
 
             if(portals == null) return;
 
-            // Runs again on every room load, so a Portal that survives across loads gets another
-            // PortalHandler each time.
+            // Runs again on every room load; a Portal that already has a PortalHandler keeps it.
             foreach (Portal p in portals)
             {
-                p.gameObject.AddComponent<PortalHandler>();
+                if (p.GetComponent<PortalHandler>() == null) p.gameObject.AddComponent<PortalHandler>();
             }
+        }
+
+        private void OnDestroy()
+        {
+            if (RoomController.instance != null) RoomController.instance.OnRoomLoaded -= SpawnPortals;
         }
     }
 }

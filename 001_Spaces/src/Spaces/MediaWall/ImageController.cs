@@ -54,6 +54,7 @@ namespace Spaces.MediaWall
                 this.loadingCircle.SetActive(true);
 
                 ownImage.enabled = false;
+                uwr.Dispose();
 
                 yield break;
             }
@@ -64,11 +65,13 @@ namespace Spaces.MediaWall
                 // Pivot at the center; the sprite covers the whole texture.
                 var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
                 ownImage.sprite = sprite;
+                ownImage.enabled = true;
             }
 
             // Also reached for results other than success or the listed errors, which leaves the
             // image unchanged.
             this.loadingCircle.SetActive(false);
+            uwr.Dispose();
         }
     }
 }

@@ -71,6 +71,7 @@ namespace Spaces.MediaWall
         /// it is cleared.
         /// </summary>
         private bool isSettingUp;
+        private Coroutine preparePagesCoroutine;
 
         public Melritec.Spaces.MediaWall MediaWallContent // The content from a wall instance
         {
@@ -376,7 +377,8 @@ namespace Spaces.MediaWall
             // pages can be built.
             if (!IsWorkspaceMediaWall) // This will be the case for Media Walls Prefab ie not dropped on the ground
             {
-                StartCoroutine(PreparePagesAsync());
+                if (preparePagesCoroutine != null) StopCoroutine(preparePagesCoroutine);
+                preparePagesCoroutine = StartCoroutine(PreparePagesAsync());
             }
             else
             {

@@ -14,9 +14,14 @@ namespace Spaces.MediaWall
 
         private void Start()
         {
-            // Subscribed once and never removed, so a RoomController that outlives this object
-            // keeps calling it.
+            // Subscribed once; OnDestroy removes it, so a RoomController that outlives this object
+            // stops calling it.
             FindObjectOfType<RoomController>().OnNewRoomLoaded += SpawnMediaWalls;
+        }
+
+        private void OnDestroy()
+        {
+            if (RoomController.instance != null) RoomController.instance.OnNewRoomLoaded -= SpawnMediaWalls;
         }
 
         private void SpawnMediaWalls()

@@ -70,9 +70,9 @@ namespace Spaces.MediaWall
 
         private void PrepareVideo()
         {
-            // A fixed 1280x720 target, whatever the video's own size; any earlier texture is
-            // replaced but is not released.
-            videoTexture = new RenderTexture(1280, 720, 0);
+            // A fixed 1280x720 target, whatever the video's own size; an earlier texture is
+            // reused.
+            if (videoTexture == null) videoTexture = new RenderTexture(1280, 720, 0);
             ownVC.targetTexture = videoTexture;
 
             videoScreen.texture = videoTexture;
