@@ -465,6 +465,7 @@ public class AssetBundleLoader : MonoBehaviour
         {
             loadedAssetBundle = DownloadHandlerAssetBundle.GetContent(www);
         }
+        www.Dispose();
 
     }
 
