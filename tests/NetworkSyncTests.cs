@@ -32,7 +32,7 @@ object Spawner SpacesNetworkRuntimeSpawnController
 
     /// <summary>The ball a spawn controller makes at runtime; its table is made by the test.</summary>
     const string Ball = @"
-object Ball SpacesNetworkSpawnable SpacesNetworkIdentity SpacesNetworkBool SpacesNetworkEvent
+object Ball SpacesNetworkSpawnable SpacesNetworkIdentity SpacesNetworkBool SpacesNetworkEvent SpacesNetworkActiveState
 set Ball GameObject.active false
 set Ball SpacesNetworkSpawnable.id ""6f1c1d2e-0000-4000-8000-000000000001""
 asset Table SpacesNetworkSpawnablePrefabTable
@@ -170,6 +170,9 @@ wait 2");
     public void ARuntimeSpawnGetsItsOwnSyncersEventsIncluded()
     {
         EnterRoom(Lab + Ball);
+        // Bob fills the room's active-state syncer, so the ball's active state gets a syncer of its own.
+        Run("remote join Bob\nremote set ActiveStateSyncer(Clone) SpacesNetworkActiveStateSyncFusion.ActiveStatesDictionary {"
+            + string.Join(",", Enumerable.Range(1, 97).Select(i => i + "=true")) + "}\nframes 2");
 
         Run("call Spawner SpacesNetworkRuntimeSpawnController.SpawnPrefab 0\nframes 2");
 
@@ -178,6 +181,12 @@ wait 2");
         Assert.Equal(spawned.netId, Find<SpacesNetworkSpawnableSyncFusion>("\"Spawnable-SYNCER - Ball(Clone)\"").NetworkIdSync);
         Assert.Equal(spawned.netId, Find<SpacesNetworkVariableSyncFusion>("\"SYNCER - Ball(Clone)\"").NetworkId);
         Assert.Equal(spawned.netId, Find<SpacesNetworkEventSyncFusion>("\"EVENT-SYNCER - Ball(Clone)\"").NetworkId);
+        Assert.Equal(2, Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>().Length);
+
+        // Its despawn takes all of its syncers along.
+        Run("call Spawner SpacesNetworkRuntimeSpawnController.DespawnLocally @Ball(Clone):SpacesNetworkSpawnable\nframes 3");
+        Assert.DoesNotContain(Object.FindObjectsOfType<SpacesNetworkEventSyncFusion>(), s => s.NetworkId == spawned.netId);
+        Assert.Single(Object.FindObjectsOfType<SpacesNetworkActiveStateSyncFusion>());
     }
 
     [Fact]
@@ -186,11 +195,34 @@ wait 2");
         EnterRoom(Lab + Ball);
 
         Run("remote join Bob\nremote spawn Bob Prefabs/SpawnableSyncer SpacesNetworkSpawnableSyncFusion.spawnableIdSync=6f1c1d2e-0000-4000-8000-000000000001 "
-            + "SpacesNetworkSpawnableSyncFusion.networkIdSync=500 SpacesNetworkSpawnableSyncFusion.positionSync=(1,0,2)\nframes 2");
+            + "SpacesNetworkSpawnableSyncFusion.networkIdSync=500 SpacesNetworkSpawnableSyncFusion.pooledComponentIdSync=501 SpacesNetworkSpawnableSyncFusion.positionSync=(1,0,2)\nframes 2");
 
         var copy = Find<SpacesNetworkIdentity>("Ball(Clone)");
         Assert.Equal(500u, copy.netId);
+        Assert.Equal(501u, copy.GetComponent<SpacesNetworkActiveState>().netId);
         Assert.Equal(new Vector3(1, 0, 2), copy.transform.position);
+    }
+
+    // A spawn controller that outlives a room reload is hooked up once, so a spawn gets one syncer.
+    [Fact]
+    public void AfterARoomReloadASpawnGetsOneSyncer()
+    {
+        EnterRoom(Lab, multiUser: false, () =>
+        {
+            Run(@"object Keeper SpacesNetworkRuntimeSpawnController
+object KeptBall SpacesNetworkSpawnable SpacesNetworkIdentity SpacesNetworkBool
+set KeptBall GameObject.active false
+set KeptBall SpacesNetworkSpawnable.id ""6f1c1d2e-0000-4000-8000-000000000002""
+asset KeptTable SpacesNetworkSpawnablePrefabTable
+set KeptTable spacesNetworkSpawnables [@KeptBall:SpacesNetworkSpawnable]
+set Keeper SpacesNetworkRuntimeSpawnController.prefabTable @KeptTable");
+            Object.DontDestroyOnLoad(Values.FindByPath("Keeper"));
+            Object.DontDestroyOnLoad(Values.FindByPath("KeptBall"));
+        });
+        Run("call RoomController RoomController.ReloadRoom\nwait 8");
+
+        Run("call Keeper SpacesNetworkRuntimeSpawnController.SpawnPrefab 0\nframes 2");
+        Assert.Single(Object.FindObjectsOfType<SpacesNetworkSpawnableSyncFusion>());
     }
 
     [Fact]

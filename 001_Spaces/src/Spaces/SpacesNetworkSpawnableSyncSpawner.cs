@@ -15,7 +15,7 @@ namespace Spaces
         private void Start()
         {
             // Uses OnRoomLoaded rather than OnNewRoomLoaded; only controllers found at that moment
-            // get subscribed, and a repeat call subscribes them again.
+            // get subscribed, and a repeat call (a room reload) subscribes them only once.
             RoomController.instance.OnRoomLoaded += ConnectRuntimeSpawners;
         }
 
@@ -24,6 +24,8 @@ namespace Spaces
             SpacesNetworkRuntimeSpawnController[] spawners = FindObjectsOfType<SpacesNetworkRuntimeSpawnController>();
             foreach (SpacesNetworkRuntimeSpawnController spawner in spawners)
             {
+                spawner.onLocallySpawned -= OnLocallySpawned;
+                spawner.onLocallyDespawned -= OnLocallyDespawned;
                 spawner.onLocallySpawned += OnLocallySpawned;
                 spawner.onLocallyDespawned += OnLocallyDespawned;
             }

@@ -21,6 +21,12 @@ namespace Melritec.Spaces
         /// False when the dictionary is full, so callers can check before asking to add a state.
         /// </summary>
         public bool hasCapacity => ActiveStatesDictionary.Count < ActiveStatesDictionary.Capacity;
+
+        /// <summary>
+        /// True when the state with this netId is the only one in the dictionary, as in a syncer
+        /// spawned for a single runtime state.
+        /// </summary>
+        public bool HoldsOnly(uint netId) => ActiveStatesDictionary.Count == 1 && ActiveStatesDictionary.ContainsKey(netId);
         
         private SpacesNetworkActiveState[] activeStates;
         public override void Spawned()

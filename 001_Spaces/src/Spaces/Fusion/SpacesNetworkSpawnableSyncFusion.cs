@@ -118,6 +118,10 @@ namespace Spaces.Fusion
             if (spawnedIdentity != null)
             {
                 spawnedIdentity.SpawnedDuringRuntime(networkIdSync);
+                if (spawnedIdentity.TryGetComponent(out Melritec.Spaces.SpacesNetworkPooledComponent spacesNetworkPooledComponent))
+                {
+                    spacesNetworkPooledComponent.SpawnedDuringRuntime(pooledComponentIdSync);
+                }
             }
         }
 
@@ -148,6 +152,24 @@ namespace Spaces.Fusion
                 if (spacesNetworkVariableSyncFusion.NetworkId == networkIdSync)
                 {
                     runner.Despawn(spacesNetworkVariableSyncFusion.Object);
+                }
+            }
+            SpacesNetworkEventSyncFusion[] spacesNetworkEventSyncFusions = UnityEngine.Object.FindObjectsByType<SpacesNetworkEventSyncFusion>(FindObjectsSortMode.None);
+
+            foreach (var spacesNetworkEventSyncFusion in spacesNetworkEventSyncFusions)
+            {
+                if (spacesNetworkEventSyncFusion.NetworkId == networkIdSync)
+                {
+                    runner.Despawn(spacesNetworkEventSyncFusion.Object);
+                }
+            }
+            Melritec.Spaces.SpacesNetworkActiveStateSyncFusion[] spacesNetworkActiveStateSyncFusions = UnityEngine.Object.FindObjectsByType<Melritec.Spaces.SpacesNetworkActiveStateSyncFusion>(FindObjectsSortMode.None);
+
+            foreach (var spacesNetworkActiveStateSyncFusion in spacesNetworkActiveStateSyncFusions)
+            {
+                if (spacesNetworkActiveStateSyncFusion.HoldsOnly(pooledComponentIdSync))
+                {
+                    runner.Despawn(spacesNetworkActiveStateSyncFusion.Object);
                 }
             }
         }
