@@ -79,6 +79,11 @@ set Radio Melritec.Spaces.SpacesAudioSource.audioChannel Music
     public void A_hosts_mute_all_is_networked_and_a_participants_is_ignored()
     {
         EnterRoom(Room);
+        // Carol, a host, joins with mute-all on: it holds here at once.
+        Run("remote join Carol\nremote spawn Carol Prefabs/Player SpacesAvatarSyncFusion.PlayerInfoRef={EventRole=\"host\"} Spaces.Voice.SpacesVoiceSyncFusion.muteOthers=true\nframes 2");
+        Assert.True(SpacesVoiceSyncFusion.MuteAllActive);
+        Run("remote leave Carol\nframes 2");
+        Assert.False(SpacesVoiceSyncFusion.MuteAllActive);
         Run("remote join Bob\nframes 3");
         int changes = 0;
         SpacesVoiceSyncFusion.muteAllChanged += () => changes++;
@@ -94,6 +99,10 @@ set Radio Melritec.Spaces.SpacesAudioSource.audioChannel Music
         Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.EventRole \"host\"\nremote set Bob \"" + Bob + "\" Spaces.Voice.SpacesVoiceSyncFusion.muteOthers true\nframes 2");
         Assert.True(SpacesVoiceSyncFusion.MuteAllActive);
         Assert.Equal(3, changes);
+        // Bob, a participant again, cannot lift my mute-all.
+        Run("remote set Bob \"" + Bob + "\" Spaces.Voice.SpacesVoiceSyncFusion.muteOthers false\nremote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.PlayerInfoRef.EventRole \"\"\n"
+            + "call \"" + Me + "\" Spaces.Voice.SpacesVoiceSyncFusion.ForceMuteOthers true\nframes 2\nremote rpc Bob \"" + Bob + "\" Spaces.Voice.SpacesVoiceSyncFusion.RPC_DeactivateMuteAll\nframes 2");
+        Assert.True(SpacesVoiceSyncFusion.MuteAllActive);
     }
 
     // 10.3

@@ -45,12 +45,13 @@ namespace Spaces.Voice {
 				_instances.Add(this);
 			}
 
-			// Only the owned object becomes LocalPlayerInstance; proxies are just tracked.
+			// Only the owned object becomes LocalPlayerInstance; proxies are just tracked. Every
+			// spawn recomputes mute-all, as a host's proxy may arrive with muteOthers already set.
 			if (HasStateAuthority) {
 				LocalPlayerInstance = this;
-
-				UpdateMuteAll();
 			}
+
+			UpdateMuteAll();
 		}
 
 		public override void Despawned(NetworkRunner runner, bool hasState) {
@@ -94,7 +95,9 @@ namespace Spaces.Voice {
 			DebugMSG(gameObject.name + ": RPC DeactivateMuteAll invoked", this);
 
 			// Runs on the receiving clients: only a different local host turns off its own flag,
-			// so one host's release clears mute-all for every host.
+			// and only when the sender is a host, so one host's release clears mute-all for every
+			// host.
+			if (!IsEventHost) return;
 			if (LocalPlayerInstance == null) return;
 			if (LocalPlayerInstance == this) return;
 			if (!LocalPlayerInstance.IsEventHost) return;
