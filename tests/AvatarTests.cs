@@ -207,14 +207,19 @@ public class AvatarTests : EngineTest
     public void Flight_shows_a_floating_head_and_a_remote_landing_keeps_my_avatar_shown()
     {
         Enter(withBob: true);
+        Material headMaterial = Part(Me, "Wolf3D_Head").GetComponent<SkinnedMeshRenderer>().material;
         Run("call Rigs/Desktop DesktopMovementModeController.ToggleMovementMode\nframes 2");
         Transform armature = AvatarOf(Me).transform.Find("Armature");
         Assert.Equal(Vector3.zero, armature.localScale);
         Assert.Equal(AvatarOf(Me).transform, AvatarOf(Me).GetComponentsInChildren<Transform>(true).Single(t => t.name == "Head").parent);
         Run("call Rigs/Desktop DesktopMovementModeController.ToggleMovementMode\nframes 2");
         Assert.Equal(Vector3.one, armature.localScale);
+        Assert.Same(headMaterial, Part(Me, "Wolf3D_Head").GetComponent<SkinnedMeshRenderer>().sharedMaterial);
 
         Run("call Rigs/Desktop/Camera PlayerViewChanger.ToggleCameraZoom\nwait 2");
+        Assert.False(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
+        // A new avatar, with flight off, keeps the third-person view.
+        Run("call " + Me + " SpacesAvatarSyncFusion.SetAvatarIdentifier \"" + Builtin1 + "\"\nwait 2");
         Assert.False(Find<PlayerViewChanger>("Rigs/Desktop/Camera").IsFirstPersonView);
         Assert.True(AvatarOf(Me).GetComponentsInChildren<SkinnedMeshRenderer>().All(r => r.enabled));
         Run("remote set Bob \"" + Bob + "\" SpacesAvatarSyncFusion.AvatarIdentifierSync \"" + Builtin1 + "\"\nframes 3\n"

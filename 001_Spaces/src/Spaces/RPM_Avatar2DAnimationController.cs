@@ -129,9 +129,9 @@ namespace Spaces
         /// </summary>
         public void SwitchFlightMode(bool toFlight)
         {
-            // On the owning client in third person the camera is pulled in to distance 0, so
-            // flight is always seen from the head.
-            if (HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView)
+            // Entering flight on the owning client in third person pulls the camera in to
+            // distance 0, so flight is always seen from the head.
+            if (toFlight && HasInputAuthority && !PlayerViewChanger.Instance.IsFirstPersonView)
             {
                 PlayerViewChanger.Instance.ToggleCameraZoom();
                 PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
@@ -223,8 +223,11 @@ namespace Spaces
         {
             if (armature == null) return;
 
-            // The current head material is stored first so DisableFlightVisuals can put it back.
-            defaultMaterial = renderer.material;
+            // The current head material is stored first so DisableFlightVisuals can put it back;
+            // while the head is off the neck the flight look is on already (this peer's own change
+            // callback), and the stored material is kept.
+            if (head.parent == neck)
+                defaultMaterial = renderer.material;
             renderer.material = flightCamHeadMaterial;
             // The head is moved out of the armature before the armature is scaled to zero,
             // otherwise the head would shrink with the body.

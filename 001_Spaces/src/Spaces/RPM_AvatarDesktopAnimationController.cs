@@ -110,8 +110,9 @@ namespace Spaces
 
         /// <summary>
         /// Only the input-authority client touches the camera. When it is in third person, it is
-        /// zoomed to distance 0 whichever way flight is being switched. isFlightMode and the
-        /// visuals are updated on every caller.
+        /// zoomed to distance 0 whichever way flight is being switched; turning off a flight that
+        /// is off (as at avatar load) leaves it. isFlightMode and the visuals are updated on every
+        /// caller.
         /// </summary>
         public void SwitchFlightMode(bool toFlight)
         {
@@ -129,7 +130,7 @@ namespace Spaces
                 }
                 else
                 {
-                    if (!PlayerViewChanger.Instance.IsFirstPersonView)
+                    if (isFlightMode && !PlayerViewChanger.Instance.IsFirstPersonView)
                     {
                         PlayerViewChanger.Instance.ToggleCameraZoom();
                         PlayerViewChanger.Instance.UpdateAvatarVisuals(false);
@@ -212,8 +213,10 @@ namespace Spaces
                 return;
 
             // This must run before the swap. Otherwise defaultMaterial would capture the flight
-            // material and the restore would keep the flight look.
-            defaultMaterial = renderer.material;
+            // material and the restore would keep the flight look; for the same reason it is
+            // skipped while the head is off the neck, the look being on already.
+            if (head.parent == neck)
+                defaultMaterial = renderer.material;
             renderer.material = flightCamHeadMaterial;
             // Reparenting keeps the head visible while the armature is scaled to zero, since a
             // zero-scaled parent would collapse every child.
@@ -236,6 +239,7 @@ namespace Spaces
                 
                 var newPosition = new Vector3(0, -0.2f, 0.1f);
                 interactionVisualsInstance.transform.localPosition = newPosition;
+                SetupParticles();
                 interactionParticles.SetActive(false);
                 trail.gameObject.SetActive(false);
             }
