@@ -81,6 +81,22 @@ public class RoomTests : EngineTest, System.IDisposable
         Assert.True(Values.FindByPath("Rigs/Desktop").transform.position.y > -1f);
     }
 
+    // 5.20 while the rig manager has no current rig (none yet, or a change between its steps)
+    [Fact]
+    public void ARespawnWithoutACurrentRigMovesTheLocalPlayer()
+    {
+        Load("Respawn", @"object RigManager SpacesRigManager
+set RigManager SpacesRigManager._activateRigOnStart false
+object Player
+object Start PlayerSpawnLocation
+set Start Transform.localPosition 2,0,3
+object PlayerSpawner PlayerSpawner
+set PlayerSpawner PlayerSpawner.localPlayer @Player");
+        Run("call PlayerSpawner PlayerSpawner.SetPlayerToStartPosition");
+
+        Assert.Equal(new Vector3(2, 0, 3), Values.FindByPath("Player").transform.position);
+    }
+
     [Fact]
     public void FlightCannotBeSwitchedOnInTheStartRoom()
     {

@@ -76,7 +76,9 @@ namespace Spaces
                 return;
             }
 
-            if (SpacesRigManager.Instance != null)
+            // Before the first rig and while a rig change runs there is no current rig, so the
+            // local player is moved as without a rig manager.
+            if (SpacesRigManager.Instance != null && SpacesRigManager.Instance.CurrentRig != null)
             {
                 // A rig that has a Teleporter is moved through it, passing a facing direction
                 // derived from the pose rotation rather than the rotation itself.
