@@ -24,7 +24,7 @@ public class InfoBeam : MonoBehaviour
     {
         Ray ray = new Ray(transform.position, transform.forward);
 
-        if (LaserBeamTransform && LaserBeamDot)
+        if (LaserBeamTransform && LaserBeam && LaserBeamDot)
         {
             // Length of the beam when nothing is hit and hideWhenNotAimingAtObject is off.
             float distance = 10000;

@@ -309,7 +309,7 @@ public class PlayerViewChanger : MonoBehaviour
     private void MoveCameraView()
     {
         var currentPos = cameraAnchor.localPosition;
-        var dist = Mathf.Abs(currentPos.z - targetDistance);
+        var dist = Mathf.Abs(currentPos.z + targetDistance);
 
         if (dist > minDistanceThreshold)
         {
@@ -353,10 +353,11 @@ public class PlayerViewChanger : MonoBehaviour
         }
 
         // Zoomed out, looking down is limited to minNegativeXAngle and a steeper current pitch is
-        // clamped to it; first person allows the full -90.
+        // clamped to it (Euler angles read 0..360, so the pitch is taken as -180..180); first
+        // person allows the full -90.
         if (isZoomOut)
         {
-            if (transform.parent.localEulerAngles.x < minNegativeXAngle)
+            if (Mathf.DeltaAngle(0f, transform.parent.localEulerAngles.x) < minNegativeXAngle)
                 transform.parent.localEulerAngles = new Vector3(minNegativeXAngle, transform.parent.localEulerAngles.y, transform.parent.localEulerAngles.z);
 
             mouseLook.MinimumX = minNegativeXAngle;

@@ -39,9 +39,10 @@ namespace Spaces
                     continue;
                 }
                 // Viewport runs 0 to 1 on each axis, so subtracting 0.5 measures from the view
-                // centre.
-                var uv = (Vector2)_camera.WorldToViewportPoint(player.headTransform.position) - new Vector2(0.5f, 0.5f);
-                if (uv.sqrMagnitude > sqrRadius)
+                // centre; a negative depth is a head behind the camera.
+                var viewportPoint = _camera.WorldToViewportPoint(player.headTransform.position);
+                var uv = (Vector2)viewportPoint - new Vector2(0.5f, 0.5f);
+                if (viewportPoint.z < 0 || uv.sqrMagnitude > sqrRadius)
                 {
                     continue;
                 }
