@@ -29,7 +29,7 @@ namespace Melritec.Spaces
         [Tooltip("Dies ist die Farbe der Beschriftung")]
         public Color labelColor = Color.white;
 
-        [Tooltip("Wählen Sie hier, ob sie einen dreidimensionalen Knopf in der Welt oder einen zweidimensionalen Knopf auf einer Fläche erstellen wollen.")]
+        /// <summary>Wählen Sie hier, ob sie einen dreidimensionalen Knopf in der Welt oder einen zweidimensionalen Knopf auf einer Fläche erstellen wollen.</summary>
         public enum ButtonType
         {
             /// <summary>
