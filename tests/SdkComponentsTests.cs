@@ -319,6 +319,23 @@ set Knob Rotatable.localRotationAxis 0,0,1
         knob.targetTotalTurnAngle = 30f;
         Frames(30);
         Assert.Equal(30f, knob.rotatable.TotalTurnedAngle, 2);
+
+        // Pushed here with auto-request: the angle stays while the authority is on its way, then
+        // is sent each frame while it turns, and the authority is let go once it rests.
+        knob.AutoRequestAuthorityWhenChangedLocally = true;
+        knob.identity.requestAuthorityDelegate = () => { };
+        knob.rotatable.SetTotalturnangle(50f);
+        Frames(2);
+        Assert.Equal(50f, knob.rotatable.TotalTurnedAngle, 2);
+        held[0] = true;
+        for (int i = 1; i <= 5; i++)
+        {
+            knob.rotatable.SetTotalturnangle(50f + i);
+            Frames(1);
+        }
+        Assert.Equal(55f, knob.targetTotalTurnAngle, 2);
+        Frames(3);
+        Assert.False(held[0]);
     }
 
     [Fact]

@@ -75,11 +75,11 @@ namespace Melritec.Spaces {
         }
 
         /// <summary>
-        /// Without a grab, ownership is released every frame. AutoRequest takes it back only when
-        /// the knob moved locally, for example when physics pushed it.
+        /// Without a grab, ownership is released once the knob stops moving. AutoRequest takes it
+        /// when the knob moved locally, for example when physics pushed it.
         /// </summary>
         public void LateUpdate() {
-            if (!identity.KeepAuthority && identity.HasAuthority) {
+            if (!identity.KeepAuthority && identity.HasAuthority && !ChangedLocally()) {
                 identity.ReleaseAuthority(0f);
             }
 
@@ -119,12 +119,13 @@ namespace Melritec.Spaces {
                 }
             } else {
                 // Remote clients ease toward the target. Once the step is within the threshold the
-                // value snaps to the target exactly.
+                // value snaps to the target exactly, unless a local change waits for the requested
+                // authority to be sent.
                 if (Math.Abs(lastSetTotalTurnAngle - targetTotalTurnAngle) > lerpThreshold) {
                     rotatable.SetTotalturnangle(Mathf.Lerp(rotatable.TotalTurnedAngle, targetTotalTurnAngle, Time.deltaTime * lerpSpeed));
                     lastSetTotalTurnAngle = rotatable.TotalTurnedAngle;
                 }
-                else if (rotatable.TotalTurnedAngle != targetTotalTurnAngle) {
+                else if (rotatable.TotalTurnedAngle != targetTotalTurnAngle && !(AutoRequestAuthorityWhenChangedLocally && ChangedLocally())) {
                     rotatable.SetTotalturnangle(targetTotalTurnAngle);
                     lastSetTotalTurnAngle = targetTotalTurnAngle;
                 }
