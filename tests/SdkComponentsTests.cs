@@ -265,6 +265,7 @@ set Panel/Button Pressable.pressDepth 0.02
         flip.isFlippedUp = false;
         flip.NetworkToLocal();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
+        Assert.Equal(1, flipSent);
 
         press.NetworkToLocal(true);
         var button = Find<Pressable>("Panel/Button");
@@ -277,6 +278,15 @@ set Panel/Button Pressable.pressDepth 0.02
 
         flip.ResetObject();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
+
+        // A reset to up is sent as well.
+        Find<FlipSwitch>("Switch").FlipUp();
+        flip.SetCurrentStateAsOriginal();
+        Find<FlipSwitch>("Switch").FlipDown();
+        int sentBefore = flipSent;
+        flip.ResetObject();
+        Assert.True(Find<FlipSwitch>("Switch").IsUp);
+        Assert.Equal(sentBefore + 1, flipSent);
     }
 
     /// <summary>Binds as a syncer would; the returned cell says whether this client holds authority.</summary>

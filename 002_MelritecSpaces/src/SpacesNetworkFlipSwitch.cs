@@ -106,10 +106,12 @@ namespace Melritec.Spaces
 
         private void FlipDown()
         {
-            // Unlike FlipUp there is no equality check, so every flip down is sent, including ones
-            // caused by the network.
-            isFlippedUp = false;
-            LocalToNetwork();
+            // As in FlipUp, the check stops a network-driven FlipDown from being sent back.
+            if (isFlippedUp)
+            {
+                isFlippedUp = false;
+                LocalToNetwork();
+            }
         }
 
         public void OnAuthorityChanged()
@@ -126,8 +128,8 @@ namespace Melritec.Spaces
         }
 
         /// <summary>
-        /// Writing isFlippedUp before flipping makes the FlipUp listener see no change; FlipDown
-        /// still sends.
+        /// Writing isFlippedUp before flipping makes the listeners see no change; the reset state
+        /// is sent once after the flip.
         /// </summary>
         public void ResetObject()
         {
@@ -143,6 +145,7 @@ namespace Melritec.Spaces
                 {
                     flipSwitch.FlipDown();
                 }
+                LocalToNetwork();
             }
             _isResetting = false;
         }
