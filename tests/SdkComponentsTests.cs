@@ -409,10 +409,12 @@ set Plug Transform.localPosition 0,0,2
         Assert.Equal(42u, socket.snappedObjectID);
         Assert.True(sent >= 1);
 
+        int sentBefore = sent;
         socket.snappedObjectID = 0;
         socket.isLocked = true;
         socket.NetworkToLocal();
         Assert.Null(Find<SnapField>("Socket").snappedObject);
+        Assert.Equal(sentBefore, sent);
         Assert.True(Find<SnapField>("Socket").IsLocked);
         socket.snappedObjectID = 42;
         socket.NetworkToLocal();

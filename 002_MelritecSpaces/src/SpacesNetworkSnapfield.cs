@@ -148,9 +148,12 @@ namespace Melritec.Spaces {
         }
 
         private void ItemRemoved() {
-            snappedObjectID = 0;
             networkSnappable = null;
-            LocalToNetwork();
+            // A release that came from the network already carries id 0 and is not sent back.
+            if (snappedObjectID != 0) {
+                snappedObjectID = 0;
+                LocalToNetwork();
+            }
         }
 
         public void OnAuthorityChanged()
