@@ -176,6 +176,7 @@ set Plug Transform.localPosition 0,0,-2
         Run("remote join Bob\nremote set Bob Socket SnapFieldSync.SnappedObjectSync 0");
         Frames(2);
         Assert.Null(socket.snappedObject);
+        Assert.DoesNotContain(Runtime.Log, l => l.Contains("RPC_Release"));
 
         Run("remote set Bob Socket SnapFieldSync.SnappedObjectSync @Plug");
         Frames(2);

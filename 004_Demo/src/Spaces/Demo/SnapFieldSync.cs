@@ -46,6 +46,9 @@ namespace Spaces.Demo
         {
             Debug.Log($"SnapFieldSync.SyncOnItemRemoved", this.gameObject);
 
+            // A release that came from the network already carries id 0 and is not sent back.
+            if (SnappedObjectSync.Raw == 0) return;
+
             // Release goes through the networked id when this client has authority; otherwise the
             // authority is asked by RPC to release the object.
             if (Object.HasStateAuthority)
