@@ -28,6 +28,10 @@ namespace Melritec.Spaces {
 
         private bool isHandlingCollision;
 
+        private void OnDisable() {
+            isHandlingCollision = false;
+        }
+
         /// <summary>
         /// Only one collision is handled at a time while isHandlingCollision is set. Overlapping
         /// contacts are dropped rather than queued.
@@ -76,9 +80,11 @@ namespace Melritec.Spaces {
 
                     // Waits at most 2 seconds for the ownership change. After that the handover is
                     // given up.
+                    isHandlingCollision = true;
                     yield return new WaitUntil(
                         () => otherPhysicsObject.networkIdentity.HasAuthority || Time.time - collisionTime > 2f
                     );
+                    isHandlingCollision = false;
 
                     if (!otherPhysicsObject.networkIdentity.HasAuthority) {
                         Debug.LogWarning("Failed to get authority for physics object.", this.gameObject);
