@@ -43,7 +43,7 @@ namespace Melritec.Spaces {
         }
 
         public void OnDestroy() {
-            if (allPooledComponents != null) {
+            if (allPooledComponents != null && allPooledComponents.TryGetValue(netId, out var entry) && entry == this) {
                 allPooledComponents.Remove(netId);
             }
         }
