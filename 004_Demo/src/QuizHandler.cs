@@ -52,6 +52,7 @@ public class QuizHandler : NetworkBehaviour
     private AudioSource audioSource;
 
     public UnityEvent OnQuizFinished;
+    private bool quizFinishedInvoked;
 
     public QuizZone QuizZone;
 
@@ -143,8 +144,9 @@ public class QuizHandler : NetworkBehaviour
             CloseEvaluationPanel();
             StartButton.SetActive(true);
 
-            if (OnQuizFinished != null)
+            if (OnQuizFinished != null && !quizFinishedInvoked)
             {
+                quizFinishedInvoked = true;
                 OnQuizFinished.Invoke();
             }
 
@@ -152,6 +154,7 @@ public class QuizHandler : NetworkBehaviour
         }
         else
         {
+            quizFinishedInvoked = false;
             if (QuizZone.PlayerCount() == 0)
             {
                 //maybe mulitpleplayers are leaving at the same time, and the end session button was removed before the quiz is finished
@@ -253,7 +256,7 @@ public class QuizHandler : NetworkBehaviour
     {
         if (PlayerHasAnswered(ClientID())) return; // Do not do anything if player has submitted an answer already.
 
-        RPC_SubmitAnswer(Runner.LocalPlayer.PlayerId, answerId);
+        RPC_SubmitAnswer(ClientID(), answerId);
     }
 
     [Rpc(RpcSources.All, RpcTargets.StateAuthority)]
