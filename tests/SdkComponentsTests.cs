@@ -265,6 +265,7 @@ set Panel/Button Pressable.pressDepth 0.02
         flip.isFlippedUp = false;
         flip.NetworkToLocal();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
+        Assert.Equal(1, flipSent);
 
         press.NetworkToLocal(true);
         var button = Find<Pressable>("Panel/Button");
@@ -277,6 +278,15 @@ set Panel/Button Pressable.pressDepth 0.02
 
         flip.ResetObject();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);
+
+        // A reset to up is sent as well.
+        Find<FlipSwitch>("Switch").FlipUp();
+        flip.SetCurrentStateAsOriginal();
+        Find<FlipSwitch>("Switch").FlipDown();
+        int sentBefore = flipSent;
+        flip.ResetObject();
+        Assert.True(Find<FlipSwitch>("Switch").IsUp);
+        Assert.Equal(sentBefore + 1, flipSent);
     }
 
     /// <summary>Binds as a syncer would; the returned cell says whether this client holds authority.</summary>
@@ -319,6 +329,23 @@ set Knob Rotatable.localRotationAxis 0,0,1
         knob.targetTotalTurnAngle = 30f;
         Frames(30);
         Assert.Equal(30f, knob.rotatable.TotalTurnedAngle, 2);
+
+        // Pushed here with auto-request: the angle stays while the authority is on its way, then
+        // is sent each frame while it turns, and the authority is let go once it rests.
+        knob.AutoRequestAuthorityWhenChangedLocally = true;
+        knob.identity.requestAuthorityDelegate = () => { };
+        knob.rotatable.SetTotalturnangle(50f);
+        Frames(2);
+        Assert.Equal(50f, knob.rotatable.TotalTurnedAngle, 2);
+        held[0] = true;
+        for (int i = 1; i <= 5; i++)
+        {
+            knob.rotatable.SetTotalturnangle(50f + i);
+            Frames(1);
+        }
+        Assert.Equal(55f, knob.targetTotalTurnAngle, 2);
+        Frames(3);
+        Assert.False(held[0]);
     }
 
     [Fact]
@@ -382,10 +409,12 @@ set Plug Transform.localPosition 0,0,2
         Assert.Equal(42u, socket.snappedObjectID);
         Assert.True(sent >= 1);
 
+        int sentBefore = sent;
         socket.snappedObjectID = 0;
         socket.isLocked = true;
         socket.NetworkToLocal();
         Assert.Null(Find<SnapField>("Socket").snappedObject);
+        Assert.Equal(sentBefore, sent);
         Assert.True(Find<SnapField>("Socket").IsLocked);
         socket.snappedObjectID = 42;
         socket.NetworkToLocal();
