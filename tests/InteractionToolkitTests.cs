@@ -198,6 +198,16 @@ set Panel/Button AudioSource.clip @Click
         FingerAt(-0.045f + 0.016f);
         Frames(2);
         Assert.Equal("pressed,released,", log);
+
+        // A finger that entered deep and draws back past the press depth leaves it at rest.
+        FingerAt(-0.5f);
+        Frames(20);
+        FingerAt(-0.02f);
+        Frames(2);
+        FingerAt(-0.05f);
+        Frames(2);
+        Assert.Equal("pressed,released,", log);
+        Assert.Equal(button.LocalStartPos, button.transform.localPosition);
     }
 
     [Fact]
@@ -281,6 +291,24 @@ set Btn AudioSource.clip @Click
 
         Run("mouse Btn");
         Assert.Equal(2, clicks);
+
+        // Disabled while springing back after a click, enabled and clicked again: it springs back.
+        FingerAt(-0.5f);
+        Frames(20);
+        Run("mouse Btn\nset Btn GameObject.active false\nset Btn GameObject.active true\nmouse Btn");
+        Frames(20);
+        Assert.False(button.IsClicked);
+
+        // A finger that left while the button was not interactable no longer presses it from behind.
+        FingerAt(-0.06f);
+        Frames(2);
+        button.IsInteractable = false;
+        FingerAt(-0.5f);
+        Frames(2);
+        button.IsInteractable = true;
+        FingerAt(0.005f);
+        Frames(2);
+        Assert.Equal(4, clicks);
     }
 
     [Fact]
@@ -366,6 +394,16 @@ set Knob Rotatable.localRotationAxis 0,0,1
         Assert.Equal(0f, knob.TotalTurnedAngle, 2);
         Assert.True(knob.IsLowerLimitReached);
 
+        // Set to a limit while held: the spring of that release does not take it off again.
+        GrabAt("0.1,0,0");
+        Run("move Origin/Hand 0.1,0.02,0\nframes 1");
+        knob.SetToLimit(true);
+        Frames(20);
+        Assert.Equal(90f, knob.TotalTurnedAngle, 2);
+        Run("release RightHand.triggerButton");
+        Frames(1);
+        knob.SetToLimit(false);
+
         knob.Lock();
         GrabAt("0.1,0,0");
         Run("move Origin/Hand 0,0.1,0");
@@ -380,6 +418,7 @@ set Knob Rotatable.localRotationAxis 0,0,1
         Run("move Origin/Hand 0,0.1,0");
         Frames(2);
         Assert.Equal(45f, knob.TotalTurnedAngle, 2);
+        Assert.Equal(45f, knob.transform.localEulerAngles.z, 1);
     }
 
     [Fact]
@@ -394,6 +433,12 @@ set Knob Rotatable.localRotationAxis 0,0,1
         Assert.Equal(90f, knob.TotalTurnedAngle, 2);
         knob.Unlock(true);
         Assert.Equal(0f, knob.TotalTurnedAngle);
+
+        // A knob tilted at start turns to its limit about its own axis.
+        Run("object Tilted Rotatable\nset Tilted Transform.localRotation 90,0,0\nset Tilted Rotatable.useLimits true\nset Tilted Rotatable.upperLimit 90\nframes 1");
+        var tilted = Find<Rotatable>("Tilted");
+        tilted.SetToLimit(true);
+        Assert.True(Quaternion.Angle(Quaternion.Euler(90, 0, 0) * Quaternion.AngleAxis(90, Vector3.forward), tilted.transform.localRotation) < 0.1f);
     }
 
     const string Switch = @"
@@ -408,7 +453,15 @@ set Switch RotarySwitch.steps [{name=""On"",angle=0},{name=""Off"",angle=30},{na
     [Fact]
     public void RotarySwitchStepsAndSnapsToSteps()
     {
-        LoadWithHand("asset Click AudioClip\n" + Switch);
+        LoadWithHand("asset Click AudioClip\n" + Switch + @"
+object Down RotarySwitch BoxCollider
+set Down GameObject.layer 8
+set Down Rigidbody.isKinematic true
+set Down BoxCollider.size 0.1,0.1,0.1
+set Down Transform.localPosition 3,0,0
+set Down Rotatable.localRotationAxis 0,-1,0
+set Down RotarySwitch.steps [{name=""On"",angle=0},{name=""Off"",angle=30}]
+");
         var rotary = Find<RotarySwitch>("Switch");
         string log = "";
         for (int i = 0; i < 3; i++)
@@ -436,6 +489,17 @@ set Switch RotarySwitch.steps [{name=""On"",angle=0},{name=""Off"",angle=30},{na
         Frames(1);
         Assert.Equal(30f, rotary.TotalTurnedAngle, 2);
         Assert.Equal("1,2,0,1,0,1,", log);
+
+        // Turned just below zero (350) it flips to the step at 0.
+        GrabAt("0.1,0,0");
+        Run("set Origin/Hand Transform.rotation 0,0,-5\nframes 1");
+        Assert.Equal(0, rotary.CurrentStepId);
+
+        // A switch whose axis points straight down turns with the hand too.
+        Run("release RightHand.triggerButton\nset Origin/Hand Transform.rotation 0,0,0\nmove Origin/Hand 3.08,0,0\nframes 10");
+        GrabAt("3.08,0,0");
+        Run("set Origin/Hand Transform.rotation 0,-27,0\nframes 1");
+        Assert.Equal(1, Find<RotarySwitch>("Down").CurrentStepId);
     }
 
     const string Drawer = @"
@@ -446,6 +510,12 @@ set Cabinet/Drawer Rigidbody.isKinematic true
 set Cabinet/Drawer BoxCollider.size 0.1,0.1,0.1
 set Cabinet/Drawer KinematicPullable.maxDistance 0.5
 set Cabinet/Drawer KinematicPullable.springForce 5
+object Cabinet/Side KinematicPullable BoxCollider
+set Cabinet/Side GameObject.layer 8
+set Cabinet/Side Rigidbody.isKinematic true
+set Cabinet/Side BoxCollider.size 0.1,0.1,0.1
+set Cabinet/Side Transform.localPosition 2,0,0
+set Cabinet/Side Transform.localRotation 0,90,0
 ";
 
     [Fact]
@@ -485,6 +555,12 @@ set Cabinet/Drawer KinematicPullable.springForce 5
         Frames(60);
         Assert.Equal(0f, drawer.distance);
         Assert.Equal("max,max,min,", log);
+
+        // A drawer turned in its cabinet slides along its own pull direction (here world -x).
+        GrabAt("1.92,0,0");
+        Run("move Origin/Hand 1.6,0,0");
+        Frames(2);
+        Assert.True(Vector3.Distance(new Vector3(1.68f, 0, 0), Values.FindByPath("Cabinet/Side").transform.position) < 0.001f);
     }
 
     [Fact]
@@ -510,6 +586,9 @@ object Lever/Handle HingeJoint
         GrabAt("0,0,-0.1");
         Assert.True(rail.getsPulled);
         Assert.Same(rail.audioSource.clip, Asset<AudioClip>("Inside"));
+        // Held resting at the end, the hit clip (1 s) plays once.
+        Frames(75);
+        Assert.False(rail.audioSource.isPlaying);
         Run("move Origin/Hand 0.5,0,-0.1");
         Frames(30);
         Assert.True(rail.transform.position.x > 0.45f);
@@ -545,6 +624,10 @@ set Cube BoxCollider.size 0.1,0.1,0.1
 set Cube Rigidbody.isKinematic true
 set Cube Transform.localPosition 0,0.5,0
 set Cube ReturnToStartPosition.customPosition null
+object Crate Rigidbody BoxCollider ReturnToStartPosition
+set Crate BoxCollider.size 0.1,0.1,0.1
+set Crate Transform.localPosition 2,0.5,0
+set Crate ReturnToStartPosition.customPosition null
 ");
         var cube = Find<Grabbable>("Cube");
         var body = Find<Rigidbody>("Cube");
@@ -555,6 +638,8 @@ set Cube ReturnToStartPosition.customPosition null
         Assert.True(cube.transform.position.y < -1f);
         Assert.True(ReturnsWithin(0.3f, cube));
         Assert.True(body.velocity.magnitude < 0.2f);
+        // One without a grabbable, falling from the load on, has returned as well.
+        Assert.True(Values.FindByPath("Crate").transform.position.y > 0f);
 
         // Caught while a return is pending: it stays in the hand.
         Runtime.Wait(0.45f);

@@ -108,6 +108,13 @@ set Switcher XRDesktopSwitcher.localPlayerHeadVR @Rigs/VR/Head
         Assert.False(Find<XRDesktopSwitcher>("Switcher").IsVRActive);
         Assert.Equal(0, PlayerPrefs.GetInt("isVRActive"));
         Assert.Same(Values.FindByPath("Rigs/Desktop"), XRDesktopSwitcher.Instance.getLocalPlayer());
+
+        // Switched to VR all the same: the XR start fails, says so and the switch completes.
+        int toVR = 0;
+        Find<XRDesktopSwitcher>("Switcher").OnSwitchToVR.AddListener(() => toVR++);
+        Run("call Switcher XRDesktopSwitcher.ToggleMode\nframes 3");
+        Assert.Contains(Runtime.Log, l => l.StartsWith("[Error] Initializing XR Failed"));
+        Assert.Equal(1, toVR);
     }
 
     [Fact]

@@ -124,7 +124,7 @@ namespace Pritatec
         
         private void RecalculatePosition()
         {
-            transform.localPosition = initialPosition + pullDirectionLocal.normalized * _distance;
+            transform.localPosition = initialPosition + initialRotation * pullDirectionLocal.normalized * _distance;
             transform.localRotation = initialRotation;
 
             // Each end event fires once per arrival; the flags are cleared only after the distance

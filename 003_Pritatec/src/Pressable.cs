@@ -296,9 +296,9 @@ namespace Pritatec
 
             var targetpos = GetTargetPositionOnAxis();
 
-            // Target positions more than pressDepth from one end are snapped to the other end,
-            // which keeps the button between start and end.
-            if (Vector3.Distance(targetpos, localStartPos) > pressDepth)
+            // Target positions past the end are snapped to the end, and those behind the start to
+            // the start, which keeps the button between start and end.
+            if (Vector3.Dot(targetpos - localStartPos, localPressDirection) > pressDepth)
             {
                 transform.localPosition = localEndPos;
             }

@@ -65,6 +65,8 @@ namespace Pritatec
             controllerStartRotation = interactor.transform.rotation;
             // The grab point is stored in the body's local space so that it moves with the body.
             localGrabPosition = connectedRigidbody.transform.InverseTransformPoint(interactor.transform.position);
+            // The damping starts from the grab, not from where an earlier grab ended.
+            lastWorldGrabPosition = lastControllerPosition = interactor.transform.position;
         }
 
         /// <summary>

@@ -14,6 +14,7 @@ namespace Pritatec
         private Vector3 lastPulsePos;
         private Vector3 startPos;
         private Vector3 endPos;
+        private AudioClip lastHitClip;
 
         public AudioClip InsideHitAudioClip;
         public AudioClip OutsideHitAudioClip;
@@ -42,7 +43,8 @@ namespace Pritatec
                 }
 
                 // Positions within 10% of the travel from either end count as hitting that end;
-                // the clip is not restarted while audio is still playing.
+                // the clip is not restarted while audio is still playing, and plays once per hit
+                // until the rail has left the ends again.
                 if (Vector3.Distance(startPos, configurableJoint.transform.localPosition) / configurableJoint.linearLimit.limit < 0.1f)
                 {
                     PlayAudioClip(InsideHitAudioClip);
@@ -51,16 +53,21 @@ namespace Pritatec
                 {
                     PlayAudioClip(OutsideHitAudioClip);
                 }
+                else
+                {
+                    lastHitClip = null;
+                }
             }
         }
 
         private void PlayAudioClip(AudioClip clip)
         {
-            if (clip == null || audioSource == null || audioSource.isPlaying)
+            if (clip == null || audioSource == null || audioSource.isPlaying || clip == lastHitClip)
             {
                 return;
             }
             
+            lastHitClip = clip;
             audioSource.clip = clip;
             // A small random pitch change makes repeated hits sound less alike.
             audioSource.pitch = Random.Range(0.9f, 1.1f);

@@ -35,7 +35,7 @@ namespace Pritatec
         /// </summary>
         private void Update()
         {
-            if (baseGrabbable.IsGrabbed)
+            if (baseGrabbable != null && baseGrabbable.IsGrabbed)
             {
                 isReturning = false;
             }

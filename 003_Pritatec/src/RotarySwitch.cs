@@ -222,8 +222,9 @@ namespace Pritatec
             for (int i = 0; i < steps.Length; i++)
             {
                 // Only the first step within flipAngle changes the step, then the loop stops, so
-                // one frame changes the step at most once.
-                if (CurrentStepId != i && Mathf.Abs(totalTurnedAngle - steps[i].angle) <= flipAngle)
+                // one frame changes the step at most once. Without limits the distance is taken
+                // across the wrap at 360, so 355 is 5 degrees from a step at 0.
+                if (CurrentStepId != i && Mathf.Abs(useLimits ? totalTurnedAngle - steps[i].angle : Mathf.DeltaAngle(totalTurnedAngle, steps[i].angle)) <= flipAngle)
                 {
                     updateStep(i);
                     playAudio();
@@ -262,9 +263,9 @@ namespace Pritatec
 
         protected virtual Vector3 GetPerpendicularVector(Vector3 a)
         {
-            // The cross product with up is zero when the axis is parallel to up, so forward is
-            // used in that case.
-            return a.normalized != Vector3.up ? Vector3.Cross(a, Vector3.up) : Vector3.Cross(a, Vector3.forward);
+            // The cross product with up is zero when the axis is parallel to up (pointing up or
+            // down), so forward is used in that case.
+            return a.normalized != Vector3.up && a.normalized != Vector3.down ? Vector3.Cross(a, Vector3.up) : Vector3.Cross(a, Vector3.forward);
         }
 
         [Serializable]

@@ -212,8 +212,8 @@ namespace Pritatec
             // The limit rotations turn about the local axis, taken from the start pose. They are
             // built only once, so lowerLimit, upperLimit or the axis changed after this have no
             // effect on them.
-            localLowerLimitRot = Quaternion.AngleAxis(lowerLimit, GetRotationNormal(true)) * localRotOnStart;
-            localUpperLimitRot = Quaternion.AngleAxis(upperLimit, GetRotationNormal(true)) * localRotOnStart;
+            localLowerLimitRot = localRotOnStart * Quaternion.AngleAxis(lowerLimit, GetRotationNormal(true));
+            localUpperLimitRot = localRotOnStart * Quaternion.AngleAxis(upperLimit, GetRotationNormal(true));
 
             areRotationValuesSetup = true;
 
@@ -246,20 +246,20 @@ namespace Pritatec
                 // fraction 0.5 give a cap of 45, with lowerLimit having no part in it.
                 if (isUpperAreaBlocked)
                 {
-                    // Only the accumulated angle is clamped, but rotAngle becomes 0, so on this
-                    // frame the transform does not follow and the object does not move.
+                    // The step is shortened by the overshoot, so the transform stops at the cap
+                    // together with the accumulated angle.
                     if (totalTurnedAngle > upperLimit * springDirectionThresholdToUpperLimit)
                     {
+                        rotAngle -= totalTurnedAngle - upperLimit * springDirectionThresholdToUpperLimit;
                         totalTurnedAngle = upperLimit * springDirectionThresholdToUpperLimit;
-                        rotAngle = 0;
                     }
                 }
                 else if (isLowerAreaBlocked)
                 {
                     if (totalTurnedAngle < lowerLimit * springDirectionThresholdToLowerLimit)
                     {
+                        rotAngle -= totalTurnedAngle - lowerLimit * springDirectionThresholdToLowerLimit;
                         totalTurnedAngle = lowerLimit * springDirectionThresholdToLowerLimit;
-                        rotAngle = 0;
                     }
                 }
 
@@ -487,17 +487,16 @@ namespace Pritatec
         /// <param name="setToUpperLimit"></param>
         public void SetToLimit(bool setToUpperLimit)
         {
+            // A grabbed knob is released first so the hand does not pull it off the limit again.
+            // With useSpring on, that release may start a spring, which is stopped below.
+            if (IsGrabbed)
+                OnRelease();
+
             if (springRoutine != null)
             {
                 StopCoroutine(springRoutine);
                 springRoutine = null;
             }
-
-            // A grabbed knob is released first so the hand does not pull it off the limit again.
-            // With useSpring on, that release may start a spring, and the routine it starts is not
-            // stopped here.
-            if (IsGrabbed)
-                OnRelease();
 
             if (setToUpperLimit)
             {

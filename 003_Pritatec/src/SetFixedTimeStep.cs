@@ -28,14 +28,14 @@ namespace Pritatec
         {
             float refreshRate;
             // Uses the display refresh rate when no XR device reports one; 90 Hz gives about
-            // 0.0111 s.
+            // 0.0111 s. When neither reports a rate, the current step is kept.
             if (XRDevice.refreshRate != 0)
             {
                 refreshRate = 1.0f / XRDevice.refreshRate;
             }
             else
             {
-                refreshRate = 1.0f / Screen.currentResolution.refreshRate;
+                refreshRate = Screen.currentResolution.refreshRate != 0 ? 1.0f / Screen.currentResolution.refreshRate : Time.fixedDeltaTime;
             }
 
             Debug.Log("Setting fixedDeltaTime to " + refreshRate);

@@ -149,6 +149,7 @@ namespace Pritatec
             // than left mid-press.
             isClicked = false;
             StopAllCoroutines();
+            springBehaviourRoutine = null;
             ToDisabledColorAndSprite();
         }
 
@@ -205,6 +206,9 @@ namespace Pritatec
             }
             if (!Interactable)
             {
+                // A finger leaving meanwhile is still forgotten, so it cannot press when the
+                // button becomes interactable again.
+                registeredColliders.Remove(other);
                 return;
             }
 

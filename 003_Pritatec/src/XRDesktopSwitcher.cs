@@ -148,12 +148,12 @@ namespace Pritatec
             Debug.Log("Initializing XR...");
             if (XRGeneralSettings.Instance.Manager.activeLoader == null)
             {
-                // If the loader fails, activeLoader stays null and this loop yields every frame
-                // forever. In that case the error branch below is never reached from this path.
+                // If the loader fails, activeLoader stays null; after one frame the error branch
+                // below reports it.
                 XRGeneralSettings.Instance.Manager.InitializeLoaderSync();
 
-                // Wait until the loader is initialized
-                while (XRGeneralSettings.Instance.Manager.activeLoader == null)
+                // Wait a frame if the loader is not initialized
+                if (XRGeneralSettings.Instance.Manager.activeLoader == null)
                 {
                     yield return null;
                 }
