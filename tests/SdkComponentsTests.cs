@@ -272,9 +272,13 @@ set Panel/Button Pressable.pressDepth 0.02
         Assert.True(button.IsButtonPressed);
         Assert.Equal(button.LocalEndPos, button.transform.localPosition);
         Frames(2);
-        Assert.Equal(1, pressSent);
+        // A received press is not sent back.
+        Assert.Equal(0, pressSent);
         press.NetworkToLocal(false);
         Assert.Equal(button.LocalStartPos, button.transform.localPosition);
+        button.IsButtonPressed = true;
+        Frames(2);
+        Assert.Equal(1, pressSent);
 
         flip.ResetObject();
         Assert.False(Find<FlipSwitch>("Switch").IsUp);

@@ -99,7 +99,7 @@ namespace Melritec.Spaces
 
         public void OnDestroy()
         {
-            if (allNetIds != null && allNetIds.ContainsKey(netId))
+            if (allNetIds != null && allNetIds.TryGetValue(netId, out SpacesNetworkIdentity entry) && entry == this)
             {
                 allNetIds.Remove(netId);
             }

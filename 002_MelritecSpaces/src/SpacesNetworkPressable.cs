@@ -16,6 +16,7 @@ namespace Melritec.Spaces {
         }
 
         private bool originalLocked;
+        private bool isApplyingNetworkState;
 
         /// <summary>
         /// Setup is also called lazily from the pressable getter, so it guards itself against
@@ -40,9 +41,13 @@ namespace Melritec.Spaces {
 
         /// <summary>
         /// Called on both press and release. It waits up to 8 seconds for ownership before it sends
-        /// the state.
+        /// the state; a state that came from the network is not sent back.
         /// </summary>
         public virtual async void LocalToNetwork() {
+            if (isApplyingNetworkState) {
+                return;
+            }
+
             if (!identity.HasAuthority) {
                 await identity.WaitForAuthority(8f);
             }
@@ -68,7 +73,9 @@ namespace Melritec.Spaces {
                     pressable.transform.localPosition = pressable.LocalStartPos;
                 }
 
+                isApplyingNetworkState = true;
                 pressable.IsButtonPressed = newValue;
+                isApplyingNetworkState = false;
             }
 
             identity.ReleaseAuthority(0f);
