@@ -223,8 +223,8 @@ set Quizzes/Maths QuizHolder.quizData [{QuizQuestion=""2+2?"",QuizAnswers=[{Answ
         Assert.NotNull(QuizPopup.Instance);
     }
 
-    // 10.24: only the room's first user spawns the quizzes; a quiz that another player spawned takes the questions of
-    // the holder it stands on
+    // 10.24: only the room's first user spawns the quizzes, and a player in a quiz's zone is asked (3.20); a quiz that
+    // another player spawned takes the questions of the holder it stands on
     [Fact]
     public void AQuizSpawnedByAnotherPlayerTakesItsHoldersQuestions()
     {
@@ -232,6 +232,9 @@ set Quizzes/Maths QuizHolder.quizData [{QuizQuestion=""2+2?"",QuizAnswers=[{Answ
 set Quizzes/Door QuizHolder.quizData [{QuizQuestion=""Open?"",QuizAnswers=[{Answer=""Yes"",IsCorrect=true}]}]
 ");
         Assert.Equal(2, Object.FindObjectsOfType<QuizHandler>().Length);
+        // the player stands in the door's quiz zone, so the quiz asks this player
+        Run("call Quizzes/Door/Quiz(Clone) QuizHandler.StartQuizFromBeginning\nframes 2");
+        Assert.True(QuizPopup.Instance.IsPopupActive);
 
         Run("remote join Bob\nremote spawn Bob Prefabs/Quiz\nframes 1");
 
