@@ -105,7 +105,7 @@ public class QuizHandler : NetworkBehaviour
     {
         Debug.Log($"Current Question Number changed to " + changed.Behaviour.CurrentQuestionNumber, changed.Behaviour);
 
-        changed.Behaviour.ShowEvaluation = (NetworkBool)false;
+        changed.Behaviour.ShowEvaluation = false;
         changed.Behaviour.UpdateQuiz();
     }
 
@@ -132,7 +132,7 @@ public class QuizHandler : NetworkBehaviour
             {
                 Debug.Log($"QuizHandler ({this.name}): All players have answered, showing evaluation.");
 
-                ShowEvaluation = (NetworkBool)true;
+                ShowEvaluation = true;
             }
         }
 
@@ -306,7 +306,7 @@ public class QuizHandler : NetworkBehaviour
 
         AnswerInterface answerInterface = EvaluationPanels[answerCount-1].GetComponent<AnswerInterface>();
 
-        Color selectedColor = new (255f, 0f, 0f, 1f);
+        Color incorrectColor = new (255f, 0f, 0f, 1f);
         Color correctColor = new (0f, 255f, 0f, 255f);
 
         for (int i = 0; i < answerCount; i++)
@@ -320,7 +320,7 @@ public class QuizHandler : NetworkBehaviour
             }
             else
             {
-                answerInterface.backgroundImages[i].color = selectedColor;
+                answerInterface.backgroundImages[i].color = incorrectColor;
             }
         }
     }
@@ -365,7 +365,7 @@ public class QuizHandler : NetworkBehaviour
     {
         Debug.Log($"QuizHandler ({this.name}): RestartQuiz");
 
-        ShowEvaluation = (NetworkBool)false;
+        ShowEvaluation = false;
 
         ClearPlayerAnswers();
 
@@ -383,7 +383,6 @@ public class QuizHandler : NetworkBehaviour
         string tempString;
         try //if an question dont have enough answers, this should prevent an index out of range exeception
         {
-            var notUsed = quizData[currentQuestionNumber].QuizAnswers[arrayPosition];
             tempString = quizData[currentQuestionNumber].QuizAnswers[arrayPosition].Answer;
         }
         catch
