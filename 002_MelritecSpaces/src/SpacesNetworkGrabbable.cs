@@ -101,15 +101,15 @@ namespace Melritec.Spaces
             // move with the parent.
             foreach (SnapField snapfield in GetComponentsInChildren<SnapField>())
             {
-                SpacesNetworkIdentity identity1;
-                if (snapfield != null && snapfield.snappedObject != null && (identity1 = snapfield.snappedObject.GetComponent<SpacesNetworkIdentity>()) != null)
+                SpacesNetworkIdentity snappedIdentity;
+                if (snapfield != null && snapfield.snappedObject != null && (snappedIdentity = snapfield.snappedObject.GetComponent<SpacesNetworkIdentity>()) != null)
                 {
-                    identity1.RequestAuthority();
-                    identity1.KeepAuthority = true;
+                    snappedIdentity.RequestAuthority();
+                    snappedIdentity.KeepAuthority = true;
                     SpacesNetworkPhysicsObject snappedPhysicsObject;
-                    if (identity1.TryGetComponent<SpacesNetworkPhysicsObject>(out snappedPhysicsObject))
+                    if (snappedIdentity.TryGetComponent<SpacesNetworkPhysicsObject>(out snappedPhysicsObject))
                         snappedPhysicsObject.enabled = false;
-                    snappableNetIDs.Add(identity1);
+                    snappableNetIDs.Add(snappedIdentity);
                 }
             }
         }

@@ -183,7 +183,7 @@ namespace Melritec.Spaces
             {
                 // The float range loses precision, so not every uint value can come out; the loop
                 // retries until the ID is not in the local cache.
-                result = (uint)UnityEngine.Random.Range(0f, 4294967295U);
+                result = (uint)UnityEngine.Random.Range(0f, uint.MaxValue);
             } while (Exists(result));
 
             return result;
@@ -196,7 +196,7 @@ namespace Melritec.Spaces
         {
             // Unity calls Reset when the component is added in the editor, so each new identity
             // gets a random ID.
-            netId = (uint)UnityEngine.Random.Range(0f, 4294967295U);
+            netId = (uint)UnityEngine.Random.Range(0f, uint.MaxValue);
         }
 
         public async Task<bool> WaitForAuthority(float maxWaitTime = 8f)

@@ -7,15 +7,13 @@ namespace Melritec.Spaces
     {
         public void Increment()
         {
-            int temp = Value;
             // Assigning through Value lets the base class treat it as a change, e.g. 4 becomes 5.
-            Value = ++temp;
+            Value = Value + 1;
         }
 
         public void Decrement()
         {
-            int temp = Value;
-            Value = --temp;
+            Value = Value - 1;
         }
     }
 }
