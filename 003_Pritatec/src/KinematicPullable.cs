@@ -177,7 +177,6 @@ namespace Pritatec
         
         private void OnDrawGizmosSelected()
         {
-            var maxDist = maxDistance;
             Gizmos.color = Color.magenta;
             Gizmos.DrawLine(transform.position, transform.position + transform.TransformDirection(pullDirectionLocal.normalized * maxDistance));
         }

@@ -475,10 +475,10 @@ namespace Pritatec
         /// </summary>
         protected float CalculateAngleDifference(Vector3 rotationNormal, Vector3 vectorOnPlaneOfRotation, Vector3 worldDirection)
         {
-            Vector3 thirdVector = Vector3.ProjectOnPlane(worldDirection, rotationNormal);
+            Vector3 directionOnPlaneOfRotation = Vector3.ProjectOnPlane(worldDirection, rotationNormal);
             // Both vectors lie in the rotation plane. The sign follows the rotation normal, and
             // the range is -180 to 180.
-            return Vector3.SignedAngle(vectorOnPlaneOfRotation.normalized, thirdVector.normalized, rotationNormal);
+            return Vector3.SignedAngle(vectorOnPlaneOfRotation.normalized, directionOnPlaneOfRotation.normalized, rotationNormal);
         }
 
         /// <summary>

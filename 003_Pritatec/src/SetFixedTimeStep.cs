@@ -26,20 +26,20 @@ namespace Pritatec
 
         static void SetTimeStep()
         {
-            float refreshRate;
+            float timeStep;
             // Uses the display refresh rate when no XR device reports one; 90 Hz gives about
             // 0.0111 s. When neither reports a rate, the current step is kept.
             if (XRDevice.refreshRate != 0)
             {
-                refreshRate = 1.0f / XRDevice.refreshRate;
+                timeStep = 1.0f / XRDevice.refreshRate;
             }
             else
             {
-                refreshRate = Screen.currentResolution.refreshRate != 0 ? 1.0f / Screen.currentResolution.refreshRate : Time.fixedDeltaTime;
+                timeStep = Screen.currentResolution.refreshRate != 0 ? 1.0f / Screen.currentResolution.refreshRate : Time.fixedDeltaTime;
             }
 
-            Debug.Log("Setting fixedDeltaTime to " + refreshRate);
-            Time.fixedDeltaTime = refreshRate;
+            Debug.Log("Setting fixedDeltaTime to " + timeStep);
+            Time.fixedDeltaTime = timeStep;
         }
 
         private void Update()

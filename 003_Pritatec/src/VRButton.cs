@@ -504,12 +504,12 @@ namespace Pritatec
         protected virtual bool UIhit()
         {
             //PointerEventData uses position in screen space (pixels)
-            PointerEventData pos = new PointerEventData(EventSystem.current);
-            pos.position = Input.mousePosition;
+            PointerEventData pointerData = new PointerEventData(EventSystem.current);
+            pointerData.position = Input.mousePosition;
             var results = new List<RaycastResult>();
             if (EventSystem.current != null)
             {
-                EventSystem.current.RaycastAll(pos, results);
+                EventSystem.current.RaycastAll(pointerData, results);
             }
             else
             {
