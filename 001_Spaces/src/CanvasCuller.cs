@@ -125,8 +125,8 @@ public class CanvasCuller : MonoBehaviour
 
     bool CheckDistance(Vector3 position)
     {
-        float distance = (position - mainCamera.transform.position).sqrMagnitude;
+        float sqrDistance = (position - mainCamera.transform.position).sqrMagnitude;
         // Compares squared distances and avoids a square root. 50 units becomes 2500.
-        return distance <= cullDistance * cullDistance;
+        return sqrDistance <= cullDistance * cullDistance;
     }
 }

@@ -63,8 +63,8 @@ public class ChatMessageInputUI : MonoBehaviour
         // submit.
         if (!_textInput.isFocused) { return; }
         bool submit = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
-        bool field = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        if (submit && !field)
+        bool shiftHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+        if (submit && !shiftHeld)
         {
             OnSubmitClicked();
         }

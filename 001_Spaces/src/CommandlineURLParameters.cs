@@ -12,8 +12,8 @@ public class CommandlineURLParameters
         Dictionary<string, string> urlParameters = new Dictionary<string, string>();
         string urldata = null;
 
-        string transurlprot = CustomizationLoader.Instance.customizationSetting.customURLProtocol;
-        if(transurlprot == null || transurlprot == "")
+        string urlProtocol = CustomizationLoader.Instance.customizationSetting.customURLProtocol;
+        if(urlProtocol == null || urlProtocol == "")
         {
             Debug.LogWarning("No customURLProtocol defined in CustomizationSettings.");
             return urlParameters;
@@ -21,7 +21,7 @@ public class CommandlineURLParameters
 
         foreach (string arg in System.Environment.GetCommandLineArgs())
         {
-            if (arg.Contains(transurlprot))
+            if (arg.Contains(urlProtocol))
             {
                 urldata = arg;
                 break;

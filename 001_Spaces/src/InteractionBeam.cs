@@ -39,10 +39,10 @@ public class InteractionBeam : MonoBehaviour
             Vector3 end = target.position;
 
             // Calculate the midpoint for the intermediate control point
-            Vector3 perpendicular = Vector3.Lerp(start, end, 0.5f);
+            Vector3 midpoint = Vector3.Lerp(start, end, 0.5f);
 
             // Apply Lerp to interpolate towards the midpoint
-            intermediateTargetPosition = Vector3.Lerp(intermediateTargetPosition, perpendicular, Time.deltaTime * lerpRate);
+            intermediateTargetPosition = Vector3.Lerp(intermediateTargetPosition, midpoint, Time.deltaTime * lerpRate);
 
 
             // Update the rotation of the beam

@@ -503,10 +503,10 @@ public class MainMenuUI: MonoBehaviour
             Logout(true);
         } else
         {
-            var Ca = FindObjectOfType<ConfirmDialog>(true);
+            var confirmDialog = FindObjectOfType<ConfirmDialog>(true);
             Debug.Log("Open Confirm Dialog");
             // The dialog's toggle decides whether the logout applies to all devices.
-            Ca.OpenToggleConfirmDialog(allDevices =>
+            confirmDialog.OpenToggleConfirmDialog(allDevices =>
             {
                 Logout(allDevices);
             }, null, false, true, logoutDialogTitle.GetLocalizedString(), " ", logoutDialogAllDevices.GetLocalizedString(), logoutDialogConfirmButton.GetLocalizedString(), logoutDialogCancelButton.GetLocalizedString());

@@ -106,13 +106,13 @@ namespace Melritec.Spaces
             if (hotkeysEnabled) HotkeyManager.Instance.DisableHotkeysAndRig();
         }
 
-        public void OpenDropdownDialog(string descriptionText, string cancelButtonLabel, string confirmButtonLabel, UnityAction<int> callbackBoolOnOK, UnityAction<int> callbackBoolOnCancel, string[] options, int selected, bool hasBackground, string titleText = " ")
+        public void OpenDropdownDialog(string descriptionText, string cancelButtonLabel, string confirmButtonLabel, UnityAction<int> dropdownCallbackOnOK, UnityAction<int> dropdownCallbackOnCancel, string[] options, int selected, bool hasBackground, string titleText = " ")
         {
             RemoveButtonCallbacks();
             ResetUIElements();
 
-            this.dropdownCallbackOnOK = callbackBoolOnOK;
-            this.dropdownCallbackOnCancel = callbackBoolOnCancel;
+            this.dropdownCallbackOnOK = dropdownCallbackOnOK;
+            this.dropdownCallbackOnCancel = dropdownCallbackOnCancel;
 
             // Unlike the other modes, this lookup skips inactive children, so the label Text must
             // be active.
