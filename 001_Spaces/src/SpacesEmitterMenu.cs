@@ -245,16 +245,16 @@ public class SpacesEmitterMenu : MonoBehaviour
 
     void CheckScreenCount() {
         int count = UwcManager.desktopCount;
-        // visblePrimary is true only when more than one desktop exists. While sharing, the desktop
+        // multipleDesktops is true only when more than one desktop exists. While sharing, the desktop
         // 1 button stays visible only if desktop 1 is the one being shared. Sharing desktop 1 is
         // disconnected if the count drops to one or none.
-        bool visblePrimary = count > 1;
-        bool visbleSecondary = visblePrimary;
+        bool multipleDesktops = count > 1;
+        bool visbleSecondary = multipleDesktops;
 
-        if(visblePrimary && emitter.status != ScreenSharingEmitter.Status.Idle)
+        if(multipleDesktops && emitter.status != ScreenSharingEmitter.Status.Idle)
             visbleSecondary = emitter.screenRecorder.DesktopIndex == 1;
         ChangeScreenUIVisibility(1, visbleSecondary);
-        if(!visblePrimary && emitter.status != ScreenSharingEmitter.Status.Idle && emitter.screenRecorder.DesktopIndex == 1)
+        if(!multipleDesktops && emitter.status != ScreenSharingEmitter.Status.Idle && emitter.screenRecorder.DesktopIndex == 1)
             emitter.DisconnectScreenSharing();
     }
 

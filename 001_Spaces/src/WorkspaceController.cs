@@ -299,8 +299,6 @@ public class WorkspaceController : MonoBehaviour
         // Throttled checks spread the work across frames, one object per frame.
         if (throttle) yield return null;
 
-        bool foundDifference = false;
-
         // Differing counts mean an add or removal since the last baseline, so dirty is set with no
         // field comparison.
         if ((workspaceObjectsById != null && propertiesById == null) || workspaceObjectsById.Count != propertiesById.Count)

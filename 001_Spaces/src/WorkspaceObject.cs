@@ -560,11 +560,8 @@ public class WorkspaceObject : NetworkBehaviour, IStateAuthorityChanged
 	{
 		if (workspaceObject.TryGetComponent(out StickyNote stickyNote))
 		{
-			StickyNoteProperties stickyNoteProperties = new StickyNoteProperties();
-			stickyNoteProperties = new StickyNoteProperties(stickyNote.textObject.text, stickyNote.color,
+			return new StickyNoteProperties(stickyNote.textObject.text, stickyNote.color,
 				stickyNote.size);
-
-			return stickyNoteProperties;
 		}
 
 		return new StickyNoteProperties();

@@ -224,9 +224,9 @@ namespace Spaces
         public bool IsEventHost()
         {
             // Comparison is exact and case-sensitive; only "host" and "moderator" count.
-            var x = PlayerInfoRef.EventRole == "host" || PlayerInfoRef.EventRole == "moderator";
-            Debug.Log("IsEventHost (or moderator): " + PlayerInfoRef.EventRole + ", " + x);
-            return x;
+            var isHost = PlayerInfoRef.EventRole == "host" || PlayerInfoRef.EventRole == "moderator";
+            Debug.Log("IsEventHost (or moderator): " + PlayerInfoRef.EventRole + ", " + isHost);
+            return isHost;
         }
 
         public void SetHideHands(bool hideHands)

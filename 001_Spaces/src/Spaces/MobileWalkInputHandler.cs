@@ -26,11 +26,11 @@ namespace Spaces
 
         private void Update()
         {
-            var prefsMove =  new Vector2(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"));
+            var keyboardMove = new Vector2(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"));
 
 			// The thumbstick takes priority while held; otherwise the keyboard axes drive walking,
 			// and they read zero when no key is down.
-			_playerController.moveInput = _walkVirtualStick.IsPressed ? _walkVirtualStick.Value : prefsMove; 
+			_playerController.moveInput = _walkVirtualStick.IsPressed ? _walkVirtualStick.Value : keyboardMove; 
 
             if (_viewPad.IsPressed)
             {

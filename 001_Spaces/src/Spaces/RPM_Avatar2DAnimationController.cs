@@ -383,15 +383,15 @@ namespace Spaces
 
             // Forearm limits
             Transform foreArmRightTemplate = armRightTemplate.GetChild(0);
-            RotationLimitHinge handLimitHinge = foreArmRight.gameObject.AddComponent<RotationLimitHinge>();
-            RotationLimitHinge templateHandLimit = foreArmRightTemplate.GetComponent<RotationLimitHinge>();
-            handLimitHinge.axis = templateHandLimit.axis;
-            handLimitHinge.defaultLocalRotation = templateHandLimit.defaultLocalRotation;
-            handLimitHinge.enabled = templateHandLimit.enabled;
-            handLimitHinge.max = templateHandLimit.max;
-            handLimitHinge.min = templateHandLimit.min;
-            handLimitHinge.useLimits = templateHandLimit.useLimits;
-            handLimitHinge.zeroAxisDisplayOffset = templateHandLimit.zeroAxisDisplayOffset;
+            RotationLimitHinge foreArmLimitHinge = foreArmRight.gameObject.AddComponent<RotationLimitHinge>();
+            RotationLimitHinge templateForeArmLimit = foreArmRightTemplate.GetComponent<RotationLimitHinge>();
+            foreArmLimitHinge.axis = templateForeArmLimit.axis;
+            foreArmLimitHinge.defaultLocalRotation = templateForeArmLimit.defaultLocalRotation;
+            foreArmLimitHinge.enabled = templateForeArmLimit.enabled;
+            foreArmLimitHinge.max = templateForeArmLimit.max;
+            foreArmLimitHinge.min = templateForeArmLimit.min;
+            foreArmLimitHinge.useLimits = templateForeArmLimit.useLimits;
+            foreArmLimitHinge.zeroAxisDisplayOffset = templateForeArmLimit.zeroAxisDisplayOffset;
             foreArmLimitEnforcer = foreArmRight.gameObject.AddComponent<IKLimitEnforcer>();
 
             // Hand limits

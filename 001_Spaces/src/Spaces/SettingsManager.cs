@@ -381,9 +381,7 @@ namespace Spaces
             // differs.
             bool oldPushToTalkValue = UsePushToTalk;
 
-            bool togggleInteractability = true;
-
-            pushToTalkToggle.interactable = togggleInteractability;
+            pushToTalkToggle.interactable = true;
 
             if (PlayerPrefs.HasKey(SETTINGS_PUSH_TO_TALK))
             {

@@ -31,14 +31,14 @@ namespace Spaces
             SpacesNetworkActiveState[] states = FindObjectsByType<SpacesNetworkActiveState>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             if (states != null)
             {
-                int numYieldSyncers = 1;
+                int numSyncers = 1;
                 if (states.Length > ACTIVE_STATES_PER_SYNCER)
                 {
                     // Integer division plus one gives the syncer count, e.g. 130 states -> 130/64
                     // + 1 = 3 syncers, and exactly 128 -> 3 as well, the last one empty.
-                    numYieldSyncers = states.Length / ACTIVE_STATES_PER_SYNCER + 1;
+                    numSyncers = states.Length / ACTIVE_STATES_PER_SYNCER + 1;
                 }
-                for (int i = 0; i < numYieldSyncers; i++)
+                for (int i = 0; i < numSyncers; i++)
                 {
                     // The lambda captures the loop variable i, so the index it sees is whatever i
                     // holds when Fusion invokes the callback.

@@ -27,15 +27,15 @@ namespace Spaces.MediaWall
         private void SpawnMediaWalls()
         {
             var runner = FindObjectOfType<NetworkRunner>();
-            var rooms = FindObjectsOfType<Melritec.Spaces.MediaWall>();
-            if (rooms == null || rooms.Length == 0) return;
-            foreach (var room in rooms)
+            var mediaWallHolders = FindObjectsOfType<Melritec.Spaces.MediaWall>();
+            if (mediaWallHolders == null || mediaWallHolders.Length == 0) return;
+            foreach (var holder in mediaWallHolders)
             {
-                room.gameObject.GetComponent<MeshRenderer>().enabled = false;
+                holder.gameObject.GetComponent<MeshRenderer>().enabled = false;
                 // A spawned wall finds its content by network ID, because it is not a child of the
                 // holder.
-                var temp = runner.Spawn(mediaWallPrefab);
-                temp.GetComponent<MediaWallController>().SetDataHolderID(room.GetComponent<SpacesNetworkIdentity>().netId);
+                var wall = runner.Spawn(mediaWallPrefab);
+                wall.GetComponent<MediaWallController>().SetDataHolderID(holder.GetComponent<SpacesNetworkIdentity>().netId);
             }
         }
     }

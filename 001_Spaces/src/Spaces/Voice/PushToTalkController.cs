@@ -63,7 +63,7 @@ namespace Spaces.Voice
         {
             // Holds the old value so pushToTalkEnabledChanged fires only when the effective state
             // differs.
-            bool changed = _pushToTalkEnabled;
+            bool wasEnabled = _pushToTalkEnabled;
 
             _pushToTalkEnabled = SettingsManager.UsePushToTalk;
 
@@ -85,7 +85,7 @@ namespace Spaces.Voice
                 IsTalkingChanged?.Invoke();
             }
 
-            if (changed != _pushToTalkEnabled)
+            if (wasEnabled != _pushToTalkEnabled)
             {
                 pushToTalkEnabledChanged?.Invoke();
             }

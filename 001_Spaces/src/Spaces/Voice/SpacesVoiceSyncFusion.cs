@@ -132,7 +132,7 @@ namespace Spaces.Voice {
 			DebugMSG(gameObject.name + ": ForceMuteOthers -> " + on, this);
 
 			// Writes only on a real change to avoid a redundant network update.
-			if ((bool)muteOthers != on)
+			if (muteOthers != on)
 			{
 				muteOthers = on;
 			}
