@@ -123,7 +123,6 @@ public class RPM_AvatarLoader
         Debug.Log("LoadAvatar_RPMCore: " + avatarURL);
         // Pre-created so a failed load returns an empty args object rather than null.
         CompletionEventArgs avatarArgs = new CompletionEventArgs();
-        FailureEventArgs failedArgs = new FailureEventArgs();
 
         AvatarObjectLoader avatarLoader = new AvatarObjectLoader(true);
         avatarLoader.AvatarConfig.Lod = lod;

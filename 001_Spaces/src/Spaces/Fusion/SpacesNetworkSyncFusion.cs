@@ -184,7 +184,7 @@ namespace Spaces.Fusion
         {
             return Object != null && Object.HasStateAuthority;
         }
-        public override void CopyBackingFieldsToState(bool a)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
             SpacesNetworkId = _SpacesNetworkId;
         }
@@ -369,9 +369,9 @@ namespace Spaces.Fusion
 
         #endregion
 
-        public override void CopyBackingFieldsToState(bool a)
+        public override void CopyBackingFieldsToState(bool firstTime)
         {
-            base.CopyBackingFieldsToState(a);
+            base.CopyBackingFieldsToState(firstTime);
             networkFloatSync = _networkFloatSync;
             networkIntSync = _networkIntSync;
             networkBoolSync = _networkBoolSync;
