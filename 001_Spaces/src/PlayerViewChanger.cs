@@ -260,7 +260,6 @@ public class PlayerViewChanger : MonoBehaviour
         Gizmos.DrawLine(transform.position, transform.position + forwardViewDirection * forwardViewDistance);
 
         Vector3 cameraAnchorPosition = cameraAnchor.position;
-        float cameraDistance = Vector3.Distance(cameraAnchorPosition, playerCenter);
 
         Gizmos.color = new Color(1f, 0.5f, 0f);
         Gizmos.DrawWireSphere(cameraAnchorPosition, sphereRadius);

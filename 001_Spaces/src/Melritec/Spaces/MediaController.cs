@@ -491,7 +491,7 @@ namespace Melritec.Spaces
             // normalize scale of media object to size it appropriately
             if (rootObject.Object.HasStateAuthority)
             {
-                if (!(bool)rootObject.isPersisted)
+                if (!rootObject.isPersisted)
                 { 
                     // only resize if it's not restored from a save
                     LimitMediaObjectSize(rootObject.gameObject);
@@ -776,11 +776,11 @@ namespace Melritec.Spaces
         public static void LimitMediaObjectSize(GameObject go)
         {
             // calculate normalized object size so it will be the same size as a media block (assume uniform scaling)
-            Bounds fancyBounds = CalculateLocalBounds(go);
+            Bounds combinedBounds = CalculateLocalBounds(go);
             // The scale is divided by divisor * diagonal. For example, a diagonal of 5 with a
             // divisor of 0.4 gives a factor of 2, so the scale is halved. A model with zero size
             // would divide by zero.
-            var normalizedSize = Instance.mediaLimitDivisor * fancyBounds.size.magnitude;
+            var normalizedSize = Instance.mediaLimitDivisor * combinedBounds.size.magnitude;
             go.transform.localScale /= normalizedSize;
         }
 

@@ -216,7 +216,7 @@ namespace Melritec.Spaces
 
         public void SetLocked(bool state)
         {           
-            WorkspaceObject.mediumIsInteractable = (NetworkBool) state;
+            WorkspaceObject.mediumIsInteractable = state;
         }
 
         #endregion Functions

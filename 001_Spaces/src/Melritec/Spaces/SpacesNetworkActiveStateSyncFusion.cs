@@ -230,16 +230,16 @@ namespace Melritec.Spaces
 
         /// <summary>
         /// If nobody holds authority, this peer tries to take it and write the value directly;
-        /// otherwise the change goes to the current authority. The index is the state's netId.
+        /// otherwise the change goes to the current authority.
         /// </summary>
-        private async void SendUpdateToMaster(bool value, uint index)
+        private async void SendUpdateToMaster(bool value, uint netId)
         {
             if (Object.StateAuthority == PlayerRef.None)
             {
                 await Object.WaitForStateAuthority();
                 if (HasStateAuthority)
                 {
-                    UpdateValue(value, index);
+                    UpdateValue(value, netId);
                 }
                 else
                 {
@@ -248,15 +248,15 @@ namespace Melritec.Spaces
             }
             else
             {
-                RPC_SendUpdateToMaster(value, index);
+                RPC_SendUpdateToMaster(value, netId);
             }
         }
 
         // RPC IMPLEMENTATION
         [Rpc(RpcSources.All, RpcTargets.StateAuthority)]
-        private void RPC_SendUpdateToMaster(bool value, uint index)
+        private void RPC_SendUpdateToMaster(bool value, uint netId)
         {
-            UpdateValue(value, index);
+            UpdateValue(value, netId);
         }
         // END RPC IMPLEMENTATION
 
