@@ -293,7 +293,6 @@ namespace Melritec.Spaces
                 // Gizmo-only preview. Unlike the per-renderer pass, this draws combined bounds
                 // only when there are two or more renderers.
                 Bounds combinedBounds = new Bounds(); // Initialize combined bounds to zero.
-                combinedBounds = new Bounds();
                 combinedBounds.size = Vector3.zero;
 
                 if (renderers.Length > 1)
@@ -317,7 +316,6 @@ namespace Melritec.Spaces
         {
             var renderers = MediaController.GetRenderers(gameObject);
             Bounds combinedBounds = new Bounds(); // Initialize combined bounds to zero.
-            combinedBounds = new Bounds();
             combinedBounds.size = Vector3.zero;
 
             // With zero or one renderer, the collider is left unchanged.
